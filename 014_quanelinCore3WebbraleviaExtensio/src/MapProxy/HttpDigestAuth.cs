@@ -1,0 +1,97 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Web;
+using System.Web.Security;
+using log4net;
+
+namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
+{
+    /// <summary>
+    /// provides methods for digest authentication with HttpContext
+    /// </summary>
+    public class HttpDigestAuth
+    {
+        #region priv
+        /// <summary>
+        /// HttpResponse
+        /// </summary>
+        private HttpResponseBase response;
+
+        /// <summary>
+        /// HttpRequest
+        /// </summary>
+        private HttpRequestBase request;
+
+        /// <summary>
+        /// realmname
+        /// </summary>
+        private String realmname;
+
+        /// <summary>
+        /// authenticated username
+        /// </summary>
+        private String username;
+        #endregion
+
+        #region properties
+        /// <summary>
+        /// the authenticated user
+        /// </summary>
+        public String Username
+        {
+            get { return this.username; }
+        }
+        #endregion
+
+        /// <summary>
+        /// http header name for authorization
+        /// </summary>
+        private const String httHeaderNameAuth = "Authorization";
+
+        /// <summary>
+        /// constructor of HttpDigestAuth
+        /// </summary>
+        /// <param name="realmname">realmname of the server</param>
+        /// <param name="request">the http request</param>
+        /// <param name="response">the http response</param>
+        public HttpDigestAuth(String realmname, HttpRequestBase request, HttpResponseBase response)
+        {
+            this.response = response;
+            this.request = request;
+            this.realmname = realmname;
+        }
+
+        /// <summary>
+        /// authenticates request with username and password from httpauthentication header
+        /// </summary>
+        /// <returns>a bool that signalizes wether user is in realm or not</returns>
+        public Boolean Authenticate()
+        {
+            if (!request.Headers.AllKeys.Contains(httHeaderNameAuth)) return false;
+            
+            // extract username and password from the authorization header
+            String credentials = this.request.Headers[httHeaderNameAuth].Substring("Basic ".Length);
+            String[] description = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials)).Split(new char[] { ':' });
+            this.username = description[0];
+            String password = description[1];
+
+            return Membership.ValidateUser(this.username, password);
+        }
+
+        /// <summary>
+        /// sends the authentication required header
+        /// </summary>
+        public void SendAuthResponse()
+        {
+            this.response.StatusCode = 401;
+            this.response.StatusDescription = "Unauthorized";
+            this.response.Headers["WWW-Authenticate"] = String.Format("Basic realm=\"{0}\"", this.realmname);
+
+            // end the response
+            this.response.End();
+            this.response.Close();
+        }
+
+    }
+}

@@ -1,0 +1,4 @@
+namespace quanelin.Core3.Web.bralevia.Extension.Selectset
+{
+    public enum SelectsetProvider { Sqlite, Sqlserver }
+}

@@ -1,0 +1,13 @@
+namespace quanelin.Core3.Web.bralevia.Providers
+{
+    using System;
+    using System.Runtime.CompilerServices;
+
+    /// <summary>
+    /// Empty alias; configurations naming this type get the base provider unchanged.
+    /// </summary>
+    [Obsolete("use providers in quanelin.Core3.Web.Providers")]
+    public class OleDbAuacRoleProvider : quanelin.Core3.Web.Providers.OleDbAuacRoleProvider
+    {
+    }
+}

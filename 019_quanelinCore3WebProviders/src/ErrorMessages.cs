@@ -1,0 +1,17 @@
+using System;
+
+namespace quanelin.Core3.Web.Providers
+{
+    internal static class ErrorMessages
+    {
+        public static string GetString(string errorkey, object[] errorvalues)
+        {
+            return errorkey + " / " + errorvalues.Length.ToString() + " / " + String.Join(",", errorvalues);
+        }
+        public static string GetString(string errorkey)
+        {
+            return errorkey;
+        }
+
+    }
+}

@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Configuration.Provider;
+using System.Data;
+using System.Data.OleDb;
+using System.Linq;
+using System.Web;
+using System.Web.Profile;
+using System.Xml;
+
+using quaneLin.Core3.Data.OleDbHelpers;
+
+namespace quanelin.Core3.Web.Providers
+{
+    public class OleDbAuacProfileProvider : ProfileProvider
+    {
+        private int _CommandTimeout;
+        private string _AppName;
+        private string _sqlConnectionString;
+        private string[] serealizedProperies = { "WebClientSetting" };
+
+        public OleDbAuacProfileProvider()
+        {
+
+        }
+
+        public override void Initialize(string name, NameValueCollection config)
+        {
+            if (config == null)
+            {
+                throw new ArgumentNullException("config");
+            }
+
+            if (string.IsNullOrEmpty(name))
+            {
+                name = "OleDbAuacProfileProvider";
+            }
+
+            if (string.IsNullOrEmpty(config["description"]))
+            {
+                config.Remove("description");
+                config.Add("description", ConfigUtility.GetString("OleDbAuacProfileProvider_description"));
+            }
+
+            base.Initialize(name, config);
+
+            _CommandTimeout = ConfigUtility.GetIntValue(config, "commandTimeout", 30, true, 0);
+
+            _AppName = config["applicationName"];
+            if (string.IsNullOrEmpty(_AppName))
+            {
+                _AppName = ConfigUtility.GetDefaultAppName();
+            }
+            if (_AppName.Length > 256)
+            {
+                throw new ProviderException(ErrorMessages.GetString("Provider_application_name_too_long"));
+            }
+
+            _sqlConnectionString = ConfigUtility.GetConnectionString(config, true);
+
+            // Throw an exception if unrecognized attributes remain
+            config.Remove("connectionStringName");
+            config.Remove("connectionString");
+            config.Remove("applicationName");
+            config.Remove("name");
+            if (config.Count > 0)
+            {
+                string attribUnrecognized = config.GetKey(0);
+                if (!string.IsNullOrEmpty(attribUnrecognized))
+                {
+                    throw new ProviderException(ErrorMessages.GetString("Provider_unrecognized_attribute", attribUnrecognized));
+                }
+            }
+
+        }
+
+        public override string ApplicationName {get;set;}
+
+        private int CommandTimeout
+        {
+            get { return _CommandTimeout; }
+        }
+
+        private OleDbConnection _connection;
+        private OleDbConnection connection
+        {
+            get
+            {
+                _connection = _connection != null ? _connection : new OleDbConnection(_sqlConnectionString);
+                return _connection;
+            }
+        }
+
+        public override SettingsPropertyValueCollection GetPropertyValues(SettingsContext context, SettingsPropertyCollection collection)
+        {
+            string username = (string)context["UserName"];
+            bool isAuthenticated = (bool)context["IsAuthenticated"];
+            if (!isAuthenticated)
+            {
+                throw new Exception("not implemented");
+            }
+            DataSet ds = getProfileData(username);
+            if (ds == null || ds.Tables.Count < 1)
+            {
+                throw new ProviderException("Error getting profile");
+            }
+            DataRow dr = ds.Tables[0].Rows[0];
+
+            SettingsPropertyValueCollection svc = new SettingsPropertyValueCollection();
+
+            foreach (SettingsProperty prop in collection)
+            {
+                SettingsPropertyValue pvalue = new SettingsPropertyValue(prop);
+
+                if (serealizedProperies.Contains(pvalue.Property.Name))
+                {
+                    pvalue.Property.SerializeAs = SettingsSerializeAs.Xml;
+                }
+
+                switch (prop.Name)
+	            {
+                    case "Name":
+                        pvalue.PropertyValue = dr["NAME"] as string;
+                        break;
+                    case "LastName":
+                        pvalue.PropertyValue = dr["LASTNAME"] as string;
+                        break;
+                    case "Company":
+                        pvalue.PropertyValue = dr["COMPANY"] as string;
+                        break;
+                    case "Address":
+                        pvalue.PropertyValue = dr["ADDRESS"] as string;
+                        break;
+                    case "Tel":
+                        pvalue.PropertyValue = dr["TEL"] as string;
+                        break;
+                    case "Fax":
+                        pvalue.PropertyValue = dr["FAX"] as string;
+                        break;
+                    case "Mobile":
+                        pvalue.PropertyValue = dr["MOBILE"] as string;
+                        break;
+                    case "WebClientSetting":
+                        object val = dr["WEBCLIENTSETTINGS"];
+                        if(Object.Equals(DBNull.Value, val))
+                        {
+                            val = null;
+                        }
+                        pvalue.Deserialized = false;
+                        pvalue.SerializedValue = val;
+                        break;
+                    default:
+                        throw new ProviderException("Unsupported property.");
+	            }
+
+                svc.Add(pvalue);
+            }
+
+
+            return svc;
+        }
+
+        public override void SetPropertyValues(SettingsContext context, SettingsPropertyValueCollection collection)
+        {
+            string username = (string)context["UserName"];
+            bool isAuthenticated = (bool)context["IsAuthenticated"];
+            if (!isAuthenticated)
+            {
+                throw new Exception("not implemented");
+            }
+
+            Dictionary<string, string> properties = new Dictionary<string, string>();
+            properties.Add("Name", null);
+            properties.Add("LastName", null);
+            properties.Add("Company", null);
+            properties.Add("Address", null);
+            properties.Add("Tel", null);
+            properties.Add("Fax", null);
+            properties.Add("Mobile", null);
+            properties.Add("WebClientSetting", null);
+
+            foreach (SettingsPropertyValue pvalue in collection)
+            {
+                if (properties.ContainsKey(pvalue.Property.Name))
+                {
+                    if (serealizedProperies.Contains(pvalue.Property.Name))
+                    {
+                        pvalue.Property.SerializeAs = SettingsSerializeAs.Xml;
+                    }
+
+                    properties[pvalue.Property.Name] = pvalue.SerializedValue as string;
+                }
+                else
+                {
+                    throw new ProviderException("Unsupported property.");
+                }
+            }
+
+            if (!setProfileData(username, properties))
+            {
+                throw new ProviderException("Saving Profile failed.");
+            }
+        }
+
+        private DataSet getProfileData(string username)
+        {
+            List<OleDbParameter> cmdParams = new List<OleDbParameter>();
+            cmdParams.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, username));
+
+            DataSet ds = OleDbUtility.ExecuteTableValuedFunction(connection, CommandTimeout,
+                                                                             "select NAME, LASTNAME, COMPANY, ADDRESS, TEL, FAX, MOBILE, WEBCLIENTSETTINGS from table(FN_USER_GETPROFILE(?))",
+                                                                             cmdParams);
+            return ds;
+        }
+
+        private bool setProfileData(string username, Dictionary<string, string> values)
+        {
+            List<OleDbParameter> cmdParams = new List<OleDbParameter>();
+            cmdParams.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, username));
+            cmdParams.Add(OleDbUtility.CreateInputParam("@Name", OleDbType.VarChar, values["Name"]));
+            cmdParams.Add(OleDbUtility.CreateInputParam("@LastName", OleDbType.VarChar, values["LastName"]));
+            cmdParams.Add(OleDbUtility.CreateInputParam("@Company", OleDbType.VarChar, values["Company"]));
+            cmdParams.Add(OleDbUtility.CreateInputParam("@Address", OleDbType.VarChar, values["Address"]));
+            cmdParams.Add(OleDbUtility.CreateInputParam("@Tel", OleDbType.VarChar, values["Tel"]));
+            cmdParams.Add(OleDbUtility.CreateInputParam("@Fax", OleDbType.VarChar, values["Fax"]));
+            cmdParams.Add(OleDbUtility.CreateInputParam("@Mobile", OleDbType.VarChar, values["Mobile"]));
+            cmdParams.Add(OleDbUtility.CreateInputParam("@WebClientSetting", OleDbType.LongVarChar, values["WebClientSetting"]));
+
+            bool value = (bool)OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_SETPROFILE", cmdParams);
+
+            return value;
+        }
+
+
+        public override ProfileInfoCollection FindProfilesByUserName(ProfileAuthenticationOption authenticationOption, string usernameToMatch, int pageIndex, int pageSize, out int totalRecords)
+        {
+            throw new Exception("not implemented");
+        }
+
+        public override int DeleteInactiveProfiles(ProfileAuthenticationOption authenticationOption, DateTime userInactiveSinceDate)
+        {
+            throw new Exception("not implemented");
+        }
+
+        public override int DeleteProfiles(ProfileInfoCollection profiles)
+        {
+            throw new Exception("not implemented");
+        }
+
+        public override int DeleteProfiles(string[] usernames)
+        {
+            throw new Exception("not implemented");
+        }
+
+        public override ProfileInfoCollection FindInactiveProfilesByUserName(ProfileAuthenticationOption authenticationOption, string usernameToMatch, DateTime userInactiveSinceDate, int pageIndex, int pageSize, out int totalRecords)
+        {
+            throw new Exception("not implemented");
+        }
+
+        public override ProfileInfoCollection GetAllInactiveProfiles(ProfileAuthenticationOption authenticationOption, DateTime userInactiveSinceDate, int pageIndex, int pageSize, out int totalRecords)
+        {
+            throw new Exception("not implemented");
+        }
+
+        public override ProfileInfoCollection GetAllProfiles(ProfileAuthenticationOption authenticationOption, int pageIndex, int pageSize, out int totalRecords)
+        {
+            throw new Exception("not implemented");
+        }
+
+        public override int GetNumberOfInactiveProfiles(ProfileAuthenticationOption authenticationOption, DateTime userInactiveSinceDate)
+        {
+            throw new Exception("not implemented");
+        }
+    }
+}
