@@ -20,7 +20,7 @@ namespace quaneLin.Core3.Data.CsvDbHelpers
         {
             System.Data.DataSet ds = CsvDbUtility.ExecuteSql(Filename, sqlcommand, true, ',');
             if (ds.Tables.Count > 0)
-                return (int)Math.Round((double)ds.Tables[0].Rows.Count / pagesize);
+                return (int)Math.Ceiling((double)ds.Tables[0].Rows.Count / pagesize);
             else
                 return 0;
         }

@@ -9,7 +9,6 @@ using System.Data;
 
 using quaneLin.Core3.Data.SqlDbHelpers;
 using quaneLin.Core3.Data.OleDbHelpers;
-using quaneLin.Core3.Data.SqliteDbHelpers;
 using quaneLin.Core3.Data.StreetappsApiHelpers;
 using quaneLin.Core3.Data.DbHelpers;
 using Newtonsoft.Json;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using quaneLin.Core3.Data.DbHelpers;
-using quaneLin.Core3.Data.SqliteDbHelpers;
+using quaneLin.Core3.Data.SqlDbHelpers;
 using Microsoft.CSharp;
 using System.Data;
 using System.Data.SQLite;
