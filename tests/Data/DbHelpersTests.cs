@@ -1,0 +1,78 @@
+using System;
+using System.Data;
+using quaneLin.Core3.Data.DbHelpers;
+using Xunit;
+
+namespace quaneLin.Tests.Data
+{
+    public class DbHelpersTests
+    {
+        [Fact]
+        public void FilterExpressionRoundTripsAndClonesDeep()
+        {
+            var filter = new DbModelFilter();
+            filter.AddFilters("Name", new PropertyFilterList("OR", new PropertyFilter("=", "O'Brien"), new PropertyFilter("like", "A%")));
+            filter.AddFilter("City", ">", "x");
+            string expression = filter.ToExpression();
+            Assert.Equal("Name[OR](='O''Brien'like'A%')City[AND](>'x')", expression);
+
+            var parsed = DbModelFilter.FromExpression(expression);
+            Assert.Equal(new[] { "Name", "City" }, parsed.PropertyNames);
+            Assert.Equal("O'Brien", parsed.PropertiesFilters["Name"][0].Value);
+            Assert.Equal("like", parsed.PropertiesFilters["Name"][1].Operator);
+            Assert.Equal(expression, parsed.ToExpression());
+
+            var clone = (DbModelFilter)parsed.Clone();
+            clone.PropertiesFilters["City"][0].Value = "changed";
+            Assert.Equal("x", parsed.PropertiesFilters["City"][0].Value);
+            Assert.Empty(DbModelFilter.FromExpression((string)null).PropertyNames);
+        }
+
+        [Fact]
+        public void TypeMappingAndConverters()
+        {
+            Assert.Equal(DbType.Double, DbUtility.GetDbType(1.5f));
+            Assert.Equal(DbType.Object, DbUtility.GetDbType((object)null));
+            Assert.Equal(typeof(int), DbUtility.GetType("int32"));
+            Assert.Equal(typeof(object), DbUtility.GetType(DbType.Xml));
+            Assert.Null(DbUtility.Convert.ToInt32N(DBNull.Value));
+            Assert.Equal("a", DbUtility.Convert.ToString(new[] { "a" }));
+            Assert.Equal(DBNull.Value, DbUtility.Convert.To(typeof(int), DBNull.Value));
+            var g = Guid.NewGuid();
+            Assert.Equal(g, DbUtility.Convert.To(typeof(Guid), g.ToString()));
+            Assert.Throws<ArgumentException>(() => DbUtility.Convert.To(typeof(TimeSpan), "1"));
+        }
+
+        public class Model
+        {
+            [Column("THE_ID")]
+            public int Id { get; set; }
+            public decimal? Amount { get; set; }
+            [NotMapped]
+            public string Name { get; set; } = "kept";
+        }
+
+        class Repository : DbRepository
+        {
+            public Model Map(DataRow row) { return (Model)createObject(typeof(Model), row); }
+        }
+
+        [Fact]
+        public void RowsMapToObjectsByColumnAttribute()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("THE_ID", typeof(long));
+            dt.Columns.Add("Amount", typeof(decimal));
+            dt.Columns.Add("Name", typeof(string));
+            dt.Rows.Add(5L, DBNull.Value, "ignored");
+            var model = new Repository().Map(dt.Rows[0]);
+            Assert.Equal(5, model.Id);
+            Assert.Null(model.Amount);
+            Assert.Equal("kept", model.Name);
+
+            var repo = new Repository();
+            var back = (Model)repo.DeSerialize(repo.Serialize(model), typeof(Model));
+            Assert.Equal(5, back.Id);
+        }
+    }
+}
