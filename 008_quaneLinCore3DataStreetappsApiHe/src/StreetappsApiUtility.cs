@@ -368,7 +368,7 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 					{
 						return AuthType.StreetappsDbToken;
 					}
-					if (responseStr == "NTML")
+					if (responseStr == "NTLM")
 					{
 						return AuthType.WindowsIntegrated;
 					}
