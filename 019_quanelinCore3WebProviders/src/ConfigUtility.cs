@@ -16,7 +16,7 @@ using System.Data;
 
 namespace quanelin.Core3.Web.Providers
 {
-    internal class ConfigUtility
+    public class ConfigUtility
     {
         public static TEnum GetEnumValue<TEnum>(NameValueCollection config, string valueName, TEnum defaultValue)
         {
@@ -115,6 +115,7 @@ namespace quanelin.Core3.Web.Providers
             string connstring_name = config["connectionStringName"];
             if (required && string.IsNullOrEmpty(connstring_name)) throw new ProviderException(ErrorMessages.GetString("Connection_name_not_specified"));
             if (required && System.Configuration.ConfigurationManager.ConnectionStrings[connstring_name] == null) throw new ProviderException(ErrorMessages.GetString("ConnectionString_not_found"));
+            if (string.IsNullOrEmpty(connstring_name) || System.Configuration.ConfigurationManager.ConnectionStrings[connstring_name] == null) return null;
             return System.Configuration.ConfigurationManager.ConnectionStrings[connstring_name].ConnectionString;
         }
 
@@ -125,6 +126,7 @@ namespace quanelin.Core3.Web.Providers
             string connstring_name = config[connstringNameKey];
             if (required && string.IsNullOrEmpty(connstring_name)) throw new ProviderException(ErrorMessages.GetString("Connection_name_not_specified"));
             if (required && System.Configuration.ConfigurationManager.ConnectionStrings[connstring_name] == null) throw new ProviderException(ErrorMessages.GetString("ConnectionString_not_found"));
+            if (string.IsNullOrEmpty(connstring_name) || System.Configuration.ConfigurationManager.ConnectionStrings[connstring_name] == null) return null;
             return System.Configuration.ConfigurationManager.ConnectionStrings[connstring_name].ConnectionString;
         }
 

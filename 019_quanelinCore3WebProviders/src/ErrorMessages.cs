@@ -2,9 +2,9 @@ using System;
 
 namespace quanelin.Core3.Web.Providers
 {
-    internal static class ErrorMessages
+    public static class ErrorMessages
     {
-        public static string GetString(string errorkey, object[] errorvalues)
+        public static string GetString(string errorkey, params object[] errorvalues)
         {
             return errorkey + " / " + errorvalues.Length.ToString() + " / " + String.Join(",", errorvalues);
         }

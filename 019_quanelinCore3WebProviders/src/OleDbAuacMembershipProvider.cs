@@ -101,6 +101,7 @@ namespace quanelin.Core3.Web.Providers
             config.Remove("connectionString");
             config.Remove("applicationName");
             config.Remove("name");
+            config.Remove("commandTimeout");
             if (config.Count > 0)
             {
                 string attribUnrecognized = config.GetKey(0);

@@ -65,6 +65,7 @@ namespace quanelin.Core3.Web.Providers
             config.Remove("connectionString");
             config.Remove("applicationName");
             config.Remove("name");
+            config.Remove("commandTimeout");
             if (config.Count > 0)
             {
                 string attribUnrecognized = config.GetKey(0);
@@ -76,7 +77,7 @@ namespace quanelin.Core3.Web.Providers
 
         }
 
-        public override string ApplicationName {get;set;}
+        public override string ApplicationName { get { return _AppName; } set { _AppName = value; } }
 
         private int CommandTimeout
         {

@@ -18,7 +18,7 @@ namespace quanelin.Core3.Web.Providers
         private MembershipPasswordFormat _PasswordFormat;
         private FileInfo _filePath;
 
-        public override string ApplicationName { get; set; }
+        public override string ApplicationName { get { return _AppName; } set { _AppName = value; } }
 
         public override MembershipPasswordFormat PasswordFormat
         {
@@ -191,11 +191,13 @@ namespace quanelin.Core3.Web.Providers
                         if (!usernames.Contains(username))
                         {
                             usernames.Add(username);
-                            users.Add(createUser(ni));
+                            // only the users of the requested page
+                            if (usernames.Count > (long)pageIndex * pageSize && usernames.Count <= ((long)pageIndex + 1) * pageSize)
+                                users.Add(createUser(ni));
                         }
                     }
+                    totalRecords = usernames.Count;
                 }
-                totalRecords = users.Count;
                 return users;
             }
             catch (Exception e)
@@ -221,11 +223,13 @@ namespace quanelin.Core3.Web.Providers
                         if (!usernames.Contains(username))
                         {
                             usernames.Add(username);
-                            users.Add(createUser(ni));
+                            // only the users of the requested page
+                            if (usernames.Count > (long)pageIndex * pageSize && usernames.Count <= ((long)pageIndex + 1) * pageSize)
+                                users.Add(createUser(ni));
                         }
                     }
+                    totalRecords = usernames.Count;
                 }
-                totalRecords = users.Count;
                 return users;
             }
             catch (Exception e)
@@ -251,12 +255,14 @@ namespace quanelin.Core3.Web.Providers
                         if (!usernames.Contains(username))
                         {
                             usernames.Add(username);
-                            users.Add(createUser(ni));
+                            // only the users of the requested page
+                            if (usernames.Count > (long)pageIndex * pageSize && usernames.Count <= ((long)pageIndex + 1) * pageSize)
+                                users.Add(createUser(ni));
                         }
                     }
+                    totalRecords = usernames.Count;
                 }
 
-                totalRecords = users.Count;
                 return users;
             }
             catch (Exception e)
@@ -285,7 +291,8 @@ namespace quanelin.Core3.Web.Providers
             MembershipUser membershipUser = null;
             try
             {
-                password = ConfigUtility.GetMD5(password).ToLowerInvariant();
+                if (PasswordFormat == MembershipPasswordFormat.Hashed)
+                    password = ConfigUtility.GetMD5(password).ToLowerInvariant();
 
                 quanelin.Core3.Web.Providers.XPathStore xStore = new Core3.Web.Providers.XPathStore(_filePath.FullName);
                 string userLiteral = xpathLiteral(username);
@@ -339,8 +346,11 @@ namespace quanelin.Core3.Web.Providers
 
         public override bool ChangePassword(string username, string oldPassword, string newPassword)
         {
-            oldPassword = ConfigUtility.GetMD5(oldPassword).ToLowerInvariant();
-            newPassword = ConfigUtility.GetMD5(newPassword).ToLowerInvariant();
+            if (PasswordFormat == MembershipPasswordFormat.Hashed)
+            {
+                oldPassword = ConfigUtility.GetMD5(oldPassword).ToLowerInvariant();
+                newPassword = ConfigUtility.GetMD5(newPassword).ToLowerInvariant();
+            }
             quanelin.Core3.Web.Providers.XPathStore xStore = new Core3.Web.Providers.XPathStore(_filePath.FullName);
             XmlNodeList query = xStore.QuerySelectNode(String.Format(@"//metadata/users/add[@username={0}][@password={1}]", xpathLiteral(username), xpathLiteral(oldPassword)));
             if (query != null && query.Count > 0)
@@ -356,7 +366,7 @@ namespace quanelin.Core3.Web.Providers
         {
             int passwordlength = MinRequiredPasswordLength > 0 ? MinRequiredPasswordLength : 1;
             string newPassword = RandomPassword.Generate(passwordlength, passwordlength + 5);
-            string newPasswordHash = ConfigUtility.GetMD5(newPassword).ToLowerInvariant();
+            string newPasswordHash = PasswordFormat == MembershipPasswordFormat.Hashed ? ConfigUtility.GetMD5(newPassword).ToLowerInvariant() : newPassword;
 
             quanelin.Core3.Web.Providers.XPathStore xStore = new Core3.Web.Providers.XPathStore(_filePath.FullName);
             XmlNodeList query = xStore.QuerySelectNode(String.Format(@"//metadata/users/add[@username={0}]", xpathLiteral(username)));

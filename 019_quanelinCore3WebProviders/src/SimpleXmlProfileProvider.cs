@@ -44,8 +44,8 @@ namespace quanelin.Core3.Web.Providers
         /// </summary>
         public override string ApplicationName
         {
-            get;
-            set;
+            get { return _AppName; }
+            set { _AppName = value; }
         }
 
         #endregion
