@@ -1,0 +1,45 @@
+using System.Collections.Specialized;
+using System.Configuration.Provider;
+using quanelin.Core3.Web.Providers;
+using Xunit;
+
+namespace quaneLin.Tests.Providers
+{
+    // The database providers can't reach a database here; their configuration is read without one.
+    public class ProviderConfigTests
+    {
+        static NameValueCollection config()
+        {
+            return new NameValueCollection { { "connectionString", "Provider=OraOLEDB.Oracle;Data Source=127.0.0.1" }, { "commandTimeout", "60" }, { "applicationName", "gis" } };
+        }
+
+        [Fact]
+        public void DatabaseProvidersTakeCommandTimeoutAndApplicationName()
+        {
+            var membership = new OleDbAuacMembershipProvider();
+            membership.Initialize("m", config());
+            Assert.Equal("gis", membership.ApplicationName);
+
+            var profile = new OleDbAuacProfileProvider();
+            profile.Initialize("p", config());
+            Assert.Equal("gis", profile.ApplicationName);
+
+            var oraProfile = new OraDbAuacProfileProvider();
+            oraProfile.Initialize("o", config());
+            Assert.Equal("gis", oraProfile.ApplicationName);
+
+            var withUnknown = config();
+            withUnknown.Add("colour", "red");
+            Assert.Contains("colour", Assert.Throws<ProviderException>(() => new OleDbAuacRoleProvider().Initialize("r", withUnknown)).Message);
+        }
+
+        [Fact]
+        public void ConnectionStringIsOptionalOnlyWhenNotRequired()
+        {
+            Assert.Null(ConfigUtility.GetConnectionString(new NameValueCollection(), false));
+            Assert.Null(ConfigUtility.GetConnectionString(new NameValueCollection { { "connectionStringName", "absent" } }, false));
+            Assert.Throws<ProviderException>(() => ConfigUtility.GetConnectionString(new NameValueCollection(), true));
+            Assert.Throws<ProviderException>(() => ConfigUtility.GetConnectionString(new NameValueCollection { { "connectionStringName", "absent" } }, true));
+        }
+    }
+}
