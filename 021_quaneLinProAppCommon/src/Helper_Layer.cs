@@ -500,7 +500,7 @@ namespace quaneLin.ProApp_Common
                     {
                         if (cimDataConnection.GetType() != typeof(CIMSqlQueryDataConnection))
                         {
-                            tblDef = await m_General.GetDefinitionFromTableAsync(table);
+                            tblDef = await m_General.GetDefinitionFromTableAsync(table, true);
                             useDefinition = tblDef != null;
                         }
                     }

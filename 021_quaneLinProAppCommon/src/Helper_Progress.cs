@@ -139,6 +139,11 @@ namespace quaneLin.ProApp_Common
             }
         }
 
+        /// <summary>
+        /// Open step count for the lookups: no maximum is set, so the status shows only the step.
+        /// </summary>
+        public async Task ShowProgressAsync(string infoMessage) => await ShowProgressAsync(infoMessage, 0, false);
+
         public async Task ShowProgressAsync(string infoMessage, uint maxRange, bool isMaxExact)
         {
             try

@@ -31,7 +31,7 @@ namespace quaneLin.ProApp_Common
                     await Task.Delay(delayInMs);
                 }
 
-                return await m_Global.AppDispatcher.InvokeAsync(() =>
+                return await InvokeOnAppDispatcherAsync(() =>
                 {
                     // An empty caption falls back to the assembly name.
                     caption = (!string.IsNullOrEmpty(caption) ? caption : m_Global.GetAssemblyName ?? "");
@@ -47,6 +47,12 @@ namespace quaneLin.ProApp_Common
                 return false;
             }
         }
+
+        /// <summary>
+        /// Kept out of the async methods, so that a host without WPF's dispatcher (Mono) fails
+        /// inside their try and the failure is swallowed like any other.
+        /// </summary>
+        private Task<bool> InvokeOnAppDispatcherAsync(Func<bool> func) => m_Global.AppDispatcher.InvokeAsync(func).Task;
 
         /// <summary>
         /// Runs synchronously, so it must be called on the UI thread; AlertAsyncMsg takes care of
@@ -92,7 +98,7 @@ namespace quaneLin.ProApp_Common
 
                 // Marshals onto the UI thread, so this can be called from QueuedTask or other
                 // background threads.
-                await m_Global.AppDispatcher.InvokeAsync(() =>
+                await InvokeOnAppDispatcherAsync(() =>
                 {
                     AlertMsg(alertMsg, addMsg, fullCaption);
                     return true;
