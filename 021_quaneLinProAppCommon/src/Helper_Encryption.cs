@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
@@ -42,7 +43,7 @@ namespace quaneLin.ProApp_Common
 				decimal tempDec = dec;
 				StringBuilder sb = new StringBuilder();
 
-				while (tempDec > (decimal)(1))
+				while (tempDec >= (decimal)(1) || sb.Length == 0)
 				{
 					int remainder = (int)(tempDec % (decimal)(16));
 					tempDec = tempDec / (decimal)(16);
@@ -105,17 +106,18 @@ namespace quaneLin.ProApp_Common
 		{
 			try
 			{ 
-				StringBuilder result = new StringBuilder();
+				List<byte> result = new List<byte>();
 				for (int i = 0; i < hexString.Length; i += 2)
 				{
-					// Reads two hex digits at a time and appends each pair as one char. An
+					// Reads two hex digits at a time and appends each pair as one byte. An
 					// odd-length input makes Substring throw, so the result is "".
 					if (int.TryParse(hexString.Substring(i, 2), NumberStyles.HexNumber, null, out var b))
 					{
-						result.Append((char)b);
+						result.Add((byte)b);
 					}
 				}
-				return result.ToString();
+				// The bytes are UTF-32, as StringToHexAsync wrote them.
+				return Encoding.UTF32.GetString(result.ToArray());
 			}
 			catch (Exception ex)
 			{
