@@ -21,7 +21,7 @@ namespace ArcGIS.Core.CIM
 namespace ArcGIS.Core.Data
 {
     public enum FieldType { SmallInteger, Integer, Single, Double, String, Date, OID, Geometry, Blob, GUID }
-    public enum SpatialRelationship { Intersects, Contains, Within }
+    public enum SpatialRelationship { Contains }
     public enum SearchOrder { Attribute, Spatial }
 
     public class Field
@@ -39,15 +39,14 @@ namespace ArcGIS.Core.Data
         public int FindField(string name) => Table.IndexOf(m_Fields, name);
     }
 
-    public abstract class Connector { }
-    public class DatabaseConnector : Connector { }
+    public class Connector { }
 
     public class Datastore
     {
         public Datastore(Uri path, string connectionString) { Path = path; ConnectionString = connectionString; }
         public Uri Path { get; }
         public string ConnectionString { get; }
-        public Connector GetConnector() => new DatabaseConnector();
+        public Connector GetConnector() => new Connector();
         public Uri GetPath() => Path;
         public string GetConnectionString() => ConnectionString;
     }
@@ -99,7 +98,6 @@ namespace ArcGIS.Core.Data
         private readonly List<long> m_ObjectIDs;
         internal Selection(IEnumerable<long> objectIDs) { m_ObjectIDs = objectIDs.ToList(); }
         public long GetCount() => m_ObjectIDs.Count;
-        public IReadOnlyList<long> GetObjectIDs() => m_ObjectIDs;
         public void Dispose() { }
     }
 

@@ -65,9 +65,8 @@ namespace ArcGIS.Desktop.Framework.Threading.Tasks
         public ProgressDialog(string message, bool delayedShow) { Message = message; }
         public ProgressDialog(string message, string cancelMessage, bool delayedShow) { Message = message; }
         public string Message { get; }
-        public bool IsShown { get; private set; }
-        public void Show() => IsShown = true;
-        public void Hide() => IsShown = false;
+        public void Show() { }
+        public void Hide() { }
     }
 
     public class ProgressorSource

@@ -12,7 +12,7 @@ using ArcGIS.Desktop.Editing.Templates;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public enum SelectionCombinationMethod { New, Add, Remove, And, XOR }
+    public enum SelectionCombinationMethod { New }
 
     public interface ILayerContainer
     {
@@ -69,9 +69,7 @@ namespace ArcGIS.Desktop.Mapping
             int oid = m_Table.ObjectIDIndex;
             var found = m_Table.Where(queryFilter?.WhereClause).Where(r => m_Table.Matches(r, DefinitionQuery))
                 .Select(r => Convert.ToInt64(r[oid])).ToList();
-            if (method == SelectionCombinationMethod.New) m_Selection = found;
-            else if (method == SelectionCombinationMethod.Add) m_Selection = m_Selection.Union(found).ToList();
-            else throw new NotSupportedException(method.ToString());
+            m_Selection = found;
             return new Selection(found);
         }
     }
