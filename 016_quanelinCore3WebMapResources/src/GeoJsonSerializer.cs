@@ -1,6 +1,5 @@
 using NetTopologySuite.IO;
 using NetTopologySuite.Geometries;
-using GeoAPI.Geometries;
 
 namespace quanelin.Core3.Web.MapResources
 {
@@ -10,10 +9,10 @@ namespace quanelin.Core3.Web.MapResources
         /// Tries point, then line string, then polygon; other geometry types and invalid input
         /// yield null.
         /// </summary>
-        public static IGeometry Deserialize(string geostring)
+        public static Geometry Deserialize(string geostring)
         {
             GeoJsonReader r = new GeoJsonReader();
-            IGeometry ret = null;
+            Geometry ret = null;
             try
             {
                 ret = r.Read<NetTopologySuite.Geometries.Point>(geostring);
@@ -49,12 +48,12 @@ namespace quanelin.Core3.Web.MapResources
         /// <summary>
         /// No fallback here: a mismatched type or bad input surfaces the reader's exception.
         /// </summary>
-        public static T Deserialize<T>(string geostring) where T : class, IGeometry
+        public static T Deserialize<T>(string geostring) where T : Geometry
         {
             return new GeoJsonReader().Read<T>(geostring);
         }
 
-        public static string Serialize(IGeometry geom)
+        public static string Serialize(Geometry geom)
         {
             return new GeoJsonWriter().Write(geom);
         }

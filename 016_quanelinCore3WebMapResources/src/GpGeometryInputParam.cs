@@ -1,13 +1,13 @@
 using System;
 using System.Linq;
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 
 namespace quanelin.Core3.Web.MapResources
 {
     /// <summary>
-    /// A GpInputParam class of Type IGeometry
+    /// A GpInputParam class of Type Geometry
     /// </summary>
-    public class GpGeometryInputParam : GpInputParam<IGeometry>
+    public class GpGeometryInputParam : GpInputParam<Geometry>
     {
         protected enum Function
         {
@@ -26,11 +26,11 @@ namespace quanelin.Core3.Web.MapResources
         }
 
         /// <summary>
-        /// The IGeometry associated with this IGpInputParam.
+        /// The Geometry associated with this IGpInputParam.
         /// </summary>
-        public IGeometry Geometry
+        public Geometry Geometry
         {
-            get { return value as IGeometry; }
+            get { return value as Geometry; }
         }
 
         /// <summary>
@@ -67,8 +67,8 @@ namespace quanelin.Core3.Web.MapResources
         /// <summary>
         /// Bind a value to this GpInputParam.
         /// </summary>
-        /// <param name="value">The value to bind as IGeometry.</param>
-        public override void Bind(IGeometry value)
+        /// <param name="value">The value to bind as Geometry.</param>
+        public override void Bind(Geometry value)
         {
             // Rejects the value before it is stored, so GetValue can rely on a bound geometry of
             // an allowed type.
@@ -85,7 +85,7 @@ namespace quanelin.Core3.Web.MapResources
         /// <summary>
         /// Bind a value to this GpInputParam.
         /// </summary>
-        /// <param name="value">The value to bind as IGeometry.</param>
+        /// <param name="value">The value to bind as Geometry.</param>
         public override void Bind(object value)
         {
             if (!CheckGeometryType(value))
@@ -108,17 +108,17 @@ namespace quanelin.Core3.Web.MapResources
 
             if (geometryTypes.HasFlag(GpGeometryInputType.Point))
             {
-                isSupported = value is IPoint || value is IMultiPoint;
+                isSupported = value is Point || value is MultiPoint;
             }
 
             if (!isSupported && geometryTypes.HasFlag(GpGeometryInputType.Line))
             {
-                isSupported = value is ILineString || value is IMultiLineString;
+                isSupported = value is LineString || value is MultiLineString;
             }
 
             if (!isSupported && geometryTypes.HasFlag(GpGeometryInputType.Polygon))
             {
-                isSupported = value is IPolygon || value is IMultiPolygon;
+                isSupported = value is Polygon || value is MultiPolygon;
             }
 
             return isSupported;            
@@ -130,16 +130,16 @@ namespace quanelin.Core3.Web.MapResources
             {
                 throw new ArgumentNullException("value");
             }
-            if (!(value is IGeometry))
+            if (!(value is Geometry))
             {
-                throw new ArgumentException("Value has to be an IGeometry.", "value");
+                throw new ArgumentException("Value has to be a Geometry.", "value");
             }
 
-            var v = value as IGeometry;
+            var v = value as Geometry;
             return this.GetValue(v, formatstring);
         }
 
-        protected object GetValue(IGeometry value, string formatstring)
+        protected object GetValue(Geometry value, string formatstring)
         {
             if (value == null)
             {
@@ -176,7 +176,7 @@ namespace quanelin.Core3.Web.MapResources
             return this.GetSpecialValue(value, valuename);
         }
 
-        protected object GetValue(IGeometry value, string formatstring, Function function)
+        protected object GetValue(Geometry value, string formatstring, Function function)
         {
             if (function == Function.Wkt)
             {
@@ -238,7 +238,7 @@ namespace quanelin.Core3.Web.MapResources
             return strings[1];
         }
 
-        protected object GetSpecialValue(IGeometry geom, string valuename)
+        protected object GetSpecialValue(Geometry geom, string valuename)
         {
             // SRID works for every geometry type; the coordinate values below apply only to
             // points.
@@ -246,9 +246,9 @@ namespace quanelin.Core3.Web.MapResources
             {
                 return geom.SRID;
             }
-            else if (geom is IPoint)
+            else if (geom is Point)
             {
-                return GetSpecialValueForPoint(geom as IPoint, valuename);
+                return GetSpecialValueForPoint(geom as Point, valuename);
             }
 
 
@@ -259,7 +259,7 @@ namespace quanelin.Core3.Web.MapResources
 
         }
 
-        protected object GetSpecialValueForPoint(IPoint geom, string valuename)
+        protected object GetSpecialValueForPoint(Point geom, string valuename)
         {
             if (valuename == "X")
             {

@@ -1,6 +1,6 @@
 using System;
 using System.Security.Principal;
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 
 namespace quanelin.Core3.Web.MapResources
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 using System.Text.RegularExpressions;
 
 namespace quanelin.Core3.Web.MapResources
@@ -126,7 +126,7 @@ namespace quanelin.Core3.Web.MapResources
         /// </summary>
         private object ConvertValue(object value)
         {
-            if (ParamType == GpProcessParamType.Int)
+            if (ParamType == GpProcessParamType.Integer)
             {
                 return Convert.ToInt32(value);
             }
@@ -140,10 +140,10 @@ namespace quanelin.Core3.Web.MapResources
             }
             else if (ParamType == GpProcessParamType.Geometry)
             {
-                if (!(value is IGeometry))
+                if (!(value is Geometry))
                 {
                     throw new InvalidOperationException(
-                        @"Only a value of Type IGeometry is supported for ParamType GpProcessParamType.Geometry.");
+                        @"Only a value of Type Geometry is supported for ParamType GpProcessParamType.Geometry.");
                 }
 
                 return value;

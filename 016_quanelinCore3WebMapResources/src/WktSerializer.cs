@@ -1,4 +1,4 @@
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
 
 namespace quanelin.Core3.Web.MapResources
@@ -8,10 +8,10 @@ namespace quanelin.Core3.Web.MapResources
         /// <summary>
         /// Every parse error is swallowed; unparsable input yields null rather than an exception.
         /// </summary>
-        public static IGeometry Deserialize(string geostring)
+        public static Geometry Deserialize(string geostring)
         {
             WKTReader wktrd = new WKTReader();
-            IGeometry ret = null;
+            Geometry ret = null;
             try
             {
                 ret = wktrd.Read(geostring);
@@ -42,14 +42,14 @@ namespace quanelin.Core3.Web.MapResources
             }
             return ret;
         }
-        public static T Deserialize<T>(string geostring) where T : class, IGeometry
+        public static T Deserialize<T>(string geostring) where T : Geometry
         {
             // Unlike Deserialize, parse errors propagate, and a geometry of another type gives
             // null.
             return new WKTReader().Read(geostring) as T;
         }
 
-        public static string Serialize(IGeometry geom)
+        public static string Serialize(Geometry geom)
         {
             return new WKTWriter().Write(geom);
         }

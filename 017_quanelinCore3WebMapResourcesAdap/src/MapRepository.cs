@@ -1,4 +1,4 @@
-using quanelin.Core3.Web.MapResources.Resources;
+using quanelin.Core3.Web.MapResources;
 using System;
 
 namespace quanelin.Core3.Web.MapResources.Adapters

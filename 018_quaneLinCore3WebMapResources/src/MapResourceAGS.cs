@@ -264,7 +264,7 @@ namespace quanelin.Core3.Web.MapResources
             FeatureSet layersList = null;
             // outFields=* asks for every attribute of each requested object.
             string uri = Url + String.Format("/{0}/query?objectIds={1}&outFields=*&f=json", layerid, String.Join(",", objectids));
-            var wr = HttpUtility.Post(uri, null);
+            var wr = HttpUtility.Post(uri, (string)null);
             var respstr = wr.GetResponseStream();
             using (StreamReader sr = new StreamReader(respstr))
             {
@@ -294,7 +294,7 @@ namespace quanelin.Core3.Web.MapResources
                 uri += "&geometryType=esriGeometryEnvelope&spatialRel=esriSpatialRelContains";
                 uri += String.Format("&geometry={0}&inSR={1}", bounds.ToString(), bounds.SrsDefinition);
             }
-            var wr = HttpUtility.Post(uri, null);
+            var wr = HttpUtility.Post(uri, (string)null);
             var respstr = wr.GetResponseStream();
             int[] ids = new int[0];
             using (StreamReader sr = new StreamReader(respstr))

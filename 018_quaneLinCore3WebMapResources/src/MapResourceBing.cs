@@ -33,7 +33,7 @@ namespace quanelin.Core3.Web.MapResources
             // The default extent is in Web Mercator meters. x spans ±20037508.34, the full world
             // width in EPSG:3857 used below.
             maxExt = maxExt ?? new MapBounds(-20037508.3427877, -30240971.9583857, 20037508.3427877, 30240971.9583857);
-            dataFrame = new DataFrame("EPSG:3857", MapUnits.Meter, maxExt, 1.40625, 256, 256);
+            dataFrame = new DataFrame("EPSG:3857", MapUnits.m, maxExt, 1.40625, 256, 256);
         }
 
         #region Methoden IMapResource

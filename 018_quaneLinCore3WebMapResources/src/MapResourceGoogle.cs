@@ -34,7 +34,7 @@ namespace quanelin.Core3.Web.MapResources
             maxExt = maxExt ?? new MapBounds(-2.00375083427877E7, -3.02409719583857E7, 2.00375083427877E7, 3.02409719583857E7);
             // The DataFrame is fixed to EPSG:3857 with 256×256 tiles, whatever extent is passed
             // in.
-            dataFrame = new DataFrame("EPSG:3857", MapUnits.Meters, maxExt, 1.40625, 256, 256);
+            dataFrame = new DataFrame("EPSG:3857", MapUnits.m, maxExt, 1.40625, 256, 256);
         }
 
         public byte[] RenderMap(MapBounds extent, int width, int height, string srsdefinition = null)

@@ -1,4 +1,4 @@
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 using quanelin.Core3.Web.MapResources.Formats;
 using System;
 using System.Collections.Generic;
@@ -43,7 +43,7 @@ namespace quanelin.Core3.Web.MapResources
             int epsg = 8;
             // FileMode.CreateNew fails if the file already exists. sfu must be set before the
             // conversion below, because that conversion parses the WKT through it.
-            sfu = new ShapeFileUtility(shapefilepath, FileMode.CreateNew,epsg);
+            sfu = new ShapeFileUtility(shapefilepath, FileMode.CreateNew);
 
             List<Feature> FeatureList = GetNTSFeaturesfromMapfeatures(features.ToArray());
             // Column types are taken from the data before the file is written.
@@ -176,7 +176,7 @@ namespace quanelin.Core3.Web.MapResources
                 NetTopologySuite.Features.AttributesTable NTSAttributes = new AttributesTable();
                 foreach (var attribute in mfeature.Attributes.Keys)
                 {
-                    NTSAttributes.AddAttribute(attribute,  mfeature.Attributes[attribute]);
+                    NTSAttributes.Add(attribute,  mfeature.Attributes[attribute]);
                 }
                 // One WKT string can yield several geometries, and each becomes its own feature.
                 var NTSGeometryList = sfu.GetGeomFromWKT(mfeature.Geometry);

@@ -21,7 +21,7 @@ namespace quanelin.Core3.Web.MapResources
             // Same default Web Mercator extent and frame values as the Bing resource, so both base
             // maps line up.
             maxExt = maxExt ?? new MapBounds(-20037508.3427877, -30240971.9583857, 20037508.3427877, 30240971.9583857);
-            dataFrame = new DataFrame("EPSG:3857", MapUnits.Meter, maxExt, 1.40625, 256, 256);
+            dataFrame = new DataFrame("EPSG:3857", MapUnits.m, maxExt, 1.40625, 256, 256);
         }
 
         #region Methoden IMapResource

@@ -20,7 +20,7 @@ namespace quanelin.Core3.Web.MapResources
         {
             // The default extent in metres: X spans ±20037508.34, Y spans ±30240971.96.
             maxExt = maxExt ?? new MapBounds(-2.00375083427877E7, -3.02409719583857E7, 2.00375083427877E7, 3.02409719583857E7);
-            dataFrame = new DataFrame("EPSG:3857", MapUnits.Meters, maxExt, 1.40625, 256, 256);
+            dataFrame = new DataFrame("EPSG:3857", MapUnits.m, maxExt, 1.40625, 256, 256);
         }
 
         public byte[] RenderMap(MapBounds extent, int width, int height, string srsdefinition = null)

@@ -1,5 +1,4 @@
-using GeoAPI.Geometries;
-using GeoAPI.IO;
+using NetTopologySuite.Geometries;
 using Microsoft.SqlServer.Types;
 using quaneLin.Core3.Data.SqlDbHelpers;
 using NetTopologySuite.IO;
@@ -41,31 +40,31 @@ namespace quanelin.Core3.Web.MapResources
         public string SqlText { get; set; }
         public string SqlType { get; set; }
 
-        private IGeometry ToGeoApiGeometery(SqlGeometry geom)
+        private Geometry ToGeoApiGeometery(SqlGeometry geom)
         {
-            IGeometryReader<SqlGeometry> reader = new MsSql2008GeometryReader();
+            var reader = new MsSql2008GeometryReader();
             return reader.Read(geom);
         }
         /// <summary>
         /// The "as" cast gives null for any value that is not a SqlGeometry, so that null is what
         /// the reader receives.
         /// </summary>
-        private IGeometry ToGeoApiGeometery(object geom)
+        private Geometry ToGeoApiGeometery(object geom)
         {
-            IGeometryReader<SqlGeometry> reader = new MsSql2008GeometryReader();
+            var reader = new MsSql2008GeometryReader();
             return reader.Read(geom as SqlGeometry);
         }
         /// <summary>
         /// A negative SRID is raised to 0 before writing, which also changes the SRID on the
         /// caller's geometry object.
         /// </summary>
-        private SqlGeometry ToSqlGeomtery(IGeometry geom)
+        private SqlGeometry ToSqlGeomtery(Geometry geom)
         {
             if (geom.SRID < 0)
             {
                 geom.SRID = 0;
             }
-            IGeometryWriter<SqlGeometry> writer = new MsSql2008GeometryWriter();
+            var writer = new MsSql2008GeometryWriter();
             var sqlgeom = writer.Write(geom);
             return sqlgeom;
         }
@@ -84,23 +83,23 @@ namespace quanelin.Core3.Web.MapResources
             SqlDbType dbtype;
             switch (p.ParamType)
             {
-                case GpProcessParamType.Int:
+                case GpProcessParamType.Integer:
                     dbtype = SqlDbType.Int;
                     break;
-                case GpProcessParamType.Double:
+                case GpProcessParamType.Float:
                     dbtype = SqlDbType.Float;
                     break;
                 case GpProcessParamType.String:
                     dbtype = SqlDbType.NVarChar;
                     break;
-                // Only IGeometry values can become GEOMETRY parameters. Any other value type,
+                // Only Geometry values can become GEOMETRY parameters. Any other value type,
                 // including null, throws before the conversion.
                 case GpProcessParamType.Geometry:
-                    if (!(paramvalue is IGeometry))
+                    if (!(paramvalue is Geometry))
                     {
                         throw new InvalidOperationException("The type of value is not supported for SqlGeometry.");
                     }
-                    paramvalue = ToSqlGeomtery(paramvalue as IGeometry);
+                    paramvalue = ToSqlGeomtery(paramvalue as Geometry);
                     dbtype = SqlDbType.Udt;
                     break;
                 default:
@@ -179,7 +178,7 @@ namespace quanelin.Core3.Web.MapResources
             }
         }
         /// <summary>
-        /// Copies every result table, with geometry columns turned into IGeometry. A DataTable
+        /// Copies every result table, with geometry columns turned into Geometry. A DataTable
         /// return type gets only the first table, so a result with no tables throws.
         /// </summary>
         object ConvertResult(DataSet ds, Type returntype)
@@ -210,7 +209,7 @@ namespace quanelin.Core3.Web.MapResources
             {
                 if (newdt.Columns[i].DataType == typeof(SqlGeometry))
                 {
-                    newdt.Columns[i].DataType = typeof(GeoAPI.Geometries.IGeometry);
+                    newdt.Columns[i].DataType = typeof(Geometry);
                 }
             }
             foreach(DataRow row in dt.Rows)

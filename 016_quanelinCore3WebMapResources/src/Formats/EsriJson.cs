@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
+using quanelin.Core3.Web.Security;
 
 namespace quanelin.Core3.Web.MapResources.Formats
 {
@@ -414,8 +415,8 @@ namespace quanelin.Core3.Web.MapResources.Formats
             if (paths == null && rings == null)
             {
                 // A geometry with neither paths nor rings is treated as a point, including an
-                // envelope, which then shows as POINT(0,0).
-                return string.Format(System.Globalization.CultureInfo.InvariantCulture,"POINT({0},{1})", x, y);
+                // envelope, which then shows as POINT(0 0).
+                return string.Format(System.Globalization.CultureInfo.InvariantCulture,"POINT({0} {1})", x, y);
             }
             return "NOTSUPPORTED";
         }

@@ -1,4 +1,4 @@
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 using NetTopologySuite.Features;
 using NetTopologySuite.IO;
 using NetTopologySuite.IO.Handlers;
@@ -48,7 +48,7 @@ namespace quaneLin.Core3.NTS.Helper
             set { columnlength = value; }
         }
 
-        private IGeometryFactory geoFactory;
+        private GeometryFactory geoFactory;
 
         //Field settings
 
@@ -80,7 +80,7 @@ namespace quaneLin.Core3.NTS.Helper
                     Columnlength = columnlength;
                 }
 
-                int lastslashidx = shapeFile.LastIndexOf('\\');
+                int lastslashidx = shapeFile.LastIndexOfAny(new char[] { '\\', '/' });
                 string extension = ".shp";
                 string shapefilename = shapeFile.Substring(lastslashidx + 1, shapeFile.Length - lastslashidx - (extension.Length + 1));
                 string shapefilepath = shapeFile.Substring(0, lastslashidx);
@@ -313,7 +313,7 @@ namespace quaneLin.Core3.NTS.Helper
                     for (int i = 0; i < count; i++)
                     {
                         object val = reader.GetValue(i);
-                        feat.Attributes.AddAttribute(headerNames[i], val);
+                        feat.Attributes.Add(headerNames[i], val);
                     }
                     feats.Add(feat);
                 }
@@ -394,13 +394,13 @@ namespace quaneLin.Core3.NTS.Helper
             Envelope bound = ShapeHandler.GetEnvelopeExternal(geoFactory.PrecisionModel, envolpe);
             mainShpHeader.Bounds = bound;
             mainShpHeader.ShapeType = shapetype;
-            mainShpHeader.Write((BinaryWriter)brshp);
+            mainShpHeader.Write(brshp);
 
             ShapefileHeader mainShxHeader = new ShapefileHeader();
             mainShxHeader.FileLength = lengthOfShx;
             mainShxHeader.Bounds = mainShpHeader.Bounds;
             mainShxHeader.ShapeType = shapetype;
-            mainShxHeader.Write((BinaryWriter)brshx);
+            mainShxHeader.Write(brshx);
 
             brshx.Flush();
             brshx.Close();
@@ -544,11 +544,11 @@ namespace quaneLin.Core3.NTS.Helper
         /// compared with the NTS type name such as "Polygon"; sgt is compared through
         /// Shapefile.GetShapeType, and NullShape skips that check.
         /// </summary>
-        public List<IGeometry> GetGeomFromWKT(string wkt, string shapegeomtype = null, NetTopologySuite.IO.ShapeGeometryType sgt = NetTopologySuite.IO.ShapeGeometryType.NullShape)
+        public List<Geometry> GetGeomFromWKT(string wkt, string shapegeomtype = null, NetTopologySuite.IO.ShapeGeometryType sgt = NetTopologySuite.IO.ShapeGeometryType.NullShape)
         {
             NetTopologySuite.IO.WKTReader wktreader = new NetTopologySuite.IO.WKTReader(geoFactory);
-            List<IGeometry> polylist = new List<IGeometry>();
-            IGeometry geom = wktreader.Read(wkt);
+            List<Geometry> polylist = new List<Geometry>();
+            Geometry geom = wktreader.Read(wkt);
             // Invalid geometries of any type other than Polygon throw here. An invalid polygon is
             // split and passes on to the type checks below.
             if (!geom.IsValid)
@@ -560,11 +560,11 @@ namespace quaneLin.Core3.NTS.Helper
                     for (int i = 0; i < geom.NumGeometries; i++)
                     {
                         NetTopologySuite.Geometries.Polygon item = geom.GetGeometryN(i) as NetTopologySuite.Geometries.Polygon;
-                        IGeometry polygon = new NetTopologySuite.Geometries.Polygon(item.ExteriorRing as ILinearRing);
+                        Geometry polygon = new NetTopologySuite.Geometries.Polygon(item.ExteriorRing as LinearRing);
                         polylist.Add(polygon);
                         for (int j = 0; j < item.NumInteriorRings; j++)
                         {
-                            IGeometry interiorPolygon = new NetTopologySuite.Geometries.Polygon(item.GetInteriorRingN(j) as ILinearRing);
+                            Geometry interiorPolygon = new NetTopologySuite.Geometries.Polygon(item.GetInteriorRingN(j) as LinearRing);
                             polylist.Add(interiorPolygon);
                         }
                     }
@@ -645,7 +645,7 @@ namespace quaneLin.Core3.NTS.Helper
                         {
                             val = reader.GetValue(i);
                         }
-                        feat.Attributes.AddAttribute(headerNames[i], val);
+                        feat.Attributes.Add(headerNames[i], val);
                     }
                     result.Add(feat);
                 }
@@ -715,7 +715,7 @@ namespace quaneLin.Core3.NTS.Helper
                     for (int i = 0; i < count; i++)
                     {
                         object val = reader.GetValue(i);
-                        feat.Attributes.AddAttribute(headerNames[i], val);
+                        feat.Attributes.Add(headerNames[i], val);
                         if (takeAttributesFromFile && !attributes.ContainsKey(headerNames[i]))
                         {
                             attributes.Add(headerNames[i], null);
@@ -738,10 +738,10 @@ namespace quaneLin.Core3.NTS.Helper
 
             foreach (KeyValuePair<string, object> att in attributes)
             {
-                newAttributes.AddAttribute(att.Key, att.Value);
+                newAttributes.Add(att.Key, att.Value);
             }
 
-            List<IGeometry> geometries = GetGeomFromWKT(wktb, null, shapetype);
+            List<Geometry> geometries = GetGeomFromWKT(wktb, null, shapetype);
             for (int i = 0; i < geometries.Count; i++)
             {
                 Feature feat = new Feature();
@@ -830,7 +830,7 @@ namespace quaneLin.Core3.NTS.Helper
                 while (reader.Read())
                 {
                     NetTopologySuite.IO.ShapeGeometryType shapetype = Shapefile.GetShapeType(reader.Geometry);
-                    IGeometry newGeometry = null;
+                    Geometry newGeometry = null;
                     if (updateGeometry)
                     {
                         // The WKT is parsed again for every record so that it can be checked
@@ -875,7 +875,7 @@ namespace quaneLin.Core3.NTS.Helper
                             {
                                 val = attributes[name];
                             }
-                            feat.Attributes.AddAttribute(headerNames[i], val);
+                            feat.Attributes.Add(headerNames[i], val);
                         }
                     }
                     else
@@ -883,7 +883,7 @@ namespace quaneLin.Core3.NTS.Helper
                         for (int i = 0; i < count; i++)
                         {
                             object val = reader.GetValue(i);
-                            feat.Attributes.AddAttribute(headerNames[i], val);
+                            feat.Attributes.Add(headerNames[i], val);
                         }
                     }
                     feats.Add(feat);
@@ -978,7 +978,7 @@ namespace quaneLin.Core3.NTS.Helper
                     for (int i = 0; i < count; i++)
                     {
                         object val = reader.GetValue(i);
-                        feat.Attributes.AddAttribute(headerNames[i], val);
+                        feat.Attributes.Add(headerNames[i], val);
                     }
                     feat.Geometry = reader.Geometry;
 
@@ -1042,7 +1042,7 @@ namespace quaneLin.Core3.NTS.Helper
                     for (int i = 0; i < count; i++)
                     {
                         object val = reader.GetValue(i);
-                        feat.Attributes.AddAttribute(headerNames[i], val);
+                        feat.Attributes.Add(headerNames[i], val);
                     }
                     feat.Geometry = reader.Geometry;
 
@@ -1162,6 +1162,27 @@ namespace quaneLin.Core3.NTS.Helper
             return result;
         }
 
+        /// <summary>
+        /// The geometry of the record at the zero-based index recordIndex as WKT, or null when
+        /// there is no such record.
+        /// </summary>
+        public string Select(int recordIndex)
+        {
+            using (ShapefileDataReader reader = new ShapefileDataReader(Shapefilename, geoFactory))
+            {
+                int recordindex = 0;
+                while (reader.Read())
+                {
+                    if (recordindex == recordIndex)
+                    {
+                        return reader.Geometry.AsText();
+                    }
+                    recordindex++;
+                }
+            }
+            return null;
+        }
+
         public Dictionary<string, Type> GetApplicableDataTypes(Dictionary<string, Type> datatypes)
         {
             Dictionary<string, Type> result = new Dictionary<string, Type>();
@@ -1233,7 +1254,7 @@ namespace quaneLin.Core3.NTS.Helper
 
                     if (!applicableAttributes.Exists(attributecolumnname))
                     {
-                        applicableAttributes.AddAttribute(attributecolumnname, f.Attributes[attname]);
+                        applicableAttributes.Add(attributecolumnname, f.Attributes[attname]);
                     }
                     else
                     {
@@ -1249,7 +1270,7 @@ namespace quaneLin.Core3.NTS.Helper
                             col++;
                         } while (applicableAttributes.Exists(attributecolumnname));
 
-                        applicableAttributes.AddAttribute(attributecolumnname, f.Attributes[attname]);
+                        applicableAttributes.Add(attributecolumnname, f.Attributes[attname]);
                     }
                 }
                 f.Attributes = applicableAttributes;
