@@ -122,7 +122,7 @@ namespace quanelin.Core3.Web.MapResources
 
         /// <summary>
         /// The value from the input parameter is converted to ParamType; Convert may throw on
-        /// values it cannot convert, e.g. non-numeric text for Int.
+        /// values it cannot convert, e.g. non-numeric text for Integer.
         /// </summary>
         private object ConvertValue(object value)
         {
