@@ -36,9 +36,14 @@ namespace quaneLin.Core3.OpenXmlFormat
             // spreadsheet is null and they throw.
             if (createfile)
             {
-                // A created package has no workbook part. SaveAndClose would then fail on
-                // WorkbookPart unless one is added elsewhere.
+                // A created package gets a workbook with one empty worksheet, so SaveAndClose
+                // finds a WorkbookPart.
                 spreadsheet = SpreadsheetDocument.Create(xlsxfile.FullName, SpreadsheetDocumentType.Workbook, false);
+                WorkbookPart workbookpart = spreadsheet.AddWorkbookPart();
+                WorksheetPart worksheetpart = workbookpart.AddNewPart<WorksheetPart>();
+                worksheetpart.Worksheet = new Worksheet(new SheetData());
+                workbookpart.Workbook = new Workbook(new Sheets(new Sheet() { Id = workbookpart.GetIdOfPart(worksheetpart), SheetId = 1, Name = "worksheet" }));
+                workbookpart.Workbook.Save();
             }
             else
             {

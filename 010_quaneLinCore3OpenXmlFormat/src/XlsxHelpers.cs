@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Data;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
@@ -143,7 +144,7 @@ namespace quaneLin.Core3.OpenXmlFormat
             // obj must not be null, because its runtime type selects the cell type and the style.
             Type type = obj.GetType();
 
-            if (type == typeof(int) || type == typeof(decimal) || type == typeof(float))
+            if (Type.GetTypeCode(type) >= TypeCode.SByte && Type.GetTypeCode(type) <= TypeCode.Decimal)
             {
                 cell.DataType = CellValues.Number;
                 // The value is formatted by the current culture, so a decimal comma is turned into
@@ -161,7 +162,7 @@ namespace quaneLin.Core3.OpenXmlFormat
             else if (type == typeof(bool))
             {
                 cell.DataType = CellValues.Boolean;
-                cell.CellValue = new CellValue(obj.ToString());
+                cell.CellValue = new CellValue((bool)obj ? "1" : "0");
             }
             else if (type == typeof(string) && isHyperLink(obj.ToString()))
             {
