@@ -204,7 +204,7 @@ namespace quaneLin.Core3.web
             ConfigurationSection section = Log;
             // Starts from the web.config path so that a relative configSource resolves against its
             // folder.
-            string log4netFile = section.CurrentConfiguration.FilePath;
+            string log4netFile = webConfig.FilePath;
 
             // see if the logggin properties/configuration is defined in an external file
             if (!string.IsNullOrEmpty(section.SectionInformation.ConfigSource))
@@ -217,7 +217,7 @@ namespace quaneLin.Core3.web
             doc.Load(log4netFile);
 
             // Only the first plain FileAppender counts; appenders of any other type are ignored.
-            XmlNodeList list = doc.SelectNodes("log4net/appender[@type=\"log4net.Appender.FileAppender\"]/file");
+            XmlNodeList list = doc.SelectNodes("//log4net/appender[@type=\"log4net.Appender.FileAppender\"]/file");
             if (list.Count > 0)
             {
                 // substitute the the %env{TEMP} in with the temp location

@@ -14,7 +14,7 @@ namespace quaneLin.Core3.web
     {
 
         private DataSet agsServices;
-        string agsConfigFile = "\\config\\arcgisservices.config";
+        string agsConfigFile = Path.DirectorySeparatorChar + "config" + Path.DirectorySeparatorChar + "arcgisservices.config";
 
         /// <summary>
         /// the web.confi file manager class constructor
