@@ -1,0 +1,6 @@
+SELECT QUANTIZE(TO_TIMESTAMP(date, time), 3600) AS hour, COUNT(*) AS requestcount
+INTO %outfilepath%
+FROM %logfilepath%
+WHERE cs-uri-stem IS NOT NULL %whereclause%
+GROUP BY hour
+ORDER BY hour
