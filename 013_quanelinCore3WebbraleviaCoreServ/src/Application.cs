@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.SessionState;
-using quanelin.Core3.Web.MapResources.Resources;
-using quanelin.Core3.Web.MapResources.Repositories;
-using quanelin.Core3.Web.LookupTables;
 using System.Web.Configuration;
 using System.Web.Security;
 // start name space

@@ -1,8 +1,6 @@
 using System;
 using quanelin.Core3.Web.MapResources;
 using System.Web;
-using quanelin.Core3.Web.MapResources.Repositories;
-using quanelin.Core3.Web.MapResources.Resources;
 using quanelin.Core3.Web.MapResources.Formats;
 
 namespace quanelin.Core3.Web.bralevia.CoreServices.Metadata

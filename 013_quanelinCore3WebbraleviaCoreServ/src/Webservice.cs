@@ -1,8 +1,5 @@
 using System;
 using quanelin.Core3.Web.MapResources.Formats;
-using quanelin.Core3.Web.MapResources.Resources;
-using quanelin.Core3.Web.MapResources.Repositories;
-using quanelin.Core3.Web.Map;
 namespace quanelin.Core3.Web.bralevia.CoreServices.Metadata{
     /// <summary>
     /// Describes one web service by name, address and type. Name and url must be non-empty or the

@@ -80,6 +80,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
             }
             set
             {
+                LoadProviders();
                 _provider.ApplicationName = value;
             }
         }

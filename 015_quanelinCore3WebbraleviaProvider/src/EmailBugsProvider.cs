@@ -2,6 +2,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
 {
     using quanelin.Core3.Web.bralevia.CoreServices.Metadata;
     using quanelin.Core3.Web.bralevia.CoreServices.Models;
+    using quanelin.Core3.Web.Providers;
     using System;
     using System.Collections.Generic;
     using System.Collections.Specialized;
@@ -19,9 +20,9 @@ namespace quanelin.Core3.Web.bralevia.Providers
         private string _mailbody = "Bug von {sendername} ({senderemail}): \n\n Applikation {appname}: {description} \n\n Exception: {exception}";
         private string _mailsubject = "New Bralevia Bug";
         /// <summary>
-        /// The mailto attribute replaces this recipient list.
+        /// The mailto attribute replaces this recipient list, addresses separated by commas.
         /// </summary>
-        private string _mailto = "developer.one@company.example;developer.two@company.example";
+        private string _mailto = "developer.one@company.example,developer.two@company.example";
 
         public override bool AddBug(BugModel bug)
         {
@@ -115,6 +116,6 @@ namespace quanelin.Core3.Web.bralevia.Providers
             }
         }
 
-        public override string ApplicationName { get; set; }
+        public override string ApplicationName { get { return _AppName; } set { _AppName = value; } }
     }
 }

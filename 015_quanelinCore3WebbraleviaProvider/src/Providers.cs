@@ -3,9 +3,6 @@ using System.Web;
 using System.Web.Security;
 using System.Xml.Schema;
 using System.Xml.XPath;
-using quanelin.Core3.Web.MapResources.Repositories.Xml;
-using quanelin.Core3.Web.MapResources.Interfaces.RessourceManagers;
-using quanelin.Core3.Web.MapResourcesRessourceManagers;
 
 namespace quanelin.Core3.Web.bralevia.Providers
 {

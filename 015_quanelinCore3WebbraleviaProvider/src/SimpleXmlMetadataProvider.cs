@@ -8,11 +8,9 @@ using System.Web;
 using System.Collections.Specialized;
 using System.Configuration;
 using quanelin.Core3.Web.bralevia.CoreServices.Metadata;
-using quanelin.Core3.Web.MapResources.Repositories;
 using quanelin.Core3.Web.bralevia.Extension.MapProxy.Metadata;
 using quanelin.Core3.Web.MapResources;
 using quanelin.Core3.Web.bralevia.Extension.Proxy.Metadata;
-using quanelin.Core3.Web.MapResources.Resources;
 using System.Xml;
 using System.IO;
 using System.Xml.XPath;
@@ -149,8 +147,8 @@ namespace quanelin.Core3.Web.bralevia.Providers
                 // returns the cached dictionary.
                 var layers = getAllLayers();
                 this.fillWorkflows(metadata, layers);
-                this.fillWorkflowtrees(metadata);
             }
+            this.fillWorkflowtrees(metadata);
             //geoprocess
             if (metadata.Tables.Contains("geoprocesses") && metadata.Tables["geoprocesses"].Rows.Count > 0)
             {
@@ -760,7 +758,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
 
                         // Only links values are built; attributes of other types are added with a
                         // null Value.
-                        if (type == LayerAttributeValueType.links)
+                        if (type == LayerAttributeValueType.LinkCollection)
                         {
                             value = getLinkCollection(metadata, "value_Id", valuerow["value_Id"]);
                         }
@@ -819,7 +817,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
 
                     link = new LinkGet { Caption = caption, Path = path, Type = type.ToString(), OpenNewWindow = openNewWindow,Groupname=groupname };
                 }
-                else if (type == LinkType.List)
+                else if (type == LinkType.GetList)
                 {
                     fieldIsNullOrEmpty(linkRow, new String[] { "listattributename",  "linkseperator" }, true);
 
@@ -1041,9 +1039,9 @@ namespace quanelin.Core3.Web.bralevia.Providers
                     fieldIsNullOrEmpty(mapresRow, "url", true);
                     mapres = new BraleviaMapResourceWMTS(name, title, (string)mapresRow["url"], dataframe.MaxExtent);
                 }
-                else if (maptyp == MapResourceType.GOOGLE)
+                else if (maptyp == MapResourceType.Google)
                 {
-                    MapTypeGoogle googlemaptype = MapTypeGoogle.HYBRID;
+                    MapTypeGoogle googlemaptype = MapTypeGoogle.Hybrid;
                     if (!fieldIsNullOrEmpty(mapresRow, "maptype", false))
                     {
                         Enum.TryParse<MapTypeGoogle>((string)mapresRow["maptype"], out googlemaptype);
@@ -1053,9 +1051,9 @@ namespace quanelin.Core3.Web.bralevia.Providers
                     mapres = r;
 
                 }
-                else if (maptyp == MapResourceType.BING)
+                else if (maptyp == MapResourceType.Bing)
                 {
-                    MapTypeBing googlemaptype = MapTypeBing.AERIAL;
+                    MapTypeBing googlemaptype = MapTypeBing.Aerial;
                     if (!fieldIsNullOrEmpty(mapresRow, "maptype", false))
                     {
                         Enum.TryParse<MapTypeBing>((string)mapresRow["maptype"], out googlemaptype);
@@ -1253,7 +1251,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
                     //create maprepository
                     var maprepository = new BraleviaMapRepository(renderres, queryres, editres, name) { DefaultVisible = defaultvisible, DisplayInToc = displayintoc, IsBase = isbase, Attribution=attribution };
                     //restriction / roles
-                    RestrictionSettings restriction = getRestriction(metadata, "maprepositories_Id", maprepositoriesRow["maprepositories_Id"]);
+                    RestrictionSettings restriction = getRestriction(metadata, "maprepository_Id", maprepRow["maprepository_Id"]);
                     maprepository.AddRoleName(restriction.Rolenames);
                     maprepository.IsPrivate = restriction.IsPrivate;
 
@@ -1284,6 +1282,8 @@ namespace quanelin.Core3.Web.bralevia.Providers
         private MapRepositoryTreenode getMaprepositoryTreenode(DataSet metadata, DataRow treenoderow)
         {
             MapRepositoryTreenode node = getMaprepositoryTreenode(treenoderow);
+            // Without nested treenodes anywhere the id columns do not exist: no children.
+            if (!hasTableColumn(metadata, "treenode", "treenode_Id", "treenode_Id_0")) return node;
 
             //get childs
             object treenode_Id = treenoderow["treenode_Id"];
@@ -1336,7 +1336,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
                         var name = (string)webservicedatarow["name"];
                         string url = (string)webservicedatarow["url"];
                         bool useproxy = true;
-                        if (webservicedatarow.Table.Columns.Contains("useproxy"))
+                        if (!fieldIsNullOrEmpty(webservicedatarow, "useproxy", false))
                         {
                             // An unparsable useproxy sets the flag to false, not to its default
                             // true.
@@ -1654,7 +1654,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
             {
                 name = row["name"] as string;
             }
-            WorkflowTreenodeType type = (WorkflowTreenodeType)Enum.Parse(typeof(WorkflowTreenodeType), row["type"] as string, true);
+            WorkflowTreenode.WorkflowTreenodeType type = (WorkflowTreenode.WorkflowTreenodeType)Enum.Parse(typeof(WorkflowTreenode.WorkflowTreenodeType), row["type"] as string, true);
             String title = null;
             if (row.Table.Columns.Contains("title"))
             {
@@ -2018,10 +2018,9 @@ namespace quanelin.Core3.Web.bralevia.Providers
             else
             {
                 wfmetadata = metadata;
-                // Without src the filter compares geoprocess_Id with the container's
-                // geoprocesses_Id, unlike the workflow loader which filters by the container
-                // column.
-                wfrows = wfmetadata.Tables["geoprocess"].Select("geoprocess_Id=" + wfsrow["geoprocesses_Id"]?.ToString() + " AND name is not null");
+                // Without src only geoprocesses under the first geoprocesses element are read,
+                // and unnamed rows skipped.
+                wfrows = wfmetadata.Tables["geoprocess"].Select("geoprocesses_Id=" + wfsrow["geoprocesses_Id"]?.ToString() + " AND name is not null");
             }
 
             foreach (DataRow wfrow in wfrows)

@@ -11,5 +11,6 @@ namespace quanelin.Core3.Web.MapResources
         Point = 1,
         Line = 1 << 1,
         Polygon = 1 << 2,
+        Any = Point | Line | Polygon
     }
 }

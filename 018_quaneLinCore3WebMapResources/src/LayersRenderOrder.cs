@@ -10,6 +10,8 @@ namespace quanelin.Core3.Web.MapResources
         [Description("Service")]
         Service,
         [Description("Layers")]
-        Layers
+        Layers,
+        [Description("OrderedInConfig")]
+        OrderedInConfig
     }
 }

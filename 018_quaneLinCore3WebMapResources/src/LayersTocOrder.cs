@@ -11,5 +11,7 @@ namespace quanelin.Core3.Web.MapResources
         Service,
         [Description("Layers")]
         Layers,
+        [Description("InverseRenderOrder")]
+        InverseRenderOrder
     }
 }

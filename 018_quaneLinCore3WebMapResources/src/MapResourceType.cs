@@ -35,6 +35,10 @@ namespace quanelin.Core3.Web.MapResources
         AGSRestDynamic,
         [Description("AGSRestTiled")]
         [Obsolete("use MapResourceType.AGS and MapTypeAGS.Tiled")]
-        AGSRestTiled
+        AGSRestTiled,
+        [Description("AGSFeatures")]
+        AGSFeatures,
+        [Description("VectorTile")]
+        VectorTile
     }
 }

@@ -3,7 +3,7 @@ using System;
 namespace quanelin.Core3.Web.MapResources
 {
     /// <summary>
-    /// Tiled and Dynamic are obsolete. New code should use the last three members.
+    /// Tiled and Dynamic are obsolete. New code should use the members after them.
     /// </summary>
     public enum MapTypeAGS
     {
@@ -13,6 +13,9 @@ namespace quanelin.Core3.Web.MapResources
         Dynamic,
         TiledDirect,
         MapServerDynamic,
-        FeatureServerDynamic
+        FeatureServerDynamic,
+        Image,
+        Features,
+        VectorTile
     }
 }
