@@ -10,7 +10,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Collections.Generic;
 using System.Web.Security;
 using log4net;
-using quaneLin.Core3.Data;
 using quaneLin.Core3.Data.SqlDbHelpers;
 using quaneLin.Core3.Data.DbHelpers;
 using System.Data.SQLite;

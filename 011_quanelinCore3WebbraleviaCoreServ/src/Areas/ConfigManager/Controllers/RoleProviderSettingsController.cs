@@ -5,7 +5,6 @@ using System.Web.Security;
 using quaneLin.Core3.web;
 using quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Models;
 using quanelin.Core3.Web.bralevia.CoreServices.Metadata;
-using quanelin.Core3.Web.bralevia.Providers.Basic;
 
 namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Controllers
 {

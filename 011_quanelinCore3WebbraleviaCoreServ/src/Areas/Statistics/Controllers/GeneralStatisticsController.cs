@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Helpers;
 using quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Models;
 
 namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Controllers

@@ -1,11 +1,8 @@
 using System;
 using quaneLin.Core3.Data.DbHelpers;
-using quaneLin.Core3.Mvc.Helpers;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.UI;
-using quanelin.Core3.Web.bralevia.Areas.Users;
-using quaneLin.Core3.Web.WebConfig;
 using quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Controllers;
 
 namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Models

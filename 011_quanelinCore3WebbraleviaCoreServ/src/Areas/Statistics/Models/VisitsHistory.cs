@@ -7,11 +7,8 @@ using Microsoft.CSharp;
 using System.Data;
 using System.Data.SQLite;
 using System.Web.Configuration;
-using quaneLin.Core3.Mvc.Helpers;
 using System.Web;
 using System.Web.UI;
-using quanelin.Core3.Web.bralevia.Areas.Users;
-using quaneLin.Core3.Web.WebConfig;
 using quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Controllers;
 
 namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Models

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="quanelin.Core3.Web.bralevia.CoreServices.MvcApplication" Language="C#" %>

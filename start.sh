@@ -1,0 +1,70 @@
+#!/usr/bin/env bash
+# Starts the web application (011) on 127.0.0.1: builds it if needed, copies its web root into a run
+# folder, then runs the stand-in map server, fastcgi-mono-server4 and nginx, prints the address and
+# stops them all on Ctrl-C (or TERM).
+#   ./start.sh [port]
+# Settings (environment): BRALEVIA_RUN      run folder (default: a new temporary folder),
+#                         MAPSERVER_PORT    port of the stand-in map server (default: a free port);
+#                         its address replaces http://127.0.0.1:8091 in the copy of App_Data/metadata.xml.
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")" && pwd)
+WEB=$ROOT/011_quanelinCore3WebbraleviaCoreServ
+DLL=$WEB/src/bin/quanelin.Core3.Web.bralevia.CoreServices.dll
+freeport() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
+
+PORT=${1:-$(freeport)}
+FCGI_PORT=$(freeport)
+MAPSERVER_PORT=${MAPSERVER_PORT:-$(freeport)}
+RUN=${BRALEVIA_RUN:-$(mktemp -d)}
+
+# Build when the web assembly is missing or older than a source or project file.
+if [ ! -f "$DLL" ] || [ -n "$(find "$ROOT" -path "$ROOT/tests" -prune -o \( -name '*.cs' -o -name '*.csproj' \) -newer "$DLL" -print -quit)" ]; then
+    dotnet build "$WEB/quanelin.Core3.Web.bralevia.CoreServices.csproj" -nologo -v q
+fi
+
+mkdir -p "$RUN/logs" "$RUN/tmp"
+rm -rf "$RUN/web"
+cp -r "$WEB/src" "$RUN/web"
+sed -i "s#http://127.0.0.1:8091#http://127.0.0.1:$MAPSERVER_PORT#g" "$RUN/web/App_Data/metadata.xml"
+
+cat > "$RUN/nginx.conf" <<CONF
+daemon off;
+pid $RUN/nginx.pid;
+error_log $RUN/logs/nginx-error.log;
+worker_processes 1;
+events { worker_connections 64; }
+http {
+    access_log $RUN/logs/nginx-access.log;
+    client_body_temp_path $RUN/tmp/body;
+    fastcgi_temp_path $RUN/tmp/fastcgi;
+    proxy_temp_path $RUN/tmp/proxy;
+    uwsgi_temp_path $RUN/tmp/uwsgi;
+    scgi_temp_path $RUN/tmp/scgi;
+    client_max_body_size 50m;
+    server {
+        listen 127.0.0.1:$PORT;
+        root $RUN/web;
+        location / {
+            fastcgi_pass 127.0.0.1:$FCGI_PORT;
+            include /etc/nginx/fastcgi_params;
+            fastcgi_param PATH_INFO "";
+            fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+        }
+    }
+}
+CONF
+
+PIDS=()
+stop() { trap - INT TERM EXIT; kill "${PIDS[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }
+trap stop INT TERM EXIT
+
+python3 "$ROOT/stubs/MapServer/mapserver.py" "$MAPSERVER_PORT" > "$RUN/logs/mapserver.log" 2>&1 &
+PIDS+=($!)
+MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$RUN/web/" /socket=tcp:127.0.0.1:$FCGI_PORT > "$RUN/logs/fastcgi.log" 2>&1 &
+PIDS+=($!)
+nginx -c "$RUN/nginx.conf" > "$RUN/logs/nginx.log" 2>&1 &
+PIDS+=($!)
+
+echo "bralevia: http://127.0.0.1:$PORT/ (map server http://127.0.0.1:$MAPSERVER_PORT/, run folder $RUN; Ctrl-C stops)"
+# Runs until one of them ends or the script is stopped.
+wait -n
