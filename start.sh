@@ -6,6 +6,7 @@
 # Settings (environment): BRALEVIA_RUN      run folder (default: a new temporary folder),
 #                         MAPSERVER_PORT    port of the stand-in map server (default: a free port);
 #                         its address replaces http://127.0.0.1:8091 in the copy of App_Data/metadata.xml.
+# In the copy, mails (bug reports) go to App_Data/mail and profiles to App_Data/profiles.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 WEB=$ROOT/011_quanelinCore3WebbraleviaCoreServ
@@ -25,7 +26,10 @@ fi
 mkdir -p "$RUN/logs" "$RUN/tmp"
 rm -rf "$RUN/web"
 cp -r "$WEB/src" "$RUN/web"
+mkdir -p "$RUN/web/App_Data/mail" "$RUN/web/App_Data/profiles" "$RUN/web/App_Data/logs"
 sed -i "s#http://127.0.0.1:8091#http://127.0.0.1:$MAPSERVER_PORT#g" "$RUN/web/App_Data/metadata.xml"
+# The pickup directory must be an absolute path.
+sed -i "s#pickupDirectoryLocation=\"[^\"]*\"#pickupDirectoryLocation=\"$RUN/web/App_Data/mail\"#" "$RUN/web/Web.config"
 
 cat > "$RUN/nginx.conf" <<CONF
 daemon off;

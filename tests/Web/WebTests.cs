@@ -1,0 +1,169 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace quaneLin.Tests.Web
+{
+    /// <summary>
+    /// The jobs of the web application (011) through HTTP, against the application start.sh runs.
+    /// App_Data/metadata.xml holds the application "public" and "restricted" (roles Administrator
+    /// and Editors).
+    /// </summary>
+    [Collection("Web")]
+    public class WebTests
+    {
+        readonly WebApp app;
+
+        public WebTests(WebApp app)
+        {
+            this.app = app;
+        }
+
+        [Fact]
+        public void StartPage()
+        {
+            using (var client = app.Client())
+            {
+                var response = app.Send(client, "/");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Contains("bralevia", response.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        [Fact]
+        public void SetupCreatesTheAdministratorOnceAndTheApplicationRoles()
+        {
+            Assert.Contains("Successfully created Role Administrator and User admin", app.SetupAdminPage);
+            Assert.Contains("Successfully created Roles: Administrator,Editors", app.SetupRolesPage);
+            using (var client = app.Client())
+            {
+                string again = app.Post(client, "/Setup/CreateAdminuser", "Username", "other", "Password", "other-pw1", "EMail", "o@example.org");
+                Assert.Contains("Administrator Role exists", again);
+                // An anonymous caller is sent to the logon form.
+                Assert.Contains("<h2>Log on</h2>", app.Get(client, "/Setup/CreateRolesForApplications"));
+            }
+        }
+
+        [Fact]
+        public void LogOnCurrentAccountAndLogOff()
+        {
+            using (var client = app.Client())
+            {
+                Assert.Null(JObject.Parse(app.Get(client, "/Account/Current?format=json"))["UserName"].Value<string>());
+                var wrong = app.LogOn(client, WebApp.Admin, "wrong");
+                Assert.Contains("The user name or password provided is incorrect.", wrong.Content.ReadAsStringAsync().Result);
+                string wrongJson = app.Post(client, "/Account/LogOn", "UserName", WebApp.Admin, "Password", "wrong", "format", "json");
+                Assert.Equal("The user name or password provided is incorrect.", (string)JObject.Parse(wrongJson)["Errors"][0]["Message"]);
+
+                var good = app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
+                Assert.EndsWith("/applications", good.RequestMessage.RequestUri.AbsolutePath);
+                var current = JObject.Parse(app.Get(client, "/Account/Current?format=json"));
+                Assert.Equal(WebApp.Admin, (string)current["UserName"]);
+                Assert.Equal("admin@example.org", (string)current["Email"]);
+
+                var logoff = app.Send(client, "/Account/LogOff");
+                Assert.Contains("<h2>Log on</h2>", logoff.Content.ReadAsStringAsync().Result);
+                Assert.Null(JObject.Parse(app.Get(client, "/Account/Current?format=json"))["UserName"].Value<string>());
+            }
+        }
+
+        [Fact]
+        public void ChangePasswordAndProfile()
+        {
+            using (var client = app.Client())
+            {
+                app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
+                string bad = app.Post(client, "/Account/ChangePassword", "OldPassword", "wrong", "NewPassword", "new-pw1", "ConfirmPassword", "new-pw1");
+                Assert.Contains("The current password is incorrect or the new password is invalid.", bad);
+                string ok = app.Post(client, "/Account/ChangePassword", "OldPassword", WebApp.AdminPassword, "NewPassword", "new-pw1", "ConfirmPassword", "new-pw1");
+                Assert.Contains("Your password has been changed.", ok);
+                using (var other = app.Client())
+                    Assert.EndsWith("/applications", app.LogOn(other, WebApp.Admin, "new-pw1").RequestMessage.RequestUri.AbsolutePath);
+                app.Post(client, "/Account/ChangePassword", "OldPassword", "new-pw1", "NewPassword", WebApp.AdminPassword, "ConfirmPassword", WebApp.AdminPassword);
+
+                app.Post(client, "/Account/Profile", "WebClientSetting.Value", "<zoom>7</zoom>", "format", "json");
+                var profile = JObject.Parse(app.Get(client, "/Account/Profile?format=json"));
+                Assert.Equal("<zoom>7</zoom>", (string)profile["WebClientSetting"]["Value"]);
+            }
+        }
+
+        [Fact]
+        public void ApplicationsForAnonymousAndForARole()
+        {
+            using (var client = app.Client())
+            {
+                var anonymous = JArray.Parse(app.Get(client, "/applications.json"));
+                Assert.Equal(new[] { "public" }, anonymous.Select(a => (string)a["Name"]).ToArray());
+                Assert.Contains("<Name>public</Name>", app.Get(client, "/applications.xml"));
+                // Logging on clears the list kept in the session.
+                app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
+                var admin = JArray.Parse(app.Get(client, "/applications.json"));
+                Assert.Equal(new[] { "public", "restricted" }, admin.Select(a => (string)a["Name"]).OrderBy(n => n).ToArray());
+            }
+        }
+
+        [Fact]
+        public void OneApplicationItsMapResourcesAndOneMapResource()
+        {
+            using (var client = app.Client())
+            {
+                var application = JObject.Parse(app.Get(client, "/applications/public.json"));
+                Assert.Equal("demo", (string)application["MapResources"][0]["Name"]);
+                var repository = application["MapRepositories"][0];
+                Assert.Equal("demorepository", (string)repository["Name"]);
+                Assert.Equal("demorender", (string)repository["RenderResource"]["Name"]);
+                Assert.Equal("demoquery", (string)repository["QueryResource"]["Name"]);
+
+                var index = JArray.Parse(app.Get(client, "/applications/public/mapresources.json"));
+                Assert.Equal(new[] { "demo", "demoquery", "demorender" }, index.Select(m => (string)m["Name"]).OrderBy(n => n).ToArray());
+                var mapresource = JObject.Parse(app.Get(client, "/applications/public/mapresources/demo.json"));
+                Assert.EndsWith("/arcgis/rest/services/Demo/MapServer", (string)mapresource["Url"]);
+                Assert.Contains("demorender", app.Get(client, "/applications/public"));
+            }
+        }
+
+        [Fact]
+        public void EveryHtmlScreenRenders()
+        {
+            using (var client = app.Client())
+            {
+                foreach (string path in new[] { "/Home/About", "/Setup", "/Setup/CreateAdminuser", "/Account/LogOn", "/Account/Current", "/Bugs/Add", "/applications" })
+                    Assert.Equal(HttpStatusCode.OK, app.Send(client, path).StatusCode);
+                app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
+                foreach (string path in new[] { "/Account/Current", "/Account/ChangePassword", "/Account/ChangePasswordSuccess", "/Account/Profile", "/Setup/CreateRolesForApplications",
+                    "/applications", "/applications/restricted", "/applications/public/mapresources", "/applications/public/mapresources/demorender" })
+                {
+                    var response = app.Send(client, path);
+                    Assert.True(response.StatusCode == HttpStatusCode.OK, path + ": " + response.Content.ReadAsStringAsync().Result);
+                }
+            }
+        }
+
+        [Fact]
+        public void BugReportLandsAsMail()
+        {
+            using (var client = app.Client())
+            {
+                string answer = app.Post(client, "/Bugs/Add", "AppName", "public", "Description", "the map stays white", "SenderName", "Anna", "SenderEmail", "anna@example.org", "format", "json");
+                Assert.Equal("the map stays white", (string)JObject.Parse(answer)["Description"]);
+                string mail = Directory.GetFiles(Path.Combine(app.Run, "web/App_Data/mail"), "*.eml").Select(File.ReadAllText).Single(m => m.Contains("the map stays white"));
+                Assert.Contains("bugs@localhost", mail);
+            }
+        }
+
+        [Fact]
+        public void UnknownApplicationReachesTheErrorPage()
+        {
+            using (var client = app.Client())
+            {
+                var html = app.Send(client, "/applications/nowhere");
+                Assert.Equal(HttpStatusCode.InternalServerError, html.StatusCode);
+                Assert.Contains("application nowhere not found", html.Content.ReadAsStringAsync().Result);
+                var json = JObject.Parse(app.Send(client, "/applications/nowhere.json").Content.ReadAsStringAsync().Result);
+                Assert.Equal("application nowhere not found", (string)json["Errors"][0]["Message"]);
+            }
+        }
+    }
+}
