@@ -1,12 +1,13 @@
 #!/usr/bin/env bash
 # Starts the web application (011) on 127.0.0.1: builds it if needed, copies its web root into a run
-# folder, then runs the stand-in map server, fastcgi-mono-server4 and nginx, prints the address and
-# stops them all on Ctrl-C (or TERM).
+# folder, then runs the stand-in map server, the SMTP stand-in, fastcgi-mono-server4 and nginx, prints
+# the address and stops them all on Ctrl-C (or TERM).
 #   ./start.sh [port]
 # Settings (environment): BRALEVIA_RUN      run folder (default: a new temporary folder),
 #                         MAPSERVER_PORT    port of the stand-in map server (default: a free port);
 #                         its address replaces http://127.0.0.1:8091 in the copy of App_Data/metadata.xml.
-# In the copy, mails (bug reports) go to App_Data/mail and profiles to App_Data/profiles.
+# In the copy, mails (bug reports) go to App_Data/mail (through the SMTP stand-in on a free port) and
+# profiles to App_Data/profiles.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 WEB=$ROOT/011_quanelinCore3WebbraleviaCoreServ
@@ -16,6 +17,7 @@ freeport() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 
 PORT=${1:-$(freeport)}
 FCGI_PORT=$(freeport)
 MAPSERVER_PORT=${MAPSERVER_PORT:-$(freeport)}
+SMTP_PORT=$(freeport)
 RUN=${BRALEVIA_RUN:-$(mktemp -d)}
 
 # Build when the web assembly is missing or older than a source or project file.
@@ -29,7 +31,8 @@ cp -r "$WEB/src" "$RUN/web"
 mkdir -p "$RUN/web/App_Data/mail" "$RUN/web/App_Data/profiles" "$RUN/web/App_Data/logs"
 sed -i "s#http://127.0.0.1:8091#http://127.0.0.1:$MAPSERVER_PORT#g" "$RUN/web/App_Data/metadata.xml"
 # The pickup directory must be an absolute path.
-sed -i "s#pickupDirectoryLocation=\"[^\"]*\"#pickupDirectoryLocation=\"$RUN/web/App_Data/mail\"#" "$RUN/web/Web.config"
+sed -i -e "s#pickupDirectoryLocation=\"[^\"]*\"#pickupDirectoryLocation=\"$RUN/web/App_Data/mail\"#" \
+    -e "s#<network host=\"127.0.0.1\" port=\"[0-9]*\"#<network host=\"127.0.0.1\" port=\"$SMTP_PORT\"#" "$RUN/web/Web.config"
 
 cat > "$RUN/nginx.conf" <<CONF
 daemon off;
@@ -63,6 +66,8 @@ stop() { trap - INT TERM EXIT; kill "${PIDS[@]}" 2>/dev/null || true; wait 2>/de
 trap stop INT TERM EXIT
 
 python3 "$ROOT/stubs/MapServer/mapserver.py" "$MAPSERVER_PORT" > "$RUN/logs/mapserver.log" 2>&1 &
+PIDS+=($!)
+python3 "$ROOT/stubs/SmtpPickup/smtp_pickup.py" "$SMTP_PORT" "$RUN/web/App_Data/mail" > "$RUN/logs/smtp.log" 2>&1 &
 PIDS+=($!)
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$RUN/web/" /socket=tcp:127.0.0.1:$FCGI_PORT > "$RUN/logs/fastcgi.log" 2>&1 &
 PIDS+=($!)

@@ -49,8 +49,9 @@ namespace quanelin.Core3.Web.bralevia.CoreServices
             {
                 routeData.Values["format"] = failedRoute.Values["format"];
             }
+            HttpException httpException = Server.GetLastError() as HttpException;
             Response.Clear();
-            Response.StatusCode = 500;
+            Response.StatusCode = httpException != null ? httpException.GetHttpCode() : 500;
             IController controller = new ErrorController();
             controller.Execute(new RequestContext(context, routeData));
             Server.ClearError();

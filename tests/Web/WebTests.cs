@@ -58,7 +58,7 @@ namespace quaneLin.Tests.Web
                 Assert.Equal("The user name or password provided is incorrect.", (string)JObject.Parse(wrongJson)["Errors"][0]["Message"]);
 
                 var good = app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
-                Assert.EndsWith("/applications", good.RequestMessage.RequestUri.AbsolutePath);
+                Assert.Equal("/applications.html", good.RequestMessage.RequestUri.AbsolutePath);
                 var current = JObject.Parse(app.Get(client, "/Account/Current?format=json"));
                 Assert.Equal(WebApp.Admin, (string)current["UserName"]);
                 Assert.Equal("admin@example.org", (string)current["Email"]);
@@ -80,12 +80,12 @@ namespace quaneLin.Tests.Web
                 string ok = app.Post(client, "/Account/ChangePassword", "OldPassword", WebApp.AdminPassword, "NewPassword", "new-pw1", "ConfirmPassword", "new-pw1");
                 Assert.Contains("Your password has been changed.", ok);
                 using (var other = app.Client())
-                    Assert.EndsWith("/applications", app.LogOn(other, WebApp.Admin, "new-pw1").RequestMessage.RequestUri.AbsolutePath);
+                    Assert.Equal("/applications.html", app.LogOn(other, WebApp.Admin, "new-pw1").RequestMessage.RequestUri.AbsolutePath);
                 app.Post(client, "/Account/ChangePassword", "OldPassword", "new-pw1", "NewPassword", WebApp.AdminPassword, "ConfirmPassword", WebApp.AdminPassword);
 
-                app.Post(client, "/Account/Profile", "WebClientSetting.Value", "<zoom>7</zoom>", "format", "json");
+                app.Post(client, "/Account/Profile", "WebClientSetting.Value", "zoom=7", "format", "json");
                 var profile = JObject.Parse(app.Get(client, "/Account/Profile?format=json"));
-                Assert.Equal("<zoom>7</zoom>", (string)profile["WebClientSetting"]["Value"]);
+                Assert.Equal("zoom=7", (string)profile["WebClientSetting"]["Value"]);
             }
         }
 
@@ -163,6 +163,7 @@ namespace quaneLin.Tests.Web
                 Assert.Contains("application nowhere not found", html.Content.ReadAsStringAsync().Result);
                 var json = JObject.Parse(app.Send(client, "/applications/nowhere.json").Content.ReadAsStringAsync().Result);
                 Assert.Equal("application nowhere not found", (string)json["Errors"][0]["Message"]);
+                Assert.Equal(HttpStatusCode.NotFound, app.Send(client, "/nothing/here").StatusCode);
             }
         }
     }

@@ -29,8 +29,8 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
         {
             // Windows roles count only when role management is on and its provider is
             // WindowsTokenRoleProvider; any other provider, or roles switched off, means
-            // membership.
-            WindowsRolesEnabled = System.Web.Security.Roles.Enabled && System.Web.Security.Roles.Provider is WindowsTokenRoleProvider;
+            // membership. The type is compared by name: Mono's System.Web has no WindowsTokenRoleProvider.
+            WindowsRolesEnabled = System.Web.Security.Roles.Enabled && System.Web.Security.Roles.Provider.GetType().FullName == "System.Web.Security.WindowsTokenRoleProvider";
             // Forms and membership services are created only for non-Windows roles, and values
             // already assigned to the properties are kept.
             if (!WindowsRolesEnabled && System.Web.Security.Roles.Enabled)

@@ -5,7 +5,8 @@ using System.Text;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
-using System.Xml.Serialization;
+using System.Runtime.Serialization;
+using System.Xml;
 using log4net;
 using quanelin.Core3.Web.bralevia.CoreServices.Metadata;
 
@@ -81,10 +82,14 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
                 case "json":
                     return Json(model, JsonRequestBehavior.AllowGet);
                 case "xml":
-                    XmlSerializer serializer = new XmlSerializer(model.GetType());
+                    // DataContractSerializer, because the models hold dictionaries.
+                    DataContractSerializer serializer = new DataContractSerializer(model.GetType());
                     using (StringWriter writer = new Utf8StringWriter())
                     {
-                        serializer.Serialize(writer, model);
+                        using (XmlWriter xmlWriter = XmlWriter.Create(writer))
+                        {
+                            serializer.WriteObject(xmlWriter, model);
+                        }
                         return Content(writer.ToString(), "text/xml", Encoding.UTF8);
                     }
                 default:
