@@ -11,7 +11,9 @@
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 WEB=$ROOT/011_quanelinCore3WebbraleviaCoreServ
-DLL=$WEB/src/bin/quanelin.Core3.Web.bralevia.CoreServices.dll
+# The extensions (014) reference 011 and build into its bin: building them builds both.
+EXT=$ROOT/014_quanelinCore3WebbraleviaExtensio
+DLL=$WEB/src/bin/quanelin.Core3.Web.bralevia.Extension.dll
 freeport() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
 
 PORT=${1:-$(freeport)}
@@ -22,7 +24,7 @@ RUN=${BRALEVIA_RUN:-$(mktemp -d)}
 
 # Build when the web assembly is missing or older than a source or project file.
 if [ ! -f "$DLL" ] || [ -n "$(find "$ROOT" -path "$ROOT/tests" -prune -o \( -name '*.cs' -o -name '*.csproj' \) -newer "$DLL" -print -quit)" ]; then
-    dotnet build "$WEB/quanelin.Core3.Web.bralevia.CoreServices.csproj" -nologo -v q
+    dotnet build "$EXT/quanelin.Core3.Web.bralevia.Extension.csproj" -nologo -v q
 fi
 
 mkdir -p "$RUN/logs" "$RUN/tmp"

@@ -17,6 +17,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices
 
             ApplicationsController.RegisterRoutes(routes);
             MapresourcesController.RegisterRoutes(routes);
+            Extension.ExtensionRoute.RegisterExtensions(routes);
 
             // The MetadataManager area has an ApplicationsController too.
             routes.MapRoute(
@@ -40,6 +41,13 @@ namespace quanelin.Core3.Web.bralevia.CoreServices
         /// </summary>
         protected void Application_Error(object sender, EventArgs e)
         {
+            // Under Mono, Response.End in an MVC action (the extensions end their own responses)
+            // reaches here as an error: the ended response is sent as it is.
+            if (Server.GetLastError() is System.Threading.ThreadAbortException)
+            {
+                Server.ClearError();
+                return;
+            }
             HttpContextWrapper context = new HttpContextWrapper(Context);
             RouteData failedRoute = RouteTable.Routes.GetRouteData(context);
             RouteData routeData = new RouteData();

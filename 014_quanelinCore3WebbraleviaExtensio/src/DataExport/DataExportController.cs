@@ -253,7 +253,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.DataExport
                 String filename = Path.Combine(path, layername + ".shp");
 
                 // write prj
-                if (PrjEsriWkt.ContainsKey(drm.SrsDefinition))
+                if (drm.SrsDefinition != null && PrjEsriWkt.ContainsKey(drm.SrsDefinition))
                 {
                     System.IO.File.AppendAllText(Path.Combine(path, layername + ".prj"), PrjEsriWkt[drm.SrsDefinition]);
                 }

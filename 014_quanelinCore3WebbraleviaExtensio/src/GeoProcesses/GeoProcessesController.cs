@@ -73,7 +73,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.GeoProcesses
         {
             var gps = getGeoProcesses(applicationname);
 
-            return ModelToView(format, gps);
+            return ModelToView(format, gps.Select(GpProcessModel.FromGpProcess).ToList());
         }
         public ActionResult GeoProcess(string applicationname, string gpname, string format)
         {
@@ -182,7 +182,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.GeoProcesses
                 for (int i = 0; i < row.Count; i++)
                 {
                     if (row[i] != null &&
-                        row[i] is GeoAPI.Geometries.IGeometry)
+                        row[i] is NetTopologySuite.Geometries.Geometry)
                     {
                         row[i] = row[i].ToString();
                     }

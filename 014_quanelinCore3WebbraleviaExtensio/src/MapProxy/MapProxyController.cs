@@ -430,6 +430,18 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
             return mappingconfigs;
         }
 
+        /// <summary>
+        /// answers 403 with the reason
+        /// </summary>
+        private void accessdeniedReponse(HttpResponseBase response, String username, String message)
+        {
+            log.Info(String.Format("mapproxy access denied for user '{0}': {1}", username, message));
+            response.StatusCode = 403;
+            response.StatusDescription = "Forbidden";
+            response.Write(message);
+            response.End();
+        }
+
         #endregion
     }
 }

@@ -14,6 +14,7 @@ using quanelin.Core3.Web.bralevia.CoreServices.Controllers;
 using quanelin.Core3.Web.bralevia.CoreServices.Extension;
 using quanelin.Core3.Web.bralevia.CoreServices.Metadata;
 using quanelin.Core3.Web.bralevia.CoreServices.Models;
+using quanelin.Core3.Web.Providers;
 using System.Web.Mvc;
 
 
@@ -83,12 +84,12 @@ namespace quanelin.Core3.Web.bralevia.Extension.Profiles
 			configConnectionTimeout = ConfigUtility.GetIntValue(config, "commandTimeout", 30, true, 0);
 			configEnabled = ConfigUtility.GetBooleanValue(config, "enabled", false);
 
-			ConfigUtility.ClearAndCheckConfig(config
-				, "commandTimeout"
+			ConfigUtility.ClearAndCheckConfig(config, new[] {
+				  "commandTimeout"
 				, "connectionString"
 				, "connectionStringName"
 				, "enabled"			
-			);
+			});
 
 			if (string.IsNullOrEmpty(configConnectionString))
 			{
@@ -103,22 +104,22 @@ namespace quanelin.Core3.Web.bralevia.Extension.Profiles
 
 			this.routes.Add(new ExtensionRoute(
 				".{format}",
-				new { controllername, actionname = "List" }
+				new { controller = controllername, action = "List" }
 			));
 			
 			this.routes.Add(new ExtensionRoute(
 				"",
-				new { controllername, actionname = "List", format = "html" }
+				new { controller = controllername, action = "List", format = "html" }
 			));
 
 			this.routes.Add(new ExtensionRoute(
 				 "/{action}.{format}"
-				 ,new { controllername }
+				 ,new { controller = controllername }
 			));
 
 			this.routes.Add(new ExtensionRoute(
 				 "/{action}"
-				 , new { controllername, format = "html" }
+				 , new { controller = controllername, format = "html" }
 			));
 		}
 		#endregion
@@ -133,7 +134,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Profiles
 			int id = int.Parse(Request.QueryString["id"]);
 			Dbrep.Delete(User.Identity.Name, id);
 
-			return ModelToView(format, new MessageModel() { Message = "Delete successfull", Type = MessageType.information });
+			return ModelToView(format, new MessageModel() { Message = "Delete successfull", Type = MessageType.Info });
 		}
 
 		public ActionResult Details(string applicationname, string format)
@@ -146,23 +147,23 @@ namespace quanelin.Core3.Web.bralevia.Extension.Profiles
 		{
 			if (profile == null)
 			{
-                return ModelToView(format, new MessageModel() { Message = "profile is null", Type = MessageType.error });
+                return ModelToView(format, new MessageModel() { Message = "profile is null", Type = MessageType.Error });
 			}
 
 			if (profile.Id > -1)
 			{
 				if (!Dbrep.GetAll(User.Identity.Name).Any(p => p.Id == profile.Id))
 				{
-					return ModelToView(format, new MessageModel() { Message = "profile not found", Type = MessageType.error });
+					return ModelToView(format, new MessageModel() { Message = "profile not found", Type = MessageType.Error });
 				}
 
 				Dbrep.Update(profile);
-				return ModelToView(format, new MessageModel() { Message = "Update successfull", Type = MessageType.information });
+				return ModelToView(format, new MessageModel() { Message = "Update successfull", Type = MessageType.Info });
 			}
 			else
 			{
 				Dbrep.Add(User.Identity.Name, profile);
-				return ModelToView(format, new MessageModel() { Message = "Save successfull", Type = MessageType.information });
+				return ModelToView(format, new MessageModel() { Message = "Save successfull", Type = MessageType.Info });
 			}
 
 		}

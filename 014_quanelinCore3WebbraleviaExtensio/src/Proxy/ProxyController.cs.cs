@@ -36,12 +36,12 @@ namespace quanelin.Core3.Web.bralevia.Extension.Proxy
 
 			this.routes.Add(new ExtensionRoute(
 				".{format}",
-				new { controllername, actionname = "Proxy" }
+				new { controller = controllername, action = "Proxy" }
 			));
 
 			this.routes.Add(new ExtensionRoute(
 				"",
-				new { controllername, actionname = "Proxy", format = "html" }
+				new { controller = controllername, action = "Proxy", format = "html" }
 			));
 
 		}

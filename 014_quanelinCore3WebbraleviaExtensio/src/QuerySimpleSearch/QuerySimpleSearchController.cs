@@ -3,6 +3,7 @@ using quanelin.Core3.Web.bralevia.CoreServices.Controllers;
 using quanelin.Core3.Web.bralevia.CoreServices.Extension;
 using quanelin.Core3.Web.bralevia.CoreServices.Models;
 using quanelin.Core3.Web.bralevia.Extension.QueryBase.Models;
+using quanelin.Core3.Web.Providers;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -13,6 +13,7 @@ using quanelin.Core3.Web.bralevia.CoreServices.Metadata;
 using quanelin.Core3.Web.bralevia.CoreServices.Models;
 using quanelin.Core3.Web.bralevia.Extension.Basic.Selectset;
 using quanelin.Core3.Web.bralevia.Extension.DataExport;
+using quanelin.Core3.Web.Providers;
 
 namespace quanelin.Core3.Web.bralevia.Extension.Selectset
 {
@@ -121,7 +122,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
 
             Dbrep.Delete(this.User.Identity.Name, id);
 
-            MessageModel model = new MessageModel() {Message = "Delete successfull", Type = MessageType.Information};
+            MessageModel model = new MessageModel() {Message = "Delete successfull", Type = MessageType.Info};
             return ModelToView(format, model);
         }
 
@@ -146,7 +147,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
 
             Dbrep.Add(this.User.Identity.Name, selectset);
 
-            MessageModel model = new MessageModel() {Message = "Save successfull", Type = MessageType.Information};
+            MessageModel model = new MessageModel() {Message = "Save successfull", Type = MessageType.Info};
             return ModelToView(format, model);
         }
 
@@ -232,7 +233,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
 
         private string getDownloadUrl(string applicationname, string filename)
         {
-            return HttpContext.Request.ApplicationPath.TrimEnd('/') + "/applications/" + applicationname + "/extensions/selectset/download/" + filename;
+            return HttpContext.Request.ApplicationPath.TrimEnd('/') + "/applications/" + applicationname + "/extensions/" + Name + "/download/" + filename;
         }
 
         private SelectsetModel createTestSelectset()

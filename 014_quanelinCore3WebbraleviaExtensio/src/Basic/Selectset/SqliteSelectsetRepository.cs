@@ -27,6 +27,8 @@ namespace quanelin.Core3.Web.bralevia.Extension.Basic.Selectset
         {
             // Set before any query so SqliteDbUtility errors reach the caller as they are.
             SqliteDbUtility.EnableExceptionFilters = false;
+            // Foreign keys are switched on per connection, outside a transaction: so the deletes cascade.
+            this.Connection.ConnectionString += ";Foreign Keys=True";
 
             // A missing file gets the schema; an existing file is assumed to already hold it.
             if (!new FileInfo(this.filepath).Exists)
@@ -63,7 +65,6 @@ namespace quanelin.Core3.Web.bralevia.Extension.Basic.Selectset
         public void Delete(String username,int id)
         {
             var cmds = new List<KeyValuePair<String, SQLiteParameter[]>>();
-            cmds.Add(new KeyValuePair<string, SQLiteParameter[]>("PRAGMA foreign_keys = ON", new SQLiteParameter[0]));
             var sql = "delete from selectset where username = @username and id = @id";
             var parameters = new List<SQLiteParameter>();
             parameters.Add(SqliteDbUtility.CreateInputParam("@username", DbType.String, username));
@@ -129,7 +130,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Basic.Selectset
                     FOREIGN KEY(selectset_layer_id) REFERENCES selectset_layer(id) ON DELETE CASCADE
                     )",
                     @"CREATE TRIGGER on_delete_selectset AFTER DELETE ON selectset BEGIN
-                      delete from selectset_features WHERE selectset_layer_id = (select id from selectset_layer where selectset_id = old.id);
+                      delete from selectset_features WHERE selectset_layer_id IN (select id from selectset_layer where selectset_id = old.id);
                       delete from selectset_layer WHERE selectset_id = old.id;
                     END"
             };
@@ -337,7 +338,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Basic.Selectset
                     {
                         Attributes = DeSerialize(drFeature["attributes"] as String, typeof(Dictionary<string,object>)) as Dictionary<String,object>,
                         IDs = DeSerialize(drFeature["ids"] as String, typeof(Dictionary<string,object>)) as Dictionary<String,object>,
-                        Geometry = DbUtility.Convert.ToString(drFeature["geometry"]).Replace(", ", " ").Replace(",)", ")"),
+                        Geometry = DbUtility.Convert.ToString(drFeature["geometry"]).Replace(",)", ")"),
                         FGuid = DbUtility.Convert.ToString(drFeature["fguid"])
                     };
                     layer.Results.Add(feature);

@@ -32,22 +32,22 @@ namespace quanelin.Core3.Web.bralevia.Extension.QueryBase.Controllers
 
 			this.routes.Add(new CoreServices.Extension.ExtensionRoute(
 				".{format}",
-				new { controllername, actionname = "Query" }
+				new { controller = controllername, action = "Query" }
 			));
 
 			this.routes.Add(new CoreServices.Extension.ExtensionRoute(
 				"",
-				new { controllername, actionname = "Query", format = "html" }
+				new { controller = controllername, action = "Query", format = "html" }
 			));
 
 			this.routes.Add(new CoreServices.Extension.ExtensionRoute(
 				"/{fieldname}.{format}",
-				new { controllername, actionname = "Suggestion" }
+				new { controller = controllername, action = "Suggestion" }
 			));
 
 			this.routes.Add(new CoreServices.Extension.ExtensionRoute(
 				"/{fieldname}",
-				new { controllername, actionname = "Suggestion", format = "html" }
+				new { controller = controllername, action = "Suggestion", format = "html" }
 			));
 
 		}
