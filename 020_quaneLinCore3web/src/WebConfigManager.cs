@@ -343,10 +343,72 @@ namespace quaneLin.Core3.web
         /// </summary>
         public virtual void Save()
         {
+            // Mono's Save drops what was read but not changed (sections, child elements) and never
+            // writes provider parameters: they are put back from the file as it was and from the
+            // sections in memory.
+            XmlDocument before = new XmlDocument();
+            before.Load(webConfig.FilePath);
             // Encrypting right before the write keeps the listed sections from being stored in
             // plain text.
             protectAllSections();
             this.webConfig.Save();
+            XmlDocument after = new XmlDocument();
+            after.Load(webConfig.FilePath);
+            restoreDropped(before.DocumentElement, after.DocumentElement);
+            writeProviderParameters(after.DocumentElement, null);
+            after.Save(webConfig.FilePath);
+        }
+
+        /// <summary>
+        /// Puts back the elements of the file as it was that the save left out; collection items
+        /// (add, remove, clear) are as saved.
+        /// </summary>
+        private static void restoreDropped(XmlElement before, XmlElement after)
+        {
+            foreach (XmlNode node in before.ChildNodes)
+            {
+                XmlElement element = node as XmlElement;
+                if (element == null || element.Name == "add" || element.Name == "remove" || element.Name == "clear")
+                    continue;
+                if (after[element.Name] == null)
+                    after.AppendChild(after.OwnerDocument.ImportNode(element, true));
+                else
+                    restoreDropped(element, after[element.Name]);
+            }
+        }
+
+        /// <summary>
+        /// Writes the parameters of the providers (the providers or extensions collection of a
+        /// section) as attributes of their add elements.
+        /// </summary>
+        private void writeProviderParameters(XmlElement element, string path)
+        {
+            foreach (XmlNode node in element.ChildNodes)
+            {
+                XmlElement child = node as XmlElement;
+                if (child == null || child.HasAttribute("configProtectionProvider"))
+                    continue;
+                string childPath = path == null ? child.Name : path + "/" + child.Name;
+                ConfigurationSection section = null;
+                if (child["providers"] != null || child["extensions"] != null)
+                    section = webConfig.GetSection(childPath);
+                if (section != null)
+                {
+                    foreach (string name in new[] { "providers", "extensions" })
+                    {
+                        PropertyInformation property = section.ElementInformation.Properties[name];
+                        if (property == null || child[name] == null || !(property.Value is ProviderSettingsCollection))
+                            continue;
+                        foreach (ProviderSettings provider in (ProviderSettingsCollection)property.Value)
+                            foreach (XmlElement add in child[name].SelectNodes("add"))
+                                if (add.GetAttribute("name") == provider.Name)
+                                    foreach (string key in provider.Parameters.AllKeys)
+                                        add.SetAttribute(key, provider.Parameters[key]);
+                    }
+                }
+                else
+                    writeProviderParameters(child, childPath);
+            }
         }
 
         /// <summary>

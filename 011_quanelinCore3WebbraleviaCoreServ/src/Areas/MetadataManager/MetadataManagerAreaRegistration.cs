@@ -19,7 +19,8 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.MetadataManager
             context.MapRoute(
                 "MetadataManager_default",
                 "MetadataManager/{controller}/{action}/{id}",
-                new { action = "Index", controller = "Applications", id = UrlParameter.Optional }
+                new { action = "Index", controller = "Applications", id = UrlParameter.Optional },
+                new { controller = "Applications" }
             );
             context.MapRoute(
                 "MetadataManager_default_appname",

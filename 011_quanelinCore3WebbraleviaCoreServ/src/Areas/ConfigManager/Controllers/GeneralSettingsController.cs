@@ -35,7 +35,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Controlle
         public ActionResult LogFile()
         {
             var stream = rep.GetLogFile();
-            var filename = String.Format("logfile-{0}.txt",DateTime.Now);
+            var filename = String.Format("logfile-{0:yyyyMMdd-HHmmss}.txt",DateTime.Now);
             return File(stream,"text/plain",filename);
         }
     }

@@ -126,7 +126,8 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Models
 
         public Stream GetLogFile()
         {
-            var logfile = webConfigManager.LogFile();
+            // A relative log file is relative to the web root, as log4net reads it.
+            var logfile = Path.Combine(Path.GetDirectoryName(webConfigManager.FilePath), webConfigManager.LogFile());
             return new FileStream(logfile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         }
 

@@ -24,7 +24,8 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Models
             if (!found)
             {
                 profssec.Providers.Clear();
-                profssec.Providers.Add(profssectemplate.Providers[profssec.DefaultProvider]);
+                if (profssec.DefaultProvider != null)
+                    profssec.Providers.Add(profssectemplate.Providers[profssec.DefaultProvider]);
             }
 
             if (setlist.Providers != null)

@@ -18,7 +18,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Models
             profssec.DefaultProvider = setlist.DefaultProvider;
             profssec.Enabled = setlist.Enabled;
 
-            if (!profssec.PropertySettings.AllKeys.Contains(profssec.DefaultProvider))
+            if (profssec.Providers[profssec.DefaultProvider] == null)
             {
                 profssec.Providers.Clear();
                 profssec.Providers.Add(profssecT.Providers[profssec.DefaultProvider]);    
