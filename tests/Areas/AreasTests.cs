@@ -1,0 +1,133 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using quaneLin.Tests.Web;
+using Xunit;
+
+namespace quaneLin.Tests.Areas
+{
+    [CollectionDefinition("Areas")]
+    public class AreasCollection : ICollectionFixture<WebApp>
+    {
+    }
+
+    /// <summary>
+    /// The ConfigManager and MetadataManager areas (011) through HTTP on an application of their own
+    /// (their saves rewrite its web.config, and Mono restarts it), logged on as the administrator.
+    /// </summary>
+    [Collection("Areas")]
+    public class AreasTests
+    {
+        readonly WebApp app;
+        readonly string webConfig;
+
+        public AreasTests(WebApp app)
+        {
+            this.app = app;
+            webConfig = Path.Combine(app.Run, "web", "Web.config");
+        }
+
+        System.Net.Http.HttpClient Admin()
+        {
+            var client = app.Client();
+            app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
+            return client;
+        }
+
+        [Fact]
+        public void SmtpSettingsAreSavedAndTheOtherSectionsKept()
+        {
+            using (var client = Admin())
+            {
+                app.Post(client, "/ConfigManager/ConnSettings/Create", "Name", "kept", "Provider", "System.Data.SqlClient", "ConnectionString", "Data Source=127.0.0.1");
+                string saved = app.Post(client, "/ConfigManager/GeneralSettings", "Smtp.From", "maps@example.org", "Smtp.Host", "127.0.0.1", "Smtp.Port", "2626", "Globalization.Culture", "de-AT");
+                Assert.Contains("value=\"maps@example.org\"", saved);
+
+                string page = app.Get(client, "/ConfigManager/GeneralSettings");
+                Assert.Contains("value=\"2626\"", page);
+                Assert.Contains("<option selected=\"selected\" value=\"de-AT\">", page);
+                // Mono's Save alone drops the sections and elements it read but did not change
+                string config = File.ReadAllText(webConfig);
+                Assert.Contains("name=\"kept\"", config);
+                Assert.Contains("<appender name=\"File\" type=\"log4net.Appender.FileAppender\">", config);
+                Assert.Contains("key=\"ConfigManager.AdministratorRolenames\"", config);
+                Assert.Contains("<specifiedPickupDirectory", config);
+                Assert.Contains("filepath=\"~/App_Data/users.xml\" passwordFormat=\"Hashed\"", config);
+            }
+        }
+
+        [Fact]
+        public void LogFileDownload()
+        {
+            using (var client = Admin())
+            {
+                var response = app.Send(client, "/ConfigManager/GeneralSettings/LogFile");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Matches(@"^logfile-\d{8}-\d{6}\.txt$", response.Content.Headers.ContentDisposition.FileName.Trim('"'));
+                Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
+            }
+        }
+
+        [Fact]
+        public void ProviderSettingsSwitchedAndEdited()
+        {
+            using (var client = Admin())
+            {
+                // the templates offer the providers this project has
+                string edit = app.Get(client, "/ConfigManager/MembershipProviderSettings/Edit");
+                Assert.Contains("OraDbAuacMembershipProvider", edit);
+                Assert.Contains("value=\"~/App_Data/users.xml\"", edit);
+
+                string page = app.Post(client, "/ConfigManager/BugsProviderSettings", "Enabled", "false", "DefaultProvider", "EmailBugsProvider");
+                Assert.DoesNotContain("checked=\"checked\"", page);
+                Assert.DoesNotMatch("<bralevia.bugs [^>]*enabled=\"true\"", File.ReadAllText(webConfig));
+
+                app.Post(client, "/ConfigManager/BugsProviderSettings/Edit", "Enabled", "true", "DefaultProvider", "EmailBugsProvider",
+                    "Providers[0].Name", "EmailBugsProvider", "Providers[0].Type", "quanelin.Core3.Web.bralevia.Providers.EmailBugsProvider, quanelin.Core3.Web.bralevia.Providers",
+                    "Providers[0].Parameters[0].Key", "mailto", "Providers[0].Parameters[0].Value", "admins@localhost");
+                page = app.Get(client, "/ConfigManager/BugsProviderSettings");
+                Assert.Contains("checked=\"checked\"", page);
+                Assert.Contains("mailto=admins@localhost, applicationName=/", page);
+            }
+        }
+
+        [Fact]
+        public void ApplicationCreateEditListDelete()
+        {
+            using (var client = Admin())
+            {
+                var created = app.Send(client, "/MetadataManager/Applications/Create", "Name", "cityplan", "Titel", "City plan");
+                Assert.EndsWith("/MetadataManager", created.RequestMessage.RequestUri.AbsolutePath);
+                Assert.Contains("Application updated", app.Post(client, "/MetadataManager/Applications/Edit?appname=cityplan", "Name", "cityplan", "Titel", "City map"));
+
+                Assert.Contains("<td>cityplan</td><td>City map</td>", app.Get(client, "/MetadataManager/Applications/List"));
+                Assert.Contains("<h2>Security of cityplan</h2>", app.Get(client, "/MetadataManager/cityplan/Security"));
+                using (var other = Admin())
+                    Assert.Contains("cityplan", JArray.Parse(app.Get(other, "/applications.json")).Select(a => (string)a["Name"]));
+
+                app.Get(client, "/MetadataManager/Applications/Delete?appname=cityplan");
+                Assert.DoesNotContain("cityplan", app.Get(client, "/MetadataManager/Applications/List"));
+                // the error path of a missing application: the action's view with the message
+                Assert.Contains("<ul class=\"usermessages error\" ><li>", app.Get(client, "/MetadataManager/Applications/Edit?appname=cityplan"));
+            }
+        }
+
+        [Fact]
+        public void UserWithoutTheAdministratorRoleIsRefused()
+        {
+            string users = Path.Combine(app.Run, "web", "App_Data", "users.xml");
+            string hash = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes("viewer-pw1"))).Replace("-", "").ToLowerInvariant();
+            File.WriteAllText(users, File.ReadAllText(users).Replace("<users>", "<users><add username=\"viewer\" password=\"" + hash + "\" email=\"v@example.org\" active=\"true\" />"));
+            using (var client = app.Client())
+            {
+                Assert.Contains("/applications", app.LogOn(client, "viewer", "viewer-pw1").RequestMessage.RequestUri.AbsolutePath);
+                foreach (string path in new[] { "/ConfigManager/GeneralSettings", "/ConfigManager/ConnSettings", "/MetadataManager/Applications/List" })
+                    Assert.Contains("<h2>Log on</h2>", app.Get(client, path));
+            }
+        }
+    }
+}
