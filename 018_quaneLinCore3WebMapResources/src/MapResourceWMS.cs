@@ -39,6 +39,7 @@ namespace quanelin.Core3.Web.MapResources
             // With no resolver, a DTD or an external entity in the response is never fetched.
             xmlDoc.XmlResolver = null;
             xmlDoc.Load(response.GetResponseStream());
+            response.Close();
 
             nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
             nsmgr.AddNamespace("wms", "http://www.opengis.net/wms");
