@@ -26,10 +26,14 @@ fi
 mkdir -p "$RUN/logs" "$RUN/tmp"
 rm -rf "$RUN/web"
 cp -r "$WEB/src" "$RUN/web"
-mkdir -p "$RUN/web/App_Data/mail" "$RUN/web/App_Data/profiles" "$RUN/web/App_Data/logs"
+mkdir -p "$RUN/web/App_Data/mail" "$RUN/web/App_Data/profiles" "$RUN/web/App_Data/logs" "$RUN/web/App_Data/reports"
 sed -i "s#http://127.0.0.1:8091#http://127.0.0.1:$MAPSERVER_PORT#g" "$RUN/web/App_Data/metadata.xml"
 # The pickup directory must be an absolute path.
 sed -i "s#pickupDirectoryLocation=\"[^\"]*\"#pickupDirectoryLocation=\"$RUN/web/App_Data/mail\"#" "$RUN/web/Web.config"
+# Statistics: Log Parser (stand-in) reads the W3C log nginx writes, which starts with its #Fields header.
+sed -i -e "s#\"Statistics.LogparserPath\" value=\"[^\"]*\"#\"Statistics.LogparserPath\" value=\"$ROOT/stubs/LogParser/logparser.py\"#" \
+    -e "s#\"Statistics.LogfilePathPattern\" value=\"[^\"]*\"#\"Statistics.LogfilePathPattern\" value=\"$RUN/logs/access_w3c*.log\"#" "$RUN/web/Web.config"
+[ -s "$RUN/logs/access_w3c.log" ] || grep "^#   #" "$ROOT/stubs/LogParser/nginx-w3c.conf" | cut -c5- > "$RUN/logs/access_w3c.log"
 
 cat > "$RUN/nginx.conf" <<CONF
 daemon off;
@@ -38,7 +42,8 @@ error_log $RUN/logs/nginx-error.log;
 worker_processes 1;
 events { worker_connections 64; }
 http {
-    access_log $RUN/logs/nginx-access.log;
+    include $ROOT/stubs/LogParser/nginx-w3c.conf;
+    access_log $RUN/logs/access_w3c.log w3c;
     client_body_temp_path $RUN/tmp/body;
     fastcgi_temp_path $RUN/tmp/fastcgi;
     proxy_temp_path $RUN/tmp/proxy;

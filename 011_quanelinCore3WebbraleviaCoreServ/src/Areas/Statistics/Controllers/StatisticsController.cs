@@ -10,8 +10,8 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Controllers
 {
     /// <summary>
     /// Base of the statistics screens: the weblog analyzer built from the appSettings
-    /// Statistics.LogParser, Statistics.LogFiles, Statistics.ReportQueries and Statistics.Reports
-    /// (paths starting with ~ are in the web root).
+    /// Statistics.LogparserPath, Statistics.LogfilePathPattern, Statistics.ReportQueriesPath and
+    /// Statistics.ReportOutputPath (paths starting with ~ are in the web root).
     /// </summary>
     [AuthorizeRoleManager(OnlyIfRoleManagerEnabled = true, RolesAppSettingsKey = "ConfigManager.AdministratorRolenames")]
     public abstract class StatisticsController : Controller
@@ -20,7 +20,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Controllers
 
         protected StatisticsController()
         {
-            analyzer = new WeblogAnalyzer(setting("Statistics.LogParser"), setting("Statistics.LogFiles"), setting("Statistics.ReportQueries"), setting("Statistics.Reports"));
+            analyzer = new WeblogAnalyzer(setting("Statistics.LogparserPath"), setting("Statistics.LogfilePathPattern"), setting("Statistics.ReportQueriesPath"), setting("Statistics.ReportOutputPath"));
         }
 
         private static string setting(string key)
