@@ -72,7 +72,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
             
             // extract username and password from the authorization header
             String credentials = this.request.Headers[httHeaderNameAuth].Substring("Basic ".Length);
-            String[] description = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials)).Split(new char[] { ':' });
+            String[] description = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials)).Split(new char[] { ':' }, 2);
             this.username = description[0];
             String password = description[1];
 
@@ -87,6 +87,8 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
             this.response.StatusCode = 401;
             this.response.StatusDescription = "Unauthorized";
             this.response.Headers["WWW-Authenticate"] = String.Format("Basic realm=\"{0}\"", this.realmname);
+            // Forms authentication would turn the 401 into its logon redirect at the end of the request.
+            this.response.SuppressFormsAuthenticationRedirect = true;
 
             // end the response
             this.response.End();

@@ -205,7 +205,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
                 }
                 else
                 {
-                    if (context.Request.Url.Query!=null)
+                    if (!String.IsNullOrEmpty(context.Request.Url.Query))
                         targeturl += "&" + context.Request.Url.Query.Substring(1);
                 }
                 System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(targeturl);

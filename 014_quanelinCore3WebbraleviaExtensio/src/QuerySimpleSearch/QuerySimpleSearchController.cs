@@ -47,7 +47,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.QuerySimpleSearch
             configConnectionString = ConfigUtility.GetConnectionString(config);
             configConnectionTimeout = ConfigUtility.GetIntValue(config, "commandTimeout", 30, true, 0);
             // The keys read above are removed; any other key left in config is checked after that.
-            ConfigUtility.ClearAndCheckConfig(config, new String[] { "commandTimeout", "connectionString", "connectionStringName" });
+            ConfigUtility.ClearAndCheckConfig(config, new String[] { "commandTimeout", "connectionString", "connectionStringName", "enabled" });
         }
 
         protected override void fillRoutes()
@@ -272,7 +272,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.QuerySimpleSearch
         private String parameters2string(NameValueCollection parameters)
         {
             String result = String.Empty;
-            foreach (String k in parameters.Keys)
+            foreach (String k in parameters.AllKeys)
             {
                 // Builds "key=value;" pairs for the debug log, e.g. "thema=A;kategorie=B;".
                 result += String.Format("{0}={1};", k, parameters[k]);
