@@ -61,6 +61,55 @@ namespace quaneLin.Tests.Areas
         }
 
         [Fact]
+        public void ConnectionStringsCreateEditDelete()
+        {
+            using (var client = Admin())
+            {
+                // each save is listed at once (a second-long output cache listed the page as it was before)
+                Assert.Contains("<td>cs1</td><td>System.Data.SqlClient</td><td>Data Source=127.0.0.1;Initial Catalog=one</td>",
+                    app.Post(client, "/ConfigManager/ConnSettings/Create", "Name", "cs1", "Provider", "System.Data.SqlClient", "ConnectionString", "Data Source=127.0.0.1;Initial Catalog=one"));
+                string list = app.Post(client, "/ConfigManager/ConnSettings/Create", "Name", "cs2", "Provider", "OraOLEDB.Oracle", "ConnectionString", "Data Source=orcl");
+                Assert.Contains("<td>cs1</td>", list);
+                Assert.Contains("<td>cs2</td><td>OraOLEDB.Oracle</td><td>Data Source=orcl</td>", list);
+
+                Assert.Contains("<option selected=\"selected\" value=\"OraOLEDB.Oracle\">", app.Get(client, "/ConfigManager/ConnSettings/Edit?name=cs2"));
+                Assert.Contains("<td>cs2</td><td>System.Data.SqlClient</td><td>Data Source=127.0.0.1;Initial Catalog=two</td>",
+                    app.Post(client, "/ConfigManager/ConnSettings/Edit?name=cs2", "Name", "cs2", "Provider", "System.Data.SqlClient", "ConnectionString", "Data Source=127.0.0.1;Initial Catalog=two"));
+
+                list = app.Get(client, "/ConfigManager/ConnSettings/Delete?name=cs1");
+                Assert.DoesNotContain("<td>cs1</td>", list);
+                Assert.Contains("<td>cs2</td>", list);
+                string config = File.ReadAllText(webConfig);
+                Assert.DoesNotContain("name=\"cs1\"", config);
+                Assert.Contains("<add name=\"cs2\" providerName=\"System.Data.SqlClient\" connectionString=\"Data Source=127.0.0.1;Initial Catalog=two\" />", config);
+            }
+        }
+
+        [Fact]
+        public void ExtensionDisabledAndEnabledAgain()
+        {
+            // dataexport: no test of this application instance calls it (routes change only at the next start anyway)
+            using (var client = Admin())
+            {
+                const string extension = "<add name=\"dataexport\" type=\"quanelin.Core3.Web.bralevia.Extension.DataExport.DataExportController, quanelin.Core3.Web.bralevia.Extension\" enabled=\"{0}\" />";
+                const string box = "<td><input {0}name=\"[2].Enabled\" type=\"checkbox\" value=\"true\" />";
+                string page = app.Get(client, "/ConfigManager/ExtensionsSettings");
+                Assert.Contains("<input name=\"[2].Name\" type=\"hidden\" value=\"dataexport\" />dataexport</td>", page);
+                Assert.Contains("<td>DataExportController</td>", page);
+                Assert.Contains(string.Format(box, "checked=\"checked\" "), page);
+                // the disabled QuerySimpleSearch is listed unchecked
+                Assert.Contains("<td><input name=\"[9].Enabled\" type=\"checkbox\" value=\"true\" />", page);
+
+                foreach (bool enabled in new[] { false, true })
+                {
+                    app.Post(client, "/ConfigManager/ExtensionsSettings", "[0].Name", "dataexport", "[0].Enabled", enabled ? "true" : "false");
+                    Assert.Contains(string.Format(extension, enabled ? "true" : "false"), File.ReadAllText(webConfig));
+                    Assert.Contains(string.Format(box, enabled ? "checked=\"checked\" " : ""), app.Get(client, "/ConfigManager/ExtensionsSettings"));
+                }
+            }
+        }
+
+        [Fact]
         public void LogFileDownload()
         {
             using (var client = Admin())

@@ -5,7 +5,7 @@ using quaneLin.Core3.Mvc;
 namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Controllers
 {
     [AuthorizeRoleManager(OnlyIfRoleManagerEnabled = true,RolesAppSettingsKey="ConfigManager.AdministratorRolenames")]
-    [OutputCache(Duration = 1)]
+    [OutputCache(Duration = 0, NoStore = true)]
     public class ConfigManagerController : Controller
     {
         
