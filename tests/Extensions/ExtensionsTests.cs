@@ -29,14 +29,6 @@ namespace quaneLin.Tests.Extensions
             this.app = app;
         }
 
-        JToken Json(HttpClient client, string path)
-        {
-            var response = app.Send(client, path);
-            string body = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.StatusCode == HttpStatusCode.OK, path + ": " + body);
-            return JToken.Parse(body);
-        }
-
         HttpResponseMessage PostJson(HttpClient client, string path, string json)
         {
             return client.PostAsync(app.Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
@@ -47,14 +39,14 @@ namespace quaneLin.Tests.Extensions
         {
             using (var client = app.Client())
             {
-                Assert.Equal("cities", (string)Json(client, Ext + "/workflows.json")[0]["Name"]);
-                var workflow = Json(client, Ext + "/workflows/cities.json");
+                Assert.Equal("cities", (string)app.Json(client, Ext + "/workflows.json")[0]["Name"]);
+                var workflow = app.Json(client, Ext + "/workflows/cities.json");
                 Assert.Equal("Edit cities", (string)workflow["Title"]);
                 Assert.Equal("Cities", (string)workflow["Map"]["Layers"][0][0]["LayerNames"][0]);
                 Assert.Equal("delete", (string)workflow["Tools"][0]["ToolType"]);
                 // The tree restricted to Editors is not given to an anonymous caller.
-                Assert.Equal(new[] { "main" }, Json(client, Ext + "/workflows/trees.json").Select(t => (string)t["Name"]));
-                Assert.Equal("cities", (string)Json(client, Ext + "/workflows/trees/main.json")["Nodes"][0]["Nodes"][0]["Name"]);
+                Assert.Equal(new[] { "main" }, app.Json(client, Ext + "/workflows/trees.json").Select(t => (string)t["Name"]));
+                Assert.Equal("cities", (string)app.Json(client, Ext + "/workflows/trees/main.json")["Nodes"][0]["Nodes"][0]["Name"]);
                 Assert.Equal(HttpStatusCode.InternalServerError, app.Send(client, Ext + "/workflows/trees/editors.json").StatusCode);
             }
         }
@@ -64,8 +56,8 @@ namespace quaneLin.Tests.Extensions
         {
             using (var client = app.Client())
             {
-                Assert.Equal("citycount", (string)Json(client, Ext + "/geoprocesses.json")[0]["Name"]);
-                var gp = Json(client, Ext + "/geoprocesses/citycount.json");
+                Assert.Equal("citycount", (string)app.Json(client, Ext + "/geoprocesses.json")[0]["Name"]);
+                var gp = app.Json(client, Ext + "/geoprocesses/citycount.json");
                 Assert.Equal("Count the cities of a country", (string)gp["Description"]);
                 Assert.Equal("string", (string)gp["InputParams"][0]["ParamType"]);
             }
@@ -125,16 +117,16 @@ namespace quaneLin.Tests.Extensions
                     "{\"MapResourceName\":\"demo\",\"LayerName\":\"Cities\",\"Results\":[{\"Geometry\":\"POINT (16.37 48.21)\",\"FGuid\":\"g2\"}]}]}}");
                 Assert.Equal("Save successfull", (string)JToken.Parse(saved.Content.ReadAsStringAsync().Result)["Message"]);
 
-                var set = Json(client, Ext + "/selectsets.json").Single(s => (string)s["Name"] == "rivers");
+                var set = app.Json(client, Ext + "/selectsets.json").Single(s => (string)s["Name"] == "rivers");
                 int id = (int)set["Id"];
-                var details = Json(client, Ext + "/selectsets/details.json?id=" + id);
+                var details = app.Json(client, Ext + "/selectsets/details.json?id=" + id);
                 var feature = details["Data"][0]["Results"][0];
                 Assert.Equal(wkt, (string)feature["Geometry"]);
                 Assert.Equal("Danube", (string)feature["Attributes"]["NAME"]);
 
                 foreach (var filetype in new[] { "xlsx", "sqlite" })
                 {
-                    var file = Json(client, Ext + "/selectsets/export.json?filetype=" + filetype + "&id=" + id);
+                    var file = app.Json(client, Ext + "/selectsets/export.json?filetype=" + filetype + "&id=" + id);
                     string url = (string)file["DownloadUrl"];
                     Assert.Equal("/applications/public/extensions/selectsets/download/" + file["FileName"], url);
                     var download = app.Send(client, url);
@@ -143,8 +135,8 @@ namespace quaneLin.Tests.Extensions
                         download.Content.Headers.ContentType.MediaType);
                 }
 
-                Assert.Equal("Delete successfull", (string)Json(client, Ext + "/selectsets/delete.json?id=" + id)["Message"]);
-                Assert.DoesNotContain(Json(client, Ext + "/selectsets.json"), s => (int)s["Id"] == id);
+                Assert.Equal("Delete successfull", (string)app.Json(client, Ext + "/selectsets/delete.json?id=" + id)["Message"]);
+                Assert.DoesNotContain(app.Json(client, Ext + "/selectsets.json"), s => (int)s["Id"] == id);
                 // The set's layers and features (of every layer) are deleted with it.
                 using (var db = new SQLiteConnection("Data Source=" + Path.Combine(app.Run, "web/App_Data/selectset.db")))
                 {
@@ -161,7 +153,7 @@ namespace quaneLin.Tests.Extensions
             using (var client = app.Client())
             {
                 string mapserver = JToken.Parse(app.Get(client, "/applications/public/mapresources/demo.json"))["Url"].ToString();
-                var layers = Json(client, Ext + "/proxy.json?url=" + Uri.EscapeDataString(mapserver + "/layers") + "&f=json");
+                var layers = app.Json(client, Ext + "/proxy.json?url=" + Uri.EscapeDataString(mapserver + "/layers") + "&f=json");
                 Assert.Equal("Cities", (string)layers["layers"][0]["name"]);
 
                 var forbidden = app.Send(client, Ext + "/proxy.json?url=" + Uri.EscapeDataString(new Uri(new Uri(mapserver), "/wms").ToString()));
@@ -175,7 +167,7 @@ namespace quaneLin.Tests.Extensions
         {
             using (var client = app.Client())
             {
-                var names = Json(client, "/applications/public.json")["Extensions"].Select(e => (string)e["Name"]).ToList();
+                var names = app.Json(client, "/applications/public.json")["Extensions"].Select(e => (string)e["Name"]).ToList();
                 Assert.Contains("selectsets", names);
                 Assert.Contains("profiles", names);
                 // Profiles is routed to its controller, which finds no SQL Server here.
@@ -184,7 +176,7 @@ namespace quaneLin.Tests.Extensions
                 Assert.Contains("\"Errors\"", profiles.Content.ReadAsStringAsync().Result);
 
                 Assert.Equal(HttpStatusCode.NotFound, app.Send(client, "/applications/public/mapresources/demo/extensions/querysimplesearch.json").StatusCode);
-                Assert.DoesNotContain("querysimplesearch", Json(client, "/applications/public/mapresources/demo.json")["Extensions"].Select(e => (string)e["Name"]));
+                Assert.DoesNotContain("querysimplesearch", app.Json(client, "/applications/public/mapresources/demo.json")["Extensions"].Select(e => (string)e["Name"]));
             }
         }
     }

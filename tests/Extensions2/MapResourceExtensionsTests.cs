@@ -30,14 +30,6 @@ namespace quaneLin.Tests.Extensions2
             this.app = app;
         }
 
-        JToken Json(HttpClient client, string path)
-        {
-            var response = app.Send(client, path);
-            string body = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.StatusCode == HttpStatusCode.OK, path + ": " + body);
-            return JToken.Parse(body);
-        }
-
         static string XlsxText(byte[] bytes)
         {
             using (var doc = SpreadsheetDocument.Open(new MemoryStream(bytes), false))
@@ -52,7 +44,7 @@ namespace quaneLin.Tests.Extensions2
         {
             using (var client = app.Client())
             {
-                var results = Json(client, Public + "/demo/extensions/layers/0/getfeatures.json?where=" + Uri.EscapeDataString("COUNTRY='DE'"));
+                var results = app.Json(client, Public + "/demo/extensions/layers/0/getfeatures.json?where=" + Uri.EscapeDataString("COUNTRY='DE'"));
                 Assert.Equal("demo", (string)results[0]["MapResourceName"]);
                 Assert.Equal(new[] { "Berlin", "Hamburg", "Munich" }, results[0]["Results"].Select(f => (string)f["Attributes"]["NAME"]));
                 // A where clause the server refuses is an error.
@@ -66,7 +58,7 @@ namespace quaneLin.Tests.Extensions2
             using (var client = app.Client())
             {
                 string query = "?outtype=xlsx&idNames=OBJECTID&clientUrl=" + Uri.EscapeDataString("http://client/map?x=1") + "&where=" + Uri.EscapeDataString("NAME='Berlin'");
-                var file = Json(client, Public + "/demo/extensions/layers/0/getfeatures.json" + query);
+                var file = app.Json(client, Public + "/demo/extensions/layers/0/getfeatures.json" + query);
                 string url = (string)file["DownloadUrl"];
                 Assert.Equal(Public + "/demo/extensions/layers/download/" + file["FileName"], url);
                 string text = XlsxText(client.GetByteArrayAsync(app.Url + url).Result);
@@ -119,7 +111,7 @@ namespace quaneLin.Tests.Extensions2
             using (var client = app.Client())
             {
                 string proxy = Public + "/demoquery/extensions/mapproxy";
-                var result = Json(client, proxy + "/0/query?f=json&outFields=*&where=" + Uri.EscapeDataString("COUNTRY='AT'"));
+                var result = app.Json(client, proxy + "/0/query?f=json&outFields=*&where=" + Uri.EscapeDataString("COUNTRY='AT'"));
                 var feature = result["features"].Single();
                 var attributes = (JObject)feature["attributes"];
                 Assert.Equal("Vienna", (string)attributes["NAME"]);
@@ -176,7 +168,7 @@ namespace quaneLin.Tests.Extensions2
                     using (var client = app.Client())
                     {
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(WebApp.Admin + ":" + password)));
-                        Assert.Equal("Cities", (string)Json(client, digest)["layers"][0]["name"]);
+                        Assert.Equal("Cities", (string)app.Json(client, digest)["layers"][0]["name"]);
                     }
                 }
                 finally
@@ -191,14 +183,14 @@ namespace quaneLin.Tests.Extensions2
         {
             using (var client = app.Client())
             {
-                var application = Json(client, "/applications/public.json");
+                var application = app.Json(client, "/applications/public.json");
                 // demo is not proxied (useproxy="false"), the repository's resources are.
                 Assert.EndsWith("/arcgis/rest/services/Demo/MapServer", (string)application["MapResources"][0]["Url"]);
                 Assert.Equal(Public + "/demorender/extensions/mapproxy", (string)application["MapRepositories"][0]["RenderResource"]["Url"]);
                 Assert.Equal(Public + "/demoquery/extensions/mapproxy", (string)application["MapRepositories"][0]["QueryResource"]["Url"]);
-                var index = Json(client, Public + ".json");
+                var index = app.Json(client, Public + ".json");
                 Assert.Equal(Public + "/demoquery/extensions/mapproxy", (string)index.Single(m => (string)m["Name"] == "demoquery")["Url"]);
-                var mapresource = Json(client, Public + "/demorender.json");
+                var mapresource = app.Json(client, Public + "/demorender.json");
                 Assert.Equal(Public + "/demorender/extensions/mapproxy", (string)mapresource["Url"]);
                 Assert.Equal(new[] { "layers", "feature", "mapproxy" }, mapresource["Extensions"].Select(e => (string)e["Name"]));
             }

@@ -90,6 +90,15 @@ namespace quaneLin.Tests.Web
             return Send(client, path, form).Content.ReadAsStringAsync().Result;
         }
 
+        /// <summary>The JSON answer of a GET that must succeed (the body is in the failure message).</summary>
+        public Newtonsoft.Json.Linq.JToken Json(HttpClient client, string path)
+        {
+            var response = Send(client, path);
+            string body = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.StatusCode == HttpStatusCode.OK, path + ": " + body);
+            return Newtonsoft.Json.Linq.JToken.Parse(body);
+        }
+
         public HttpResponseMessage LogOn(HttpClient client, string user, string password)
         {
             return Send(client, "/Account/LogOn", "UserName", user, "Password", password, "format", "html");
