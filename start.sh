@@ -3,7 +3,8 @@
 # folder, then runs the stand-in map server, the SMTP stand-in, fastcgi-mono-server4 and nginx, prints
 # the address and stops them all on Ctrl-C (or TERM).
 #   ./start.sh [port]
-# Settings (environment): BRALEVIA_RUN      run folder (default: a new temporary folder),
+# Settings (environment): BRALEVIA_RUN      run folder (default: a new temporary folder; a folder of an
+#                                           earlier start keeps its Web.config and App_Data),
 #                         MAPSERVER_PORT    port of the stand-in map server (default: a free port);
 #                         its address replaces http://127.0.0.1:8091 in the copy of App_Data/metadata.xml.
 # In the copy, mails (bug reports) go to App_Data/mail (through the SMTP stand-in on a free port) and
@@ -28,10 +29,19 @@ if [ ! -f "$DLL" ] || [ -n "$(find "$ROOT" -path "$ROOT/tests" -prune -o \( -nam
 fi
 
 mkdir -p "$RUN/logs" "$RUN/tmp"
-rm -rf "$RUN/web"
-cp -r "$WEB/src" "$RUN/web"
+MAPSERVER=http://127.0.0.1:8091
+if [ -f "$RUN/web/Web.config" ]; then
+    # An earlier start's copy: its Web.config and App_Data keep what the screens saved, the rest is refreshed.
+    for f in "$WEB"/src/*; do
+        case ${f##*/} in Web.config|App_Data) ;; *) rm -rf "$RUN/web/${f##*/}"; cp -r "$f" "$RUN/web/" ;; esac
+    done
+    MAPSERVER=$(cat "$RUN/mapserver.address")
+else
+    cp -r "$WEB/src" "$RUN/web"
+fi
 mkdir -p "$RUN/web/App_Data/mail" "$RUN/web/App_Data/profiles" "$RUN/web/App_Data/logs" "$RUN/web/App_Data/reports"
-sed -i "s#http://127.0.0.1:8091#http://127.0.0.1:$MAPSERVER_PORT#g" "$RUN/web/App_Data/metadata.xml"
+sed -i "s#$MAPSERVER#http://127.0.0.1:$MAPSERVER_PORT#g" "$RUN/web/App_Data/metadata.xml"
+echo "http://127.0.0.1:$MAPSERVER_PORT" > "$RUN/mapserver.address"
 # The pickup directory must be an absolute path.
 sed -i -e "s#pickupDirectoryLocation=\"[^\"]*\"#pickupDirectoryLocation=\"$RUN/web/App_Data/mail\"#" \
     -e "s#<network host=\"127.0.0.1\" port=\"[0-9]*\"#<network host=\"127.0.0.1\" port=\"$SMTP_PORT\"#" "$RUN/web/Web.config"

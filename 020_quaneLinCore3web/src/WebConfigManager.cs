@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Configuration;
 using System.Web.Configuration;
 using System.Xml;
@@ -378,8 +379,9 @@ namespace quaneLin.Core3.web
         }
 
         /// <summary>
-        /// Writes the parameters of the providers (the providers or extensions collection of a
-        /// section) as attributes of their add elements.
+        /// Writes the providers (the providers or extensions collection of a section) as they are in
+        /// memory: an add element of a provider the collection no longer holds is removed, the
+        /// parameters are written as attributes. A section attribute that is null in memory is removed.
         /// </summary>
         private void writeProviderParameters(XmlElement element, string path)
         {
@@ -392,22 +394,36 @@ namespace quaneLin.Core3.web
                 ConfigurationSection section = null;
                 if (child["providers"] != null || child["extensions"] != null)
                     section = webConfig.GetSection(childPath);
-                if (section != null)
+                if (section == null)
                 {
-                    foreach (string name in new[] { "providers", "extensions" })
+                    writeProviderParameters(child, childPath);
+                    continue;
+                }
+                foreach (PropertyInformation property in section.ElementInformation.Properties)
+                {
+                    ProviderSettingsCollection providers = property.Value as ProviderSettingsCollection;
+                    if (providers == null)
                     {
-                        PropertyInformation property = section.ElementInformation.Properties[name];
-                        if (property == null || child[name] == null || !(property.Value is ProviderSettingsCollection))
+                        if (property.Value == null)
+                            child.RemoveAttribute(property.Name);
+                        continue;
+                    }
+                    if (child[property.Name] == null)
+                        continue;
+                    foreach (XmlElement add in child[property.Name].SelectNodes("add").Cast<XmlElement>().ToList())
+                    {
+                        ProviderSettings provider = providers[add.GetAttribute("name")];
+                        if (provider == null)
+                        {
+                            child[property.Name].RemoveChild(add);
                             continue;
-                        foreach (ProviderSettings provider in (ProviderSettingsCollection)property.Value)
-                            foreach (XmlElement add in child[name].SelectNodes("add"))
-                                if (add.GetAttribute("name") == provider.Name)
-                                    foreach (string key in provider.Parameters.AllKeys)
-                                        add.SetAttribute(key, provider.Parameters[key]);
+                        }
+                        foreach (string key in provider.Parameters.AllKeys)
+                        {
+                            add.SetAttribute(key, provider.Parameters[key]);
+                        }
                     }
                 }
-                else
-                    writeProviderParameters(child, childPath);
             }
         }
 

@@ -52,6 +52,20 @@ namespace quaneLin.Tests.Extensions
         }
 
         [Fact]
+        public void WorkflowAsHtmlShowsTheValuesOfItsJson()
+        {
+            using (var client = app.Client())
+            {
+                var workflow = app.Json(client, Ext + "/workflows/cities.json");
+                var response = app.Send(client, Ext + "/workflows/cities");
+                string page = response.Content.ReadAsStringAsync().Result;
+                Assert.True(response.StatusCode == HttpStatusCode.OK, page);
+                Assert.Contains("<dd>" + workflow["Title"] + "</dd>", page);
+                Assert.Contains("<dd>" + workflow["Map"]["Layers"][0][0]["LayerNames"][0] + "</dd>", page);
+            }
+        }
+
+        [Fact]
         public void GeoProcessesIndexAndOneProcess()
         {
             using (var client = app.Client())

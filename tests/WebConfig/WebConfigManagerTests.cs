@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Web.Configuration;
 using quaneLin.Core3.web;
 using Xunit;
 
@@ -72,6 +73,28 @@ namespace quaneLin.Tests.WebConfig
             Assert.Equal("new", reopened.ConnectionStringPasswd(reopened.ConnectionStrings.ConnectionStrings["db"].ConnectionString));
             Assert.Equal("atlas@example.org", reopened.MailSettings.Smtp.From);
             Assert.Equal("en-US", reopened.Globalization.Culture);
+        }
+
+        [Fact]
+        public void SaveWritesADisabledProviderSection()
+        {
+            WriteWebConfig(@"
+  <system.web>
+    <membership defaultProvider=""xml"">
+      <providers><clear /><add name=""xml"" type=""quanelin.Core3.Web.Providers.SimpleXmlMembershipProvider, quanelin.Core3.Web.Providers"" filepath=""~/App_Data/users.xml"" /></providers>
+    </membership>
+  </system.web>");
+            var config = WebConfigManager.OpenWebConfigFile(webConfig);
+            var membership = (MembershipSection)config.GetSection("system.web/membership");
+            // as ConfigManager disables the membership provider
+            membership.DefaultProvider = null;
+            membership.Providers.Clear();
+            new WebConfigManager(config).Save();
+
+            string saved = File.ReadAllText(webConfig);
+            Assert.DoesNotContain("defaultProvider", saved);
+            Assert.DoesNotContain("<add name=\"xml\"", saved);
+            Assert.Empty(((MembershipSection)WebConfigManager.OpenWebConfigFile(webConfig).GetSection("system.web/membership")).Providers);
         }
 
         [Fact]

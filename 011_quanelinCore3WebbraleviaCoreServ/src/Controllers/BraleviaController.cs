@@ -30,6 +30,22 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
             get { return true; }
         }
 
+        /// <summary>
+        /// A url may name the controller and action in any case (the extensions' /{action} routes); the
+        /// view is looked up under the class and method names, as view files are found by their exact
+        /// name under Mono.
+        /// </summary>
+        protected override void OnActionExecuting(ActionExecutingContext filterContext)
+        {
+            ReflectedActionDescriptor action = filterContext.ActionDescriptor as ReflectedActionDescriptor;
+            if (action != null)
+            {
+                RouteData.Values["controller"] = action.ControllerDescriptor.ControllerName;
+                RouteData.Values["action"] = action.MethodInfo.Name;
+            }
+            base.OnActionExecuting(filterContext);
+        }
+
         protected override void OnResultExecuting(ResultExecutingContext filterContext)
         {
             if (!ClientCacheable)
