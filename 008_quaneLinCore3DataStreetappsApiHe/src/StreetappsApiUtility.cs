@@ -82,6 +82,7 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 					throw new Exception("Connection error");
 				}
 				var errorResponse = (HttpWebResponse) wex.Response;
+				response = new StreamReader(errorResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd();
 
 				// versuchen Info aus Fehler-response herauszuholen
 				string message = null;
@@ -172,6 +173,7 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 					throw new Exception("Connection error");
 				}
 				var errorResponse = (HttpWebResponse) wex.Response;
+				response = new StreamReader(errorResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd();
 				// versuchen Info aus Fehler-response herauszuholen
 				string message = null;
 				if (!string.IsNullOrWhiteSpace(response))
@@ -374,6 +376,7 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 					}
 					throw new Exception("Unkown authentication type " + responseStr);
 				}
+				response = new StreamReader(errorResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd();
 				// versuchen Info aus Fehler-response herauszuholen
 				string message = null;
 				if (!string.IsNullOrWhiteSpace(response))

@@ -341,10 +341,13 @@ namespace quanelin.Core3.Web.MapResources
                 int[] queryids = new int[queryLimit];
                 Array.Copy(ids, i, queryids, 0, queryLimit);
                 FeatureSet fs = Query(layerid, queryids);
+                // The service answers at most its maxRecordCount features: the next batches go on
+                // after those and ask for no more; a batch without features ends the paging.
                 if (fs.features.Count < queryLimit)
                 {
-                    i = i - queryLimit + fs.features.Count;
                     queryLimit = fs.features.Count;
+                    if (queryLimit == 0)
+                        break;
                 }
                 result.AddDataResult(fs.ToDataResult());
                 i += queryLimit;

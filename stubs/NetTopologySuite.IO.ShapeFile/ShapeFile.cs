@@ -1,11 +1,13 @@
 // Stand-in for NetTopologySuite.IO.ShapeFile (NTS 1.x), which is not served. It has only the members that
 // 018's ShapeFileUtility calls; reading and writing .shp/.shx/.dbf is handed on to NetTopologySuite.IO.Esri.Shapefile.
-// Only the 100-byte .shp/.shx header of an empty shapefile is written here.
+// Only the 100-byte .shp/.shx header of an empty shapefile is written here, and the .dbf column names: dBase keeps
+// 11 bytes for a name and the replaced package took 11 characters, NetTopologySuite.IO.Esri takes at most 10.
 using System;
 using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using NetTopologySuite.Features;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO.Esri;
@@ -78,18 +80,46 @@ namespace NetTopologySuite.IO
             return '\0';
         }
 
+        /// <summary>The field NetTopologySuite.IO.Esri writes, under the first 10 characters of the name (see WriteNames).</summary>
         internal DbfField ToDbfField()
         {
+            string name = Name.Length > 10 ? Name.Substring(0, 10) : Name;
             switch (DbaseType)
             {
-                case 'L': return new DbfLogicalField(Name, 1);
-                case 'D': return new DbfDateField(Name, 8);
+                case 'L': return new DbfLogicalField(name, 1);
+                case 'D': return new DbfDateField(name, 8);
                 case 'N':
                 case 'F':
-                    if (DecimalCount > 0) return new DbfNumericDoubleField(Name, Length, DecimalCount);
-                    return Length < 11 ? (DbfField)new DbfNumericInt32Field(Name, Length) : new DbfNumericInt64Field(Name, Length);
-                default: return new DbfCharacterField(Name, Length);
+                    if (DecimalCount > 0) return new DbfNumericDoubleField(name, Length, DecimalCount);
+                    return Length < 11 ? (DbfField)new DbfNumericInt32Field(name, Length) : new DbfNumericInt64Field(name, Length);
+                default: return new DbfCharacterField(name, Length);
             }
+        }
+
+        /// <summary>Writes the column names, up to 11 characters, into the header of a closed .dbf file.</summary>
+        internal static void WriteNames(string dbfPath, DbaseFieldDescriptor[] fields)
+        {
+            using (var file = new FileStream(dbfPath, FileMode.Open, FileAccess.Write))
+            {
+                for (int i = 0; i < fields.Length; i++)
+                {
+                    byte[] name = new byte[11];
+                    Encoding.ASCII.GetBytes(fields[i].Name, 0, Math.Min(fields[i].Name.Length, 11), name, 0);
+                    file.Position = 32 + 32 * i;
+                    file.Write(name, 0, name.Length);
+                }
+            }
+        }
+
+        /// <summary>Reads the names of the first count columns, up to 11 characters, from the header of a .dbf file.</summary>
+        internal static string[] ReadNames(string dbfPath, int count)
+        {
+            byte[] header = new byte[32 + 32 * count];
+            using (var file = File.OpenRead(dbfPath))
+            {
+                file.Read(header, 0, header.Length);
+            }
+            return Enumerable.Range(0, count).Select(i => Encoding.ASCII.GetString(header, 32 + 32 * i, 11).Split('\0')[0]).ToArray();
         }
 
         /// <summary>Puts a value into a field of this column, converted to the column's type (null and DBNull stay null).</summary>
@@ -133,10 +163,13 @@ namespace NetTopologySuite.IO
             fields = fields.Concat(new[] { new DbaseFieldDescriptor { Name = fieldName, DbaseType = fieldType, Length = fieldLength, DecimalCount = decimalCount } }).ToArray();
         }
 
-        internal static DbaseFileHeader FromFields(DbfFieldCollection dbfFields, int numRecords)
+        internal static DbaseFileHeader FromFields(DbfFieldCollection dbfFields, int numRecords, string dbfPath)
         {
             var header = new DbaseFileHeader { NumRecords = numRecords };
             header.fields = dbfFields.Select(DbaseFieldDescriptor.FromDbfField).ToArray();
+            string[] names = DbaseFieldDescriptor.ReadNames(dbfPath, header.fields.Length);
+            for (int i = 0; i < names.Length; i++)
+                header.fields[i].Name = names[i];
             return header;
         }
     }
@@ -155,8 +188,42 @@ namespace NetTopologySuite.IO
         {
             using (var reader = new DbfReader(path, null))
             {
-                return DbaseFileHeader.FromFields(reader.Fields, reader.RecordCount);
+                return DbaseFileHeader.FromFields(reader.Fields, reader.RecordCount, path);
             }
+        }
+    }
+
+    /// <summary>Writes a .dbf table: the header's columns, then one record per Write(IList) with the values in column order.</summary>
+    public class DbaseFileWriter
+    {
+        private readonly string path;
+        private DbaseFieldDescriptor[] fields;
+        private DbfWriter writer;
+
+        public DbaseFileWriter(string filename)
+        {
+            path = filename;
+        }
+
+        public void Write(DbaseFileHeader header)
+        {
+            fields = header.Fields;
+            writer = new DbfWriter(path, fields.Select(f => f.ToDbfField()).ToList(), null);
+        }
+
+        public void Write(IList columnValues)
+        {
+            for (int i = 0; i < columnValues.Count; i++)
+                DbaseFieldDescriptor.SetValue(writer.Fields[i], columnValues[i]);
+            writer.Write();
+        }
+
+        public void Close()
+        {
+            if (writer == null)
+                return;
+            writer.Dispose();
+            DbaseFieldDescriptor.WriteNames(path, fields);
         }
     }
 
@@ -207,7 +274,7 @@ namespace NetTopologySuite.IO
         public ShapefileDataReader(string filename, GeometryFactory geometryFactory)
         {
             reader = EsriShapefile.OpenRead(Shapefile.ShpPath(filename), new ShapefileReaderOptions { Factory = geometryFactory });
-            DbaseHeader = DbaseFileHeader.FromFields(reader.Fields, reader.RecordCount);
+            DbaseHeader = DbaseFileHeader.FromFields(reader.Fields, reader.RecordCount, Path.ChangeExtension(Shapefile.ShpPath(filename), ".dbf"));
             ShapeHeader = new ShapefileHeader { ShapeType = (ShapeGeometryType)reader.ShapeType, Bounds = reader.BoundingBox };
         }
 
@@ -286,6 +353,7 @@ namespace NetTopologySuite.IO
                     writer.Write();
                 }
             }
+            DbaseFieldDescriptor.WriteNames(Path.ChangeExtension(Shapefile.ShpPath(filename), ".dbf"), Header.Fields);
         }
     }
 }

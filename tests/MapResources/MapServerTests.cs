@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using quanelin.Core3.Web.MapResources;
 using Xunit;
 
@@ -11,6 +12,7 @@ namespace quaneLin.Tests.MapResources
     public sealed class MapServerFixture : IDisposable
     {
         private readonly Process server;
+        private readonly string dataFile;
         public string BaseUrl { get; private set; }
 
         public MapServerFixture()
@@ -18,7 +20,12 @@ namespace quaneLin.Tests.MapResources
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs", "MapServer", "mapserver.py")))
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "MapServer", "mapserver.py") + "\" 0")
+            // A maxRecordCount below the 3 German cities: MapResourceAGS pages through what the server answers.
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(dir, "stubs", "MapServer", "data.json")));
+            data["maxRecordCount"] = 2;
+            dataFile = Path.GetTempFileName();
+            File.WriteAllText(dataFile, data.ToString());
+            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "MapServer", "mapserver.py") + "\" 0 \"" + dataFile + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -33,6 +40,7 @@ namespace quaneLin.Tests.MapResources
             server.Kill();
             server.WaitForExit();
             server.Dispose();
+            File.Delete(dataFile);
         }
     }
 
@@ -78,6 +86,7 @@ namespace quaneLin.Tests.MapResources
         public void AgsGetFeaturesByWhereAndBounds()
         {
             var ags = Ags();
+            // more matches than the server's maxRecordCount: each feature once
             var res = ags.GetFeatures(new[] { "0" }, "COUNTRY = 'DE'");
             Assert.Equal(new[] { "Berlin", "Hamburg", "Munich" }, res[0].Results.Select(f => (string)f.Attributes["NAME"]).OrderBy(n => n));
             Assert.Equal("POINT(13.4 52.52)", res[0].Results.Single(f => (string)f.Attributes["NAME"] == "Berlin").Geometry);

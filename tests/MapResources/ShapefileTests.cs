@@ -61,6 +61,20 @@ namespace quaneLin.Tests.MapResources
         }
 
         [Fact]
+        public void ColumnOfElevenCharactersWrittenAndReadBack()
+        {
+            // an ArcGIS field of 12 characters, as DataExport writes it: its column keeps 11
+            string path = Path.Combine(dir, "rivers.shp");
+            var river = new MapFeature() { Geometry = "LINESTRING(0 0, 3 4)" };
+            river.Attributes.Add("Shape_Length", 5.0);
+            new MapResourceShapefile(path, new List<MapFeature> { river });
+
+            var res = new MapResourceShapefile(path).GetFeatures(new[] { "rivers" })[0];
+            Assert.Equal("Shape_Lengt", res.Fields.Single().Name);
+            Assert.Equal(5.0, res.Results[0].Attributes["Shape_Lengt"]);
+        }
+
+        [Fact]
         public void InsertUpdateDeleteSelect()
         {
             string path = Path.Combine(dir, "pts.shp");
