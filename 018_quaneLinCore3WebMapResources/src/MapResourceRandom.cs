@@ -84,6 +84,14 @@ namespace quanelin.Core3.Web.MapResources
             return result;
         }
 
+        /// <summary>
+        /// The random points form one layer, named after the resource.
+        /// </summary>
+        public string[] GetLayers()
+        {
+            return new string[] { this.Name };
+        }
+
         private int getRandomFC()
         {
             // The result falls in [1, GetFeatureLimit). A limit of 1 or less throws, because the

@@ -40,7 +40,6 @@ namespace quanelin.Core3.Web.MapResources
             // A null or empty path is rejected before Path.GetExtension is called.
             if (String.IsNullOrEmpty(shapefilepath) || Path.GetExtension(shapefilepath).ToLowerInvariant() != ".shp")
                 throw new ArgumentException("Shapefile does not end with shp.");
-            int epsg = 8;
             // FileMode.CreateNew fails if the file already exists. sfu must be set before the
             // conversion below, because that conversion parses the WKT through it.
             sfu = new ShapeFileUtility(shapefilepath, FileMode.CreateNew);

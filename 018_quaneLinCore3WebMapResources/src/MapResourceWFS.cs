@@ -25,5 +25,13 @@ namespace quanelin.Core3.Web.MapResources
         {
             throw new Exception("not implemented");
         }
+
+        /// <summary>
+        /// Like the feature queries, the layer list is not there yet for WFS.
+        /// </summary>
+        public string[] GetLayers()
+        {
+            throw new Exception("not implemented");
+        }
     }
 }

@@ -9,7 +9,7 @@ using CsvHelper.Configuration;
 
 namespace LumenWorks.Framework.IO.Csv
 {
-    public enum MissingFieldAction { ParseError, ReplaceByEmpty, ReplaceByNull }
+    public enum MissingFieldAction { ReplaceByEmpty }
 
     public class CsvReader : IDataReader
     {
@@ -43,6 +43,7 @@ namespace LumenWorks.Framework.IO.Csv
             }
         }
 
+        /// <summary>A record with fewer fields than the headers gets empty strings for the missing ones.</summary>
         public MissingFieldAction MissingFieldAction { get; set; }
 
         public int FieldCount { get { return headers.Length; } }
@@ -67,14 +68,7 @@ namespace LumenWorks.Framework.IO.Csv
 
             record = new string[headers.Length];
             for (int i = 0; i < record.Length; i++)
-            {
-                if (i < fields.Length)
-                    record[i] = fields[i];
-                else if (MissingFieldAction == MissingFieldAction.ReplaceByEmpty)
-                    record[i] = string.Empty;
-                else if (MissingFieldAction == MissingFieldAction.ParseError)
-                    throw new IOException(string.Format("The CSV appears to be corrupt near record {0}: field {1} is missing.", parser.Row, i));
-            }
+                record[i] = i < fields.Length ? fields[i] : string.Empty;
             return true;
         }
 
@@ -86,7 +80,7 @@ namespace LumenWorks.Framework.IO.Csv
             {
                 int i = GetOrdinal(field);
                 if (i < 0)
-                    throw new ArgumentException(string.Format("'{0}' field header not found.", field), "field");
+                    throw new ArgumentException(string.Format("The CSV has no column {0}.", field), "field");
                 return record[i];
             }
         }

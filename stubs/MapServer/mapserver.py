@@ -4,7 +4,8 @@
 # MapResourceWMS (018) request:
 #   {base}/layers?f=json, {base}/legend?f=json, {base}/export?bbox=..&size=w,h&f=image (a plain PNG),
 #   {base}/{id}/query (GET or POST, parameters in the URL or a form body: where, returnIdsOnly, objectIds,
-#   outFields, returnGeometry, geometry (envelope "xmin,ymin,xmax,ymax" or Esri JSON), spatialRel), where
+#   outFields, returnGeometry, geometry (envelope "xmin,ymin,xmax,ymax" or Esri JSON) with spatialRel
+#   esriSpatialRelContains), where
 #   base = /arcgis/rest/services/<serviceName>/MapServer, and /wms?service=WMS&request=GetCapabilities.
 # Errors come back as ArcGIS does: HTTP 200 with {"error": {...}}. No reprojection: inSR/outSR are ignored.
 # A query returns at most the data file's maxRecordCount features (then "exceededTransferLimit": true).
@@ -199,38 +200,6 @@ def vertices(g):
     return [tuple(p[:2]) for part in g.get('paths', g.get('rings', [])) for p in part]
 
 
-def segment_hits(x1, y1, x2, y2, e):
-    """Liang-Barsky: does the segment touch the envelope (xmin, ymin, xmax, ymax)?"""
-    t0, t1, dx, dy = 0.0, 1.0, x2 - x1, y2 - y1
-    for p, q in ((-dx, x1 - e[0]), (dx, e[2] - x1), (-dy, y1 - e[1]), (dy, e[3] - y1)):
-        if p == 0:
-            if q < 0:
-                return False
-        elif p < 0:
-            t0 = max(t0, q / p)
-        else:
-            t1 = min(t1, q / p)
-        if t0 > t1:
-            return False
-    return True
-
-
-def intersects(g, e):
-    parts = g.get('paths') or g.get('rings') or [[(g['x'], g['y'])]]
-    for part in parts:
-        for a, b in zip(part, part[1:] or part):
-            if segment_hits(a[0], a[1], b[0], b[1], e):
-                return True
-    if 'rings' in g:  # the envelope may lie wholly inside the polygon: test one corner (even-odd rule)
-        inside = False
-        for ring in g['rings']:
-            for a, b in zip(ring, ring[1:]):
-                if (a[1] > e[1]) != (b[1] > e[1]) and e[0] < (b[0] - a[0]) * (e[1] - a[1]) / (b[1] - a[1]) + a[0]:
-                    inside = not inside
-        return inside
-    return False
-
-
 def parse_envelope(text):
     try:
         if text.strip().startswith('{'):
@@ -300,20 +269,16 @@ def query_json(layer_id, p):
         except ValueError:
             raise QueryError("Invalid objectIds: " + p['objectids'])
     envelope = parse_envelope(p['geometry']) if p.get('geometry', '').strip() else None
-    contains = p.get('spatialrel', 'esriSpatialRelIntersects').lower() == 'esrispatialrelcontains'
     found = []
     for f in l['features']:
         if ids is not None and f['attributes'].get(oid) not in ids:
             continue
         if not where.matches(f['attributes']):
             continue
-        if envelope is not None:
-            if contains:  # the envelope contains the feature: every vertex lies inside it
-                if not all(envelope[0] <= x <= envelope[2] and envelope[1] <= y <= envelope[3]
-                           for x, y in vertices(f['geometry'])):
-                    continue
-            elif not intersects(f['geometry'], envelope):
-                continue
+        # esriSpatialRelContains (what MapResourceAGS sends): every vertex of the feature lies inside the envelope
+        if envelope is not None and not all(envelope[0] <= x <= envelope[2] and envelope[1] <= y <= envelope[3]
+                                            for x, y in vertices(f['geometry'])):
+            continue
         found.append(f)
     if p.get('returnidsonly', '').lower() == 'true':
         return {'objectIdFieldName': oid, 'objectIds': sorted(f['attributes'][oid] for f in found)}

@@ -20,19 +20,17 @@ using EsriShapefile = NetTopologySuite.IO.Esri.Shapefile;
 
 namespace NetTopologySuite.IO
 {
-    /// <summary>Shape types, numbered as in the shapefile header.</summary>
+    /// <summary>Shape types, numbered as in the shapefile header (the other types carry their number unnamed).</summary>
     public enum ShapeGeometryType
     {
-        NullShape = 0, Point = 1, LineString = 3, Polygon = 5, MultiPoint = 8,
-        PointZM = 11, LineStringZM = 13, PolygonZM = 15, MultiPointZM = 18,
-        PointM = 21, LineStringM = 23, PolygonM = 25, MultiPointM = 28, MultiPatch = 31
+        NullShape = 0
     }
 
     public static class Shapefile
     {
         public static ShapeHandler GetShapeHandler(ShapeGeometryType type)
         {
-            return new ShapeHandler(type);
+            return new ShapeHandler();
         }
 
         public static ShapeGeometryType GetShapeType(Geometry geom)
@@ -362,11 +360,8 @@ namespace NetTopologySuite.IO.Handlers
 {
     public class ShapeHandler
     {
-        private readonly ShapeGeometryType type;
-
-        internal ShapeHandler(ShapeGeometryType type)
+        internal ShapeHandler()
         {
-            this.type = type;
         }
 
         /// <summary>The envelope with its corners made precise by the precision model.</summary>

@@ -9,7 +9,7 @@ using System.Data.Common;
 
 namespace Oracle.DataAccess.Client
 {
-    public enum OracleDbType { Varchar2, Int32, Int64, Decimal, Date, TimeStamp, Clob, Blob, Char, NVarchar2, Double, RefCursor }
+    public enum OracleDbType { Varchar2, Int32, Clob }
 
     public class OracleException : DbException
     {
@@ -82,7 +82,6 @@ namespace Oracle.DataAccess.Client
     {
         ConnectionState state = ConnectionState.Closed;
 
-        public OracleConnection() { }
         public OracleConnection(string connectionString) { ConnectionString = connectionString; }
 
         public override string ConnectionString { get; set; }

@@ -18,7 +18,7 @@ The query ids are those ExchangeDbObject.FromConfig gives the remote statements 
 file given with --db. Parameters are written @name or :name; with rows, ":{Column}" takes the row's value (as in
 the library's SqliteDbRepository). Requests other than /auth/login and /env need "Authorization: Bearer <token>"
 with a token this server issued (--auth streetappsdb-token, the default). With --auth windows-integrated every
-request is answered 401 "WWW-Authenticate: NTLM" (no NTLM here); with --auth none nothing is checked.
+request is answered 401 "WWW-Authenticate: NTLM" (no NTLM here).
 Errors are answered as {"error":{"name","message"}}.
 
     python3 streetapps_api.py PORT --db server.db --config exchange.xml [--init init.sql]
@@ -32,7 +32,6 @@ import os
 import re
 import secrets
 import sqlite3
-import sys
 import xml.etree.ElementTree as ET
 from email.parser import BytesParser
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -87,8 +86,7 @@ class Handler(BaseHTTPRequestHandler):
     tokens = set()
 
     def log_message(self, fmt, *args):
-        if self.cfg.verbose:
-            sys.stderr.write("%s\n" % (fmt % args))
+        pass
 
     # -- plumbing --
     def send(self, status, body, ctype="application/json", headers=None):
@@ -250,9 +248,8 @@ def main():
     ap.add_argument("--init", help="SQL script run on the database at start")
     ap.add_argument("--user", default="admin")
     ap.add_argument("--password", default="secret")
-    ap.add_argument("--auth", default="streetappsdb-token", choices=["streetappsdb-token", "windows-integrated", "none"])
+    ap.add_argument("--auth", default="streetappsdb-token", choices=["streetappsdb-token", "windows-integrated"])
     ap.add_argument("--uploads", default="uploads", help="folder for uploaded files")
-    ap.add_argument("--verbose", action="store_true")
     cfg = ap.parse_args()
     cfg.queries = read_queries(cfg.config)
     os.makedirs(cfg.uploads, exist_ok=True)

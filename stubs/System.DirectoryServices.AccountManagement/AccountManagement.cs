@@ -9,9 +9,9 @@ using System.IO;
 
 namespace System.DirectoryServices.AccountManagement
 {
-    public enum ContextType { Machine, Domain, ApplicationDirectory }
+    public enum ContextType { Domain }
 
-    public enum IdentityType { SamAccountName, Name, UserPrincipalName, DistinguishedName, Sid, Guid }
+    public enum IdentityType { SamAccountName }
 
     public class NoMatchingPrincipalException : Exception
     {

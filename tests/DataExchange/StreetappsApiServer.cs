@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using quaneLin.Tests.Web;
 
 namespace quaneLin.Tests.DataExchange
 {
@@ -29,7 +30,7 @@ namespace quaneLin.Tests.DataExchange
             l.Stop();
             Url = "http://127.0.0.1:" + port;
 
-            string script = Path.Combine(RepoRoot(), "stubs", "StreetappsApi", "streetapps_api.py");
+            string script = Path.Combine(WebApp.Root, "stubs", "StreetappsApi", "streetapps_api.py");
             process = Process.Start(new ProcessStartInfo("python3",
                 $"\"{script}\" {port} --db \"{DbPath}\" --config \"{Path.Combine(Folder, "exchange.xml")}\" " +
                 $"--init \"{Path.Combine(Folder, "init.sql")}\" --uploads \"{Uploads}\" --auth {auth}")
@@ -42,14 +43,6 @@ namespace quaneLin.Tests.DataExchange
             string line = process.StandardOutput.ReadLine();
             if (line == null)
                 throw new InvalidOperationException("stand-in did not start: " + process.StandardError.ReadToEnd());
-        }
-
-        static string RepoRoot()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "quaneLin.slnx")))
-                dir = dir.Parent;
-            return dir.FullName;
         }
 
         public void Dispose()

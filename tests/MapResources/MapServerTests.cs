@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using quanelin.Core3.Web.MapResources;
+using quaneLin.Tests.Web;
 using Xunit;
 
 namespace quaneLin.Tests.MapResources
@@ -17,9 +18,7 @@ namespace quaneLin.Tests.MapResources
 
         public MapServerFixture()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "MapServer", "mapserver.py")))
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            string dir = WebApp.Root;
             // A maxRecordCount below the 3 German cities: MapResourceAGS pages through what the server answers.
             var data = JObject.Parse(File.ReadAllText(Path.Combine(dir, "stubs", "MapServer", "data.json")));
             data["maxRecordCount"] = 2;
@@ -113,7 +112,8 @@ namespace quaneLin.Tests.MapResources
         public void AgsRenderMapReadsTheImage()
         {
             byte[] img = Ags().RenderMap(new MapBounds(8, 47, 19, 54), 40, 30);
-            Assert.Equal(0x89, img[0]);
+            // the PNG's IHDR: width and height as requested
+            Assert.Equal(new byte[] { 0, 0, 0, 40, 0, 0, 0, 30 }, img.Skip(16).Take(8).ToArray());
         }
 
         [Fact]

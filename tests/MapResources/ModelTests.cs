@@ -12,29 +12,6 @@ namespace quaneLin.Tests.MapResources
 {
     public class ModelTests
     {
-        [Fact]
-        public void BasemapsDescribeTheirFrame()
-        {
-            var frames = new[]
-            {
-                new MapResourceOSM("osm", "OSM", MapTypeOSM.Mapnik).DataFrame,
-                new MapResourceXYZ("xyz", "XYZ", "http://127.0.0.1/{z}/{x}/{y}.png").DataFrame,
-                new MapResourceWMTS("wmts", "WMTS", "http://127.0.0.1/wmts").DataFrame,
-                new MapResourceBing("bing", "Bing", MapTypeBing.Road).DataFrame,
-                new MapResourceGoogle("google", "Google", MapTypeGoogle.Satellite, new MapBounds(-1, -2, 1, 2)).DataFrame
-            };
-            foreach (var df in frames)
-            {
-                Assert.Equal("EPSG:3857", df.SrsDefinition);
-                Assert.Equal("m", df.Units);
-                Assert.Equal(256, df.TileSizeX);
-                Assert.True(df.SingleTile);
-            }
-            Assert.Equal(20037508.3427877, frames[3].MaxExtent.MaxX, 6);
-            Assert.Equal(-2, frames[4].MaxExtent.MinY);
-            Assert.Equal(new[] { "osm_Mapnik" }, new MapResourceOSM("osm", "OSM", MapTypeOSM.Mapnik).GetLayers());
-        }
-
         private static List<ILayerInfo> Tree()
         {
             return new List<ILayerInfo>

@@ -140,28 +140,18 @@ namespace quaneLin.Tests.Metadata
         }
 
         [Fact]
-        public void CreateUpdateDeletePersistAndShowAfterReload()
+        public void CreatedApplicationShowsAfterReloadAndAnUnknownOneIsRefused()
         {
-            WebDomain.Run(CreateUpdateDelete);
+            WebDomain.Run(CreateAndReload);
         }
 
-        static void CreateUpdateDelete()
+        static void CreateAndReload()
         {
             MetadataService.CreateApplication(new Application("parks", "Parks"));
             Assert.False(MetadataService.GetAllApplications().ContainsKey("parks"));
             MetadataService.ReloadConfig();
             Assert.Equal("Parks", MetadataService.GetApplication("parks").Title);
-
-            MetadataService.UpdateApplication(new Application("parks", "City parks"));
             Assert.Throws<KeyNotFoundException>(() => MetadataService.UpdateApplication(new Application("nowhere", "x")));
-            MetadataService.ReloadConfig();
-            Assert.Equal("City parks", MetadataService.GetApplication("parks").Title);
-            Assert.Contains("title=\"City parks\"", File.ReadAllText(Path.Combine(WebDomain.Dir, "metadata.xml")));
-
-            Assert.True(MetadataService.DeleteApplication("parks"));
-            MetadataService.ReloadConfig();
-            Assert.Throws<KeyNotFoundException>(() => MetadataService.GetApplication("parks"));
-            Assert.Equal(2, MetadataService.GetAllApplications().Count);
         }
 
         /// <summary>

@@ -6,8 +6,8 @@ namespace quaneLin.Tests.Metadata
 {
     /// <summary>
     /// Runs a test body in its own application domain that Mono's System.Web takes for a web
-    /// application rooted in a temporary folder: the web.config written there gives the sections,
-    /// connection strings and mail settings, as in the web application, and the static services
+    /// application rooted in a temporary folder: the web.config written there gives the metadata
+    /// section and the connection strings, as in the web application, and the static services
     /// start fresh. The folder also holds a copy of the metadata file.
     /// </summary>
     static class WebDomain
@@ -17,37 +17,17 @@ namespace quaneLin.Tests.Metadata
   <configSections>
     <sectionGroup name=""system.web"" type=""System.Web.Configuration.SystemWebSectionGroup, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a"">
       <section name=""bralevia.metadata"" type=""quanelin.Core3.Web.bralevia.CoreServices.Metadata.MetadataSection, quanelin.Core3.Web.bralevia.CoreServices.Metadata"" />
-      <section name=""bralevia.bugs"" type=""quanelin.Core3.Web.bralevia.CoreServices.Metadata.BugsSection, quanelin.Core3.Web.bralevia.CoreServices.Metadata"" />
-      <section name=""bralevia.extensions"" type=""quanelin.Core3.Web.bralevia.CoreServices.Metadata.ExtensionSection, quanelin.Core3.Web.bralevia.CoreServices.Metadata"" />
     </sectionGroup>
   </configSections>
   <connectionStrings>
     <add name=""gis"" connectionString=""Data Source=127.0.0.1;Initial Catalog=gis;Integrated Security=true"" />
   </connectionStrings>
-  <system.net>
-    <mailSettings>
-      <smtp from=""bralevia@example.org"">
-        <network host=""127.0.0.1"" port=""{smtpport}"" />
-      </smtp>
-    </mailSettings>
-  </system.net>
   <system.web>
     <bralevia.metadata defaultProvider=""xml"">
       <providers>
         <add name=""xml"" type=""quanelin.Core3.Web.bralevia.Providers.SimpleXmlMetadataProvider, quanelin.Core3.Web.bralevia.Providers"" filepath=""{dir}/metadata.xml"" />
       </providers>
     </bralevia.metadata>
-    <bralevia.bugs enabled=""true"" defaultProvider=""mail"">
-      <providers>
-        <add name=""mail"" type=""quanelin.Core3.Web.bralevia.Providers.EmailBugsProvider, quanelin.Core3.Web.bralevia.Providers"" applicationName=""city"" mailsubject=""Bug report"" />
-      </providers>
-    </bralevia.bugs>
-    <bralevia.extensions>
-      <extensions>
-        <add name=""list"" type=""System.Collections.ArrayList"" enabled=""false"" color=""red"" />
-        <add name=""builder"" type=""System.Text.StringBuilder"" />
-      </extensions>
-    </bralevia.extensions>
   </system.web>
 </configuration>";
 
@@ -84,12 +64,12 @@ namespace quaneLin.Tests.Metadata
             }
         }
 
-        public static void Run(Action body, string metadataXml = null, int smtpPort = 25)
+        public static void Run(Action body)
         {
             string dir = Path.Combine(Path.GetTempPath(), "metadatatests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "metadata.xml"), metadataXml ?? MetadataXml);
-            File.WriteAllText(Path.Combine(dir, "web.config"), WebConfig.Replace("{dir}", dir).Replace("{smtpport}", smtpPort.ToString()));
+            File.WriteAllText(Path.Combine(dir, "metadata.xml"), MetadataXml);
+            File.WriteAllText(Path.Combine(dir, "web.config"), WebConfig.Replace("{dir}", dir));
             AppDomainSetup setup = new AppDomainSetup
             {
                 ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,

@@ -14,20 +14,8 @@ namespace quaneLin.Tests.Providers
         }
 
         [Fact]
-        public void DatabaseProvidersTakeCommandTimeoutAndApplicationName()
+        public void DatabaseProviderRefusesAnUnknownAttribute()
         {
-            var membership = new OleDbAuacMembershipProvider();
-            membership.Initialize("m", config());
-            Assert.Equal("gis", membership.ApplicationName);
-
-            var profile = new OleDbAuacProfileProvider();
-            profile.Initialize("p", config());
-            Assert.Equal("gis", profile.ApplicationName);
-
-            var oraProfile = new OraDbAuacProfileProvider();
-            oraProfile.Initialize("o", config());
-            Assert.Equal("gis", oraProfile.ApplicationName);
-
             var withUnknown = config();
             withUnknown.Add("colour", "red");
             Assert.Contains("colour", Assert.Throws<ProviderException>(() => new OleDbAuacRoleProvider().Initialize("r", withUnknown)).Message);

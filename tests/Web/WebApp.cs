@@ -16,6 +16,8 @@ namespace quaneLin.Tests.Web
     public class WebApp : IDisposable
     {
         public const string Admin = "admin", AdminPassword = "admin-pw1";
+        /// <summary>The repository's root folder (the tests run in tests/bin/Debug/net48).</summary>
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         public readonly string Run = Path.Combine(Path.GetTempPath(), "bralevia_" + Guid.NewGuid().ToString("N"));
         public readonly string Url;
         public readonly string SetupAdminPage, SetupRolesPage;
@@ -23,8 +25,7 @@ namespace quaneLin.Tests.Web
 
         public WebApp()
         {
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-            var info = new ProcessStartInfo("bash", "\"" + Path.Combine(root, "start.sh") + "\" " + FreePort())
+            var info = new ProcessStartInfo("bash", "\"" + Path.Combine(Root, "start.sh") + "\" " + FreePort())
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

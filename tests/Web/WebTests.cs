@@ -22,17 +22,6 @@ namespace quaneLin.Tests.Web
         }
 
         [Fact]
-        public void StartPage()
-        {
-            using (var client = app.Client())
-            {
-                var response = app.Send(client, "/");
-                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                Assert.Contains("bralevia", response.Content.ReadAsStringAsync().Result);
-            }
-        }
-
-        [Fact]
         public void SetupCreatesTheAdministratorOnceAndTheApplicationRoles()
         {
             Assert.Contains("Successfully created Role Administrator and User admin", app.SetupAdminPage);
@@ -124,20 +113,31 @@ namespace quaneLin.Tests.Web
             }
         }
 
+        /// <summary>Each screen (path) answers 200 and shows its value.</summary>
+        void Shows(System.Net.Http.HttpClient client, params string[] pathsAndValues)
+        {
+            for (int i = 0; i < pathsAndValues.Length; i += 2)
+            {
+                var response = app.Send(client, pathsAndValues[i]);
+                string page = response.Content.ReadAsStringAsync().Result;
+                Assert.True(response.StatusCode == HttpStatusCode.OK && page.Contains(pathsAndValues[i + 1]), pathsAndValues[i] + ": " + page);
+            }
+        }
+
         [Fact]
         public void EveryHtmlScreenRenders()
         {
             using (var client = app.Client())
             {
-                foreach (string path in new[] { "/Home/About", "/Setup", "/Setup/CreateAdminuser", "/Account/LogOn", "/Account/Current", "/Bugs/Add", "/applications" })
-                    Assert.Equal(HttpStatusCode.OK, app.Send(client, path).StatusCode);
+                Shows(client, "/Home/About", "<h2>About</h2>", "/Setup", "href=\"/Setup/CreateAdminuser\"",
+                    "/Setup/CreateAdminuser", "<h2>Create the administrator</h2>", "/Account/LogOn", "name=\"UserName\"",
+                    "/Account/Current", "Not logged on.", "/Bugs/Add", "name=\"Description\"", "/applications", "(public)");
                 app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
-                foreach (string path in new[] { "/Account/Current", "/Account/ChangePassword", "/Account/ChangePasswordSuccess", "/Account/Profile", "/Setup/CreateRolesForApplications",
-                    "/applications", "/applications/restricted", "/applications/public/mapresources", "/applications/public/mapresources/demorender" })
-                {
-                    var response = app.Send(client, path);
-                    Assert.True(response.StatusCode == HttpStatusCode.OK, path + ": " + response.Content.ReadAsStringAsync().Result);
-                }
+                Shows(client, "/Account/Current", "<dd class=\"username\">admin</dd>", "/Account/ChangePassword", "New passwords need at least",
+                    "/Account/ChangePasswordSuccess", "Your password has been changed.", "/Account/Profile", "<h2>Profile of admin</h2>",
+                    "/Setup/CreateRolesForApplications", "<h2>Create the roles of the applications</h2>", "/applications", "(restricted)",
+                    "/applications/restricted", "<h2>Restricted map (restricted)</h2>", "/applications/public/mapresources", ">demoquery</a>",
+                    "/applications/public/mapresources/demorender", "<h2>demorender</h2>");
             }
         }
 

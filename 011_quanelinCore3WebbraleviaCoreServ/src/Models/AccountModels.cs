@@ -1,40 +1,40 @@
-using System;
 using System.ComponentModel.DataAnnotations;
-using System.Web.Mvc;
 using System.Web.Security;
 
 namespace quanelin.Core3.Web.bralevia.CoreServices.Models
 {
+    /// <summary>
+    /// The form of Account/LogOn.
+    /// </summary>
     public class LogOnModel
     {
         [Required]
-        [Display(Name = "User name")]
+        [Display(Name = "Name")]
         public string UserName { get; set; }
 
         [Required]
-        [DataType(DataType.Password)]
         [Display(Name = "Password")]
         public string Password { get; set; }
 
-        [Display(Name = "Remember me?")]
+        [Display(Name = "Stay logged on")]
         public bool RememberMe { get; set; }
     }
 
+    /// <summary>
+    /// The form of Account/ChangePassword: the new password is typed twice.
+    /// </summary>
     public class ChangePasswordModel
     {
         [Required]
-        [DataType(DataType.Password)]
-        [Display(Name = "Current password")]
+        [Display(Name = "Password now")]
         public string OldPassword { get; set; }
 
         [Required]
-        [DataType(DataType.Password)]
         [Display(Name = "New password")]
         public string NewPassword { get; set; }
 
-        [DataType(DataType.Password)]
-        [Display(Name = "Confirm new password")]
-        [System.Web.Mvc.Compare("NewPassword", ErrorMessage = "The new password and confirmation password do not match.")]
+        [Display(Name = "New password again")]
+        [System.Web.Mvc.Compare("NewPassword", ErrorMessage = "The two new passwords differ.")]
         public string ConfirmPassword { get; set; }
     }
 
@@ -48,89 +48,63 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Models
         public string Comment { get; set; }
     }
 
+    /// <summary>
+    /// The form of Setup/CreateAdminuser.
+    /// </summary>
     public class CreateAdminuserModel
     {
         [Required]
-        [Display(Name = "User name")]
+        [Display(Name = "Name")]
         public string Username { get; set; }
 
         [Required]
-        [DataType(DataType.Password)]
         [Display(Name = "Password")]
         public string Password { get; set; }
 
-        [DataType(DataType.EmailAddress)]
-        [Display(Name = "Email address")]
+        [Display(Name = "E-mail")]
         public string EMail { get; set; }
     }
 
     /// <summary>
-    /// IMembershipService over the configured membership provider.
+    /// IMembershipService on the membership provider of the web.config.
     /// </summary>
     public class AccountMembershipService : IMembershipService
     {
-        private readonly MembershipProvider _provider;
-
-        public AccountMembershipService()
-            : this(null)
-        {
-        }
-
-        public AccountMembershipService(MembershipProvider provider)
-        {
-            _provider = provider ?? Membership.Provider;
-        }
+        private readonly MembershipProvider provider = Membership.Provider;
 
         public int MinPasswordLength
         {
-            get { return _provider.MinRequiredPasswordLength; }
+            get { return provider.MinRequiredPasswordLength; }
         }
 
         public bool ValidateUser(string userName, string password)
         {
-            if (String.IsNullOrEmpty(userName)) throw new ArgumentException("Value cannot be null or empty.", "userName");
-            if (String.IsNullOrEmpty(password)) throw new ArgumentException("Value cannot be null or empty.", "password");
-
-            return _provider.ValidateUser(userName, password);
+            return provider.ValidateUser(userName, password);
         }
 
         public MembershipCreateStatus CreateUser(string userName, string password, string email)
         {
             MembershipCreateStatus status;
-            _provider.CreateUser(userName, password, email, null, null, true, null, out status);
+            provider.CreateUser(userName, password, email, null, null, true, null, out status);
             return status;
         }
 
         /// <summary>
-        /// The provider throws for an invalid new password; that counts as a failed change.
+        /// False for a wrong current password; a new password the provider refuses throws.
         /// </summary>
         public bool ChangePassword(string userName, string oldPassword, string newPassword)
         {
-            try
-            {
-                MembershipUser currentUser = _provider.GetUser(userName, true /* userIsOnline */);
-                return currentUser.ChangePassword(oldPassword, newPassword);
-            }
-            catch (ArgumentException)
-            {
-                return false;
-            }
-            catch (MembershipPasswordException)
-            {
-                return false;
-            }
+            return provider.ChangePassword(userName, oldPassword, newPassword);
         }
     }
 
     /// <summary>
-    /// IFormsAuthenticationService over FormsAuthentication.
+    /// IFormsAuthenticationService on the forms authentication cookie.
     /// </summary>
     public class FormsAuthenticationService : IFormsAuthenticationService
     {
         public void SignIn(string userName, bool createPersistentCookie)
         {
-            if (String.IsNullOrEmpty(userName)) throw new ArgumentException("Value cannot be null or empty.", "userName");
-
             FormsAuthentication.SetAuthCookie(userName, createPersistentCookie);
         }
 
@@ -140,6 +114,9 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Models
         }
     }
 
+    /// <summary>
+    /// The message Setup shows when the membership provider refuses the new user.
+    /// </summary>
     public static class AccountValidation
     {
         public static string ErrorCodeToString(MembershipCreateStatus createStatus)
@@ -147,25 +124,17 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Models
             switch (createStatus)
             {
                 case MembershipCreateStatus.DuplicateUserName:
-                    return "Username already exists. Please enter a different user name.";
+                    return "This name belongs to another user.";
                 case MembershipCreateStatus.DuplicateEmail:
-                    return "A username for that e-mail address already exists. Please enter a different e-mail address.";
-                case MembershipCreateStatus.InvalidPassword:
-                    return "The password provided is invalid. Please enter a valid password value.";
-                case MembershipCreateStatus.InvalidEmail:
-                    return "The e-mail address provided is invalid. Please check the value and try again.";
-                case MembershipCreateStatus.InvalidAnswer:
-                    return "The password retrieval answer provided is invalid. Please check the value and try again.";
-                case MembershipCreateStatus.InvalidQuestion:
-                    return "The password retrieval question provided is invalid. Please check the value and try again.";
+                    return "This e-mail address belongs to another user.";
                 case MembershipCreateStatus.InvalidUserName:
-                    return "The user name provided is invalid. Please check the value and try again.";
-                case MembershipCreateStatus.ProviderError:
-                    return "The authentication provider returned an error. Please verify your entry and try again.";
-                case MembershipCreateStatus.UserRejected:
-                    return "The user creation request has been canceled. Please verify your entry and try again.";
+                    return "The membership provider does not take this name.";
+                case MembershipCreateStatus.InvalidPassword:
+                    return "The membership provider does not take this password.";
+                case MembershipCreateStatus.InvalidEmail:
+                    return "The membership provider does not take this e-mail address.";
                 default:
-                    return "An unknown error occurred. Please verify your entry and try again.";
+                    return "The membership provider did not create the user: " + createStatus + ".";
             }
         }
     }

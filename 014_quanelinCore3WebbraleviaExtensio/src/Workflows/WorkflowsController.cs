@@ -40,6 +40,10 @@ namespace quanelin.Core3.Web.bralevia.Extension.Workflows
             // Workflows
             routes.Add(new ExtensionRoute("/{workflowname}.{format}", new { controller = ctrlname, action = "Workflow" }));
             routes.Add(new ExtensionRoute("/{workflowname}", new { controller = ctrlname, action = "Workflow", format = "html" }));
+
+            // Actions
+            routes.Add(new ExtensionRoute("/{workflowname}/{toolname}/{toolaction}.{format}", new { controller = ctrlname, action = "ToolAction" }));
+            routes.Add(new ExtensionRoute("/{workflowname}/{toolname}/{toolaction}", new { controller = ctrlname, action = "ToolAction", format = "html" }));
         }
 
         public override string Name
