@@ -42,6 +42,11 @@ namespace NetTopologySuite.IO
         {
             return filename.EndsWith(".shp", StringComparison.OrdinalIgnoreCase) ? filename : filename + ".shp";
         }
+
+        internal static string DbfPath(string filename)
+        {
+            return Path.ChangeExtension(ShpPath(filename), ".dbf");
+        }
     }
 
     public class DbaseFieldDescriptor
@@ -272,7 +277,7 @@ namespace NetTopologySuite.IO
         public ShapefileDataReader(string filename, GeometryFactory geometryFactory)
         {
             reader = EsriShapefile.OpenRead(Shapefile.ShpPath(filename), new ShapefileReaderOptions { Factory = geometryFactory });
-            DbaseHeader = DbaseFileHeader.FromFields(reader.Fields, reader.RecordCount, Path.ChangeExtension(Shapefile.ShpPath(filename), ".dbf"));
+            DbaseHeader = DbaseFileHeader.FromFields(reader.Fields, reader.RecordCount, Shapefile.DbfPath(filename));
             ShapeHeader = new ShapefileHeader { ShapeType = (ShapeGeometryType)reader.ShapeType, Bounds = reader.BoundingBox };
         }
 
@@ -351,7 +356,7 @@ namespace NetTopologySuite.IO
                     writer.Write();
                 }
             }
-            DbaseFieldDescriptor.WriteNames(Path.ChangeExtension(Shapefile.ShpPath(filename), ".dbf"), Header.Fields);
+            DbaseFieldDescriptor.WriteNames(Shapefile.DbfPath(filename), Header.Fields);
         }
     }
 }

@@ -31,14 +31,6 @@ namespace quaneLin.Tests.Metadata
   </system.web>
 </configuration>";
 
-        /// <summary>
-        /// The temporary folder, inside the domain.
-        /// </summary>
-        public static string Dir
-        {
-            get { return (string)AppDomain.CurrentDomain.GetData("dir"); }
-        }
-
         public static string MetadataXml
         {
             get { return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Metadata", "metadata.xml")); }
@@ -82,7 +74,6 @@ namespace quaneLin.Tests.Metadata
                 domain.SetData(".appPath", dir + "/");
                 domain.SetData(".appVPath", "/");
                 domain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
-                domain.SetData("dir", dir);
                 Runner runner = (Runner)domain.CreateInstanceAndUnwrap(typeof(Runner).Assembly.FullName, typeof(Runner).FullName);
                 string error = runner.Run(body.Method.DeclaringType.AssemblyQualifiedName, body.Method.Name);
                 if (error != null)
