@@ -32,6 +32,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices
         {
             log4net.Config.XmlConfigurator.Configure();
             AreaRegistration.RegisterAllAreas();
+            GlobalFilters.Filters.Add(new ViewNamesFilter());
             RegisterRoutes(RouteTable.Routes);
         }
 

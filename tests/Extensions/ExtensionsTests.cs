@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using Newtonsoft.Json.Linq;
 using quaneLin.Tests.Web;
@@ -40,6 +41,8 @@ namespace quaneLin.Tests.Extensions
             using (var client = app.Client())
             {
                 Assert.Equal("cities", (string)app.Json(client, Ext + "/workflows.json")[0]["Name"]);
+                // xml holds the json answer's values, of internal models too
+                Assert.Equal("cities", XElement.Parse(app.Get(client, Ext + "/workflows.xml")).Element("item").Element("Name").Value);
                 var workflow = app.Json(client, Ext + "/workflows/cities.json");
                 Assert.Equal("Edit cities", (string)workflow["Title"]);
                 Assert.Equal("Cities", (string)workflow["Map"]["Layers"][0][0]["LayerNames"][0]);

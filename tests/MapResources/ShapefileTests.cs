@@ -8,6 +8,16 @@ using Xunit;
 
 namespace quaneLin.Tests.MapResources
 {
+    /// <summary>
+    /// Runs alone: ShapeFileUtility moves the process's current directory into the test's folder, which
+    /// processes that other tests start would inherit and find deleted.
+    /// </summary>
+    [CollectionDefinition("CurrentDirectory", DisableParallelization = true)]
+    public class CurrentDirectoryCollection
+    {
+    }
+
+    [Collection("CurrentDirectory")]
     public class ShapefileTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "shp_" + Guid.NewGuid().ToString("N"));

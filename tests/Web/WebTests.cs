@@ -85,7 +85,7 @@ namespace quaneLin.Tests.Web
             {
                 var anonymous = JArray.Parse(app.Get(client, "/applications.json"));
                 Assert.Equal(new[] { "public" }, anonymous.Select(a => (string)a["Name"]).ToArray());
-                Assert.Contains("<Name>public</Name>", app.Get(client, "/applications.xml"));
+                Assert.Contains("<Name type=\"string\">public</Name>", app.Get(client, "/applications.xml"));
                 // Logging on clears the list kept in the session.
                 app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
                 var admin = JArray.Parse(app.Get(client, "/applications.json"));

@@ -167,4 +167,12 @@ namespace quaneLin.Tests.WebConfig
             Assert.Equal("PNG", new WebConfigManagerAGS(appVirtualPath).MapServiceConfig.Rows[1]["imgFormat"]);
         }
     }
+
+    /// <summary>
+    /// Runs alone: while its AppDomain data is set, Mono's configuration in any other test reads its web.config.
+    /// </summary>
+    [CollectionDefinition("HostedAppDomain", DisableParallelization = true)]
+    public class HostedAppDomainCollection
+    {
+    }
 }

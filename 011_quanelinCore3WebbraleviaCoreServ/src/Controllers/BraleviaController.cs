@@ -5,7 +5,8 @@ using System.Text;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
-using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+using System.Web.Script.Serialization;
 using System.Xml;
 using log4net;
 using quanelin.Core3.Web.bralevia.CoreServices.Metadata;
@@ -28,22 +29,6 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
         public virtual bool ClientCacheable
         {
             get { return true; }
-        }
-
-        /// <summary>
-        /// A url may name the controller and action in any case (the extensions' /{action} routes); the
-        /// view is looked up under the class and method names, as view files are found by their exact
-        /// name under Mono.
-        /// </summary>
-        protected override void OnActionExecuting(ActionExecutingContext filterContext)
-        {
-            ReflectedActionDescriptor action = filterContext.ActionDescriptor as ReflectedActionDescriptor;
-            if (action != null)
-            {
-                RouteData.Values["controller"] = action.ControllerDescriptor.ControllerName;
-                RouteData.Values["action"] = action.MethodInfo.Name;
-            }
-            base.OnActionExecuting(filterContext);
         }
 
         protected override void OnResultExecuting(ResultExecutingContext filterContext)
@@ -98,13 +83,14 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
                 case "json":
                     return Json(model, JsonRequestBehavior.AllowGet);
                 case "xml":
-                    // DataContractSerializer, because the models hold dictionaries.
-                    DataContractSerializer serializer = new DataContractSerializer(model.GetType());
+                    // The json answer's values as xml, so every model that json takes (internal ones too).
+                    byte[] json = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(model));
                     using (StringWriter writer = new Utf8StringWriter())
                     {
+                        using (XmlDictionaryReader reader = JsonReaderWriterFactory.CreateJsonReader(json, XmlDictionaryReaderQuotas.Max))
                         using (XmlWriter xmlWriter = XmlWriter.Create(writer))
                         {
-                            serializer.WriteObject(xmlWriter, model);
+                            xmlWriter.WriteNode(reader, true);
                         }
                         return Content(writer.ToString(), "text/xml", Encoding.UTF8);
                     }
