@@ -80,8 +80,13 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Metadata{
             return allowAccessByRole.ToArray();
         }
 
+        /// <summary>
+        /// Webservices have no restriction of their own and follow the application's: with roles
+        /// added, one of the given roles must be allowed, else none are returned.
+        /// </summary>
         public Dictionary<string, Webservice> GetWebservices(string[] rolenames)
         {
+            if (allowAccessByRole.Count > 0 && !IsRoleAllowed(rolenames)) return new Dictionary<string, Webservice>();
             return webservices;
         }
 

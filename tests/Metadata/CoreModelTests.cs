@@ -5,7 +5,7 @@ using Xunit;
 namespace quaneLin.Tests.Metadata
 {
     /// <summary>
-    /// Application's merge of its own and its repositories' map resources.
+    /// Application's merge of its own and its repositories' map resources, and its webservices by role.
     /// </summary>
     public class CoreModelTests
     {
@@ -25,6 +25,18 @@ namespace quaneLin.Tests.Metadata
             Assert.Equal(new[] { "topo" }, app.GetMapResources(false).Keys);
             Assert.Equal(new[] { "topo" }, app.GetMapResources(new[] { "viewers" }).Keys);
             Assert.Equal(new[] { "topo", "topo_q" }, app.GetMapResources(new[] { "viewers", "editors" }).Keys);
+        }
+
+        [Fact]
+        public void WebservicesNeedOneOfTheApplicationsRoles()
+        {
+            var app = new Application("a", "A");
+            app.AddWebservice(new Webservice("search", "http://127.0.0.1/search", WebserviceType.SPATIALHTML));
+            Assert.Equal(new[] { "search" }, app.GetWebservices(new string[0]).Keys);
+            app.AddRoleName("staff");
+            Assert.Empty(app.GetWebservices(new string[0]));
+            Assert.Empty(app.GetWebservices(new[] { "viewers" }));
+            Assert.Equal(new[] { "search" }, app.GetWebservices(new[] { "viewers", "staff" }).Keys);
         }
     }
 }
