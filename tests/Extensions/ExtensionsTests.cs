@@ -30,6 +30,21 @@ namespace quaneLin.Tests.Extensions
             this.app = app;
         }
 
+        /// <summary>The status of a download (a path ending in "/download/") of a file of the temp folder that is no export.</summary>
+        public static HttpStatusCode DownloadOfTempFile(WebApp app, HttpClient client, string download)
+        {
+            string other = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(other, "no export");
+            try
+            {
+                return app.Send(client, download + Path.GetFileName(other)).StatusCode;
+            }
+            finally
+            {
+                File.Delete(other);
+            }
+        }
+
         HttpResponseMessage PostJson(HttpClient client, string path, string json)
         {
             return client.PostAsync(app.Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
@@ -99,6 +114,8 @@ namespace quaneLin.Tests.Extensions
                     Assert.Contains("COUNTRY", text);
                 }
                 Assert.Equal(HttpStatusCode.InternalServerError, app.Send(client, Ext + "/dataexport/export.json?filetype=csv", "Name", "x").StatusCode);
+                // Only the exports are downloaded, no other file of the temp folder.
+                Assert.NotEqual(HttpStatusCode.OK, DownloadOfTempFile(app, client, Ext + "/dataexport/download/"));
             }
         }
 
@@ -140,6 +157,18 @@ namespace quaneLin.Tests.Extensions
                 var feature = details["Data"][0]["Results"][0];
                 Assert.Equal(wkt, (string)feature["Geometry"]);
                 Assert.Equal("Danube", (string)feature["Attributes"]["NAME"]);
+                // Only exports are downloaded; an id of no set of the user is not found.
+                Assert.NotEqual(HttpStatusCode.OK, DownloadOfTempFile(app, client, Ext + "/selectsets/download/"));
+                Assert.Equal(HttpStatusCode.NotFound, app.Send(client, Ext + "/selectsets/details.json?id=" + (id + 1000)).StatusCode);
+
+                // A save that fails partway (a feature without geometry) stores nothing and keeps the set it replaces.
+                var failed = PostJson(client, Ext + "/selectsets/save.json",
+                    "{\"selectset\":{\"Id\":" + id + ",\"Name\":\"rivers2\",\"Description\":\"two\",\"Data\":[{\"MapResourceName\":\"demo\",\"LayerName\":\"Rivers\",\"Results\":[" +
+                    "{\"Geometry\":\"" + wkt + "\",\"FGuid\":\"g1\"}]},{\"MapResourceName\":\"demo\",\"LayerName\":\"Cities\",\"Results\":[{\"Geometry\":null,\"FGuid\":\"g2\"}]}]}}");
+                Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+                var sets = app.Json(client, Ext + "/selectsets.json");
+                Assert.Contains(sets, s => (int)s["Id"] == id);
+                Assert.DoesNotContain(sets, s => (string)s["Name"] == "rivers2");
 
                 foreach (var filetype in new[] { "xlsx", "sqlite" })
                 {
@@ -150,6 +179,9 @@ namespace quaneLin.Tests.Extensions
                     Assert.Equal(HttpStatusCode.OK, download.StatusCode);
                     Assert.Equal(filetype == "xlsx" ? "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet" : "application/x-sqlite3",
                         download.Content.Headers.ContentType.MediaType);
+                    // Another user does not get the export.
+                    using (var other = app.Client())
+                        Assert.NotEqual(HttpStatusCode.OK, app.Send(other, url).StatusCode);
                 }
 
                 Assert.Equal("Delete successfull", (string)app.Json(client, Ext + "/selectsets/delete.json?id=" + id)["Message"]);
@@ -176,6 +208,10 @@ namespace quaneLin.Tests.Extensions
                 var forbidden = app.Send(client, Ext + "/proxy.json?url=" + Uri.EscapeDataString(new Uri(new Uri(mapserver), "/wms").ToString()));
                 Assert.Equal(HttpStatusCode.Forbidden, forbidden.StatusCode);
                 Assert.Equal(HttpStatusCode.BadRequest, app.Send(client, Ext + "/proxy.json").StatusCode);
+
+                // The forwarded parameters keep their values ('&' in a where clause).
+                var query = app.Json(client, Ext + "/proxy.json?url=" + Uri.EscapeDataString(mapserver + "/0/query") + "&f=json&outFields=NAME&where=" + Uri.EscapeDataString("NAME='Vienna' OR NAME='A&B'"));
+                Assert.Equal("Vienna", (string)query["features"].Single()["attributes"]["NAME"]);
             }
         }
 

@@ -69,6 +69,10 @@ namespace quaneLin.Tests.Extensions2
                 var direct = app.Send(client, Public + "/demo/extensions/layers/0/getfeatures.xlsx" + query);
                 Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", direct.Content.Headers.ContentType.MediaType);
                 Assert.Contains("Berlin", XlsxText(direct.Content.ReadAsByteArrayAsync().Result));
+
+                // Only the exports are downloaded, and only through a map resource the caller may see.
+                Assert.NotEqual(HttpStatusCode.OK, Extensions.ExtensionsTests.DownloadOfTempFile(app, client, Public + "/demo/extensions/layers/download/"));
+                Assert.Equal(HttpStatusCode.NotFound, app.Send(client, Restricted + "/demo/extensions/layers/download/" + file["FileName"]).StatusCode);
             }
         }
 
@@ -139,6 +143,8 @@ namespace quaneLin.Tests.Extensions2
                 Assert.Contains("<Name>Cities</Name>", xml);
                 Assert.Equal(TimeSpan.FromSeconds(60), response.Headers.CacheControl.MaxAge);
                 Assert.True(response.Headers.CacheControl.Public);
+                // The server's error answer is passed on.
+                Assert.Contains("OperationNotSupported", app.Get(client, proxy + "?service=WMS&request=GetMap"));
             }
         }
 
@@ -152,6 +158,11 @@ namespace quaneLin.Tests.Extensions2
                 Assert.Equal(HttpStatusCode.Unauthorized, none.StatusCode);
                 Assert.Equal("Basic realm=\"mapproxy\"", none.Headers.WwwAuthenticate.ToString());
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(WebApp.Admin + ":wrong")));
+                Assert.Equal(HttpStatusCode.Unauthorized, app.Send(client, digest).StatusCode);
+                // Another scheme, or Basic credentials without a password, are challenged too.
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "token");
+                Assert.Equal(HttpStatusCode.Unauthorized, app.Send(client, digest).StatusCode);
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(WebApp.Admin)));
                 Assert.Equal(HttpStatusCode.Unauthorized, app.Send(client, digest).StatusCode);
                 // Without the digest route an anonymous caller may not reach the restricted application.
                 client.DefaultRequestHeaders.Authorization = null;

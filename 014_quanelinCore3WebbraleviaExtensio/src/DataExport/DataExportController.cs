@@ -194,7 +194,10 @@ namespace quanelin.Core3.Web.bralevia.Extension.DataExport
         #endregion
 
         #region utility members
-        private String folderpath = Path.GetTempPath();
+        /// <summary>
+        /// the exports' own folder below the temp path: only files in it are downloaded
+        /// </summary>
+        private String folderpath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bralevia_dataexport")).FullName;
 
         /// <summary>
         /// holds prj wkt for esri shapefiles
@@ -269,7 +272,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.DataExport
                 
             }
 
-            String tmpfilename = Path.Combine(Path.GetTempPath(), tmpfoldername + ".zip");
+            String tmpfilename = Path.Combine(folderpath, tmpfoldername + ".zip");
 
             // compress files
             using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(tmpfilename))

@@ -125,8 +125,12 @@ namespace quanelin.Core3.Web.bralevia.Extension.Layers
                 return null;
             }
         }
-        public ActionResult Download(string applicationname, string filename)
+        public ActionResult Download(string applicationname, string mapresourcename, string filename)
         {
+            if (this.getMapResource(applicationname, mapresourcename) == null)
+            {
+                throw new HttpException(404, "file not found");
+            }
             var file = new FileInfo(Path.Combine(folderpath, Path.GetFileName(filename)));
             if (Path.GetExtension(filename).Equals(".xlsx", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -161,7 +165,8 @@ namespace quanelin.Core3.Web.bralevia.Extension.Layers
 
             return file;
         }
-        private string folderpath = Path.GetTempPath();
+        // the exports' own folder below the temp path: only files in it are downloaded
+        private string folderpath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bralevia_layers")).FullName;
         #endregion
     }
 }

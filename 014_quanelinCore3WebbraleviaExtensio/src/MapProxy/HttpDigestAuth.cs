@@ -69,10 +69,21 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
         public Boolean Authenticate()
         {
             if (!request.Headers.AllKeys.Contains(httHeaderNameAuth)) return false;
+            // only the Basic scheme is taken; any other header is answered with the challenge
+            if (!this.request.Headers[httHeaderNameAuth].StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return false;
             
             // extract username and password from the authorization header
             String credentials = this.request.Headers[httHeaderNameAuth].Substring("Basic ".Length);
-            String[] description = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials)).Split(new char[] { ':' }, 2);
+            String[] description;
+            try
+            {
+                description = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials)).Split(new char[] { ':' }, 2);
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+            if (description.Length < 2) return false;
             this.username = description[0];
             String password = description[1];
 

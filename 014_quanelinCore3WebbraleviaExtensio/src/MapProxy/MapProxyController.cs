@@ -253,7 +253,14 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
                     log.Error(this.GetType().FullName + " error during request", exp);
                     response.StatusCode = 500;
                     response.StatusDescription = exp.Status.ToString();
-                    response.Write(exp.Response);
+                    // the server's error answer, if any, is passed on and closed
+                    if (exp.Response != null)
+                    {
+                        using (System.Net.WebResponse errorResponse = exp.Response)
+                        {
+                            errorResponse.GetResponseStream().CopyTo(response.OutputStream);
+                        }
+                    }
                     response.End();
                     return null;
                 }

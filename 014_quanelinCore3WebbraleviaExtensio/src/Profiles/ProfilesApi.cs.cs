@@ -360,6 +360,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Profiles
             parameters.Add(SqlDbUtility.CreateInputParam("@id", System.Data.SqlDbType.Int, id));
             
             var result = SqlDbUtility.ExecuteSql(base.Connection, base.CommandTimeout,sql,parameters, false, false);
+            if (result.Tables[0].Rows.Count == 0) throw new System.Web.HttpException(404, "profile not found");
 
             var retProfile = new ProfileModel()
             {

@@ -155,10 +155,8 @@ namespace quanelin.Core3.Web.bralevia.Extension.Proxy
 
 					if (proxyresponse.ContentLength<0)
 					{
-						var reader = new StreamReader(proxyresponsestream);
-						var proxyresponsestr = reader.ReadToEnd();
-						reader.Close();
-						response.Write(proxyresponsestr);
+						// length unknown (chunked): the body is copied as it is, text or binary
+						proxyresponsestream.CopyTo(response.OutputStream);
 					}
 					else
 					{
@@ -205,7 +203,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Proxy
 			{
 				if (!removeFields.Contains(queryStringKey))
 				{ 
-					querystring += string.Format("&{0}={1}", queryStringKey, queryString[queryStringKey]);
+					querystring += string.Format("&{0}={1}", HttpUtility.UrlEncode(queryStringKey), HttpUtility.UrlEncode(queryString[queryStringKey]));
 				}
 			}
 			if (querystring.Length > 0)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Text;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
@@ -25,7 +26,8 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
         private static string configDbpath;
         private static bool configEnabled;
         private static SelectsetProvider provider;
-        private string tempPath = Path.GetTempPath();
+        // the exports' own folder below the temp path; each user's exports are kept in a folder of their own below it
+        private string tempPath = Path.Combine(Path.GetTempPath(), "bralevia_selectsets");
 
         #region setup
 
@@ -142,10 +144,11 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
                 return ModelToView(format, msg);
             }
 
+            // The new rows are added before the old set is deleted, so a failed save keeps the old set.
+            Dbrep.Add(this.User.Identity.Name, selectset);
+
             if (selectset.Id > -1)
                 Dbrep.Delete(this.User.Identity.Name, selectset.Id);
-
-            Dbrep.Add(this.User.Identity.Name, selectset);
 
             MessageModel model = new MessageModel() {Message = "Save successfull", Type = MessageType.Info};
             return ModelToView(format, model);
@@ -166,7 +169,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
 
             FileInfo fi;
 
-            string filename = Path.Combine(tempPath, Path.GetRandomFileName());
+            string filename = Path.Combine(userTempPath(), Path.GetRandomFileName());
             switch (filetype)
             {
                 case "xlsx":
@@ -199,8 +202,9 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
         public ActionResult Download(string applicationname, string filename)
         {
             filename = safeFileName(filename);
-            FileInfo fiTarget = new FileInfo(Path.Combine(tempPath, filename));
-            string baseDir = Path.GetFullPath(tempPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string userPath = userTempPath();
+            FileInfo fiTarget = new FileInfo(Path.Combine(userPath, filename));
+            string baseDir = Path.GetFullPath(userPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             string targetDir = fiTarget.DirectoryName == null ? string.Empty : fiTarget.DirectoryName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             if (!string.Equals(baseDir, targetDir, StringComparison.OrdinalIgnoreCase))
             {
@@ -229,6 +233,14 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
                 filename = filename.Replace(c, '_');
             }
             return filename;
+        }
+
+        /// <summary>
+        /// the current user's export folder (created if missing): a download is looked up there only
+        /// </summary>
+        private string userTempPath()
+        {
+            return Directory.CreateDirectory(Path.Combine(tempPath, HttpServerUtility.UrlTokenEncode(Encoding.UTF8.GetBytes(User.Identity.Name)))).FullName;
         }
 
         private string getDownloadUrl(string applicationname, string filename)

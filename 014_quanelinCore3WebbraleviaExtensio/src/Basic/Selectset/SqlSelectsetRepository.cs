@@ -71,15 +71,23 @@ namespace quanelin.Core3.Web.bralevia.Extension.Basic.Selectset
         {
             // Rows are written parent first, because each layer needs the new selectset id and
             // each feature needs the new layer id. Every insert runs on its own, so a failure
-            // partway leaves the rows written so far in place.
+            // partway deletes the selectset again, and with it the rows written so far.
             int selsetid = this.insertSelectset(username, selset);
-            foreach (DataResultModel resultmodel in selset.Data)
+            try
             {
-                int layerid = this.insertLayer(username, selsetid, resultmodel);
-                // The SRID is worked out per layer from its SrsDefinition, so an unsupported
-                // definition throws only after the selectset row and that layer's row have been
-                // inserted.
-                this.insertFeatures(username, layerid, resultmodel.Results, this.getSrid(resultmodel.SrsDefinition));
+                foreach (DataResultModel resultmodel in selset.Data)
+                {
+                    int layerid = this.insertLayer(username, selsetid, resultmodel);
+                    // The SRID is worked out per layer from its SrsDefinition, so an unsupported
+                    // definition throws only after the selectset row and that layer's row have been
+                    // inserted.
+                    this.insertFeatures(username, layerid, resultmodel.Results, this.getSrid(resultmodel.SrsDefinition));
+                }
+            }
+            catch
+            {
+                this.Delete(username, selsetid);
+                throw;
             }
         }
 
@@ -337,7 +345,8 @@ namespace quanelin.Core3.Web.bralevia.Extension.Basic.Selectset
             }
 
             SelectsetModel result = new SelectsetModel();
-            // An id the user does not own gives no row, and Rows[0] throws here.
+            // An id the user does not own gives no row: not found.
+            if (datatables[0].Rows.Count == 0) throw new System.Web.HttpException(404, "selectset not found");
             fillObject(result, datatables[0].Rows[0]);
             foreach (DataRow drlayer in datatables[1].Rows)
             {

@@ -74,23 +74,31 @@ namespace quanelin.Core3.Web.bralevia.Extension.Basic.Selectset
         }
 
         /// <summary>
-        /// Each insert runs in its own transaction, so a failure partway leaves the set and earlier
-        /// layers stored without the rest.
+        /// Each insert runs in its own transaction, so a failure partway deletes the set again, with
+        /// the layers and features stored so far.
         /// </summary>
         public void Add(String username, SelectsetModel selset)
         {
             //insert selectset item
             var selectset_id = insertSelectset(username, selset);
 
-            // Layer ids come back from insertLayer, so features can only be inserted after their
-            // layer row exists.
-            foreach (var dr in selset.Data)
+            try
             {
-                //insert layer item
-                var selectset_layer_id = insertLayer(username, selectset_id, dr);
+                // Layer ids come back from insertLayer, so features can only be inserted after their
+                // layer row exists.
+                foreach (var dr in selset.Data)
+                {
+                    //insert layer item
+                    var selectset_layer_id = insertLayer(username, selectset_id, dr);
 
-                //insert features
-                insertFeatures(username, selectset_layer_id, dr.Results);
+                    //insert features
+                    insertFeatures(username, selectset_layer_id, dr.Results);
+                }
+            }
+            catch
+            {
+                Delete(username, selectset_id);
+                throw;
             }
         }
 
@@ -323,7 +331,8 @@ namespace quanelin.Core3.Web.bralevia.Extension.Basic.Selectset
             var tables = SqliteDbUtility.ExecuteSqlTransaction(Connection, CommandTimeout, cmds);
 
             var selset = new SelectsetModel();
-            // Throws when no set matches the username and id, because Rows[0] does not exist.
+            // No set matches the username and id: not found.
+            if (tables[0].Rows.Count == 0) throw new System.Web.HttpException(404, "selectset not found");
             fillObject(selset, tables[0].Rows[0]);
             foreach (DataRow drLayer in tables[1].Rows)
             {

@@ -14,13 +14,13 @@ namespace quanelin.Core3.Web.bralevia.Extension.QueryBase.Models
 
 		public SuggestionModelItem(object displayString, Dictionary<string,object> ids)
 		{
-			this.DisplayString = (string) displayString;
+			this.DisplayString = System.Convert.ToString(displayString);
 			this.IDs = ids;
 		}
 
 		public SuggestionModelItem(object displayString, string idname, object id)
 		{
-			this.DisplayString = (string) displayString;
+			this.DisplayString = System.Convert.ToString(displayString);
 			this.IDs = new Dictionary<string,object>();
 			this.IDs.Add(idname, id);
 		}
