@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.DirectoryServices.AccountManagement;
 using System.Linq;
@@ -21,7 +22,7 @@ namespace quanelin.Core3.Web.Providers
 
         private PrincipalContext RootContext { get; set; }
 
-        private Dictionary<string, string[]> RolesCache { get; set; }
+        private ConcurrentDictionary<string, string[]> RolesCache { get; set; }
 
         #region Initialization and private methods
 
@@ -49,7 +50,7 @@ namespace quanelin.Core3.Web.Providers
             // domain and credentials.
             RootContext = new PrincipalContext(ContextType.Domain, ConnectionDomain, ConnectionUsername, ConnectionPassword);
 
-            RolesCache = new Dictionary<string, string[]>();
+            RolesCache = new ConcurrentDictionary<string, string[]>();
 
             base.Initialize(name, config);
         }
@@ -215,7 +216,7 @@ namespace quanelin.Core3.Web.Providers
                     }
                 }
 
-                RolesCache.Add(cacheKey, results.ToArray());
+                RolesCache[cacheKey] = results.ToArray();
 
                 if (log.IsDebugEnabled)
                 {

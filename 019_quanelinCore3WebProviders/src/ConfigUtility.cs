@@ -184,6 +184,39 @@ namespace quanelin.Core3.Web.Providers
             return di;
         }
 
+        private const int PasswordHashIterations = 10000;
+
+        /// <summary>
+        /// The hash a password is stored as: PBKDF2 (HMAC-SHA256, UTF-8) over a random salt, "salt:hash" in Base64.
+        /// </summary>
+        public static string GetPasswordHash(string password)
+        {
+            byte[] salt = new byte[16];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                rng.GetBytes(salt);
+            return Convert.ToBase64String(salt) + ":" + getPbkdf2(password, salt);
+        }
+
+        /// <summary>
+        /// True when the password matches a hash of GetPasswordHash or, in files written before it, an unsalted GetMD5 hash.
+        /// </summary>
+        public static bool VerifyPasswordHash(string password, string passwordHash)
+        {
+            if (String.IsNullOrEmpty(passwordHash))
+                return false;
+            string[] parts = passwordHash.Split(':');
+            if (parts.Length != 2)
+                return String.Equals(GetMD5(password), passwordHash, StringComparison.OrdinalIgnoreCase);
+            return getPbkdf2(password, Convert.FromBase64String(parts[0])) == parts[1];
+        }
+
+        private static string getPbkdf2(string password, byte[] salt)
+        {
+            using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(password, salt, PasswordHashIterations, HashAlgorithmName.SHA256))
+                return Convert.ToBase64String(kdf.GetBytes(32));
+        }
+
+        // The unsalted hash of earlier files' passwords, only verified (VerifyPasswordHash), no longer stored.
         public static string GetMD5(string password)
         {
             byte[] passwordBytes = System.Text.Encoding.Default.GetBytes(password);

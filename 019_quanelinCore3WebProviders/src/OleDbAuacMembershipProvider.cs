@@ -27,13 +27,12 @@ namespace quanelin.Core3.Web.Providers
             get { return _CommandTimeout;}
         }
 
-        private OleDbConnection _connection;
+        // A new connection for every call: the one provider instance serves concurrent requests.
         private OleDbConnection connection
         {
             get
             {
-                _connection = _connection != null ? _connection : new OleDbConnection(_sqlConnectionString);
-                return _connection;
+                return new OleDbConnection(_sqlConnectionString);
             }
         }
 
@@ -418,6 +417,7 @@ namespace quanelin.Core3.Web.Providers
 
         protected override void OnValidatingPassword(ValidatePasswordEventArgs e)
         {
+            base.OnValidatingPassword(e);
         }
 
         public override bool UnlockUser(string userName)

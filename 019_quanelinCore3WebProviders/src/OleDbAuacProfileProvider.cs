@@ -84,13 +84,12 @@ namespace quanelin.Core3.Web.Providers
             get { return _CommandTimeout; }
         }
 
-        private OleDbConnection _connection;
+        // A new connection for every call: the one provider instance serves concurrent requests.
         private OleDbConnection connection
         {
             get
             {
-                _connection = _connection != null ? _connection : new OleDbConnection(_sqlConnectionString);
-                return _connection;
+                return new OleDbConnection(_sqlConnectionString);
             }
         }
 
@@ -107,7 +106,8 @@ namespace quanelin.Core3.Web.Providers
             {
                 throw new ProviderException("Error getting profile");
             }
-            DataRow dr = ds.Tables[0].Rows[0];
+            // A user without a stored profile gets the values of an empty one.
+            DataRow dr = ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : ds.Tables[0].NewRow();
 
             SettingsPropertyValueCollection svc = new SettingsPropertyValueCollection();
 

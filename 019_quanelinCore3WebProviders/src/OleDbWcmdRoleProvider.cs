@@ -22,18 +22,16 @@ namespace quanelin.Core3.Web.Providers {
 
         private string _AppName;
         private int _CommandTimeout;
-        private System.Data.OleDb.OleDbConnection _connection;
         private NameValueCollection oledbCommandTexts = new NameValueCollection();
         private string _oledbConnectionString;
 
         /// <summary>
-        /// One connection is created lazily and reused by every call on this instance. Each query
-        /// method opens it and closes it again in its finally block.
+        /// A new connection for every call, as the one provider instance serves concurrent requests.
+        /// Each query method takes one, opens it and closes it again in its finally block.
         /// </summary>
         private System.Data.OleDb.OleDbConnection connection {
             get {
-                _connection = (_connection != null) ? _connection : new System.Data.OleDb.OleDbConnection(_oledbConnectionString);
-                return _connection;
+                return new System.Data.OleDb.OleDbConnection(_oledbConnectionString);
             }
         }
 
@@ -135,9 +133,10 @@ namespace quanelin.Core3.Web.Providers {
 			
 			OleDbCommand _dbCommand;
 			OleDbDataReader _reader;
+			OleDbConnection _dbConnection = connection;
 
             try {
-                _dbCommand = new OleDbCommand(oledbCommandTexts["getRolesForUser"], connection);
+                _dbCommand = new OleDbCommand(oledbCommandTexts["getRolesForUser"], _dbConnection);
                 _dbCommand.CommandTimeout = CommandTimeout;
                 _reader = null;
 
@@ -149,7 +148,7 @@ namespace quanelin.Core3.Web.Providers {
 				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@DomainUser", OleDbType.VarChar, (object)username));
 
 				try {
-                    connection.Open();
+                    _dbConnection.Open();
 
                     // With SequentialAccess the columns must be read in order. Only column 0 is
                     // read, so this holds.
@@ -188,8 +187,8 @@ namespace quanelin.Core3.Web.Providers {
             }
 
             finally {
-                if ((connection != null)) {
-                    connection.Close();
+                if ((_dbConnection != null)) {
+                    _dbConnection.Close();
                 }
             }
 
@@ -203,12 +202,13 @@ namespace quanelin.Core3.Web.Providers {
             }
 			
 			OleDbCommand _dbCommand;
+			OleDbConnection _dbConnection = connection;
 
             try {
 				
                 // This command is never opened explicitly. OleDbDataAdapter.Fill opens the closed
                 // connection itself and closes it again afterwards.
-                _dbCommand = new OleDbCommand(oledbCommandTexts["isUserInRole"], connection);
+                _dbCommand = new OleDbCommand(oledbCommandTexts["isUserInRole"], _dbConnection);
                 _dbCommand.CommandTimeout = CommandTimeout;
 
 				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, (object)username));
@@ -229,8 +229,8 @@ namespace quanelin.Core3.Web.Providers {
                 throw;
             }
             finally {
-                if ((connection != null)) {
-                    connection.Close();
+                if ((_dbConnection != null)) {
+                    _dbConnection.Close();
                 }
             }
         }

@@ -23,16 +23,14 @@ namespace quanelin.Core3.Web.Providers
         private string _AppName;
         private int _CommandTimeout;
         private string _sqlConnectionString;
-        private OleDbConnection _connection;
         
         private OleDbConnection connection
         {
             get
             {
-                // The connection is created lazily on first use and then reused by every later
-                // call on this provider instance.
-                _connection = _connection != null ? _connection : new OleDbConnection(_sqlConnectionString);
-                return _connection;
+                // A new connection for every call: the one provider instance serves concurrent
+                // requests.
+                return new OleDbConnection(_sqlConnectionString);
             }
         }
 

@@ -30,13 +30,12 @@ namespace quanelin.Core3.Web.Providers
             get { return _CommandTimeout;}
         }
 
-        private OracleConnection _connection;
+        // A new connection for every call: the one provider instance serves concurrent requests.
         private OracleConnection connection
         {
             get
             {
-                _connection = _connection != null ? _connection : new OracleConnection(_sqlConnectionString);
-                return _connection;
+                return new OracleConnection(_sqlConnectionString);
             }
         }
 
@@ -409,6 +408,7 @@ namespace quanelin.Core3.Web.Providers
 
         protected override void OnValidatingPassword(ValidatePasswordEventArgs e)
         {
+            base.OnValidatingPassword(e);
         }
 
         public override bool UnlockUser(string userName)

@@ -21,14 +21,13 @@ namespace quanelin.Core3.Web.Providers
         private string _AppName;
         private int _CommandTimeout;
         private string _sqlConnectionString;
-        private OracleConnection _connection;
         
+        // A new connection for every call: the one provider instance serves concurrent requests.
         private OracleConnection connection
         {
             get
             {
-                _connection = _connection != null ? _connection : new OracleConnection(_sqlConnectionString);
-                return _connection;
+                return new OracleConnection(_sqlConnectionString);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Configuration.Provider;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
+using System.Linq;
 using System.Web.Configuration;
 using System.Web.Security;
 using System.Xml;
@@ -121,17 +122,27 @@ namespace quanelin.Core3.Web.Providers
             {
                 DataSet ds = new DataSet();
                 ds.ReadXml(_filePath.FullName);
-                if (PasswordFormat == MembershipPasswordFormat.Hashed)
-                    password = ConfigUtility.GetMD5(password).ToLower();
-                DataRow[] rows = ds.Tables["add"].Select(string.Format("users_Id=0 AND username='{0}' AND password='{1}'", escapeFilterValue(username), escapeFilterValue(password)));
+                // user names and passwords as exact as the other methods' XPath compares them
+                ds.CaseSensitive = true;
+                DataRow[] rows = ds.Tables["add"].Select(string.Format("users_Id=0 AND username='{0}'", escapeFilterValue(username)));
 
-                return rows != null && rows.Length > 0;
+                // a user whose active flag is false (as createUser reads it) does not log on
+                bool active;
+                return rows != null && rows.Any(r => passwordMatches(password, r["password"] as string)
+                    && !(r.Table.Columns.Contains("active") && bool.TryParse(r["active"] as string, out active) && !active));
             }
             catch
             {
                 throw;
             }
         } // [ValidateUser]
+
+        bool passwordMatches(string password, string storedPassword)
+        {
+            if (PasswordFormat == MembershipPasswordFormat.Hashed)
+                return ConfigUtility.VerifyPasswordHash(password, storedPassword);
+            return password == storedPassword;
+        }
 
         MembershipUser createUser(XPathNodeIterator nodeIter)
         {
@@ -292,10 +303,16 @@ namespace quanelin.Core3.Web.Providers
             try
             {
                 if (PasswordFormat == MembershipPasswordFormat.Hashed)
-                    password = ConfigUtility.GetMD5(password).ToLowerInvariant();
+                    password = ConfigUtility.GetPasswordHash(password);
 
                 quanelin.Core3.Web.Providers.XPathStore xStore = new Core3.Web.Providers.XPathStore(_filePath.FullName);
                 string userLiteral = xpathLiteral(username);
+                // an existing user is left as it is
+                if (xStore.QuerySelectNode(String.Format(@"//metadata/users/add[@username={0}]", userLiteral)).Count > 0)
+                {
+                    status = MembershipCreateStatus.DuplicateUserName;
+                    return null;
+                }
                 xStore.QueryCreatNode(String.Format(@"//metadata/users/add[@username={0}]", userLiteral));
                 xStore.QueryCreatNode(String.Format(@"//metadata/users/add[@username={0}]/@password", userLiteral)).Value = password;
                 xStore.QueryCreatNode(String.Format(@"//metadata/users/add[@username={0}]/@email", userLiteral)).Value = email;
@@ -348,12 +365,11 @@ namespace quanelin.Core3.Web.Providers
         {
             if (PasswordFormat == MembershipPasswordFormat.Hashed)
             {
-                oldPassword = ConfigUtility.GetMD5(oldPassword).ToLowerInvariant();
-                newPassword = ConfigUtility.GetMD5(newPassword).ToLowerInvariant();
+                newPassword = ConfigUtility.GetPasswordHash(newPassword);
             }
             quanelin.Core3.Web.Providers.XPathStore xStore = new Core3.Web.Providers.XPathStore(_filePath.FullName);
-            XmlNodeList query = xStore.QuerySelectNode(String.Format(@"//metadata/users/add[@username={0}][@password={1}]", xpathLiteral(username), xpathLiteral(oldPassword)));
-            if (query != null && query.Count > 0)
+            XmlNodeList query = xStore.QuerySelectNode(String.Format(@"//metadata/users/add[@username={0}]", xpathLiteral(username)));
+            if (query != null && query.Count > 0 && passwordMatches(oldPassword, ((XmlElement)query[0]).GetAttribute("password")))
             {
                 query[0].Attributes["password"].Value = newPassword;
                 xStore.SaveSettings();
@@ -364,9 +380,9 @@ namespace quanelin.Core3.Web.Providers
 
         public override string ResetPassword(string username, string answer)
         {
-            int passwordlength = MinRequiredPasswordLength > 0 ? MinRequiredPasswordLength : 1;
+            int passwordlength = MinRequiredPasswordLength > 0 ? MinRequiredPasswordLength : 8;
             string newPassword = RandomPassword.Generate(passwordlength, passwordlength + 5);
-            string newPasswordHash = PasswordFormat == MembershipPasswordFormat.Hashed ? ConfigUtility.GetMD5(newPassword).ToLowerInvariant() : newPassword;
+            string newPasswordHash = PasswordFormat == MembershipPasswordFormat.Hashed ? ConfigUtility.GetPasswordHash(newPassword) : newPassword;
 
             quanelin.Core3.Web.Providers.XPathStore xStore = new Core3.Web.Providers.XPathStore(_filePath.FullName);
             XmlNodeList query = xStore.QuerySelectNode(String.Format(@"//metadata/users/add[@username={0}]", xpathLiteral(username)));
@@ -376,7 +392,7 @@ namespace quanelin.Core3.Web.Providers
                 xStore.SaveSettings();
                 return newPassword;
             }
-            return newPassword;
+            throw new ProviderException(ErrorMessages.GetString("Provider_user_not_found", username));
         }
 
         #endregion

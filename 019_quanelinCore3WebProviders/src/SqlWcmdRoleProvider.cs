@@ -22,21 +22,19 @@ namespace quanelin.Core3.Web.Providers {
     {
         private string _AppName;
         private int _CommandTimeout;
-        private SqlConnection _connection;
         private NameValueCollection sqlCommandTexts = new NameValueCollection();
 
         private string _sqlConnectionString;
 
         /// <summary>
-        /// One SqlConnection is created lazily and reused per instance. Every query closes it in
-        /// its finally block, so pooling can reclaim it between calls.
+        /// A new SqlConnection for every call, as the one provider instance serves concurrent
+        /// requests. Every query closes it in its finally block, so pooling can reclaim it.
         /// </summary>
         private SqlConnection connection
         {
             get
             {
-                _connection = (_connection != null) ? _connection : new SqlConnection(_sqlConnectionString);
-                return _connection;
+                return new SqlConnection(_sqlConnectionString);
             }
         }
 
@@ -144,10 +142,11 @@ namespace quanelin.Core3.Web.Providers {
 
             SqlCommand _dbCommand;
             SqlDataReader _reader;
+            SqlConnection _dbConnection = connection;
 
             try
             {
-                _dbCommand = new SqlCommand(sqlCommandTexts["getRolesForUser"], connection);
+                _dbCommand = new SqlCommand(sqlCommandTexts["getRolesForUser"], _dbConnection);
                 _dbCommand.CommandTimeout = CommandTimeout;
                 _reader = null;
 
@@ -158,7 +157,7 @@ namespace quanelin.Core3.Web.Providers {
 
                 try
                 {
-                    connection.Open();
+                    _dbConnection.Open();
 
                     // SequentialAccess requires columns to be read in increasing order. Only
                     // column 0 is read, so this holds.
@@ -201,9 +200,9 @@ namespace quanelin.Core3.Web.Providers {
 
             finally
             {
-                if ((connection != null))
+                if ((_dbConnection != null))
                 {
-                    connection.Close();
+                    _dbConnection.Close();
                 }
             }
 
@@ -221,12 +220,13 @@ namespace quanelin.Core3.Web.Providers {
             }
 
             SqlCommand _dbCommand;
+            SqlConnection _dbConnection = connection;
 
             try
             {
 
                 // The adapter opens and closes the connection itself, so Open is not called here.
-                _dbCommand = new SqlCommand(sqlCommandTexts["isUserInRole"], connection);
+                _dbCommand = new SqlCommand(sqlCommandTexts["isUserInRole"], _dbConnection);
                 _dbCommand.CommandTimeout = CommandTimeout;
 
                 _dbCommand.Parameters.Add(SqlDbUtility.CreateInputParam("@UserName", System.Data.SqlDbType.NVarChar, (object)username));
@@ -248,9 +248,9 @@ namespace quanelin.Core3.Web.Providers {
             }
             finally
             {
-                if ((connection != null))
+                if ((_dbConnection != null))
                 {
-                    connection.Close();
+                    _dbConnection.Close();
                 }
             }
         }

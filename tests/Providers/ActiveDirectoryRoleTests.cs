@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using quanelin.Core3.Web.Providers;
 using Xunit;
 
@@ -46,6 +49,19 @@ namespace quaneLin.Tests.Providers
             Assert.Equal(new[] { "admins", "gis editors" }, p.GetRolesForUser("jdoe"));
             Assert.Empty(p.GetRolesForUser("stranger"));
             Assert.Throws<ArgumentNullException>(() => p.IsUserInRole("jdoe", ""));
+        }
+
+        [Fact]
+        public void ConcurrentRequestsForAnUncachedUser()
+        {
+            for (int round = 0; round < 50; round++)
+            {
+                var p = provider(null, null);
+                var start = new Barrier(8);
+                var lookups = Enumerable.Range(0, 8).Select(i => Task.Factory.StartNew(() => { start.SignalAndWait(); return p.GetRolesForUser("jdoe"); }, TaskCreationOptions.LongRunning)).ToArray();
+                foreach (var lookup in lookups)
+                    Assert.Equal(new[] { "admins", "gis editors" }, lookup.Result);
+            }
         }
     }
 }

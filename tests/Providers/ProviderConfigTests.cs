@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using System.Configuration.Provider;
+using System.Web.Security;
 using quanelin.Core3.Web.Providers;
 using Xunit;
 
@@ -26,8 +27,22 @@ namespace quaneLin.Tests.Providers
         {
             Assert.Null(ConfigUtility.GetConnectionString(new NameValueCollection(), false));
             Assert.Null(ConfigUtility.GetConnectionString(new NameValueCollection { { "connectionStringName", "absent" } }, false));
+            Assert.Null(ConfigUtility.GetConnectionString(new NameValueCollection { { "dbName", "absent" } }, "db", "dbName", false));
             Assert.Throws<ProviderException>(() => ConfigUtility.GetConnectionString(new NameValueCollection(), true));
             Assert.Throws<ProviderException>(() => ConfigUtility.GetConnectionString(new NameValueCollection { { "connectionStringName", "absent" } }, true));
+        }
+
+        [Fact]
+        public void DatabaseMembershipRaisesValidatingPassword()
+        {
+            foreach (MembershipProvider p in new MembershipProvider[] { new OleDbAuacMembershipProvider(), new OraDbAuacMembershipProvider() })
+            {
+                p.Initialize("m", config());
+                p.ValidatingPassword += (sender, e) => e.Cancel = e.Password.Length < 8;
+                MembershipCreateStatus status;
+                Assert.Null(p.CreateUser("anna", "short", "anna@example.org", null, null, true, null, out status));
+                Assert.Equal(MembershipCreateStatus.InvalidPassword, status);
+            }
         }
     }
 }

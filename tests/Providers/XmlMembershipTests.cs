@@ -63,9 +63,58 @@ namespace quaneLin.Tests.Providers
             Assert.True(p.ValidateUser("anna", "other"));
 
             string reset = p.ResetPassword("anna", null);
-            Assert.InRange(reset.Length, 1, 6);
+            Assert.InRange(reset.Length, 8, 13);
             Assert.True(p.ValidateUser("anna", reset));
             Assert.False(p.ValidateUser("anna", "other"));
+            Assert.Throws<ProviderException>(() => p.ResetPassword("nobody", null));
+        }
+
+        [Fact]
+        public void ExistingUsersStayAsTheyAre()
+        {
+            var p = Provider(file);
+            Create(p, "anna", "secret", "anna@example.org");
+            MembershipCreateStatus status;
+            Assert.Null(p.CreateUser("anna", "taken", "other@example.org", null, null, true, null, out status));
+            Assert.Equal(MembershipCreateStatus.DuplicateUserName, status);
+            Assert.True(p.ValidateUser("anna", "secret"));
+            Assert.False(p.ValidateUser("anna", "taken"));
+            Assert.Equal("anna@example.org", p.GetUser("anna", false).Email);
+
+            // another user whose name differs in case only does not log on as anna
+            Create(p, "ANNA", "taken", "other@example.org");
+            Assert.False(p.ValidateUser("anna", "taken"));
+        }
+
+        [Fact]
+        public void InactiveUsersDoNotLogOn()
+        {
+            var p = Provider(file);
+            Create(p, "anna", "secret", "anna@example.org");
+            var user = p.GetUser("anna", false);
+            user.IsApproved = false;
+            p.UpdateUser(user);
+            Assert.False(p.ValidateUser("anna", "secret"));
+            user.IsApproved = true;
+            p.UpdateUser(user);
+            Assert.True(p.ValidateUser("anna", "secret"));
+        }
+
+        [Fact]
+        public void PasswordsAreStoredSaltedAndEarlierHashesStillVerify()
+        {
+            var p = Provider(file);
+            Create(p, "anna", "secret", "anna@example.org");
+            Create(p, "bob", "secret", "bob@example.org");
+            var hashes = System.Xml.Linq.XDocument.Load(file).Descendants("add").Select(a => (string)a.Attribute("password")).ToList();
+            Assert.NotEqual(hashes[0], hashes[1]);
+            Assert.DoesNotContain(ConfigUtility.GetMD5("secret"), File.ReadAllText(file));
+
+            // a file of an earlier version keeps unsalted MD5 hashes
+            File.WriteAllText(file, File.ReadAllText(file).Replace(hashes[0], ConfigUtility.GetMD5("old")));
+            Assert.True(p.ValidateUser("anna", "old"));
+            Assert.True(p.ChangePassword("anna", "old", "new"));
+            Assert.True(p.ValidateUser("anna", "new"));
         }
 
         [Fact]
@@ -74,6 +123,7 @@ namespace quaneLin.Tests.Providers
             var p = Provider(file, "Clear");
             Create(p, "bob", "pw1", "bob@example.org");
             Assert.True(p.ValidateUser("bob", "pw1"));
+            Assert.False(p.ValidateUser("bob", "PW1"));
             Assert.True(p.ChangePassword("bob", "pw1", "pw2"));
             Assert.True(p.ValidateUser("bob", "pw2"));
             Assert.True(p.ValidateUser("bob", p.ResetPassword("bob", null)));
