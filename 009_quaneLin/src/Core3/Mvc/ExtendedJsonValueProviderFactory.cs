@@ -22,8 +22,7 @@ namespace quaneLin.Core3.Mvc
             {
                 foreach (var entry in d)
                 {
-                    // A nested object is stored whole under its key instead of being flattened, so
-                    // its inner members get no dotted keys of their own.
+                    // A nested object is flattened under its key, so its inner members get dotted keys.
                     var dict = entry.Value as IDictionary<string, object>;
                     if (dict != null)
                     {
@@ -54,13 +53,11 @@ namespace quaneLin.Core3.Mvc
 
         private void AddDictionaryToBackingStore(Dictionary<string, object> backingStore, string key, IDictionary<string, object> source)
         {
-            // Shallow copy of one level; nested values are shared with the deserialized graph.
-            var tempStore = new Dictionary<string, object>();
+            // Each member goes under the object's key and a dot, nested values flattened in turn.
             foreach (var item in source)
             {
-                tempStore.Add(item.Key, item.Value);
+                AddToBackingStore(backingStore, MakePropertyKey(key, item.Key), item.Value);
             }
-            backingStore[key] = tempStore;
         }
 
         private static object GetDeserializedObject(ControllerContext controllerContext)

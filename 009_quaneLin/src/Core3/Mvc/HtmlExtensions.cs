@@ -56,9 +56,9 @@ namespace quaneLin.Core3.Mvc {
             string value = string.IsNullOrEmpty(metaData.EditFormatString) ? metaData.Model as string : string.Format(metaData.EditFormatString, metaData.Model);
 
             if (isreadonly) {
-                return htmlHelper.TextBox(metaData.PropertyName, value, new { @readonly = "readonly" });
+                return htmlHelper.TextBox(ExpressionHelper.GetExpressionText(expression), value, new { @readonly = "readonly" });
             } else {
-                return htmlHelper.TextBox(metaData.PropertyName, value);
+                return htmlHelper.TextBox(ExpressionHelper.GetExpressionText(expression), value);
             }
         }
 
@@ -76,14 +76,14 @@ namespace quaneLin.Core3.Mvc {
         public static MvcHtmlString EditorFor<TModel, TProperty>(this HtmlHelper<TModel> htmlHelper,
     Expression<Func<TModel, TProperty>> expression, Dictionary<string, string> dict, bool editorLine = false) {
 
-            var metadata = ModelMetadata.FromLambdaExpression(expression, htmlHelper.ViewData);
+            string name = ExpressionHelper.GetExpressionText(expression);
             string html = String.Empty;
 
             for (int i = 0; i < dict.Keys.Count; ++i) {
                 var key = dict.Keys.ElementAt(i);
                 var value = dict.Values.ElementAt(i);
-                var kk = string.Format("{0}[{1}].Key", metadata.PropertyName, i, key);
-                var kv = string.Format("{0}[{1}].Value", metadata.PropertyName, i, key);
+                var kk = string.Format("{0}[{1}].Key", name, i, key);
+                var kv = string.Format("{0}[{1}].Value", name, i, key);
 
                 if (editorLine) {
                     html += "<div class=\"editor-line\">";
@@ -135,7 +135,7 @@ namespace quaneLin.Core3.Mvc {
                 foreach (T item in list) {
                     bool selected = (item != null) && item.Equals(selectedvalue) || (item == null && selectedvalue == null);
                     found |= selected;
-                    selectList.Add(new SelectListItem { Text = item as string, Value = item as string, Selected = selected });
+                    selectList.Add(new SelectListItem { Text = item != null ? item.ToString() : null, Value = item != null ? item.ToString() : null, Selected = selected });
                 }
 
                 if (found == false && addSelectedValueIfNotInList == true) {

@@ -7,7 +7,7 @@ using System.Web.Mvc;
 namespace quaneLin.Core3.Mvc {
     public class JavaScriptString {
         public static MvcHtmlString Create(string value) {
-            return MvcHtmlString.Create(replaceNewlines(value.Replace("'", "\\'"), "\\n"));
+            return MvcHtmlString.Create(replaceNewlines(value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("</", "<\\/"), "\\n"));
         }
 
         private static string replaceNewlines(string blockOfText, string replaceWith) {

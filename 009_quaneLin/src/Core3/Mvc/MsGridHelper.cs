@@ -32,15 +32,15 @@ namespace quaneLin.Core3.Mvc
 			var helperResult = string.Empty;
 			var pagerlinks = string.Empty;
 
-			// Pages run from 1 to totalpages minus one, so with totalpages 3 only links 1 and 2
-			// appear; the default -1 gives no links.
-			for (int i = 1; i < totalpages; i++)
+			// Pages run from 1 to totalpages, so with totalpages 3 links 1, 2 and 3 appear; the
+			// default -1 gives no links.
+			for (int i = 1; i <= totalpages; i++)
 			{
 				var selected = (i == currentpage) ? "class=\"selected\"" : "";
 				var page = "?page=" + i;
 				pagerlinks += string.Format("<a href=\"{2}\" {1}>{0}</a>|", i, selected, page);
 			}
-			// Drops the trailing separator, so "1|2|" becomes "1|2".
+			// Drops the trailing separator, so "1|2|3|" becomes "1|2|3".
 			pagerlinks = (string.IsNullOrEmpty(pagerlinks)) ? pagerlinks : pagerlinks.Substring(0, pagerlinks.Length - 1);
 			helperResult += string.Format("<span class=\"pager\">{0}</span>", pagerlinks);
 			// With the defaults this prints "Records -1/-1".

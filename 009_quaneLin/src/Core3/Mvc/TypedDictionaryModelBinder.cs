@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
@@ -25,10 +26,11 @@ namespace quaneLin.Core3.Mvc {
 
               Dictionary<string, object> resultDict = base.BindModel(controllerContext, newBindingContext) as Dictionary<string, object>;
               IDictionary result = (IDictionary)Activator.CreateInstance(modelType);
+              Type[] types = modelType.GetGenericArguments();
 
               if (resultDict != null) {
                   foreach (KeyValuePair<string, object> item in resultDict) {
-                      result.Add(item.Key, item.Value);
+                      result.Add(new ValueProviderResult(item.Key, null, CultureInfo.CurrentCulture).ConvertTo(types[0]), new ValueProviderResult(item.Value, null, CultureInfo.CurrentCulture).ConvertTo(types[1]));
                   }
               }
 

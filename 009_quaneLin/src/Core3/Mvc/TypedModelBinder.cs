@@ -1,6 +1,6 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
 
@@ -19,11 +19,10 @@ namespace quaneLin.Core3.Mvc {
                 return null;
             }
 
-            Regex regex = new Regex(String.Format(@"{{[ ]*""{0}""[ ]*:[ ]*(.*)[ ]*}}", bindingContext.ModelName));
-            string modelStateString = regex.Match(bodyText.Trim()).Groups[1].Value;
-
             JavaScriptSerializer ser = new JavaScriptSerializer();
-            return ser.Deserialize(modelStateString, modelType);
+            IDictionary<string, object> body = ser.Deserialize<object>(bodyText) as IDictionary<string, object>;
+            object modelState;
+            return (body != null && body.TryGetValue(bindingContext.ModelName, out modelState)) ? ser.ConvertToType(modelState, modelType) : null;
         }
 
     }

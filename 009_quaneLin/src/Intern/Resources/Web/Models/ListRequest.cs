@@ -17,6 +17,7 @@ namespace quaneLin.Intern.Resources.Web.Models {
                 }
                 return _take;
             }
+            set { _take = value; }
         }
 
         public int? Skip {
@@ -26,6 +27,7 @@ namespace quaneLin.Intern.Resources.Web.Models {
                 }
                 return _skip;
             }
+            set { _skip = value; }
         }
 
         public int? Page {
@@ -35,6 +37,7 @@ namespace quaneLin.Intern.Resources.Web.Models {
                 }
                 return _page;
             }
+            set { _page = value; }
         }
 
         public List<ListSort> Sort { get; set; }
