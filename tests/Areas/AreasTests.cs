@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using quaneLin.Tests.Web;
 using Xunit;
@@ -36,6 +37,13 @@ namespace quaneLin.Tests.Areas
             var client = app.Client();
             app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
             return client;
+        }
+
+        /// <summary>Posts the Delete form (with its anti-forgery token) of the list row whose action ends in =name.</summary>
+        System.Net.Http.HttpResponseMessage Delete(System.Net.Http.HttpClient client, string list, string name)
+        {
+            var form = Regex.Match(list, "action=\"([^\"]*/Delete\\?\\w+=" + name + ")\" method=\"post\"><input name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"");
+            return app.Send(client, form.Groups[1].Value, "__RequestVerificationToken", form.Groups[2].Value);
         }
 
         [Fact]
@@ -76,7 +84,11 @@ namespace quaneLin.Tests.Areas
                 Assert.Contains("<td>cs2</td><td>System.Data.SqlClient</td><td>Data Source=127.0.0.1;Initial Catalog=two</td>",
                     app.Post(client, "/ConfigManager/ConnSettings/Edit?name=cs2", "Name", "cs2", "Provider", "System.Data.SqlClient", "ConnectionString", "Data Source=127.0.0.1;Initial Catalog=two"));
 
-                list = app.Get(client, "/ConfigManager/ConnSettings/Delete?name=cs1");
+                // a plain GET (a link followed) deletes nothing; the list's Delete button posts its form
+                app.Get(client, "/ConfigManager/ConnSettings/Delete?name=cs1");
+                list = app.Get(client, "/ConfigManager/ConnSettings");
+                Assert.Contains("<td>cs1</td>", list);
+                list = Delete(client, list, "cs1").Content.ReadAsStringAsync().Result;
                 Assert.DoesNotContain("<td>cs1</td>", list);
                 Assert.Contains("<td>cs2</td>", list);
                 string config = File.ReadAllText(webConfig);
@@ -141,6 +153,17 @@ namespace quaneLin.Tests.Areas
                 page = app.Get(client, "/ConfigManager/BugsProviderSettings");
                 Assert.Contains("checked=\"checked\"", page);
                 Assert.Contains("mailto=admins@localhost, applicationName=/", page);
+
+                // a saved profile provider keeps its parameters on the next save
+                app.Post(client, "/ConfigManager/ProfileProviderSettings/Edit", "Enabled", "true", "DefaultProvider", "SimpleXmlProfileProvider",
+                    "Providers[0].Name", "SimpleXmlProfileProvider", "Providers[0].Parameters[0].Key", "description", "Providers[0].Parameters[0].Value", "xml files");
+                Assert.Contains("description=xml files", app.Post(client, "/ConfigManager/ProfileProviderSettings", "Enabled", "true", "DefaultProvider", "SimpleXmlProfileProvider"));
+
+                // membership switched off (no default provider, no providers) and on again from the template
+                page = app.Post(client, "/ConfigManager/MembershipProviderSettings", "Enabled", "false", "DefaultProvider", "SimpleXmlMembershipProvider");
+                Assert.Matches("<th>Parameters</th></tr>\\s*</table>", page);
+                app.Post(client, "/ConfigManager/MembershipProviderSettings/Edit", "Enabled", "true", "DefaultProvider", "SimpleXmlMembershipProvider");
+                Assert.Contains("<td>SimpleXmlMembershipProvider</td>", app.Get(client, "/ConfigManager/MembershipProviderSettings"));
             }
         }
 
@@ -159,6 +182,9 @@ namespace quaneLin.Tests.Areas
                     Assert.Contains("cityplan", JArray.Parse(app.Get(other, "/applications.json")).Select(a => (string)a["Name"]));
 
                 app.Get(client, "/MetadataManager/Applications/Delete?appname=cityplan");
+                string list = app.Get(client, "/MetadataManager/Applications/List");
+                Assert.Contains("<td>cityplan</td>", list);
+                Delete(client, list, "cityplan");
                 Assert.DoesNotContain("cityplan", app.Get(client, "/MetadataManager/Applications/List"));
                 // the error path of a missing application: the action's view with the message
                 Assert.Contains("<ul class=\"usermessages error\" ><li>", app.Get(client, "/MetadataManager/Applications/Edit?appname=cityplan"));

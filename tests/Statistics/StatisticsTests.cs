@@ -107,6 +107,18 @@ namespace quaneLin.Tests.Statistics
         }
 
         [Fact]
+        public void ReportParametersReachLogParserUnderANameWithCapitals()
+        {
+            string queries = Path.Combine(app.Run, "paramqueries");
+            Directory.CreateDirectory(queries);
+            File.WriteAllText(Path.Combine(queries, "labelled.sql"), "SELECT '%label%' AS label, COUNT(*) AS requestcount INTO %outfilepath% FROM %logfilepath%");
+            var analyzer = new WeblogAnalyzer(Path.Combine(WebApp.Root, "stubs", "LogParser", "logparser.py"), Log, queries, queries);
+            analyzer.AddReportParameter("Labelled", "label", "plain");
+            analyzer.UpdateReport("Labelled");
+            Assert.Equal("plain", (string)analyzer.GetReport("Labelled").Rows[0]["label"]);
+        }
+
+        [Fact]
         public void AFailingLogParserRunOrAMissingQueryFileReachesTheCaller()
         {
             string broken = Path.Combine(app.Run, "web", "Areas", "Statistics", "queries", "zz_broken.sql");

@@ -45,6 +45,8 @@ namespace quaneLin.Tests.Web
                 Assert.Contains("The user name or password provided is incorrect.", wrong.Content.ReadAsStringAsync().Result);
                 string wrongJson = app.Post(client, "/Account/LogOn", "UserName", WebApp.Admin, "Password", "wrong", "format", "json");
                 Assert.Equal("The user name or password provided is incorrect.", (string)JObject.Parse(wrongJson)["Errors"][0]["Message"]);
+                // a form posted without a format is answered as html
+                Assert.Contains("The user name or password provided is incorrect.", app.Post(client, "/Account/LogOn", "UserName", WebApp.Admin, "Password", "wrong"));
 
                 var good = app.LogOn(client, WebApp.Admin, WebApp.AdminPassword);
                 Assert.Equal("/applications.html", good.RequestMessage.RequestUri.AbsolutePath);
@@ -55,7 +57,28 @@ namespace quaneLin.Tests.Web
                 var logoff = app.Send(client, "/Account/LogOff");
                 Assert.Contains("<h2>Log on</h2>", logoff.Content.ReadAsStringAsync().Result);
                 Assert.Null(JObject.Parse(app.Get(client, "/Account/Current?format=json"))["UserName"].Value<string>());
+                var noFormat = app.Send(client, "/Account/LogOn", "UserName", WebApp.Admin, "Password", WebApp.AdminPassword);
+                Assert.Equal("/applications.html", noFormat.RequestMessage.RequestUri.AbsolutePath);
             }
+        }
+
+        class AccountOnRequest : quanelin.Core3.Web.bralevia.CoreServices.Controllers.AccountController
+        {
+            public AccountOnRequest()
+            {
+                var context = new System.Web.HttpContext(new System.Web.HttpRequest("", "http://localhost/Account/LogOn", ""), new System.Web.HttpResponse(TextWriter.Null));
+                Initialize(new System.Web.Routing.RequestContext(new System.Web.HttpContextWrapper(context), new System.Web.Routing.RouteData()));
+            }
+        }
+
+        [Fact]
+        public void LogOnAndLogOffWithRoleManagementOff()
+        {
+            // The tests' own configuration leaves role management off.
+            Assert.False(System.Web.Security.Roles.Enabled);
+            var account = new AccountOnRequest();
+            Assert.NotNull(account.MembershipService);
+            Assert.NotNull(account.FormsService);
         }
 
         [Fact]

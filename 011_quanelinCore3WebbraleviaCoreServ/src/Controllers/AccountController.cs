@@ -33,7 +33,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
             WindowsRolesEnabled = System.Web.Security.Roles.Enabled && System.Web.Security.Roles.Provider.GetType().FullName == "System.Web.Security.WindowsTokenRoleProvider";
             // Forms and membership services are created only for non-Windows roles, and values
             // already assigned to the properties are kept.
-            if (!WindowsRolesEnabled && System.Web.Security.Roles.Enabled)
+            if (!WindowsRolesEnabled)
             {
                 if (FormsService == null)
                 {
@@ -74,13 +74,13 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
                     }
                     else
                     {
-                        return RedirectToAction("ApplicationIndex", "Applications", new { format });
+                        return RedirectToAction("ApplicationIndex", "Applications", new { format = format ?? "html" });
                     }
                 }
                 else
                 {
                     // JSON callers get the error as an ExceptionModel rather than the HTML form.
-                    if (format.ToLower() == "json")
+                    if ((format ?? "html").ToLower() == "json")
                     {
                         ExceptionModel controllerException = new ExceptionModel();
                         controllerException.Errors.Add(new ErrorModel { Message = "The user name or password provided is incorrect." });

@@ -169,8 +169,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics
 
             //use report parameters if set
             String paramString = String.Empty;
-            // The lookup uses the lowercased report name. Parameters only apply if they were added
-            // under the lowercase name.
+            // The lookup uses the lowercased report name, under which AddReportParameter stores them.
             if (reportParams.ContainsKey(reportname))
             {
                 foreach (WeblogReportParameter p in this.reportParams[reportname])
@@ -252,10 +251,12 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics
         }
 
         /// <summary>
-        /// The report name is stored as given. UpdateReport looks it up lowercased.
+        /// The report name is stored lowercased, as UpdateReport looks it up.
         /// </summary>
         public void AddReportParameter(String reportname, String name, String value)
         {
+            reportname = reportname.ToLower();
+
             if (!reportParams.ContainsKey(reportname))
             {
                 reportParams.Add(reportname, new List<WeblogReportParameter>());

@@ -56,6 +56,8 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Controlle
             return View(model);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(string name)
         {
             rep.Delete(name);

@@ -54,6 +54,8 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.MetadataManager.Control
                 return ViewOrPartialView(model);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(string appname)
         {
             MetadataService.DeleteApplication(appname);
