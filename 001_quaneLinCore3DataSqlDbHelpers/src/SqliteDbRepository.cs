@@ -236,7 +236,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                 {
                     System.Data.DataColumn column = t.Columns[j];
                     //define parameter name for each row from datatable
-                    string paramname = string.Format("@{0}", column.ColumnName.Replace("_", "A").Replace(" ", "A"));
+                    string paramname = string.Format("@c{0}", j);
                     // In the query text a column is referenced as ":{ColumnName}" using the exact
                     // column name. Columns not referenced this way get no parameter.
                     string columnnamepattern = string.Format(":{{{0}}}", column.ColumnName);

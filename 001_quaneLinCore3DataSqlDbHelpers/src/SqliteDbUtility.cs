@@ -126,7 +126,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                         retval.Tables[0].Columns.Add("rowsaffected", typeof(Int32));
                         var r = retval.Tables[0].NewRow();
                         r["rowsaffected"] = command.ExecuteNonQuery();
-                        retval.Tables[0].ImportRow(r);
+                        retval.Tables[0].Rows.Add(r);
                     }
                     else
                     {
@@ -192,7 +192,6 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
 
             //parameter for function return value
             SQLiteParameter retvalparameter = new SQLiteParameter("retVal", returnValueType);
-            retvalparameter.Direction = ParameterDirection.ReturnValue;
             if (returnValueType == DbType.String)
             {
                 // String return values get a size of 255 characters.
@@ -201,9 +200,11 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
 
             try
             {
+                // SQLite runs text commands only: functionname is the select that calls the
+                // function, and its first value is the return value.
                 var command = new SQLiteCommand(functionname, connection);
                 command.CommandTimeout = timeout;
-                command.CommandType = CommandType.StoredProcedure;
+                command.CommandType = CommandType.Text;
 
                 command.Parameters.Add(retvalparameter);
 
@@ -217,7 +218,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                 try
                 {
                     ensureConnection(connection);
-                    command.ExecuteScalar();
+                    retvalparameter.Value = command.ExecuteScalar();
                 }
                 catch (SQLiteException ex)
                 {
@@ -242,7 +243,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
             SQLiteParameter retval;
             if (retValueType == DbType.String)
             {
-                retval = new SQLiteParameter("retVal", DbType.String, 200, ParameterDirection.ReturnValue, false, 0, 0, "retVal", DataRowVersion.Current, null);
+                retval = new SQLiteParameter("retVal", DbType.String, 200, ParameterDirection.Input, false, 0, 0, "retVal", DataRowVersion.Current, null);
             }
             else
             {
@@ -253,7 +254,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
             {
                 var command = new SQLiteCommand(functionname, connection);
                 command.CommandTimeout = timeout;
-                command.CommandType = CommandType.StoredProcedure;
+                command.CommandType = CommandType.Text;
 
                 command.Parameters.Add(retval);
 
@@ -267,7 +268,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                 try
                 {
                     ensureConnection(connection);
-                    command.ExecuteScalar();
+                    retval.Value = command.ExecuteScalar();
                 }
                 catch (SQLiteException ex)
                 {
@@ -515,7 +516,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
 
         public static void LoadSpatialite(SQLiteConnection connection, string dllFolder)
         {
-            var dlls = new string[] { System.IO.Path.Combine("libspatialite-2.dll") };
+            var dlls = new string[] { System.IO.Path.Combine(dllFolder, "libspatialite-2.dll") };
             LoadExtensions(connection, dlls);
         }
 

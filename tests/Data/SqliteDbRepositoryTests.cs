@@ -114,6 +114,30 @@ namespace quaneLin.Tests.Data
         }
 
         [Fact]
+        public void UtilityAnswersNonQueriesAndFunctions()
+        {
+            var ds = SqliteDbUtility.ExecuteSql(repo.Connection, 30, "insert into items (id, name) values (1, 'one')", null, true);
+            Assert.Equal(1, ds.Tables[0].Rows[0]["rowsaffected"]);
+
+            var p = SqliteDbUtility.ExecuteFunction(repo.Connection, 30, "select upper(@name)", DbType.String, new List<SQLiteParameter> { SqliteDbUtility.CreateInputParam("@name", DbType.String, "yes") });
+            Assert.Equal("YES", p.Value);
+            Assert.True(SqliteDbUtility.ExecuteBoolFunction(repo.Connection, 30, "select 'Yes'", null, DbType.String));
+        }
+
+        [Fact]
+        public void ImportTakesColumnNamesWithHyphensAndDots()
+        {
+            var dt = new DataTable("people");
+            dt.Columns.Add("first-name", typeof(string));
+            dt.Columns.Add("first.name", typeof(string));
+            dt.Rows.Add("Ann", "Bea");
+            repo.Import(dt);
+            var row = repo.Query("select * from people").Tables[0].Rows[0];
+            Assert.Equal("Ann", row["first-name"]);
+            Assert.Equal("Bea", row["first.name"]);
+        }
+
+        [Fact]
         public void PagingUsesLimitOffsetAndCountsAllRows()
         {
             repo.NonQuery("insert into items (id, name) values (:{id}, :{name})", itemsTable(45));
