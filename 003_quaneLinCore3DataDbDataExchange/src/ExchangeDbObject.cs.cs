@@ -40,7 +40,7 @@ namespace quaneLin.Core3.Data.DbDataExchange
             XPathDocument doc = new XPathDocument(configfilepath);
             XPathNavigator nav = doc.CreateNavigator();
 
-            XPathNodeIterator iter = nav.Select("//exchangeobjects/exchangeobject");
+            XPathNodeIterator iter = nav.Select("//exchangeobjects//exchangeobject");
             int i = 0;
 
             while (iter.MoveNext())

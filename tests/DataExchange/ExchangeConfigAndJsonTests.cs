@@ -54,6 +54,19 @@ namespace quaneLin.Tests.DataExchange
         }
 
         [Fact]
+        public void FromConfigReadsNestedObjects()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, @"<config><exchangeobjects><exchangeobject name=""first""/><group><exchangeobject name=""nested""/></group></exchangeobjects></config>");
+            try
+            {
+                var objs = ExchangeDbObject.FromConfig(path);
+                Assert.Equal(new[] { "first", "nested" }, new[] { objs[0].Name, objs[1].Name });
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
         public void DataTableJsonRoundTrip()
         {
             var dt = new DataTable();
