@@ -96,7 +96,7 @@ namespace quaneLin.Core3.Data.DbHelpers
 
                     // Values are read only while the next quote comes before the next "[", so
                     // quotes in later groups are not taken into this property's list.
-                    while ((vstrfirstpos < vnextcolumnpos && vnextcolumnpos > -1) || (vstrfirstpos > -1 && vnextcolumnpos < 0))
+                    while ((vstrfirstpos < vnextcolumnpos && vstrfirstpos > -1) || (vstrfirstpos > -1 && vnextcolumnpos < 0))
                     {
                         // Scans for the closing quote. A doubled quote is an escaped quote, so
                         // both characters are stepped over.
@@ -375,7 +375,7 @@ namespace quaneLin.Core3.Data.DbHelpers
                     return "string";
 
                 case "float":
-                    return cinfo.IsNullable ? "float?" : "float";
+                    return cinfo.IsNullable ? "double?" : "double";
 
                 default:
                     return cinfo.DataType;
@@ -427,8 +427,8 @@ namespace quaneLin.Core3.Data.DbHelpers
         }
 
         /// <summary>
-        /// DBNull becomes null only for the nullable targets and string. For int, DateTime, bool
-        /// and decimal, a DBNull value goes to System.Convert and fails.
+        /// DBNull becomes null only for the nullable targets and string. For int, DateTime, bool,
+        /// decimal and double, a DBNull value goes to System.Convert and fails.
         /// </summary>
         protected object convertObject(object obj, Type objtype)
         {
@@ -441,6 +441,8 @@ namespace quaneLin.Core3.Data.DbHelpers
             if (objtype == typeof(bool)) return DbUtility.Convert.ToBool(obj);
             if (objtype == typeof(decimal)) return DbUtility.Convert.ToDecimal(obj);
             if (objtype == typeof(decimal?)) return DbUtility.Convert.ToDecimalN(obj);
+            if (objtype == typeof(double)) return DbUtility.Convert.ToDouble(obj);
+            if (objtype == typeof(double?)) return DbUtility.Convert.ToDoubleN(obj);
             if (objtype == typeof(byte[])) return obj as byte[];
 
             throw new Exception(string.Format("type {0} not supported", objtype));
@@ -660,6 +662,16 @@ namespace quaneLin.Core3.Data.DbHelpers
             public static decimal? ToDecimalN(object dbvalue)
             {
                 return isDbNull(dbvalue) ? (decimal?)null : ToDecimal(dbvalue);
+            }
+
+            public static double ToDouble(object dbvalue)
+            {
+                return System.Convert.ToDouble(dbvalue);
+            }
+
+            public static double? ToDoubleN(object dbvalue)
+            {
+                return isDbNull(dbvalue) ? (double?)null : ToDouble(dbvalue);
             }
 
             /// <summary>

@@ -26,6 +26,10 @@ namespace quaneLin.Tests.Data
             clone.PropertiesFilters["City"][0].Value = "changed";
             Assert.Equal("x", parsed.PropertiesFilters["City"][0].Value);
             Assert.Empty(DbModelFilter.FromExpression((string)null).PropertyNames);
+
+            var empty = DbModelFilter.FromExpression("City[AND](>'x')Name[OR]()");
+            Assert.Equal(new[] { "City", "Name" }, empty.PropertyNames);
+            Assert.Empty(empty.PropertiesFilters["Name"]);
         }
 
         [Fact]
@@ -41,6 +45,9 @@ namespace quaneLin.Tests.Data
             var g = Guid.NewGuid();
             Assert.Equal(g, DbUtility.Convert.To(typeof(Guid), g.ToString()));
             Assert.Throws<ArgumentException>(() => DbUtility.Convert.To(typeof(TimeSpan), "1"));
+
+            var table = new TableInfo { new ColumnInfo { ColumnName = "LENGTH", DataType = "float", IsNullable = true } };
+            Assert.Contains("public double? Length { get; set; }", table.ToModelCSharp());
         }
 
         public class Model
@@ -48,6 +55,8 @@ namespace quaneLin.Tests.Data
             [Column("THE_ID")]
             public int Id { get; set; }
             public decimal? Amount { get; set; }
+            public double Length { get; set; }
+            public double? Width { get; set; }
             [NotMapped]
             public string Name { get; set; } = "kept";
         }
@@ -64,10 +73,14 @@ namespace quaneLin.Tests.Data
             dt.Columns.Add("THE_ID", typeof(long));
             dt.Columns.Add("Amount", typeof(decimal));
             dt.Columns.Add("Name", typeof(string));
-            dt.Rows.Add(5L, DBNull.Value, "ignored");
+            dt.Columns.Add("Length", typeof(double));
+            dt.Columns.Add("Width", typeof(double));
+            dt.Rows.Add(5L, DBNull.Value, "ignored", 0.1234567891, DBNull.Value);
             var model = new Repository().Map(dt.Rows[0]);
             Assert.Equal(5, model.Id);
             Assert.Null(model.Amount);
+            Assert.Equal(0.1234567891, model.Length);
+            Assert.Null(model.Width);
             Assert.Equal("kept", model.Name);
 
             var repo = new Repository();
