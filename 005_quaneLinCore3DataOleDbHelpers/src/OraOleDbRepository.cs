@@ -115,6 +115,7 @@ namespace quaneLin.Core3.Data.OleDbHelpers
                 string columnname = getColumnName(modeltype, filterprop);
                 Type filterpptype = getPropertyType(modeltype, filterprop);
                 where += where.Length > 0 ? " AND " : "";
+                int groupstart = where.Length;
                 PropertyFilterList filter = filters.PropertiesFilters[filterprop];
                 foreach (PropertyFilter f in filter)
                 {
@@ -234,6 +235,12 @@ namespace quaneLin.Core3.Data.OleDbHelpers
                             sqlparams.Add(OleDbUtility.CreateInputParam(this.ParamPrefix + columnname, paramtype, paramvalue));
                         }
                     }
+                }
+                // A property's filters are bracketed, so its bool operator (OR) cannot bind across
+                // the AND between properties.
+                if (where.Length > groupstart)
+                {
+                    where = where.Insert(groupstart, "(") + ")";
                 }
                 // This strips a trailing " AND " that was left behind when every filter value for
                 // this property was empty.
