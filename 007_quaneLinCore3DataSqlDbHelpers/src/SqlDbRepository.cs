@@ -137,20 +137,21 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
         /// <returns></returns>
         protected string applyAll<T>(string sqlcommand, List<SqlParameter> sqlparams, IDbModelList<T> modellist, DbModelFilter filters = null, int? pagesize = null, int? pagenumber = null, string sortprop = null, string sortdir = null)
         {
-            // Filtering runs before counting so that TotalRecords reflects the filters. Paging
-            // runs after counting so that the count covers all matching rows.
+            // Filtering runs before counting so that TotalRecords reflects the filters. Sorting and
+            // paging run after counting so that the count covers all matching rows (SQL Server
+            // takes no ORDER BY in the counted derived table).
             Type modeltype = typeof(T);
 
             if(filters != null){
 				sqlcommand = applyFilter(sqlcommand, sqlparams, modeltype, filters);                
             }
+            modellist.TotalRecords = getTotalRecords(sqlcommand, sqlparams);
 			if(!string.IsNullOrEmpty(sortprop) && !string.IsNullOrEmpty(sortdir)){
 				// Sorting only happens when both sortprop and sortdir are given. Enum.Parse is
 				// case-sensitive and throws ArgumentException for a name that is not a SortDir
 				// member.
 				sqlcommand = applySorting(sqlcommand, modeltype, sortprop, (SortDir)Enum.Parse(typeof(SortDir), sortdir));
 			}
-            modellist.TotalRecords = getTotalRecords(sqlcommand, sqlparams);
             if(pagenumber != null && pagesize != null){
 				sqlcommand = applyPaging(sqlcommand, sqlparams, pagesize.Value, pagenumber.Value);
                 // The page count is computed on the client. Example: 45 records with pagesize 20
@@ -327,17 +328,14 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                 Dictionary<int, string> parameternames = new Dictionary<int, string>();
                 // create query command
                 string command = query;
-                // A placeholder such as :{ASSET_GUID} becomes @ASSETAGUID, with underscores and
-                // spaces turned into "A". Columns whose placeholder is absent from the query are
-                // never bound. Two columns that map to the same name, such as "A B" and "A_B",
-                // would produce duplicate parameter names.
+                // A placeholder such as :{ASSET_GUID} becomes @c1, named by the column's
+                // number. Columns whose placeholder is absent from the query are never bound.
                 for (int i = 0; i < dt.Rows[0].Table.Columns.Count; i++)
                 {
                     DataColumn column = dt.Columns[i];
-                    // The parameter name is built from the column name, so a column name with
-                    // other characters that are invalid in SQL Server parameter names is carried
-                    // over unchanged.
-                    string newparameter = string.Format("@{0}", column.ColumnName.Replace("_", "A").Replace(" ", "A"));
+                    // The parameter name is built from the column number, so any column name
+                    // gives a valid and distinct SQL Server parameter name.
+                    string newparameter = string.Format("@c{0}", i);
                     string oldparameter = string.Format(":{{{0}}}", column.ColumnName);
                     if (command.IndexOf(oldparameter) > -1)
                     {

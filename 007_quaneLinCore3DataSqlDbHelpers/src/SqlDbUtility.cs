@@ -12,7 +12,8 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
 {
     /// <summary>
     /// Every Execute method here closes the passed connection in finally, even if the caller opened
-    /// it. The exception is ExecuteSqlReader, which must leave the connection open for the reader.
+    /// it. The exception is ExecuteSqlReader, which leaves the connection open for the reader until
+    /// the reader is closed.
     /// </summary>
     public static class SqlDbUtility
     {
@@ -87,7 +88,8 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
 
         /// <summary>
         /// The connection is deliberately left open because the returned reader still needs it. The
-        /// caller must close the reader, for example with CleanUpConnection(reader).
+        /// caller must close the reader, for example with CleanUpConnection(reader), which closes
+        /// the connection too; a failed query closes it here.
         /// </summary>
         public static DbDataReader ExecuteSqlReader(SqlConnection connection, int timeout, string query, IEnumerable<SqlParameter> functionparams)
         {
@@ -101,11 +103,12 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
             try
             {
                 ensureConnection(connection);
-                return command.ExecuteReader();
+                return command.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (SqlException ex)
             {
                 log.Error("error executing sql", ex);
+                CleanUpConnection(connection);
                 throw EnableExceptionFilters ? parseException(ex) : ex;
             }
         }
@@ -147,7 +150,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                         result.Tables[0].Columns.Add("rowsaffected", typeof(int));
                         DataRow row = result.Tables[0].NewRow();
                         row["rowsaffected"] = command.ExecuteNonQuery();
-                        result.Tables[0].ImportRow(row);
+                        result.Tables[0].Rows.Add(row);
                     }
                     else
                     {
@@ -158,8 +161,8 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                             // first row must convert to int.
                             result.Tables[0].Columns.Add("returnvalue", typeof(int));
                             DataRow row = result.Tables[0].NewRow();
-                            row["returnvalue"] = command.ExecuteScalar();
-                            result.Tables[0].ImportRow(row);
+                            row["returnvalue"] = command.ExecuteScalar() ?? DBNull.Value;
+                            result.Tables[0].Rows.Add(row);
                         }
                         else
                         {
@@ -395,7 +398,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                         result.Tables[0].Columns.Add("rowsaffected", typeof(int));
                         DataRow row = result.Tables[0].NewRow();
                         row["rowsaffected"] = command.ExecuteNonQuery();
-                        result.Tables[0].ImportRow(row);
+                        result.Tables[0].Rows.Add(row);
                     }
                     else
                     {
@@ -528,7 +531,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                 }
                 else if (type == typeof(double))
                 {
-                    returntype = SqlDbType.Real;
+                    returntype = SqlDbType.Float;
                 }
                 else if (type == typeof(char))
                 {

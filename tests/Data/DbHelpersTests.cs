@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using quaneLin.Core3.Data.DbHelpers;
+using quaneLin.Core3.Data.SqlDbHelpers;
 using Xunit;
 
 namespace quaneLin.Tests.Data
@@ -36,6 +37,7 @@ namespace quaneLin.Tests.Data
         public void TypeMappingAndConverters()
         {
             Assert.Equal(DbType.Double, DbUtility.GetDbType(1.5f));
+            Assert.Equal(SqlDbType.Float, SqlDbUtility.GetDbType(0.1234567891));
             Assert.Equal(DbType.Object, DbUtility.GetDbType((object)null));
             Assert.Equal(typeof(int), DbUtility.GetType("int32"));
             Assert.Equal(typeof(object), DbUtility.GetType(DbType.Xml));
