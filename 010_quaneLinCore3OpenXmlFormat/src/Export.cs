@@ -179,14 +179,15 @@ namespace quaneLin.Core3.OpenXmlFormat
                     foreach (DataRow datarow in datatable.Rows)
                     {
                         // The first row of data is written into the row found above. Later rows
-                        // reuse the next existing Row element, or create a new one. An empty table
+                        // reuse the next existing Row element when it has their index, or create one. An empty table
                         // writes nothing, but the start row may still have been created.
                         XlsxHelpers.InsertContentRow(currentRow, colind, datarow, options, copystyleindexes);
 
                         rowind += 1;
-                        // NextSibling takes the next Row element in the document, which may not be
-                        // row rowind if the template skips rows.
-                        currentRow = currentRow.NextSibling<Row>() ?? XlsxHelpers.CreateRow(sheetData, rowind);
+                        // The next Row element is reused when it is row rowind. Otherwise row rowind
+                        // is created right after the current one, before any later template row.
+                        Row nextRow = currentRow.NextSibling<Row>();
+                        currentRow = nextRow != null && nextRow.RowIndex == rowind ? nextRow : currentRow.InsertAfterSelf(new Row { RowIndex = (UInt32)rowind });
                     }
 
                     if (createXlsx)

@@ -24,11 +24,10 @@ namespace quaneLin.Core3.OpenXmlFormat
                 MarkupCompatibilityProcessSettings = new MarkupCompatibilityProcessSettings(MarkupCompatibilityProcessMode.ProcessAllParts, XlsxHelpers.ConvertToFileFormatVersions(formatversion))
             };
 
-            // The document is opened read-only and is never closed here. The caller's stream stays
-            // open, and a file handle may stay held.
-            var mydoc = SpreadsheetDocument.Open(filepath, isEditable: false, openSettings: opensettings);
-            // validate
-            return isValidOpenXmlDoc(mydoc, XlsxHelpers.ConvertToFileFormatVersions(formatversion));
+            // The document is opened read-only and closed before the method returns.
+            using (var mydoc = SpreadsheetDocument.Open(filepath, isEditable: false, openSettings: opensettings))
+                // validate
+                return isValidOpenXmlDoc(mydoc, XlsxHelpers.ConvertToFileFormatVersions(formatversion));
         }
 
         /// <summary>

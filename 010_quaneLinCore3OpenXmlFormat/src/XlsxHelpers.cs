@@ -27,10 +27,9 @@ namespace quaneLin.Core3.OpenXmlFormat
         }
 
         /// <summary>
-        /// Builds a sheet name from the input. An empty or missing name becomes "worksheet". A name
-        /// that is already used gets the current sheet count appended. Input longer than 30
-        /// characters is cut to its first 30 characters. The characters : \ / ? * [ ] are each
-        /// replaced by "_".
+        /// Builds a sheet name from the input. An empty or missing name becomes "worksheet". Input
+        /// longer than 30 characters is cut to its first 30 characters. The characters : \ / ? * [ ]
+        /// are each replaced by "_". A name that is already used gets the current sheet count appended.
         /// </summary>
         public static DocumentFormat.OpenXml.StringValue GetValidSheetName(DocumentFormat.OpenXml.StringValue sheetname, DocumentFormat.OpenXml.Spreadsheet.Sheets allsheets = null)
         {
@@ -38,24 +37,24 @@ namespace quaneLin.Core3.OpenXmlFormat
             if (!newSheetname.HasValue || string.IsNullOrEmpty(newSheetname.Value))
                 newSheetname = "worksheet";
 
-            if (allsheets != null)
-                foreach (var sheet in allsheets)
-                    if (((DocumentFormat.OpenXml.Spreadsheet.Sheet)sheet).Name == sheetname)
-                    {
-                        // The suffix is the number of sheets present, so "Data" among 3 sheets
-                        // becomes "Data3".
-                        newSheetname = ((string)sheetname) + allsheets.Count();
-                        break;
-                    }
-
-            // This step works on the original input, so when it applies it replaces any result of
-            // the duplicate step.
-            if (sheetname.HasValue && sheetname.Value.Length > 30)
-                newSheetname = sheetname.Value.Substring(0, 30);
+            if (newSheetname.Value.Length > 30)
+                newSheetname = newSheetname.Value.Substring(0, 30);
 
             if(newSheetname.HasValue)
                 foreach (string invalidchar in invalidSheetNameChars)
                     newSheetname = newSheetname.Value.Replace(invalidchar, invalidSheetNameCharReplace);
+
+            // The duplicate step works on the defaulted and cleaned name, and ignores case, as sheet names do.
+            if (allsheets != null)
+                foreach (var sheet in allsheets)
+                    if (string.Equals(((DocumentFormat.OpenXml.Spreadsheet.Sheet)sheet).Name, newSheetname, StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The suffix is the number of sheets present, so "Data" among 3 sheets
+                        // becomes "Data3". The name is cut so that it keeps the suffix within 30 characters.
+                        string suffix = allsheets.Count().ToString();
+                        newSheetname = newSheetname.Value.Substring(0, Math.Min(newSheetname.Value.Length, 30 - suffix.Length)) + suffix;
+                        break;
+                    }
 
             return newSheetname;
         }
@@ -71,13 +70,13 @@ namespace quaneLin.Core3.OpenXmlFormat
 
         public static Row GetOrCreateRow(SheetData sheetData, int rowIndex)
         {
-            // Reuses a row with this index when one exists. A new row is appended at the end of
-            // the sheet data.
+            // Reuses a row with this index when one exists. A new row goes before the first later
+            // row of the sheet data.
             var row = sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).FirstOrDefault();
             if (row == null)
             {
                 row = new Row { RowIndex = (UInt32)rowIndex };
-                sheetData.Append(row);
+                sheetData.InsertBefore(row, sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex > rowIndex));
             }
 
             return row;
@@ -98,10 +97,10 @@ namespace quaneLin.Core3.OpenXmlFormat
                 // styleIndexes must hold at least one entry per table column. An explicit entry
                 // overrides the type-based style from the stylesheet.
                 cell = ObjectToCell(content, cell, options.Stylesheet, styleIndexes[i]);
-                // When a cell already follows, it is reused. Otherwise a new cell is appended at
-                // zero-based index colindexStart + i, which is the column right after the one just
-                // written. With a start of 3 and i = 0, the next cell is "D".
-                cell = cell.NextSibling<Cell>() ?? CreateCell(GetColumnName(colindexStart + i), row);
+                // The next cell is the one at zero-based index colindexStart + i, which is the column
+                // right after the one just written: reused when the row has it, created otherwise.
+                // With a start of 3 and i = 0, the next cell is "D".
+                cell = GetOrCreateCell(GetColumnName(colindexStart + i), row);
             }
         }
 
@@ -114,7 +113,7 @@ namespace quaneLin.Core3.OpenXmlFormat
             if (row == null)
             {
                 row = new Row { RowIndex = (UInt32)rowIndex };
-                sheetData.Append(row);
+                sheetData.InsertBefore(row, sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex > rowIndex));
             }
 
             for (int i = 0; i < cols.Count; i++)
@@ -204,8 +203,8 @@ namespace quaneLin.Core3.OpenXmlFormat
             // The text is also stored as the cached value, so it shows before the formula is
             // recalculated.
             cellvalue.Text = text;
-            cell.Append(cellformula);
-            cell.Append(cellvalue);
+            cell.CellFormula = cellformula;
+            cell.CellValue = cellvalue;
         }
 
         private static string EscapeFormulaString(string value)
@@ -532,8 +531,8 @@ namespace quaneLin.Core3.OpenXmlFormat
             else
             {
                 var cell = new Cell { CellReference = cellReference };
-                // New cells go at the end of the row, whatever their column.
-                row.Append(cell);
+                // New cells go before the first cell of a later column, so the row keeps its column order.
+                row.InsertBefore(cell, row.Elements<Cell>().FirstOrDefault(c => GetColIndex(c.CellReference) > GetColIndex(cellReference)));
                 return cell;
             }
         }
@@ -549,7 +548,7 @@ namespace quaneLin.Core3.OpenXmlFormat
             else
             {
                 var cell = new Cell { CellReference = cellReference };
-                row.Append(cell);
+                row.InsertBefore(cell, row.Elements<Cell>().FirstOrDefault(c => GetColIndex(c.CellReference) > GetColIndex(cellReference)));
                 return cell;
             }
         }

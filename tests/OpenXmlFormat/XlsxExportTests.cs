@@ -47,6 +47,8 @@ namespace quaneLin.Tests.OpenXmlFormat
             Export.ToXlsx(new[] { Table("Items", 7, 2.5d, "text", date, "http://example.org/", true), null, Table("Items", 1L) }, file, true, XlsxExportOptions.Default);
 
             Assert.True(Validator.IsValidXlsx(file, XlsxFormatVersions.Office2010));
+            // the validator has let the file go
+            new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             using (var doc = SpreadsheetDocument.Open(file, false))
             {
                 // the second table gets a new name, null tables are skipped
@@ -66,6 +68,18 @@ namespace quaneLin.Tests.OpenXmlFormat
                 Assert.StartsWith("HYPERLINK(", linkCell.CellFormula.Text);
                 Assert.Equal(new XlsxStylesheetDefault().HyperlinkStyleindex, linkCell.StyleIndex.Value);
             }
+        }
+
+        [Fact]
+        public void SheetNamesStayUniqueAfterDefaultingAndCleaning()
+        {
+            string file = Path.Combine(folder, "names.xlsx");
+            string longName = new string('n', 35);
+            Export.ToXlsx(new[] { Table("", 1), Table("", 2), Table("a_b", 3), Table("a/b", 4), Table(longName, 5), Table(longName, 6), Table("Data", 7), Table("data", 8) }, file, true, XlsxExportOptions.Default);
+
+            Assert.True(Validator.IsValidXlsx(file, XlsxFormatVersions.Office2010));
+            using (var doc = SpreadsheetDocument.Open(file, false))
+                Assert.Equal(new[] { "worksheet", "worksheet1", "a_b", "a_b3", new string('n', 30), new string('n', 29) + "5", "Data", "data7" }, doc.WorkbookPart.Workbook.Descendants<Sheet>().Select(s => s.Name.Value).ToArray());
         }
 
         [Fact]
@@ -113,15 +127,58 @@ namespace quaneLin.Tests.OpenXmlFormat
         }
 
         [Fact]
+        public void FillsSparseRowsInColumnOrder()
+        {
+            // row 1: A1 and E1, row 2: the marker in A2 and a note in E2
+            string file = Path.Combine(folder, "sparse.xlsx");
+            Export.ToXlsx(new[] { Table("Sheet", "{data}") }, file, true, XlsxExportOptions.Default);
+            Export.ToXlsx(new[] { Table("x", "note") }, file, false, new XlsxExportOptions { DataInsertColumnNumber = 5, HeaderColumnNumber = 5 });
+
+            Export.ToXlsx(new[] { Table("y", 1, 2, 3) }, file, false, new XlsxExportOptions { DataInsertMode = XlsxInsertPositionMode.CellString, DataInsertCellString = "{data}" });
+
+            using (var doc = SpreadsheetDocument.Open(file, false))
+            {
+                Assert.Equal(new[] { "1", "2", "3", "note" }, new[] { "A2", "B2", "C2", "E2" }.Select(r => CellAt(doc, "Sheet", r).CellValue.Text).ToArray());
+                foreach (Row row in doc.WorkbookPart.WorksheetParts.First().Worksheet.Descendants<Row>())
+                {
+                    var refs = row.Elements<Cell>().Select(c => c.CellReference.Value).ToArray();
+                    Assert.Equal(refs.OrderBy(r => r.Length).ThenBy(r => r), refs);
+                }
+            }
+        }
+
+        [Fact]
+        public void FillsBetweenTemplateRowsInRowOrder()
+        {
+            // the marker in row 2, a total in row 6
+            string file = Path.Combine(folder, "rows.xlsx");
+            Export.ToXlsx(new[] { Table("Sheet", "{data}") }, file, true, new XlsxExportOptions { WriteHeaderRow = false });
+            Export.ToXlsx(new[] { Table("x", "total") }, file, false, new XlsxExportOptions { DataInsertRowNumber = 6, WriteHeaderRow = false });
+
+            var data = Table("y", 1);
+            data.Rows.Add(2);
+            data.Rows.Add(3);
+            Export.ToXlsx(new[] { data }, file, false, new XlsxExportOptions { DataInsertMode = XlsxInsertPositionMode.CellString, DataInsertCellString = "{data}" });
+
+            using (var doc = SpreadsheetDocument.Open(file, false))
+            {
+                Assert.Equal(new[] { "c0", "1", "2", "3", "total" }, new[] { "A1", "A2", "A3", "A4", "A6" }.Select(r => CellAt(doc, "Sheet", r).CellValue.Text).ToArray());
+                var rows = doc.WorkbookPart.WorksheetParts.First().Worksheet.Descendants<Row>().Select(r => r.RowIndex.Value).ToArray();
+                Assert.Equal(rows.OrderBy(r => r), rows);
+            }
+        }
+
+        [Fact]
         public void EditorReplacesPlaceholderAndCreatesWorkbook()
         {
             string file = Path.Combine(folder, "letter.xlsx");
-            Export.ToXlsx(new[] { Table("Letter", "{name}", "{sum}") }, file, true, new XlsxExportOptions { WriteHeaderRow = false });
+            Export.ToXlsx(new[] { Table("Letter", "{name}", "{sum}", "{link}") }, file, true, new XlsxExportOptions { WriteHeaderRow = false });
 
             var editor = new XlsxEditor(file);
             editor.Open(false, XlsxFormatVersions.Office2010);
             editor.UpdateCellInWorksheet("{name}", "Ann");
             editor.UpdateCellInWorksheet("{sum}", 12.5);
+            editor.UpdateCellInWorksheet("{link}", "http://example.org/");
             editor.UpdateCellInWorksheet("{nothing}", "x");
             editor.SaveAndClose();
 
@@ -129,7 +186,9 @@ namespace quaneLin.Tests.OpenXmlFormat
             {
                 Assert.Equal("Ann", CellAt(doc, "Letter", "A2").CellValue.Text);
                 Assert.Equal(CellValues.Number, CellAt(doc, "Letter", "B2").DataType.Value);
+                Assert.Equal("http://example.org/", Assert.Single(CellAt(doc, "Letter", "C2").Elements<CellValue>()).Text);
             }
+            Assert.True(Validator.IsValidXlsx(file, XlsxFormatVersions.Office2010));
 
             string created = Path.Combine(folder, "new.xlsx");
             var newEditor = new XlsxEditor(created);
