@@ -9,7 +9,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
 
     public static class BugsService
     {
-        private static bool _configLoaded = false;
+        private static volatile bool _configLoaded = false;
         private static bool _enabled = false;
         private static object _lock = new object();
         private static BugsProvider _provider = null;
@@ -28,11 +28,8 @@ namespace quanelin.Core3.Web.bralevia.Providers
                     {
                         BugsSection section = (BugsSection) WebConfigurationManager.GetSection("system.web/bralevia.bugs");
                         _enabled = section.Enabled;
-                        // Must be set before Enabled is read below, because Enabled calls back
-                        // into this method, which then returns at once.
-                        _configLoaded = true;
                         // When disabled, no provider is built and _provider stays null.
-                        if (Enabled)
+                        if (_enabled)
                         {
                             _providers = new BugsProviderCollection();
                             ProvidersHelper.InstantiateProviders(section.Providers, _providers, typeof(BugsProvider));
@@ -44,6 +41,8 @@ namespace quanelin.Core3.Web.bralevia.Providers
                                 throw new ProviderException("Unable to load default BugsProvider");
                             }
                         }
+                        // Set last: other threads skip the lock only once the provider is built.
+                        _configLoaded = true;
                         return;
                     }
                 }

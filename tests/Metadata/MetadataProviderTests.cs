@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using quanelin.Core3.Web.bralevia.CoreServices.Metadata;
+using quanelin.Core3.Web.bralevia.CoreServices.Models;
 using quanelin.Core3.Web.bralevia.Extension.GeoProcesses.Metadata;
 using quanelin.Core3.Web.bralevia.Extension.MapProxy.Metadata;
 using quanelin.Core3.Web.bralevia.Extension.Proxy.Metadata;
@@ -180,6 +182,72 @@ namespace quaneLin.Tests.Metadata
             {
                 File.Delete(file);
             }
+        }
+
+        /// <summary>
+        /// A second AddBug, made while the first one still builds the providers, waits for them;
+        /// setting the application name first loads them too.
+        /// </summary>
+        [Fact]
+        public void BugsServiceLoadsItsProviderOnFirstUse()
+        {
+            WebDomain.Run(AddBugWhileProviderIsBuilt);
+            WebDomain.Run(SetApplicationNameFirst);
+        }
+
+        public class SlowBugsProvider : BugsProvider
+        {
+            public static Thread Second;
+            public static Exception SecondError;
+
+            public override void Initialize(string name, NameValueCollection config)
+            {
+                base.Initialize(name, config);
+                Second = new Thread(() => { try { BugsService.AddBug(new BugModel()); } catch (Exception ex) { SecondError = ex; } });
+                Second.Start();
+                // The second call waits for the provider, so this wait ends only by its timeout.
+                Second.Join(1000);
+            }
+
+            public override bool AddBug(BugModel bug) { return true; }
+            public override List<BugModel> GetBugs() { return new List<BugModel>(); }
+            public override string ApplicationName { get; set; }
+        }
+
+        /// <summary>
+        /// Adds the bugs section, naming SlowBugsProvider, to the domain's web.config before its first read.
+        /// </summary>
+        static void UseSlowBugsProvider()
+        {
+            string webconfig = (string)AppDomain.CurrentDomain.GetData(".appPath") + "web.config";
+            File.WriteAllText(webconfig, File.ReadAllText(webconfig)
+                .Replace("</sectionGroup>", "<section name=\"bralevia.bugs\" type=\"" + typeof(BugsSection).AssemblyQualifiedName + "\" /></sectionGroup>")
+                .Replace("</system.web>", "<bralevia.bugs enabled=\"true\" defaultProvider=\"slow\"><providers><add name=\"slow\" type=\""
+                    + typeof(SlowBugsProvider).AssemblyQualifiedName + "\" /></providers></bralevia.bugs></system.web>"));
+        }
+
+        static void AddBugWhileProviderIsBuilt()
+        {
+            UseSlowBugsProvider();
+            Assert.True(BugsService.AddBug(new BugModel()));
+            SlowBugsProvider.Second.Join();
+            Assert.Null(SlowBugsProvider.SecondError);
+        }
+
+        static void SetApplicationNameFirst()
+        {
+            UseSlowBugsProvider();
+            BugsService.ApplicationName = "city";
+            Assert.Equal("city", BugsService.ApplicationName);
+        }
+
+        [Fact]
+        public void EmailBugsProviderTakesItsDefaultRecipients()
+        {
+            var provider = new EmailBugsProvider();
+            provider.Initialize("mail", new NameValueCollection());
+            // The recipients are taken; sending then stops for want of an SMTP host.
+            Assert.IsType<InvalidOperationException>(Record.Exception(() => provider.AddBug(new BugModel())));
         }
 
         [Fact]
