@@ -18,8 +18,8 @@ namespace quanelin.Core3.Web.MapResources
             {
                 string arg = string.Empty;
                 // A quoted argument runs to the next quote, so it may hold commas, e.g. the
-                // separator ','. The loop's i++ then steps past the closing quote and the comma
-                // that follows.
+                // separator ','. The i++ after it steps past the closing quote, and the loop's i++
+                // past the comma that follows.
                 if (strParams[i] == '\'')
                 {
                     i++;
@@ -28,6 +28,7 @@ namespace quanelin.Core3.Web.MapResources
                         arg += strParams[i].ToString();
                         i++;
                     }
+                    i++;
                 }
                 else
                 {

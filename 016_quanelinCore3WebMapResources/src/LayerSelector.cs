@@ -289,8 +289,8 @@ namespace quanelin.Core3.Web.MapResources
             for (int i = startpos; i > -1; i--)
             {
                 // The slice grows leftward from startpos, so after Trim r[0] is the nearest
-                // non-blank char before startpos.
-                string r = exp.Substring(i, startpos - i).Trim();
+                // non-blank char at or before startpos.
+                string r = exp.Substring(i, startpos - i + 1).Trim();
                 if (r.Length > 0)
                 {
                     if (LayerSelectorRelation.IsRelation(r[0]))
@@ -310,8 +310,8 @@ namespace quanelin.Core3.Web.MapResources
 
         /// <summary>
         /// Reads a selector value from startpos. A quoted value runs to the next quote and keeps
-        /// both quotes. An unquoted value runs to a space or relation char. resendpos points at the
-        /// last char taken for a quoted value, or at the stop char for an unquoted one.
+        /// both quotes. An unquoted value runs up to a space or relation char. resendpos points at
+        /// the last char taken.
         /// </summary>
         private static string findSelectorValue(string exp, out int resendpos, int startpos = 0)
         {
@@ -337,7 +337,8 @@ namespace quanelin.Core3.Web.MapResources
                 {
                     if (c == ' ' || LayerSelectorRelation.IsRelation(c))
                     {
-                        // space, tab, or relation found
+                        // space, tab, or relation found: the value ends before it
+                        pos--;
                         break;
                     }
                 }
@@ -579,8 +580,8 @@ namespace quanelin.Core3.Web.MapResources
         }
 
         /// <summary>
-        /// A (char)0 selector is written out as a NUL char here, and the descendant relation ' ' is
-        /// left out, so the output may not read back the same as the input.
+        /// A (char)0 selector is left out here, and so is the descendant relation ' ', which the
+        /// blank before the child stands for.
         /// </summary>
         public string ToExpression()
         {
@@ -591,7 +592,7 @@ namespace quanelin.Core3.Web.MapResources
                 ret += ParentRelation.ToString() + " ";
             }
 
-            ret += string.Format("{0}{1}{2}", this.Element, this.Selector, this.SelectorValue);
+            ret += string.Format("{0}{1}{2}", this.Element, this.Selector == (char)0 ? string.Empty : this.Selector.ToString(), this.SelectorValue);
 
             if (Child != null)
             {

@@ -166,7 +166,9 @@ namespace quanelin.Core3.Web.MapResources
             {
                 string query = linkpath.Substring(linkpath.IndexOf('?'));
                 
-                System.Collections.Specialized.NameValueCollection nv = System.Web.HttpUtility.ParseQueryString(query);
+                // A "+" that ends a value joins the features' values, so it is kept from being
+                // read as an encoded blank.
+                System.Collections.Specialized.NameValueCollection nv = System.Web.HttpUtility.ParseQueryString(System.Text.RegularExpressions.Regex.Replace(query, @"\+(?=&|$)", "%2B"));
 
                 searchparams = "?";
 
@@ -285,13 +287,13 @@ namespace quanelin.Core3.Web.MapResources
                 {
                     string paramval = string.Empty;
                     
-                    // Whether a key exists is checked on the first feature only. Later features
-                    // without the key would make the dictionary lookup throw.
+                    // Whether a key exists is checked on the first feature. Later features without
+                    // the key add an empty value.
                     if (features[0].Attributes.ContainsKey(paramstr))
                     {
                         foreach (MapFeature feat in features)
                         {
-                            paramval = paramval + attributeToString(feat.Attributes[paramstr]) + valueSeperator;
+                            paramval = paramval + attributeToString(feat.Attributes.ContainsKey(paramstr) ? feat.Attributes[paramstr] : null) + valueSeperator;
                         }
 
                         if (paramval.EndsWith(valueSeperator))

@@ -308,9 +308,11 @@ namespace quanelin.Core3.Web.MapResources
             {
                 Settings2.Add(key, Settings[key]);
             }
-            // Layers runs before Settings in the initializer, so it lands in the new tool's
-            // default dictionary, which Settings2 then replaces.
-            return new SimpleWorkflowTool() { Layers = Layers, Name = Name, Settings = Settings2, Title = Title, ToolType = ToolType };
+            // The clone is of the tool's own type, e.g. a PrintWorkflowTool, and gets the copy of
+            // Settings, which holds Layers when it was set.
+            SimpleWorkflowTool clone = (SimpleWorkflowTool)MemberwiseClone();
+            clone.Settings = Settings2;
+            return clone;
         }
 
         

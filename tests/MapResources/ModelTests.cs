@@ -34,6 +34,10 @@ namespace quaneLin.Tests.MapResources
             Assert.Equal(new[] { "a", "b" }, names("l#g l"));
             Assert.Equal(new[] { "a" }, names("l#g > l"));
             Assert.Equal(new[] { "g" }, names("mr > #g"));
+            // a relation written right after a value, or right before the next element
+            Assert.Equal(new[] { "a" }, names("l#g>l"));
+            Assert.Equal(new[] { "a" }, names("l#g >l"));
+            Assert.Equal(new[] { "a" }, names(LayerSelector.FromExpression("l#g > l").ToExpression()));
             Assert.Equal(new[] { "a" }, new[] { LayerSelector.FromExpression("l"), LayerSelector.FromExpression("#a") }.MatchAll(layers).Select(l => l.Name));
             Assert.Throws<InvalidOperationException>(() => LayerSelector.FromExpression("l#'a"));
             Assert.Throws<InvalidOperationException>(() => LayerSelector.FromExpression("l#a + l"));
@@ -73,6 +77,10 @@ namespace quaneLin.Tests.MapResources
             Assert.Equal("Doc 7", u.Text);
             Assert.Equal("http://h/d+e/doc?id=7%2b8&n=a+b%2bc", get.GetUrls(F("ID", 7, "NAME", "a b", "DIR", "d"), F("ID", 8, "NAME", "c", "DIR", "e")).Single().Url);
             Assert.Empty(get.GetUrls(F("ID", "null", "NAME", "x", "DIR", "d")));
+            // a later feature without an attribute adds nothing for it
+            Assert.Equal("http://h/d+e/doc?id=7%2b8&n=a", get.GetUrls(F("ID", 7, "NAME", "a", "DIR", "d"), F("ID", 8, "DIR", "e")).Single().Url);
+            // a query value ending in "+" is filled per feature
+            Assert.Equal("http://h/?id=x7%2bx8", new LinkGet() { Path = "http://h/?id=x#ID#+", Type = LinkType.Get.ToString() }.GetUrls(F("ID", 7), F("ID", 8)).Single().Url);
 
             var list = new LinkGetList("DOCS") { Path = "http://h/?doc=#DOCS#", Caption = "Docs" };
             Assert.Equal(new[] { "http://h/?doc=1", "http://h/?doc=2" }, list.GetUrls(F("DOCS", "1,,2")).Select(l => l.Url));
@@ -115,6 +123,20 @@ namespace quaneLin.Tests.MapResources
             Assert.Equal("POINT(1.5 2)", dr.Results[0].Geometry);
             Assert.NotNull(WktSerializer.Deserialize(dr.Results[0].Geometry));
             Assert.Null(new EsriJson().Read("{\"features\":[],\"fields\":[]}", typeof(FeatureSet)));
+            // a query without geometry and spatial reference
+            var bare = new EsriJson().Read<FeatureSet>("{\"fields\":[{\"name\":\"NAME\",\"type\":\"esriFieldTypeString\"}],\"features\":[{\"attributes\":{\"NAME\":\"x\"}}]}").ToDataResult();
+            Assert.Null(bare.SrsDefinition);
+            Assert.Null(bare.Results[0].Geometry);
+
+            // identify results get the links of their own layer only
+            Func<string, string, LayerResource> linked = (name, attribute) => new LayerResource() { Name = name, Attributes = new List<LayerAttribute>
+            {
+                new LayerAttribute() { Name = attribute, Value = new LinkCollection() { new LinkGet() { Path = "http://h/?id=#ID#", Caption = "go" } } }
+            } };
+            var identify = new ExtEsriJson() { LayersConfig = new List<LayerResource> { linked("Cities", "CITY"), linked("1", "RIVER") } };
+            var results = ((ExtIdentifyResultList)identify.Read("{\"results\":[{\"layerId\":0,\"layerName\":\"Cities\",\"attributes\":{\"ID\":1}},{\"layerId\":1,\"layerName\":\"Rivers\",\"attributes\":{\"ID\":2}}]}", typeof(IdentifyResultList))).results;
+            Assert.Equal(new[] { "ID", "CITY" }, results[0].attributes.Keys);
+            Assert.Equal(new[] { "ID", "RIVER" }, results[1].attributes.Keys);
         }
 
         private class RecordingGpResource : IGpResource
@@ -161,6 +183,21 @@ namespace quaneLin.Tests.MapResources
             sgp.InputParams.Add(new GpIntegerInputParam("i"));
             sgp.ProcessParams.Add(new GpProcessParam("i", "{i}", GpProcessParamType.Integer));
             Assert.Throws<InvalidOperationException>(() => sgp.Process(new Dictionary<string, object> { { "i", 1 } }));
+
+            // a quoted argument followed by another one
+            var list = new GpFeatureListInputParam("f", null);
+            list.Bind(new[] { F("ID", 1), F("ID", 2) });
+            Assert.Equal("1;2", list.GetValue("join('{f:ID}',';')"));
+        }
+
+        [Fact]
+        public void WorkflowToolCloneKeepsTypeAndSettings()
+        {
+            var print = new PrintWorkflowTool() { Name = "p" };
+            print.DefQuery = "a=1";
+            var clone = Assert.IsType<PrintWorkflowTool>(print.Clone());
+            Assert.Equal("a=1", clone.DefQuery);
+            Assert.Equal("p", clone.Name);
         }
 
         [Fact]

@@ -156,7 +156,7 @@ namespace quanelin.Core3.Web.MapResources.Formats
         {
             var dr = new DataResult()
             {
-                SrsDefinition = spatialReference.wkt ?? spatialReference.wkid.ToString(),
+                SrsDefinition = spatialReference == null ? null : spatialReference.wkt ?? spatialReference.wkid.ToString(),
                 Fields = Field.ToMapFeatureField(this.fields)
             };
             dr.Results = new List<MapFeature>();
@@ -165,7 +165,7 @@ namespace quanelin.Core3.Web.MapResources.Formats
                 dr.Results.Add(new MapFeature()
                 {
                     Attributes = f.attributes,
-                    Geometry = f.geometry.ToString()
+                    Geometry = f.geometry == null ? null : f.geometry.ToString()
                 });
             }
             return dr;

@@ -176,13 +176,15 @@ namespace quanelin.Core3.Web.MapResources.Formats
         }
 
         /// <summary>
-        /// Link attributes from every configured layer are applied, whichever layer the result
-        /// belongs to.
+        /// Link attributes are applied from the configured layers named as the result's layer (its
+        /// name or id) and from those that have a selector but no name.
         /// </summary>
         private void addLinks(IdentifyResult ires)
         {
             foreach (var lconf in this.LayersConfig)
             {
+                if (!string.IsNullOrEmpty(lconf.Name) && lconf.Name != ires.layerName && lconf.Name != ires.layerId.ToString())
+                    continue;
                 foreach (LayerAttribute la in lconf.Attributes)
                 {
                     if (la.Value is LinkCollection)
