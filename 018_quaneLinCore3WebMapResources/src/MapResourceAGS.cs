@@ -52,13 +52,17 @@ namespace quanelin.Core3.Web.MapResources
         public byte[] RenderMap(MapBounds extent, int width, int height, string srsdefinition = null)
         {
             // The invariant culture keeps "." as the decimal separator in the bbox, whatever the
-            // server locale is.
-            var extstr = string.Format(CultureInfo.InvariantCulture, "bbox={0},{1},{2},{3}&size={4},{5}&f=image", extent.MinX, extent.MinY, extent.MaxX, extent.MaxY, width, height);
+            // server locale is. The bbox is in the extent's reference system, the image in
+            // srsdefinition (the extent's when none is given); empty ones are the service's own.
+            var extstr = string.Format(CultureInfo.InvariantCulture, "bbox={0},{1},{2},{3}&size={4},{5}&f=image&bboxSR={6}&imageSR={7}", extent.MinX, extent.MinY, extent.MaxX, extent.MaxY, width, height, Uri.EscapeDataString(extent.SrsDefinition), Uri.EscapeDataString(srsdefinition ?? extent.SrsDefinition));
             var wr = HttpUtility.Get(Url + "/export?" + extstr);
             var respstr = wr.GetResponseStream();
             BinaryReader br = new BinaryReader(respstr);
-            // Reads exactly ContentLength bytes, so the response must declare its length.
-            var rendbytes = br.ReadBytes((int)wr.ContentLength);
+            // Reads to the end of the stream, so a response without a declared length (chunked)
+            // is read whole too.
+            var rendstream = new MemoryStream();
+            br.BaseStream.CopyTo(rendstream);
+            var rendbytes = rendstream.ToArray();
             br.Close();
             respstr.Close();
             wr.Close();
@@ -303,8 +307,9 @@ namespace quanelin.Core3.Web.MapResources
                 var url = new Uri(uri);
                 ObjectIdsResult idsResult = new EsriJson().Read<ObjectIdsResult>(value);
                 // An unreadable response throws rather than being treated as having no matches.
+                // A service that finds nothing answers its id list as null.
                 if (idsResult != null)
-                    ids = idsResult.objectIds;
+                    ids = idsResult.objectIds ?? ids;
                 else
                     throw new Exception("query result is null");
             }

@@ -119,7 +119,7 @@ namespace quanelin.Core3.Web.MapResources
 
         public string[] GetLayers()
         {
-            return new string[] { sfu.Shapefilename };
+            return new string[] { Path.GetFileName(sfu.Shapefilename) };
         }
         #endregion
 

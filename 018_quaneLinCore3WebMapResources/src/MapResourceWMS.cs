@@ -38,8 +38,15 @@ namespace quanelin.Core3.Web.MapResources
             var xmlDoc = new XmlDocument();
             // With no resolver, a DTD or an external entity in the response is never fetched.
             xmlDoc.XmlResolver = null;
-            xmlDoc.Load(response.GetResponseStream());
-            response.Close();
+            // The response is closed also when its XML cannot be loaded.
+            try
+            {
+                xmlDoc.Load(response.GetResponseStream());
+            }
+            finally
+            {
+                response.Close();
+            }
 
             nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
             nsmgr.AddNamespace("wms", "http://www.opengis.net/wms");

@@ -2,7 +2,8 @@
 # Stand-in for ArcGIS Server (a map service's REST end points) and for a WMS 1.3.0 server, which can't be had
 # here. It serves, from a small data file of layers and point/line/polygon features, only what MapResourceAGS and
 # MapResourceWMS (018) request:
-#   {base}/layers?f=json, {base}/legend?f=json, {base}/export?bbox=..&size=w,h&f=image (a plain PNG),
+#   {base}/layers?f=json, {base}/legend?f=json, {base}/export?bbox=..&size=w,h&f=image (a plain PNG, streamed:
+#   no Content-Length, the end of the connection ends it),
 #   {base}/{id}/query (GET or POST, parameters in the URL or a form body: where, returnIdsOnly, objectIds,
 #   outFields, returnGeometry, geometry (envelope "xmin,ymin,xmax,ymax" or Esri JSON) with spatialRel
 #   esriSpatialRelContains), where
@@ -358,7 +359,7 @@ class Handler(BaseHTTPRequestHandler):
             if m and m.group(1).lower() == DATA['serviceName'].lower():
                 what = m.group(2).lower()
                 if what == 'export':
-                    return self.reply(200, 'image/png', export_png(p))
+                    return self.reply(200, 'image/png', export_png(p), False)
                 result = layers_json() if what == 'layers' else legend_json() if what == 'legend' \
                     else query_json(m.group(3), p)
             elif url.path.rstrip('/').lower() == '/wms':
@@ -378,10 +379,11 @@ class Handler(BaseHTTPRequestHandler):
             result = {'error': {'code': 400, 'message': 'Unable to complete operation.', 'details': [str(ex)]}}
         self.reply(200, 'application/json; charset=utf-8', json.dumps(result).encode('utf-8'))
 
-    def reply(self, status, contenttype, data):
+    def reply(self, status, contenttype, data, sendlength=True):
         self.send_response(status)
         self.send_header('Content-Type', contenttype)
-        self.send_header('Content-Length', str(len(data)))
+        if sendlength:
+            self.send_header('Content-Length', str(len(data)))
         self.end_headers()
         self.wfile.write(data)
 

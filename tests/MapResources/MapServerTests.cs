@@ -111,6 +111,7 @@ namespace quaneLin.Tests.MapResources
         [Fact]
         public void AgsRenderMapReadsTheImage()
         {
+            // the stand-in streams the image without a Content-Length
             byte[] img = Ags().RenderMap(new MapBounds(8, 47, 19, 54), 40, 30);
             // the PNG's IHDR: width and height as requested
             Assert.Equal(new byte[] { 0, 0, 0, 40, 0, 0, 0, 30 }, img.Skip(16).Take(8).ToArray());

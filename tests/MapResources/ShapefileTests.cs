@@ -8,20 +8,9 @@ using Xunit;
 
 namespace quaneLin.Tests.MapResources
 {
-    /// <summary>
-    /// Runs alone: ShapeFileUtility moves the process's current directory into the test's folder, which
-    /// processes that other tests start would inherit and find deleted.
-    /// </summary>
-    [CollectionDefinition("CurrentDirectory", DisableParallelization = true)]
-    public class CurrentDirectoryCollection
-    {
-    }
-
-    [Collection("CurrentDirectory")]
     public class ShapefileTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "shp_" + Guid.NewGuid().ToString("N"));
-        private readonly string cwd = Environment.CurrentDirectory;
 
         public ShapefileTests()
         {
@@ -30,7 +19,6 @@ namespace quaneLin.Tests.MapResources
 
         public void Dispose()
         {
-            Environment.CurrentDirectory = cwd;
             Directory.Delete(dir, true);
         }
 
@@ -116,6 +104,58 @@ namespace quaneLin.Tests.MapResources
             Assert.Empty(sfu.GetAllIds());
             Assert.Equal(new[] { "NAME", "N" }, sfu.GetFields().Select(f => f.Name));
             Assert.Equal(new List<int> { 0 }, sfu.Insert("POINT(4 4)"));
+        }
+
+        private static ShapeFileUtility PointFile(string path, string name)
+        {
+            var sfu = new ShapeFileUtility(path, FileMode.CreateNew);
+            sfu.CreateNewShapeFile(path, new List<NetTopologySuite.Features.Feature> { new NetTopologySuite.Features.Feature(
+                new NetTopologySuite.Geometries.Point(1, 1), new NetTopologySuite.Features.AttributesTable { { "NAME", name } }) },
+                new Dictionary<string, Type> { { "NAME", typeof(string) } });
+            return sfu;
+        }
+
+        [Fact]
+        public void EachUtilityKeepsToItsOwnFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "a"));
+            Directory.CreateDirectory(Path.Combine(dir, "b"));
+            var a = PointFile(Path.Combine(dir, "a", "pts.shp"), "a");
+            PointFile(Path.Combine(dir, "b", "pts.shp"), "b");
+            Assert.Equal("a", a.ReadAllFeatures().Single().Attributes["NAME"]);
+
+            // a plain file name lies in the base directory
+            string name = "pts_" + Guid.NewGuid().ToString("N");
+            try
+            {
+                PointFile(name + ".shp", "c");
+                Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name + ".dbf")));
+            }
+            finally
+            {
+                foreach (string ext in new[] { ".shp", ".shx", ".dbf", ".cpg" })
+                    File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name + ext));
+            }
+        }
+
+        [Fact]
+        public void InsertAndUpdateTakeSomeColumnsUnderTheirCreationNames()
+        {
+            string path = Path.Combine(dir, "roads.shp");
+            var sfu = new ShapeFileUtility(path, FileMode.CreateNew);
+            var types = new Dictionary<string, Type> { { "Shape_Length", typeof(double) }, { "NAME", typeof(string) } };
+            var road = new NetTopologySuite.Features.Feature(new NetTopologySuite.Geometries.LineString(new[] {
+                new NetTopologySuite.Geometries.Coordinate(0, 0), new NetTopologySuite.Geometries.Coordinate(3, 4) }),
+                new NetTopologySuite.Features.AttributesTable { { "Shape_Length", 5.0 }, { "NAME", "main" } });
+            sfu.CreateNewShapeFile(path, new List<NetTopologySuite.Features.Feature> { road }, types);
+
+            // only some of the columns, one under the name the column was created from
+            Assert.Equal(new List<int> { 1 }, sfu.Insert("LINESTRING(0 0, 0 2)", new Dictionary<string, object> { { "Shape_Length", 2.0 } }));
+            sfu.Update(0, "", new Dictionary<string, object> { { "Shape_Length", 7.5 } });
+            var all = sfu.ReadAllFeatures();
+            Assert.Equal(new[] { 7.5, 2.0 }, all.Select(f => (double)f.Attributes["Shape_Lengt"]));
+            Assert.Equal("main", all[0].Attributes["NAME"]);
+            Assert.Null(all[1].Attributes["NAME"]);
         }
 
         [Fact]

@@ -83,13 +83,12 @@ namespace quaneLin.Core3.NTS.Helper
                 int lastslashidx = shapeFile.LastIndexOfAny(new char[] { '\\', '/' });
                 string extension = ".shp";
                 string shapefilename = shapeFile.Substring(lastslashidx + 1, shapeFile.Length - lastslashidx - (extension.Length + 1));
-                string shapefilepath = shapeFile.Substring(0, lastslashidx);
-                // This changes Environment.CurrentDirectory for the whole process. Other instances
-                // using different folders in the same process will redirect each other's relative
-                // file accesses.
-                Environment.CurrentDirectory = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, string.Format(shapefilepath, Path.DirectorySeparatorChar));
+                // A plain file name lies in the application's base directory.
+                string shapefilepath = shapeFile.Substring(0, Math.Max(lastslashidx, 0));
                 this.shapefilepath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, string.Format(shapefilepath, Path.DirectorySeparatorChar));
-                this.shapefilename = shapefilename;
+                // The file name keeps its folder, so every instance reads and writes the files of its
+                // own folder, whatever the process's current directory is.
+                this.shapefilename = System.IO.Path.Combine(this.shapefilepath, shapefilename);
                 geoFactory = new NetTopologySuite.Geometries.GeometryFactory();
                 // Only FileMode.Open checks that the file exists. Every other mode returns early,
                 // because the file is expected to be created afterwards.
@@ -112,7 +111,7 @@ namespace quaneLin.Core3.NTS.Helper
         }
 
         /// <summary>
-        /// Writes an empty .shp/.shx under Shapefilename in the current directory. The
+        /// Writes an empty .shp/.shx under Shapefilename in its folder. The
         /// shapefilepath argument is not used. The result is true only if the .shp exists
         /// afterwards.
         /// </summary>
@@ -634,12 +633,12 @@ namespace quaneLin.Core3.NTS.Helper
                     for (int i = 0; i < count; i++)
                     {
                         object val;
-                        // Numeric fields with no decimals are read as Int32. Values that do not
-                        // fit, such as 10-digit numbers above Int32.MaxValue, will fail to
-                        // convert.
+                        // Numeric fields with no decimals are read as Int32, and values that do
+                        // not fit, such as 10-digit numbers above Int32.MaxValue, as Int64.
                         if (reader.DbaseHeader.Fields[i].DbaseType == 'N' && reader.DbaseHeader.Fields[i].DecimalCount < 1)
                         {
-                            val = reader.GetInt32(i);
+                            long number = Convert.ToInt64(reader.GetValue(i));
+                            val = number < int.MinValue || number > int.MaxValue ? (object)number : (int)number;
                         }
                         else
                         {
@@ -682,15 +681,15 @@ namespace quaneLin.Core3.NTS.Helper
 
             attributes = attributes ?? new Dictionary<string, object>(0);
             // An empty attribute dictionary means "use the file's columns with null values".
-            // Otherwise the names are cleaned without truncation and must match existing header
-            // names to be stored.
+            // Otherwise the names are cleaned and cut to Columnlength, as at creation, and must
+            // match existing header names to be stored.
             if (attributes.Count == 0)
             {
                 takeAttributesFromFile = true;
             }
             else
             {
-                attributes = GetApplicableAttributes(attributes, false);
+                attributes = GetApplicableAttributes(attributes, true);
             }
 
             AttributesTable newAttributes = new AttributesTable();
@@ -725,15 +724,13 @@ namespace quaneLin.Core3.NTS.Helper
                 }
             }
 
-            // For a file with no records the reader loop never fills the column list, so the
-            // header columns are added here. This is only reached when no attributes were
-            // supplied, since supplied attributes make the count non-zero.
-            if (attributes.Count == 0 && feats.Count == 0)
+            // The header columns that the attributes leave out (all of them for a file with no
+            // records and no attributes supplied) are added with null values, so every column of
+            // the new records has a value when the file is rewritten.
+            for (int i = 0; i < fileheader.NumFields; i++)
             {
-                for (int i = 0; i < fileheader.NumFields; i++)
-                {
+                if (!attributes.ContainsKey(fileheader.Fields[i].Name))
                     attributes.Add(fileheader.Fields[i].Name, null);
-                }
             }
 
             foreach (KeyValuePair<string, object> att in attributes)
@@ -819,7 +816,7 @@ namespace quaneLin.Core3.NTS.Helper
             if (attributes != null)
             {
                 updateAttributes = true;
-                attributes = GetApplicableAttributes(attributes, false);
+                attributes = GetApplicableAttributes(attributes, true);
             }
 
             // Update, Insert and Delete all read every record into memory and then rewrite the
