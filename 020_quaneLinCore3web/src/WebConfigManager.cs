@@ -203,6 +203,9 @@ namespace quaneLin.Core3.web
         public string LogFile()
         {
             ConfigurationSection section = Log;
+            // No log4net section: no local log file.
+            if (section == null)
+                return string.Empty;
             // Starts from the web.config path so that a relative configSource resolves against its
             // folder.
             string log4netFile = webConfig.FilePath;
@@ -326,13 +329,13 @@ namespace quaneLin.Core3.web
         private string connectionStringSetting(string connString, string key)
         {
 
-            // A connection string such as "User ID=u;Password=p" yields "p" for the key Password;
-            // key matching ignores case and only the text up to the second '=' is returned.
+            // A connection string such as "User ID=u; Password = p" yields "p" for the key Password;
+            // key matching ignores case and surrounding spaces, and the value runs to the next ';'.
             foreach (string keyvalue in connString.Split(";".ToCharArray()))
             {
-                string[] parm = keyvalue.Split("=".ToCharArray());
-                if (string.Compare(parm[0], key, true) == 0)
-                    return parm[1];
+                string[] parm = keyvalue.Split("=".ToCharArray(), 2);
+                if (string.Compare(parm[0].Trim(), key, true) == 0)
+                    return parm[1].Trim();
             }
 
             // Null means the key does not appear in the connection string.
@@ -480,9 +483,9 @@ namespace quaneLin.Core3.web
                 string locale = culture.TwoLetterISOLanguageName;
                 if (!culture.IsNeutralCulture)
                 {
-                    // The region comes from the LCID, and only cultures that are not neutral get a
-                    // region suffix.
-                    RegionInfo ri = new RegionInfo(culture.LCID);
+                    // The region comes from the culture name, and only cultures that are not neutral
+                    // get a region suffix.
+                    RegionInfo ri = new RegionInfo(culture.Name);
                     locale = locale + "-" + ri.TwoLetterISORegionName;
                 }
                 if (!cultures.Contains(locale))

@@ -58,12 +58,14 @@ namespace quaneLin.Core3.web
             FileInfo agsFile = new FileInfo(webConfigFile.Directory.FullName + agsConfigFile);
             if (!agsFile.Exists)
                 return;
-            // The DataSet schema is inferred from the XML, so it must contain a mapservice table;
-            // otherwise mapss is null below.
+            // The DataSet schema is inferred from the XML; a file without a mapservice table keeps
+            // what it holds and gets no defaults.
             agsServices.ReadXml(agsFile.FullName);
 
             // read the mapservice data table
             DataTable mapss = agsServices.Tables["mapservice"];
+            if (mapss == null)
+                return;
             // add add/missing columns
             if (!mapss.Columns.Contains("dataframe"))
                 mapss.Columns.Add("dataframe", typeof(string));

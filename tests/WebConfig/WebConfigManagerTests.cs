@@ -59,6 +59,10 @@ namespace quaneLin.Tests.WebConfig
             Assert.Equal("gis", manager.ConnectionStringUser(connString));
             Assert.Equal("secret", manager.ConnectionStringPasswd(connString));
             Assert.Null(manager.ConnectionStringPasswd("Data Source=127.0.0.1"));
+            Assert.Equal("gis", manager.ConnectionStringUser("Data Source=127.0.0.1; User ID = gis; Password=a=b"));
+            Assert.Equal("a=b", manager.ConnectionStringPasswd("Data Source=127.0.0.1; User ID = gis; Password=a=b"));
+            // no log4net section: no log file
+            Assert.Equal("", manager.LogFile());
             Assert.Equal("127.0.0.1", manager.MailSettings.Smtp.Network.Host);
             Assert.Equal("de-AT", manager.Globalization.Culture);
 
@@ -165,6 +169,14 @@ namespace quaneLin.Tests.WebConfig
 
             Assert.Contains("<imgFormat>PNG</imgFormat>", File.ReadAllText(agsFile));
             Assert.Equal("PNG", new WebConfigManagerAGS(appVirtualPath).MapServiceConfig.Rows[1]["imgFormat"]);
+
+            // a file of geoprocessing services only
+            File.WriteAllText(agsFile, @"<arcgisservices>
+  <gpservice><name>buffer</name><url>http://127.0.0.1/arcgis/rest/services/buffer/GPServer</url></gpservice>
+</arcgisservices>");
+            var gpOnly = new WebConfigManagerAGS(appVirtualPath);
+            Assert.Null(gpOnly.MapServiceConfig);
+            Assert.Equal("buffer", gpOnly.GPServiceConfig.Rows[0]["name"]);
         }
     }
 
