@@ -192,9 +192,12 @@ namespace quaneLin.ProApp_Common
                 m_ProWindow_Working.WindowStartupLocation = System.Windows.WindowStartupLocation.Manual;
                 m_ProWindow_Working.Topmost = isTopmost;
 
-                // Rechecked so a finish during the setup leaves the window unshown.
+                // Rechecked so a finish during the setup leaves the window unshown; closing it
+                // then runs the Closed handler, which clears the window and the state.
                 if (m_IsWorkingShowActive)
                     m_ProWindow_Working.Show();
+                else
+                    m_ProWindow_Working.Close();
             }
             catch (Exception ex)
             {
