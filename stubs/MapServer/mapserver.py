@@ -282,7 +282,8 @@ def query_json(layer_id, p):
             continue
         found.append(f)
     if p.get('returnidsonly', '').lower() == 'true':
-        return {'objectIdFieldName': oid, 'objectIds': sorted(f['attributes'][oid] for f in found)}
+        # no match answers the id list as null, as ArcGIS Server does
+        return {'objectIdFieldName': oid, 'objectIds': sorted(f['attributes'][oid] for f in found) or None}
     wanted = [v.strip().upper() for v in p.get('outfields', oid).split(',') if v.strip()]
     fields = [f for f in l['fields'] if '*' in wanted or f['name'].upper() in wanted]
     result = {'displayFieldName': l.get('displayField', ''), 'geometryType': l['geometryType'],

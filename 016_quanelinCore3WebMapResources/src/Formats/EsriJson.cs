@@ -492,7 +492,8 @@ namespace quanelin.Core3.Web.MapResources.Formats
 
         public bool Validate()
         {
-            return objectIdFieldName != null && objectIds != null;
+            // a query that matches nothing answers objectIds as null
+            return objectIdFieldName != null;
         }
     }
 }
