@@ -346,9 +346,11 @@ namespace quanelin.Core3.Web.MapResources
                 int[] queryids = new int[queryLimit];
                 Array.Copy(ids, i, queryids, 0, queryLimit);
                 FeatureSet fs = Query(layerid, queryids);
-                // The service answers at most its maxRecordCount features: the next batches go on
-                // after those and ask for no more; a batch without features ends the paging.
-                if (fs.features.Count < queryLimit)
+                // A service that answers at most its maxRecordCount features says so
+                // (exceededTransferLimit): the next batches go on after those and ask for no more,
+                // and a batch without features ends the paging. Without it, the ids it left out
+                // were deleted meanwhile and are passed over.
+                if (fs.exceededTransferLimit)
                 {
                     queryLimit = fs.features.Count;
                     if (queryLimit == 0)

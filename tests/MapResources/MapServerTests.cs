@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using quanelin.Core3.Web.MapResources;
 using quaneLin.Tests.Web;
@@ -106,6 +109,47 @@ namespace quaneLin.Tests.MapResources
             Assert.Equal(5, ags.GetFeatures(new[] { "0" })[0].Results.Count);
             ags.GetFeatureLimit = 3;
             Assert.Equal(3, ags.GetFeatures(new[] { "0" })[0].Results.Count);
+        }
+
+        [Fact]
+        public void AgsGetFeaturesPassesOverIdsDeletedMeanwhile()
+        {
+            // A server in front of the stand-in answers the id 99 too, as if its feature had been
+            // deleted between the id query and the feature batches.
+            var front = new HttpListener();
+            string frontUrl = "http://127.0.0.1:" + WebApp.FreePort() + "/";
+            front.Prefixes.Add(frontUrl);
+            front.Start();
+            Task.Run(() =>
+            {
+                while (front.IsListening)
+                {
+                    var ctx = front.GetContext();
+                    using (var wc = new WebClient())
+                    {
+                        string url = srv.BaseUrl + ctx.Request.RawUrl, form = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                        string answer = ctx.Request.HttpMethod == "POST" ? wc.UploadString(url, form) : wc.DownloadString(url);
+                        if (form.Contains("returnIdsOnly=true"))
+                        {
+                            var ids = JObject.Parse(answer);
+                            ((JArray)ids["objectIds"]).Insert(1, 99);
+                            answer = ids.ToString();
+                        }
+                        byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        ctx.Response.Close();
+                    }
+                }
+            });
+            try
+            {
+                var ags = new MapResourceAGS("demo", "Demo", frontUrl + "arcgis/rest/services/Demo/MapServer") { ServiceMaxReturnFeatures = 2 };
+                Assert.Equal(new[] { "Berlin", "Hamburg", "Munich", "Vienna", "Zurich" }, ags.GetFeatures(new[] { "0" })[0].Results.Select(f => (string)f.Attributes["NAME"]));
+            }
+            finally
+            {
+                front.Stop();
+            }
         }
 
         [Fact]

@@ -59,7 +59,7 @@ namespace quaneLin.Tests.Web
             }
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -144,6 +144,7 @@ namespace quanelin.Core3.Web.MapResources.Formats
         public SpatialReference spatialReference;
 
         public object extendeddata;
+        public bool exceededTransferLimit;
 
         public bool Validate()
         {
