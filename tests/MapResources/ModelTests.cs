@@ -133,10 +133,12 @@ namespace quaneLin.Tests.MapResources
             {
                 new LayerAttribute() { Name = attribute, Value = new LinkCollection() { new LinkGet() { Path = "http://h/?id=#ID#", Caption = "go" } } }
             } };
-            var identify = new ExtEsriJson() { LayersConfig = new List<LayerResource> { linked("Cities", "CITY"), linked("1", "RIVER") } };
+            var bySelector = linked(null, "WATER");
+            bySelector.Selector = "l.Rivers";
+            var identify = new ExtEsriJson() { LayersConfig = new List<LayerResource> { linked("Cities", "CITY"), linked("1", "RIVER"), bySelector } };
             var results = ((ExtIdentifyResultList)identify.Read("{\"results\":[{\"layerId\":0,\"layerName\":\"Cities\",\"attributes\":{\"ID\":1}},{\"layerId\":1,\"layerName\":\"Rivers\",\"attributes\":{\"ID\":2}}]}", typeof(IdentifyResultList))).results;
             Assert.Equal(new[] { "ID", "CITY" }, results[0].attributes.Keys);
-            Assert.Equal(new[] { "ID", "RIVER" }, results[1].attributes.Keys);
+            Assert.Equal(new[] { "ID", "RIVER", "WATER" }, results[1].attributes.Keys);
         }
 
         private class RecordingGpResource : IGpResource

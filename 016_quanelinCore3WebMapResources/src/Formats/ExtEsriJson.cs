@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
 
@@ -177,13 +178,17 @@ namespace quanelin.Core3.Web.MapResources.Formats
 
         /// <summary>
         /// Link attributes are applied from the configured layers named as the result's layer (its
-        /// name or id) and from those that have a selector but no name.
+        /// name or id) and from those without a name whose selector matches it, the layer id being
+        /// its name and the layer name its title.
         /// </summary>
         private void addLinks(IdentifyResult ires)
         {
             foreach (var lconf in this.LayersConfig)
             {
                 if (!string.IsNullOrEmpty(lconf.Name) && lconf.Name != ires.layerName && lconf.Name != ires.layerId.ToString())
+                    continue;
+                if (string.IsNullOrEmpty(lconf.Name) && !string.IsNullOrEmpty(lconf.Selector)
+                    && !LayerSelector.FromExpression(lconf.Selector).Matches(new[] { new LayerResource() { Name = ires.layerId.ToString(), Title = ires.layerName } }).Any())
                     continue;
                 foreach (LayerAttribute la in lconf.Attributes)
                 {
