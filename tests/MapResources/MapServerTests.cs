@@ -2,9 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using quanelin.Core3.Web.MapResources;
 using quaneLin.Tests.Web;
@@ -16,7 +13,7 @@ namespace quaneLin.Tests.MapResources
     public sealed class MapServerFixture : IDisposable
     {
         private readonly Process server;
-        private readonly string dataFile;
+        internal readonly string dataFile;
         public string BaseUrl { get; private set; }
 
         public MapServerFixture()
@@ -27,14 +24,23 @@ namespace quaneLin.Tests.MapResources
             data["maxRecordCount"] = 2;
             dataFile = Path.GetTempFileName();
             File.WriteAllText(dataFile, data.ToString());
-            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "MapServer", "mapserver.py") + "\" 0 \"" + dataFile + "\"")
+            string baseUrl;
+            server = Start(Path.Combine(dir, "stubs", "MapServer", "mapserver.py"), dataFile, out baseUrl);
+            BaseUrl = baseUrl;
+        }
+
+        /// <summary>Runs a map server script on a free port with the data file; answers its base URL.</summary>
+        internal static Process Start(string script, string dataFile, out string baseUrl)
+        {
+            var psi = new ProcessStartInfo("python3", "\"" + script + "\" 0 \"" + dataFile + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
-            server = Process.Start(psi);
+            var server = Process.Start(psi);
             string line = server.StandardOutput.ReadLine();
-            BaseUrl = "http://127.0.0.1:" + line.Substring(line.LastIndexOf(':') + 1).Trim();
+            baseUrl = "http://127.0.0.1:" + line.Substring(line.LastIndexOf(':') + 1).Trim();
+            return server;
         }
 
         public void Dispose()
@@ -114,41 +120,20 @@ namespace quaneLin.Tests.MapResources
         [Fact]
         public void AgsGetFeaturesPassesOverIdsDeletedMeanwhile()
         {
-            // A server in front of the stand-in answers the id 99 too, as if its feature had been
-            // deleted between the id query and the feature batches.
-            var front = new HttpListener();
-            string frontUrl = "http://127.0.0.1:" + WebApp.FreePort() + "/";
-            front.Prefixes.Add(frontUrl);
-            front.Start();
-            Task.Run(() =>
-            {
-                while (front.IsListening)
-                {
-                    var ctx = front.GetContext();
-                    using (var wc = new WebClient())
-                    {
-                        string url = srv.BaseUrl + ctx.Request.RawUrl, form = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-                        string answer = ctx.Request.HttpMethod == "POST" ? wc.UploadString(url, form) : wc.DownloadString(url);
-                        if (form.Contains("returnIdsOnly=true"))
-                        {
-                            var ids = JObject.Parse(answer);
-                            ((JArray)ids["objectIds"]).Insert(1, 99);
-                            answer = ids.ToString();
-                        }
-                        byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        ctx.Response.Close();
-                    }
-                }
-            });
+            // The stand-in's id queries answer the id 99 too, as if its feature had been deleted
+            // between the id query and the feature batches.
+            string url;
+            var deleting = MapServerFixture.Start(Path.Combine(WebApp.Root, "tests", "MapResources", "deletedids.py"), srv.dataFile, out url);
             try
             {
-                var ags = new MapResourceAGS("demo", "Demo", frontUrl + "arcgis/rest/services/Demo/MapServer") { ServiceMaxReturnFeatures = 2 };
+                var ags = new MapResourceAGS("demo", "Demo", url + "/arcgis/rest/services/Demo/MapServer") { ServiceMaxReturnFeatures = 2 };
                 Assert.Equal(new[] { "Berlin", "Hamburg", "Munich", "Vienna", "Zurich" }, ags.GetFeatures(new[] { "0" })[0].Results.Select(f => (string)f.Attributes["NAME"]));
             }
             finally
             {
-                front.Stop();
+                deleting.Kill();
+                deleting.WaitForExit();
+                deleting.Dispose();
             }
         }
 

@@ -7,6 +7,10 @@ using System.Net.Http;
 using System.Threading;
 using Xunit;
 
+// One test class at a time: Mono 6.8 crashed natively (the test host ended) while several test methods were
+// being invoked at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace quaneLin.Tests.Web
 {
     /// <summary>
@@ -59,7 +63,7 @@ namespace quaneLin.Tests.Web
             }
         }
 
-        internal static int FreePort()
+        static int FreePort()
         {
             var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             listener.Start();
