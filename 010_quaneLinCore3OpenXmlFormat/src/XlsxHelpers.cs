@@ -109,12 +109,7 @@ namespace quaneLin.Core3.OpenXmlFormat
             SheetData sheetData = worksheetpart.Worksheet.GetFirstChild<SheetData>();
             // The header row is reused when it already exists, so existing cells in it are updated
             // rather than duplicated.
-            var row = sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).FirstOrDefault();
-            if (row == null)
-            {
-                row = new Row { RowIndex = (UInt32)rowIndex };
-                sheetData.InsertBefore(row, sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex > rowIndex));
-            }
+            var row = GetOrCreateRow(sheetData, rowIndex);
 
             for (int i = 0; i < cols.Count; i++)
             {
@@ -522,19 +517,7 @@ namespace quaneLin.Core3.OpenXmlFormat
         // If the cell already exists, returns it. 
         public static Cell InsertCellInWorksheet(string columnName, Row row)
         {
-            string cellReference = columnName + row.RowIndex;
-
-            // If the cell already exists, return it
-            var existingCell = row.Elements<Cell>().Where(c => c.CellReference.Value == cellReference).FirstOrDefault();
-            if (existingCell != null)
-                return existingCell;
-            else
-            {
-                var cell = new Cell { CellReference = cellReference };
-                // New cells go before the first cell of a later column, so the row keeps its column order.
-                row.InsertBefore(cell, row.Elements<Cell>().FirstOrDefault(c => GetColIndex(c.CellReference) > GetColIndex(cellReference)));
-                return cell;
-            }
+            return GetOrCreateCell(columnName, row);
         }
 
         public static Cell GetOrCreateCell(string columnName, Row row)
@@ -548,6 +531,7 @@ namespace quaneLin.Core3.OpenXmlFormat
             else
             {
                 var cell = new Cell { CellReference = cellReference };
+                // New cells go before the first cell of a later column, so the row keeps its column order.
                 row.InsertBefore(cell, row.Elements<Cell>().FirstOrDefault(c => GetColIndex(c.CellReference) > GetColIndex(cellReference)));
                 return cell;
             }
