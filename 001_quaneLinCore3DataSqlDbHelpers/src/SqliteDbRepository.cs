@@ -132,7 +132,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
 
                 // Same rounding up as getTotalPages: 45 records at pagesize 20 give 3 pages.
                 // Pagesize 0 would divide by zero in double arithmetic instead of throwing.
-                modellist.TotalPages = (int)Math.Ceiling((double)modellist.TotalRecords / (double)pagesize.Value);
+                modellist.TotalPages = (int)Math.Ceiling((double)modellist.TotalRecords / pagesize.Value);
                 modellist.CurrentPage = pagenumber ?? -1;
                 modellist.PageSize = pagesize ?? -1;
             }
@@ -231,10 +231,9 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
                 //determine which columns from datatable are used as queryparams
                 Dictionary<int, string> columnused = new Dictionary<int, string>();
                 string sqlcommand = query;
-                var t = dt.Rows[0].Table;
-                for (int j = 0; j < dt.Rows[0].Table.Columns.Count; j++)
+                for (int j = 0; j < dt.Columns.Count; j++)
                 {
-                    System.Data.DataColumn column = t.Columns[j];
+                    System.Data.DataColumn column = dt.Columns[j];
                     //define parameter name for each row from datatable
                     string paramname = string.Format("@c{0}", j);
                     // In the query text a column is referenced as ":{ColumnName}" using the exact
