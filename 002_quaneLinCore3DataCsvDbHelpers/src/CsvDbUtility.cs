@@ -41,7 +41,6 @@ namespace quaneLin.Core3.Data.CsvDbHelpers
                     }
                     else
                     {
-                        int numcols = reader.FieldCount;
                         string[] heads = reader.GetFieldHeaders();
                         returnTable = new System.Data.DataTable();
                         var cols = getColumnsFromQuery(query);
