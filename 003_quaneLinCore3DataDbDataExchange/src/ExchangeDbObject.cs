@@ -210,7 +210,7 @@ namespace quaneLin.Core3.Data.DbDataExchange
                 i++;
             }
 
-            return sqls.ToArray(); ;
+            return sqls.ToArray();
         }
         #endregion
 
