@@ -344,8 +344,7 @@ namespace quaneLin.Core3.Data.DbHelpers
 
         private string getDisplayName(string columnname)
         {
-            string displayname = getPropertyName(columnname);
-            return displayname;
+            return getPropertyName(columnname);
         }
 
         /// <summary>
@@ -415,7 +414,6 @@ namespace quaneLin.Core3.Data.DbHelpers
 
             foreach (PropertyInfo prop in properties)
             {
-                object[] sqldbtypeatts = prop.GetCustomAttributes(typeof(ColumnAttribute), true);
                 if (isColumnMapped(prop))
                 {
                     string columnname = getColumnName(prop);
@@ -641,7 +639,7 @@ namespace quaneLin.Core3.Data.DbHelpers
 
             public static string ToStringN(object dbvalue)
             {
-                return isDbNull(dbvalue) ? (string)null : ToString(dbvalue);
+                return isDbNull(dbvalue) ? null : ToString(dbvalue);
             }
 
             public static bool ToBool(object dbvalue)
