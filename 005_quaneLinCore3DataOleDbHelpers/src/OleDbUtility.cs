@@ -102,8 +102,7 @@ namespace quaneLin.Core3.Data.OleDbHelpers
                 // Opens the connection only when it is Closed. Any other state, such as Broken, is
                 // passed through to the command as is.
                 ensureConnection(connection);
-                DbDataReader reader = command.ExecuteReader();
-                return reader;
+                return command.ExecuteReader();
             }
             catch (OleDbException ex)
             {
@@ -148,10 +147,10 @@ namespace quaneLin.Core3.Data.OleDbHelpers
                 try
                 {
                     ensureConnection(connection);
-                    DataSet dataTable = new DataSet();
+                    DataSet dataSet = new DataSet();
                     OleDbDataAdapter adapter = new OleDbDataAdapter(command);
-                    adapter.Fill(dataTable);
-                    return dataTable;
+                    adapter.Fill(dataSet);
+                    return dataSet;
                 }
                 catch (OleDbException ex)
                 { 
@@ -609,7 +608,7 @@ namespace quaneLin.Core3.Data.OleDbHelpers
             {
                 case OleDbType.Boolean:
                     // Convert.ToBoolean throws InvalidCastException on DBNull.
-                    return Convert.ToBoolean(param.Value);
+                    return System.Convert.ToBoolean(param.Value);
                 case OleDbType.VarChar:
                     // Compared with BoolStringValue, ignoring case. Any other text, including
                     // BoolStringValueFalse, yields false. A null Value (DBNull) gives an empty
@@ -691,9 +690,9 @@ namespace quaneLin.Core3.Data.OleDbHelpers
             return logString;
         }
 
-        #region Cconvertnversion routines
+        #region Conversion routines
 
-        public static class Connvert
+        public static class Convert
         {
             public static List<OleDbParameter> ToOleDbParameters(List<DbParameter> sqlparams)
             {
