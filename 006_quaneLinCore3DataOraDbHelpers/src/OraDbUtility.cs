@@ -401,8 +401,7 @@ namespace quaneLin.Core3.Data.OraDbHelpers
                         // With the default filter, "ORA-20000: Customer not found" gives "
                         // Customer not found", including the leading space. An empty capture gives
                         // an empty message.
-                        string newMsg = m.Groups["messageforuser"].Value;
-                        return new Exception(newMsg, ex);
+                        return new Exception(m.Groups["messageforuser"].Value, ex);
                     }
                     else
                     {
