@@ -19,7 +19,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        public static class Connvert
+        public static class Convert
         {
             public static List<SqlParameter> ToSqlParameters(List<DbParameter> sqlparams)
             {
@@ -40,7 +40,7 @@ namespace quaneLin.Core3.Data.SqlDbHelpers
 
             public static DbParameter ToDbParameter(SqlParameter sqlparam)
             {
-                return sqlparam as DbParameter;
+                return sqlparam;
             }
         }
 
