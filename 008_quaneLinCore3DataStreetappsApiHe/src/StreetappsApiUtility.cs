@@ -210,21 +210,21 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 		public static Tuple<int, int> UploadFotoDirectory(string source, string apiUrl, string apiToken = null,
 		                                                  long maxSize = 0)
 		{
-			int n = 0, o = 0;
+			int filecount = 0, foldercount = 0;
 
 			var folders = new Stack<Folders>();
 			folders.Push(new Folders(source, null));
 
 			while (folders.Count > 0)
 			{
-				// The stack gives depth-first order. n counts every file, including those directly
-				// in source; o counts subdirectories only, not source itself.
+				// The stack gives depth-first order. filecount counts every file, including those directly
+				// in source; foldercount counts subdirectories only, not source itself.
 				Folders folder = folders.Pop();
 
 				string[] files = Directory.GetFiles(folder.Source, "*.*");
 				foreach (var file in files)
 				{
-					n++;
+					filecount++;
 					// The size check runs per file just before its upload, so files handled
 					// earlier are already sent when an oversized one throws. A maxSize of 0 or
 					// less disables the check.
@@ -235,13 +235,13 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 					UploadFoto(file, apiUrl, apiToken);
 				}
 
-				foreach (var folder2 in Directory.GetDirectories(folder.Source))
+				foreach (var subfolder in Directory.GetDirectories(folder.Source))
 				{
-					o++;
-					folders.Push(new Folders(folder2, null));
+					foldercount++;
+					folders.Push(new Folders(subfolder, null));
 				}
 			}
-			return Tuple.Create(n, o);
+			return Tuple.Create(filecount, foldercount);
 		}
 
 		/// <summary>
@@ -253,12 +253,12 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 		public static string DownloadExchangeConfig(string apiUrl, string apiToken = null)
 		{
 			var url = apiUrl + "/diep/config/exchange";
-			string s = httpRequest("GET", url, apiToken);
+			string config = httpRequest("GET", url, apiToken);
 			try
 			{
 				// GetTempFileName creates the file; it is not deleted here, so the caller owns it.
 				string tmp = Path.GetTempFileName();
-				File.WriteAllText(tmp, s);
+				File.WriteAllText(tmp, config);
 				return tmp;
 			}
 			catch (Exception ex)
@@ -300,10 +300,10 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 		public static List<Erfasser> GetErfasser(string apiUrl, string apiToken = null)
 		{
 			var url = apiUrl + "/diep/erfasser";
-			string s = httpRequest("GET", url, apiToken);
+			string response = httpRequest("GET", url, apiToken);
 			try
 			{
-				return JsonConvert.DeserializeObject<List<Erfasser>>(s);
+				return JsonConvert.DeserializeObject<List<Erfasser>>(response);
 			}
 			catch (Exception ex)
 			{
@@ -603,13 +603,13 @@ namespace quaneLin.Core3.Data.StreetappsApiHelpers
 		{
 			// The lowercase property names of JsonDataTable match the "columns" and "rows" keys
 			// written by DataTableToJson; a queryParams entry is ignored when reading.
-			var json = (JsonDataTable) JsonConvert.DeserializeObject(jsonString, typeof (JsonDataTable));
+			var json = JsonConvert.DeserializeObject<JsonDataTable>(jsonString);
 			return JsonDataTableToDataTable(json);
 		}
 
 		public static DataTable[] JsonToDataTableArray(string jsonString)
 		{
-			var data = (List<JsonDataTable>) JsonConvert.DeserializeObject(jsonString, typeof (List<JsonDataTable>));
+			var data = JsonConvert.DeserializeObject<List<JsonDataTable>>(jsonString);
 			var dts = new List<DataTable>();
 
 			foreach (var el in data)
