@@ -27,7 +27,7 @@ namespace quaneLin.Core3.Mvc {
                 return false;
             }
 
-            string appSettingValue = ConfigurationManager.AppSettings[RolesAppSettingsKey] as string;
+            string appSettingValue = ConfigurationManager.AppSettings[RolesAppSettingsKey];
             if (string.IsNullOrEmpty(appSettingValue)) {
                 throw new Exception("AppSettings[" + RolesAppSettingsKey + "] is null");
             }

@@ -43,8 +43,6 @@ namespace quaneLin.Core3.Mvc {
         public static MvcHtmlString DropDownListFor<TModel, TProperty>(this HtmlHelper<TModel> htmlHelper, 
             Expression<Func<TModel, TProperty>> expression, List<string> list) {
 
-            string name = ExpressionHelper.GetExpressionText(expression);
-
             IEnumerable<SelectListItem> selectList = ListToSelectList(list);
             return htmlHelper.DropDownListFor(expression, selectList);
         }
@@ -82,20 +80,20 @@ namespace quaneLin.Core3.Mvc {
             for (int i = 0; i < dict.Keys.Count; ++i) {
                 var key = dict.Keys.ElementAt(i);
                 var value = dict.Values.ElementAt(i);
-                var kk = string.Format("{0}[{1}].Key", name, i, key);
-                var kv = string.Format("{0}[{1}].Value", name, i, key);
+                var keyName = string.Format("{0}[{1}].Key", name, i, key);
+                var valueName = string.Format("{0}[{1}].Value", name, i, key);
 
                 if (editorLine) {
                     html += "<div class=\"editor-line\">";
                 }
 
                 html += "<div class=\"editor-label\">";
-                html += htmlHelper.Label(kv, key);
+                html += htmlHelper.Label(valueName, key);
                 html += "</div>";
 
                 html += "<div class=\"editor-field\">";
-                html += htmlHelper.Hidden(kk, key);
-                html += htmlHelper.TextBox(kv, value);
+                html += htmlHelper.Hidden(keyName, key);
+                html += htmlHelper.TextBox(valueName, value);
                 html += "</div>";
 
                 if (editorLine) {
@@ -199,7 +197,7 @@ namespace quaneLin.Core3.Mvc {
                 return false;
             }
 
-            string appSettingValue = ConfigurationManager.AppSettings[rolesAppSettingsKey] as string;
+            string appSettingValue = ConfigurationManager.AppSettings[rolesAppSettingsKey];
             if (string.IsNullOrEmpty(appSettingValue)) {
                 throw new Exception("AppSettings[" + rolesAppSettingsKey + "] is null");
             }

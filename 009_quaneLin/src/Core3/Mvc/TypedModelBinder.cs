@@ -21,8 +21,8 @@ namespace quaneLin.Core3.Mvc {
 
             JavaScriptSerializer ser = new JavaScriptSerializer();
             IDictionary<string, object> body = ser.Deserialize<object>(bodyText) as IDictionary<string, object>;
-            object modelState;
-            return (body != null && body.TryGetValue(bindingContext.ModelName, out modelState)) ? ser.ConvertToType(modelState, modelType) : null;
+            object value;
+            return (body != null && body.TryGetValue(bindingContext.ModelName, out value)) ? ser.ConvertToType(value, modelType) : null;
         }
 
     }
