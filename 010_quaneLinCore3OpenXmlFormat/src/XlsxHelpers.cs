@@ -46,8 +46,8 @@ namespace quaneLin.Core3.OpenXmlFormat
 
             // The duplicate step works on the defaulted and cleaned name, and ignores case, as sheet names do.
             if (allsheets != null)
-                foreach (var sheet in allsheets)
-                    if (string.Equals(((DocumentFormat.OpenXml.Spreadsheet.Sheet)sheet).Name, newSheetname, StringComparison.OrdinalIgnoreCase))
+                foreach (Sheet sheet in allsheets)
+                    if (string.Equals(sheet.Name, newSheetname, StringComparison.OrdinalIgnoreCase))
                     {
                         // The suffix is the number of sheets present, so "Data" among 3 sheets
                         // becomes "Data3". The name is cut so that it keeps the suffix within 30 characters.
@@ -351,16 +351,16 @@ namespace quaneLin.Core3.OpenXmlFormat
         /// </summary>
         public static int GetColIndex(string cellName)
         {
-            int rowindex = 0;
+            int colindex = 0;
             string colname = GetColumnName(cellName);
             for (int i = 0; i < colname.Length; i++)
             {
                 Char nextchar = colname[i];
                 // Each letter counts from 1 (A = 1 ... Z = 26), so there is no zero digit. Only
                 // upper-case letters give correct values.
-                rowindex = rowindex * 26 + ((int)nextchar - (int)'A' + 1);
+                colindex = colindex * 26 + (nextchar - 'A' + 1);
             }
-            return rowindex;
+            return colindex;
         }
 
         public static Cell FindCellByValue(WorkbookPart wbPart, WorksheetPart wsPart, string searchstring)
@@ -378,7 +378,7 @@ namespace quaneLin.Core3.OpenXmlFormat
             // matching sheet is returned.
             foreach (Sheet sheet in wbPart.Workbook.Descendants<Sheet>())
             {
-                var theSheet = (WorksheetPart)wbPart.GetPartById((string)sheet.Id);
+                var theSheet = (WorksheetPart)wbPart.GetPartById(sheet.Id);
                 var theCell = theSheet.Worksheet.Descendants<Cell>().Where(c => GetCellValue(wbPart, c) == searchstring).FirstOrDefault();
                 if (theCell != null)
                 {
@@ -400,7 +400,7 @@ namespace quaneLin.Core3.OpenXmlFormat
             {
                 int modulo = (dividend - 1) % 26;
                 columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-                dividend = (int)((dividend - modulo) / 26);
+                dividend = (dividend - modulo) / 26;
             }
             return columnName;
         }
