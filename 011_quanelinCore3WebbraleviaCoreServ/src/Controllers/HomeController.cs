@@ -131,15 +131,15 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
             try
             {
                 string msg = "";
-                var _app = MetadataService.GetAllApplications();
-                foreach (Application da in _app.Values)
+                var applications = MetadataService.GetAllApplications();
+                foreach (Application app in applications.Values)
                 {
-                    string[] AllowedRoles = da.GetAllowedRoles();
+                    string[] allowedRoles = app.GetAllowedRoles();
 
                     // Lists every allowed role, including ones that already exist, and adds no
                     // separator between applications: {A,B} then {C} gives "A,BC".
-                    msg += String.Join(",", AllowedRoles);
-                    foreach (string role in AllowedRoles)
+                    msg += String.Join(",", allowedRoles);
+                    foreach (string role in allowedRoles)
                     {
                         // Skipping existing roles lets the same role appear in several
                         // applications and lets this action be rerun.

@@ -66,7 +66,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers {
             string[] roles = Roles.Enabled ? Roles.GetRolesForUser(HttpContext.User.Identity.Name) : new string[0];
             // Indexing Applications with an unknown key may throw before the null check is
             // reached, depending on the collection type.
-            quanelin.Core3.Web.bralevia.CoreServices.Metadata.Application application = Applications[applicationname] as quanelin.Core3.Web.bralevia.CoreServices.Metadata.Application;
+            quanelin.Core3.Web.bralevia.CoreServices.Metadata.Application application = Applications[applicationname];
             MapResourceIndexModel model = new MapResourceIndexModel(application,roles);
             if (application != null) {
                 foreach (ExtensionsProvider provider in Extensions) {
@@ -81,7 +81,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers {
             }
         }
         public ActionResult Mapresource(string applicationname, string mapresourcename, string format) {
-            quanelin.Core3.Web.bralevia.CoreServices.Metadata.Application application = Applications[applicationname] as quanelin.Core3.Web.bralevia.CoreServices.Metadata.Application;
+            quanelin.Core3.Web.bralevia.CoreServices.Metadata.Application application = Applications[applicationname];
             if (application != null) {
                 string[] roles = Roles.Enabled ? Roles.GetRolesForUser(HttpContext.User.Identity.Name) : new string[0];
                 // The role filter is applied here, so a resource the caller may not see is

@@ -38,9 +38,9 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.ConfigManager.Models
         public void Update(ExtensionsSettingsList setlist)
         {
             var extsec = webConfigManager.Extension;
-            foreach (ExtensionsSettings a in setlist)
+            foreach (ExtensionsSettings setting in setlist)
             {
-                extsec.Extensions[a.Name].Parameters["enabled"] =a.Enabled.ToString().ToLowerInvariant();
+                extsec.Extensions[setting.Name].Parameters["enabled"] =setting.Enabled.ToString().ToLowerInvariant();
             }
 
             webConfigManager.Save();

@@ -63,8 +63,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Controllers
             // Runs only after every row has been grouped, once per series.
             foreach(String key in model.Items.Keys)
             {
-                List<RequestsHistoryItem> items = model.Items[key];
-                addMissingDatetimes(items);
+                addMissingDatetimes(model.Items[key]);
             }
 
             return View(model);

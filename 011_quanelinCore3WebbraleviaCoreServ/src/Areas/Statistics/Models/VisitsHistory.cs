@@ -103,19 +103,19 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Models
         /// </summary>
         public void ImportDataTable(DataTable dt)
         {
-            ColorGenerator ColorGen = new ColorGenerator();
+            ColorGenerator colorGen = new ColorGenerator();
 
             foreach (DataRow row in dt.Rows)
             {
-                string Name = string.Format("{0}", row["Appname"]);
-                if (!ContainsItem(Name)) Items.Add(new VisitsHistoryItem()
+                string appname = string.Format("{0}", row["Appname"]);
+                if (!ContainsItem(appname)) Items.Add(new VisitsHistoryItem()
                 {
-                    Name = Name,
+                    Name = appname,
                     Data = new List<VisitData>(),
-                    Colour = ColorGen.GetNewColor(),
+                    Colour = colorGen.GetNewColor(),
                     Id = Items.Count.ToString()
                 });
-                GetItem(Name).Data.Add(new VisitData()
+                GetItem(appname).Data.Add(new VisitData()
                 {
                     Date = DbUtility.Convert.ToDateTime(row["Date"]),
                     Visits = DbUtility.Convert.ToInt32(row["Visits"])
