@@ -23,8 +23,8 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Areas.Statistics.Controllers
         public ActionResult UpdateAll()
         {
             analyzer.DeleteReports();
-            var results = analyzer.GetReportNames();
-            foreach (var reportName in results)
+            var reportNames = analyzer.GetReportNames();
+            foreach (var reportName in reportNames)
             {
                 analyzer.UpdateReport(reportName);
             }
