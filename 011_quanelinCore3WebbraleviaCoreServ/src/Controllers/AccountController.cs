@@ -95,7 +95,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
         public ActionResult LogOff(string format)
         {
             // The session outlives sign-out, so the cached applications list is cleared first.
-            Session["ApplicationsController_applications"] = null;
+            Session[applicationsKey] = null;
             FormsService.SignOut();
             string returnUrl = Request.QueryString["ReturnUrl"];
             return RedirectToAction("LogOn", new { returnUrl });

@@ -21,7 +21,7 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Controllers
     {
         protected static readonly ILog log = LogManager.GetLogger(typeof(BraleviaController));
 
-        private const string applicationsKey = "ApplicationsController_applications";
+        protected const string applicationsKey = "ApplicationsController_applications";
 
         /// <summary>
         /// False makes every response of the controller uncacheable by the client.
