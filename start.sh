@@ -11,7 +11,7 @@
 # profiles to App_Data/profiles.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
-WEB=$ROOT/011_quanelinCore3WebbraleviaCoreServ
+WEB=$ROOT/quanelin.Core3.Web.bralevia.CoreServices
 # The extensions (014) reference 011 and build into its bin: building them builds both.
 EXT=$ROOT/014_quanelinCore3WebbraleviaExtensio
 DLL=$WEB/src/bin/quanelin.Core3.Web.bralevia.Extension.dll
