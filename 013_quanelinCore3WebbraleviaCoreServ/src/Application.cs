@@ -6,7 +6,6 @@ using System.Web;
 using System.Web.SessionState;
 using System.Web.Configuration;
 using System.Web.Security;
-// start name space
 namespace quanelin.Core3.Web.bralevia.CoreServices.Metadata{
     /// <summary>
     /// Application metadata. Resources, repositories and services are keyed by name, and visibility
@@ -209,20 +208,20 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Metadata{
             Dictionary<string, BraleviaMapRepository> allowedMapreps = new Dictionary<string, BraleviaMapRepository>();
             foreach (string name in mapRepositories.Keys)
             {
-                BraleviaMapRepository mapres = mapRepositories[name];
-                if (!mapres.IsPrivate)
+                BraleviaMapRepository maprepository = mapRepositories[name];
+                if (!maprepository.IsPrivate)
                 {
                     if (!allowedMapreps.ContainsKey(name))
-                        allowedMapreps.Add(name, mapres);
+                        allowedMapreps.Add(name, maprepository);
                 }
                 else
                 {
                     foreach (string rolename in rolenames)
                     {
-                        if (mapres.IsRoleAllowed(rolename))
+                        if (maprepository.IsRoleAllowed(rolename))
                             if (!allowedMapreps.ContainsKey(name))
                             {
-                                allowedMapreps.Add(name, mapres);
+                                allowedMapreps.Add(name, maprepository);
                                 break;
                             }
                     }
