@@ -112,12 +112,12 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Metadata{
             {
                 foreach (string mapreposname in mapRepositories.Keys)
                 {
-                    BraleviaMapRepository mapreps = mapRepositories[mapreposname];
+                    BraleviaMapRepository maprepository = mapRepositories[mapreposname];
                     // The as-cast yields null for a resource that is not an IBraleviaMapResource,
                     // and addMapResource skips null.
-                    addMapResource(mapreps.RenderResource as IBraleviaMapResource, ret_mapres);
-                    addMapResource(mapreps.EditResource as IBraleviaMapResource, ret_mapres);
-                    addMapResource(mapreps.QueryResource as IBraleviaMapResource, ret_mapres);
+                    addMapResource(maprepository.RenderResource as IBraleviaMapResource, ret_mapres);
+                    addMapResource(maprepository.EditResource as IBraleviaMapResource, ret_mapres);
+                    addMapResource(maprepository.QueryResource as IBraleviaMapResource, ret_mapres);
                 }
             }
             return ret_mapres;
@@ -147,10 +147,10 @@ namespace quanelin.Core3.Web.bralevia.CoreServices.Metadata{
             {
                 foreach (string mapreposname in mapRepositories.Keys)
                 {
-                    BraleviaMapRepository mapreps = mapRepositories[mapreposname];
-                    addMapResourceAllowed(mapreps.RenderResource as IBraleviaMapResource, allowedMapres, rolenames);
-                    addMapResourceAllowed(mapreps.QueryResource as IBraleviaMapResource, allowedMapres, rolenames);
-                    addMapResourceAllowed(mapreps.EditResource as IBraleviaMapResource, allowedMapres, rolenames);
+                    BraleviaMapRepository maprepository = mapRepositories[mapreposname];
+                    addMapResourceAllowed(maprepository.RenderResource as IBraleviaMapResource, allowedMapres, rolenames);
+                    addMapResourceAllowed(maprepository.QueryResource as IBraleviaMapResource, allowedMapres, rolenames);
+                    addMapResourceAllowed(maprepository.EditResource as IBraleviaMapResource, allowedMapres, rolenames);
                 }
             }
 
