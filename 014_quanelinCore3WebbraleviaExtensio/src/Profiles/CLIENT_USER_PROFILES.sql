@@ -1,4 +1,4 @@
--- SQL Server table of the Profiles extension (ProfilesApi.cs.cs): the web client settings each user saved under a name.
+-- SQL Server table of the Profiles extension (ProfilesController.cs): the web client settings each user saved under a name.
 CREATE SCHEMA selviza;
 GO
 CREATE TABLE selviza.[CLIENT_USER_PROFILES] (
