@@ -66,7 +66,6 @@ namespace quanelin.Core3.Web.bralevia.Extension.DataExport
         /// <returns>empty action result</returns>
         public ActionResult Index(String applicationname, String format)
         {
-            HttpContextBase context = this.HttpContext;
             HttpResponseBase response = this.Response;
             response.StatusCode = 503;
             response.StatusDescription = "Service Unavailable";
@@ -268,7 +267,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.DataExport
                     
                 }
 
-                var mapres = new MapResourceShapefile(filename, features);
+                new MapResourceShapefile(filename, features);
                 
             }
 

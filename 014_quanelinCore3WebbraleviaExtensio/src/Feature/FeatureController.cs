@@ -57,8 +57,6 @@ namespace quanelin.Core3.Web.bralevia.Extension.Feature
         #region Actions
         public ActionResult Index(string applicationname, string format)
         {
-            var context = HttpContext;
-
             var response = Response;
             response.StatusCode = 503;
             response.StatusDescription = "Service Unavailable";

@@ -59,8 +59,6 @@ namespace quanelin.Core3.Web.bralevia.Extension.Layers
         #region Actions
         public ActionResult Index(string applicationname, string format)
         {
-            var context = HttpContext; 
-
             var response = Response;
             response.StatusCode = 503;
             response.StatusDescription = "Service Unavailable";

@@ -157,7 +157,6 @@ namespace quanelin.Core3.Web.bralevia.Extension.Selectset
         public ActionResult Export(string applicationname, string format, string filetype, int? id,
                                    SelectsetModel selectset)
         {
-            var httpContext = HttpContext; 
             HttpResponseBase response = this.Response;
             if (String.IsNullOrEmpty(filetype))
             {
