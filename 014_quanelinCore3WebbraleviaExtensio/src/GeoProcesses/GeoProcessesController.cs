@@ -99,18 +99,18 @@ namespace quanelin.Core3.Web.bralevia.Extension.GeoProcesses
             var gp = gps[gpname];
 
             var param = GetInputParams(gp, Request.Form);
-            var result1 = gp.Process(param);
+            var result = gp.Process(param);
 
-            object result2;
-            if (result1 is DataTable)
+            object model;
+            if (result is DataTable)
             {
-                result2 = new DataTableModel(result1 as DataTable);
-                GeometryTypeToWkt(result2 as DataTableModel);
+                model = new DataTableModel(result as DataTable);
+                GeometryTypeToWkt(model as DataTableModel);
             }
-            else if (result1 is DefinitionQuery)
+            else if (result is DefinitionQuery)
             {
-                var def = result1 as DefinitionQuery;
-                result2 = new List<DefinitionQueryModel>() { new DefinitionQueryModel() {
+                var def = result as DefinitionQuery;
+                model = new List<DefinitionQueryModel>() { new DefinitionQueryModel() {
                     MapResourceName=def.MapResourceName,
                     LayerName=def.LayerName,
                     DefinitionQuery=def.Query
@@ -119,10 +119,10 @@ namespace quanelin.Core3.Web.bralevia.Extension.GeoProcesses
             }
             else
             {
-                throw new Exception("GpProccess Resulttype " + result1.GetType()?.ToString() + " is not supported.");
+                throw new Exception("GpProccess Resulttype " + result.GetType()?.ToString() + " is not supported.");
             }
 
-            return ModelToView(format, result2);
+            return ModelToView(format, model);
         }
         private Dictionary<string, object> GetInputParams(GpProcess gp, NameValueCollection rawvalues)
         {
@@ -248,10 +248,10 @@ namespace quanelin.Core3.Web.bralevia.Extension.GeoProcesses
             var models = new System.Collections.Generic.List<GpLayerInfoModel>();
             foreach (var mapresname in layers.Keys)
             {
-                var model2 = getLayerInfoModel(mapresname, layers[mapresname]);
-                if (model2.LayerNames.Length > 0)
+                var model = getLayerInfoModel(mapresname, layers[mapresname]);
+                if (model.LayerNames.Length > 0)
                 {
-                    models.Add(model2);
+                    models.Add(model);
                 }
             }
 

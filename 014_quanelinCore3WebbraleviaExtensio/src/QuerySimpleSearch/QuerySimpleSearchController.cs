@@ -52,14 +52,14 @@ namespace quanelin.Core3.Web.bralevia.Extension.QuerySimpleSearch
 
         protected override void fillRoutes()
         {
-            String controlerName = this.GetType().Name.Replace("Controller", "");
+            String controllerName = this.GetType().Name.Replace("Controller", "");
 
             // Routes with a format take the extension from the URL; routes without one default to
             // html.
-            this.routes.Add(new ExtensionRoute(".{format}", new { controller = controlerName, action = "Query" }));
-            this.routes.Add(new ExtensionRoute("", new { controller = controlerName, action = "Query", format = "html" }));
-            this.routes.Add(new ExtensionRoute("/{fieldname}.{format}", new { controller = controlerName, action = "Suggestion" }));
-            this.routes.Add(new ExtensionRoute("/{fieldname}", new { controller = controlerName, action = "Suggestion", format = "html" }));
+            this.routes.Add(new ExtensionRoute(".{format}", new { controller = controllerName, action = "Query" }));
+            this.routes.Add(new ExtensionRoute("", new { controller = controllerName, action = "Query", format = "html" }));
+            this.routes.Add(new ExtensionRoute("/{fieldname}.{format}", new { controller = controllerName, action = "Suggestion" }));
+            this.routes.Add(new ExtensionRoute("/{fieldname}", new { controller = controllerName, action = "Suggestion", format = "html" }));
 
         }
 
@@ -84,12 +84,9 @@ namespace quanelin.Core3.Web.bralevia.Extension.QuerySimpleSearch
             {
                 // Only THEMEN and KATEGORIEN are known field names; any other name throws.
                 case "THEMEN":
-                    String mapresourcenames = parameters["mapresourcenames"];
-                    return getSuggestionTHEMEN(mapresourcenames);
+                    return getSuggestionTHEMEN(parameters["mapresourcenames"]);
                 case "KATEGORIEN":
-                    String mapresourcenames2 = parameters["mapresourcenames"];
-                    String thema = parameters["thema"];
-                    return getSuggestionKATEOGORIEN(mapresourcenames2, thema);
+                    return getSuggestionKATEGORIEN(parameters["mapresourcenames"], parameters["thema"]);
                 default:
                     throw new Exception("Field not found");
             }
@@ -116,7 +113,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.QuerySimpleSearch
             }
         }
 
-        private SuggestionModel getSuggestionKATEOGORIEN(String mapresourcenames, String thema)
+        private SuggestionModel getSuggestionKATEGORIEN(String mapresourcenames, String thema)
         {
             var connection = new OleDbConnection(ConnectionString);
 
@@ -193,17 +190,17 @@ namespace quanelin.Core3.Web.bralevia.Extension.QuerySimpleSearch
                         while (dbreader.Read())
                         {
 
-                            Dictionary<string, object> ds = new Dictionary<string, object>();
+                            Dictionary<string, object> ids = new Dictionary<string, object>();
                             // Column 0 is the display value; any further columns become item
                             // attributes keyed by column name.
                             for (int i = 1; i < dbreader.FieldCount; i++)
                             {
-                                ds.Add(dbreader.GetName(i), dbreader[i]);
+                                ids.Add(dbreader.GetName(i), dbreader[i]);
                             }
 
                             var displayvalue = dbreader[0];
 
-                            m.Add(new SuggestionModelItem(displayvalue, ds));
+                            m.Add(new SuggestionModelItem(displayvalue, ids));
                         }
                     }
 
@@ -249,15 +246,15 @@ namespace quanelin.Core3.Web.bralevia.Extension.QuerySimpleSearch
                 while (dbreader.Read())
                 {
 
-                    Dictionary<string, object> ds = new Dictionary<string, object>();
+                    Dictionary<string, object> ids = new Dictionary<string, object>();
                     for (int i = 1; i < dbreader.FieldCount; i++)
                     {
-                        ds.Add(dbreader.GetName(i), dbreader[i]);
+                        ids.Add(dbreader.GetName(i), dbreader[i]);
                     }
 
                     var displayvalue = dbreader[0];
 
-                    m.Add(new SuggestionModelItem(displayvalue, ds));
+                    m.Add(new SuggestionModelItem(displayvalue, ids));
                 }
 
                 return m;
