@@ -153,12 +153,12 @@ namespace quanelin.Core3.Web.bralevia.Extension.Layers
                 Path.GetRandomFileName() + ".xlsx"));
 
             // settings add defalut percision
-            var dic_sytleprecision = new Dictionary<TypeCode, string>();
-            dic_sytleprecision.Add(TypeCode.Single, "#,##0.00000000");
-            dic_sytleprecision.Add(TypeCode.Decimal, "#,##0.00000000");
+            var formatstrings = new Dictionary<TypeCode, string>();
+            formatstrings.Add(TypeCode.Single, "#,##0.00000000");
+            formatstrings.Add(TypeCode.Decimal, "#,##0.00000000");
             var xlsx_option = XlsxExportOptions.Default;
 
-            xlsx_option.Stylesheet = new XlsxStylesheetDefault(dic_sytleprecision);
+            xlsx_option.Stylesheet = new XlsxStylesheetDefault(formatstrings);
             quaneLin.Core3.OpenXmlFormat.Export.ToXlsx(tables, file.FullName, true, xlsx_option);
 
             return file;

@@ -47,7 +47,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
         /// <summary>
         /// http header name for authorization
         /// </summary>
-        private const String httHeaderNameAuth = "Authorization";
+        private const String httpHeaderNameAuth = "Authorization";
 
         /// <summary>
         /// constructor of HttpDigestAuth
@@ -68,24 +68,24 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
         /// <returns>a bool that signalizes wether user is in realm or not</returns>
         public Boolean Authenticate()
         {
-            if (!request.Headers.AllKeys.Contains(httHeaderNameAuth)) return false;
+            if (!request.Headers.AllKeys.Contains(httpHeaderNameAuth)) return false;
             // only the Basic scheme is taken; any other header is answered with the challenge
-            if (!this.request.Headers[httHeaderNameAuth].StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return false;
+            if (!this.request.Headers[httpHeaderNameAuth].StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return false;
             
             // extract username and password from the authorization header
-            String credentials = this.request.Headers[httHeaderNameAuth].Substring("Basic ".Length);
-            String[] description;
+            String credentials = this.request.Headers[httpHeaderNameAuth].Substring("Basic ".Length);
+            String[] usernameandpassword;
             try
             {
-                description = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials)).Split(new char[] { ':' }, 2);
+                usernameandpassword = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials)).Split(new char[] { ':' }, 2);
             }
             catch (FormatException)
             {
                 return false;
             }
-            if (description.Length < 2) return false;
-            this.username = description[0];
-            String password = description[1];
+            if (usernameandpassword.Length < 2) return false;
+            this.username = usernameandpassword[0];
+            String password = usernameandpassword[1];
 
             return Membership.ValidateUser(this.username, password);
         }

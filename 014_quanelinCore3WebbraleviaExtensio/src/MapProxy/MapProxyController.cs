@@ -157,14 +157,14 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
             }
             if (!apps.ContainsKey(applicationname))
             {
-                accessdeniedReponse(Response, username, String.Format("application '{0}' does not exist or access denied", applicationname));
+                accessDeniedResponse(Response, username, String.Format("application '{0}' does not exist or access denied", applicationname));
                 return null;
             }
 
             var nonpublicmrs = apps[applicationname].GetMapResources(roles, true);
             if (!nonpublicmrs.ContainsKey(mapresourcename))
             {
-                accessdeniedReponse(Response, username, String.Format("mapresource '{0}' does not exist or access denied", mapresourcename));
+                accessDeniedResponse(Response, username, String.Format("mapresource '{0}' does not exist or access denied", mapresourcename));
                 return null;
             }
             IBraleviaMapResource mapres = nonpublicmrs[mapresourcename];
@@ -325,8 +325,8 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
                                         generatelinkfromurl = bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["MapProxy.GenerateLinkFromUrl"], out generatelinkfromurl) ? generatelinkfromurl : true;
                                         generatelinkfromemail = bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["MapProxy.GenerateLinkFromEmail"], out generatelinkfromemail) ? generatelinkfromemail : true;
 
-                                        String aroc = System.Configuration.ConfigurationManager.AppSettings["MapProxy.RemoveAttributes"];
-                                        attrtoremove = aroc == null ? new String[] { "OBJECTID", "SHAPE", "Shape" } : aroc.Split(",".ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                                        String removeattributes = System.Configuration.ConfigurationManager.AppSettings["MapProxy.RemoveAttributes"];
+                                        attrtoremove = removeattributes == null ? new String[] { "OBJECTID", "SHAPE", "Shape" } : removeattributes.Split(",".ToArray(), StringSplitOptions.RemoveEmptyEntries);
                                     }
                                     // esrijson to objects
                                     ExtEsriJson esri = new ExtEsriJson()
@@ -440,7 +440,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
         /// <summary>
         /// answers 403 with the reason
         /// </summary>
-        private void accessdeniedReponse(HttpResponseBase response, String username, String message)
+        private void accessDeniedResponse(HttpResponseBase response, String username, String message)
         {
             log.Info(String.Format("mapproxy access denied for user '{0}': {1}", username, message));
             response.StatusCode = 403;
