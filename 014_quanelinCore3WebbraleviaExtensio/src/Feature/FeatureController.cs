@@ -69,7 +69,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Feature
         {
             var urlmodels = new List<LinkUrl>();
 
-            var mapres = this.getMapResource(applicationname, mapresourcename) as IBraleviaMapResource;
+            var mapres = this.getMapResource(applicationname, mapresourcename);
             if (datasetmodel != null && mapres != null)
             {
                 foreach (DataTable datatable in datasetmodel.ToDataSet().Tables)
@@ -98,7 +98,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.Feature
 
             var names = string.IsNullOrEmpty(treenames) ? new string[] { } : treenames.Split(",".ToCharArray());
 
-            var mapres = this.getMapResource(applicationname, mapresourcename) as IBraleviaMapResource;
+            var mapres = this.getMapResource(applicationname, mapresourcename);
             if (datasetmodel != null && mapres != null)
             {
                 foreach (DataTable datatable in datasetmodel.ToDataSet().Tables)

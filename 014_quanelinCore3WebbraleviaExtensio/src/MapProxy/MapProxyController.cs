@@ -173,8 +173,7 @@ namespace quanelin.Core3.Web.bralevia.Extension.MapProxy
             if (mapProxyConfig.Enabled)
             {
                 // determin url
-                String targeturl = String.Empty;
-                targeturl = mapres.Url + (!String.IsNullOrEmpty(path) ? "/" + path : String.Empty);
+                String targeturl = mapres.Url + (!String.IsNullOrEmpty(path) ? "/" + path : String.Empty);
                 
                 if (mapres is BraleviaMapResourceAGS)
                 {
