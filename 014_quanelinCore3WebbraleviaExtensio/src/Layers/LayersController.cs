@@ -90,13 +90,13 @@ namespace quanelin.Core3.Web.bralevia.Extension.Layers
                             }
                             foreach (MapFeature feature in result.Results)
                             {
-                                var where2 = new List<string>();
+                                var idconditions = new List<string>();
                                 foreach (var id in ids)
                                 {
-                                    where2.Add(id + "='" + feature.Attributes[id]?.ToString() + "'");
+                                    idconditions.Add(id + "='" + feature.Attributes[id]?.ToString() + "'");
                                 }
                                 feature.Attributes["LINK"] = clientUrl + "?defqueryres=" + (Uri.EscapeDataString("[{\"Scale\":0,\"MapResourceName\":\"" + result.MapResourceName + "\",\"LayerName\": \"" + layerName +
-                                    "\",\"DefinitionQuery\":\"" + string.Join(" AND ", where2) + "\"}]"));
+                                    "\",\"DefinitionQuery\":\"" + string.Join(" AND ", idconditions) + "\"}]"));
                             }
                         }
                     }
