@@ -13,7 +13,7 @@ set -euo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 WEB=$ROOT/quanelin.Core3.Web.bralevia.CoreServices
 # The extensions (014) reference 011 and build into its bin: building them builds both.
-EXT=$ROOT/014_quanelinCore3WebbraleviaExtensio
+EXT=$ROOT/quanelin.Core3.Web.bralevia.Extension
 DLL=$WEB/src/bin/quanelin.Core3.Web.bralevia.Extension.dll
 freeport() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
 
