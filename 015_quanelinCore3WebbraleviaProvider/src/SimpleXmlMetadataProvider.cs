@@ -1053,12 +1053,12 @@ namespace quanelin.Core3.Web.bralevia.Providers
                 }
                 else if (maptyp == MapResourceType.Bing)
                 {
-                    MapTypeBing googlemaptype = MapTypeBing.Aerial;
+                    MapTypeBing bingmaptype = MapTypeBing.Aerial;
                     if (!fieldIsNullOrEmpty(mapresRow, "maptype", false))
                     {
-                        Enum.TryParse<MapTypeBing>((string)mapresRow["maptype"], out googlemaptype);
+                        Enum.TryParse<MapTypeBing>((string)mapresRow["maptype"], out bingmaptype);
                     }
-                    var r = new BraleviaMapResourceBing(name, title, googlemaptype, dataframe.MaxExtent);
+                    var r = new BraleviaMapResourceBing(name, title, bingmaptype, dataframe.MaxExtent);
                     r.ApiKey = !fieldIsNullOrEmpty(mapresRow, "apikey", false) ? (string)mapresRow["apikey"] : null;
                     mapres = r;
                 }
@@ -1844,8 +1844,8 @@ namespace quanelin.Core3.Web.bralevia.Providers
                 case "geometry":
                     if (!fieldIsNullOrEmpty(inputParamRow, "geometrytypes", false))
                     {
-                        GpGeometryInputType countrytype = (GpGeometryInputType)Enum.Parse(typeof(GpGeometryInputType), inputParamRow["geometrytypes"].ToString(),true);
-                        inputparam = new GpGeometryInputParam(name, title, countrytype);
+                        GpGeometryInputType geometrytype = (GpGeometryInputType)Enum.Parse(typeof(GpGeometryInputType), inputParamRow["geometrytypes"].ToString(),true);
+                        inputparam = new GpGeometryInputParam(name, title, geometrytype);
                     }
                     else
                     {
@@ -2006,26 +2006,26 @@ namespace quanelin.Core3.Web.bralevia.Providers
         {
             if (!metadata.Tables.Contains("geoprocesses") || metadata.Tables["geoprocesses"].Rows.Count < 1) return;
 
-            DataSet wfmetadata;
-            DataRow wfsrow = metadata.Tables["geoprocesses"].Rows[0];
-            DataRow[] wfrows;
-            if (metadata.Tables["geoprocesses"].Columns.Contains("src") && !string.IsNullOrEmpty(wfsrow["src"] as string))
+            DataSet gpmetadata;
+            DataRow gpsrow = metadata.Tables["geoprocesses"].Rows[0];
+            DataRow[] gprows;
+            if (metadata.Tables["geoprocesses"].Columns.Contains("src") && !string.IsNullOrEmpty(gpsrow["src"] as string))
             {
-                wfmetadata = new DataSet();
-                wfmetadata.ReadXml(ConfigUtility.GetFileInfo(wfsrow["src"] as string, true, true).FullName);
-                wfrows = wfmetadata.Tables["geoprocess"].Select("name is not null");
+                gpmetadata = new DataSet();
+                gpmetadata.ReadXml(ConfigUtility.GetFileInfo(gpsrow["src"] as string, true, true).FullName);
+                gprows = gpmetadata.Tables["geoprocess"].Select("name is not null");
             }
             else
             {
-                wfmetadata = metadata;
+                gpmetadata = metadata;
                 // Without src only geoprocesses under the first geoprocesses element are read,
                 // and unnamed rows skipped.
-                wfrows = wfmetadata.Tables["geoprocess"].Select("geoprocesses_Id=" + wfsrow["geoprocesses_Id"]?.ToString() + " AND name is not null");
+                gprows = gpmetadata.Tables["geoprocess"].Select("geoprocesses_Id=" + gpsrow["geoprocesses_Id"]?.ToString() + " AND name is not null");
             }
 
-            foreach (DataRow wfrow in wfrows)
+            foreach (DataRow gprow in gprows)
             {
-                geoprocesses.Add(this.getGpProcess(wfmetadata, wfrow, alllayers));
+                geoprocesses.Add(this.getGpProcess(gpmetadata, gprow, alllayers));
             }
         }
 
