@@ -95,8 +95,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
             {
                 this._AppName = ConfigUtility.GetDefaultAppName();
             }
-            // 0x100 = 256 characters at most.
-            if (this._AppName.Length > 0x100)
+            if (this._AppName.Length > 256)
             {
                 throw new ProviderException(ErrorMessages.GetString("Provider_application_name_too_long"));
             }

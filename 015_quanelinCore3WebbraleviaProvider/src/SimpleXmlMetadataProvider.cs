@@ -781,7 +781,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
             if (metadata.Tables.Contains("link") && metadata.Tables["link"].Columns.Contains(parentIdName))
             {
                 // The format arguments are reversed on purpose: {1} is the id value and {0} the
-                // column name, giving e.g. "link_Id_0=4".
+                // column name, giving e.g. "4=link_Id_0", the same filter as "link_Id_0=4".
                 DataRow[] linkElems = metadata.Tables["link"].Select(String.Format("{1}={0}", parentIdName, parentIdValue));
                 return getLinkCollection(metadata, linkElems);
             }
@@ -1734,7 +1734,7 @@ namespace quanelin.Core3.Web.bralevia.Providers
             {
                 throw new Exception("Configuration error: missing <process>.");
             }
-            // Format arguments are reversed: {1} is the column name and {0} the value.
+            // Format arguments are reversed: {0} is the column name and {1} the value.
             DataRow[] procrows = metadata.Tables["process"].Select(String.Format("{1}={0}", parentIdName, parentIdValue));
             if (procrows.Length < 1)
             {
