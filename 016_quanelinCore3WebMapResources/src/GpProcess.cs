@@ -172,18 +172,18 @@ namespace quanelin.Core3.Web.MapResources
             else if (outtype == typeof(DefinitionQuery)
                 && result.GetType() == typeof(System.Data.DataTable))
             {
-                var huete = result as System.Data.DataTable;
+                var table = result as System.Data.DataTable;
 
                 // The first row supplies the columns "mr", "layername" and "def"; a non-string
                 // cell becomes null. An empty table gives an empty DefinitionQuery.
-                if (huete.Rows.Count > 0)
+                if (table.Rows.Count > 0)
                 {
-                    var tmp = new DefinitionQuery();
-                    tmp.MapResourceName = huete.Rows[0]["mr"] as string;
-                    tmp.LayerName = huete.Rows[0]["layername"] as string;
-                    tmp.Query = huete.Rows[0]["def"] as string;
+                    var definitionQuery = new DefinitionQuery();
+                    definitionQuery.MapResourceName = table.Rows[0]["mr"] as string;
+                    definitionQuery.LayerName = table.Rows[0]["layername"] as string;
+                    definitionQuery.Query = table.Rows[0]["def"] as string;
 
-                    return tmp;
+                    return definitionQuery;
                 }
                 return new DefinitionQuery();
             }

@@ -40,10 +40,10 @@ namespace quanelin.Core3.Web.MapResources
         /// </summary>
         GpProcess Find(string name)
         {
-            foreach (GpProcess TestElement in this.processes)
+            foreach (GpProcess process in this.processes)
             {
-                if (TestElement.Name == name)
-                    return TestElement;
+                if (process.Name == name)
+                    return process;
             }
             return null;
         }

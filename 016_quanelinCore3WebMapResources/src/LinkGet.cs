@@ -257,7 +257,7 @@ namespace quanelin.Core3.Web.MapResources
                 //  0123456789
                 // #asdfghjk#++
                 paramDef = paramDef.Substring(0, paramDef.Length - valueSeperator.Length);
-                foreach (MapFeature splittedlistelement in features)
+                foreach (MapFeature feature in features)
                 {
                     string paramvalue = paramDef;
 
@@ -265,9 +265,9 @@ namespace quanelin.Core3.Web.MapResources
                     {
                         string paramval = string.Empty;
 
-                        if (splittedlistelement.Attributes.ContainsKey(paramstr))
+                        if (feature.Attributes.ContainsKey(paramstr))
                         {
-                            paramval += attributeToString(splittedlistelement.Attributes[paramstr]);
+                            paramval += attributeToString(feature.Attributes[paramstr]);
                         }
 
                         if (InvalidParamValues.Contains(paramval))
@@ -347,16 +347,16 @@ namespace quanelin.Core3.Web.MapResources
                 //  0123456789
                 // #asdfghjk#++
                 paramDef = paramDef.Substring(0, paramDef.Length - valueSeperator.Length);
-                foreach (System.Data.DataRow splittedlistelement in featuresAttributes)
+                foreach (System.Data.DataRow featureAttributes in featuresAttributes)
                 {
                     string paramvalue = paramDef;
 
                     foreach (string paramstr in paramvals)
                     {
                         string paramval = string.Empty;
-                        if (splittedlistelement.Table.Columns.Contains(paramstr))
+                        if (featureAttributes.Table.Columns.Contains(paramstr))
                         {
-                            paramval += attributeToString(splittedlistelement[paramstr]);
+                            paramval += attributeToString(featureAttributes[paramstr]);
                         }
 
                         if (InvalidParamValues.Contains(paramval))

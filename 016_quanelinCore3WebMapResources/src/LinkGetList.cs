@@ -196,7 +196,7 @@ namespace quanelin.Core3.Web.MapResources
                 //  0123456789
                 // #asdfghjk#++
                 paramDef = paramDef.Substring(0, paramDef.Length - valueSeperator.Length);
-                foreach (MapFeature splittedlistelement in features)
+                foreach (MapFeature feature in features)
                 {
                     string paramvalue = paramDef;
 
@@ -209,9 +209,9 @@ namespace quanelin.Core3.Web.MapResources
                             paramval = listattributevalue;
                         }
 
-                        else if (splittedlistelement.Attributes.ContainsKey(paramstr))
+                        else if (feature.Attributes.ContainsKey(paramstr))
                         {
-                            paramval += attributeToString(splittedlistelement.Attributes[paramstr]);
+                            paramval += attributeToString(feature.Attributes[paramstr]);
                         }
 
                         if (InvalidParamValues.Contains(paramval))
@@ -288,7 +288,7 @@ namespace quanelin.Core3.Web.MapResources
                 //  0123456789
                 // #asdfghjk#++
                 paramDef = paramDef.Substring(0, paramDef.Length - valueSeperator.Length);
-                foreach (System.Data.DataRow splittedlistelement in featuresAttributes)
+                foreach (System.Data.DataRow featureAttributes in featuresAttributes)
                 {
                     string paramvalue = paramDef;
 
@@ -301,9 +301,9 @@ namespace quanelin.Core3.Web.MapResources
                             paramval = listattributevalue;
                         }
 
-                        else if (splittedlistelement.Table.Columns.Contains(paramstr))
+                        else if (featureAttributes.Table.Columns.Contains(paramstr))
                         {
-                            paramval += attributeToString(splittedlistelement[paramstr]);
+                            paramval += attributeToString(featureAttributes[paramstr]);
                         }
 
                         if (InvalidParamValues.Contains(paramval))

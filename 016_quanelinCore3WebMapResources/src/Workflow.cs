@@ -43,13 +43,13 @@ namespace quanelin.Core3.Web.MapResources
 		{
 			// Copies the dictionary but not its values; reference values stay shared with the
 			// clone.
-			Dictionary<string, object> Settings2 = new Dictionary<string, object>();
+			Dictionary<string, object> settingsCopy = new Dictionary<string, object>();
 
 			foreach (string key in Settings.Keys)
 			{
-				Settings2.Add(key, Settings[key]);
+				settingsCopy.Add(key, Settings[key]);
 			}
-			return new GpWorkflowTool() { Name = Name, Settings = Settings2, Title = Title, ToolType = ToolType };
+			return new GpWorkflowTool() { Name = Name, Settings = settingsCopy, Title = Title, ToolType = ToolType };
 		}
 	}
 
@@ -302,16 +302,16 @@ namespace quanelin.Core3.Web.MapResources
 
         public virtual object Clone()
         {
-            Dictionary<string, object> Settings2 = new Dictionary<string, object>();
+            Dictionary<string, object> settingsCopy = new Dictionary<string, object>();
 
             foreach (string key in Settings.Keys)
             {
-                Settings2.Add(key, Settings[key]);
+                settingsCopy.Add(key, Settings[key]);
             }
             // The clone is of the tool's own type, e.g. a PrintWorkflowTool, and gets the copy of
             // Settings, which holds Layers when it was set.
             SimpleWorkflowTool clone = (SimpleWorkflowTool)MemberwiseClone();
-            clone.Settings = Settings2;
+            clone.Settings = settingsCopy;
             return clone;
         }
 

@@ -144,7 +144,7 @@ namespace quanelin.Core3.Web.MapResources.Formats
                 // that are later removed.
                 ir.ReplaceValues(this.HtmlEncodeValues, this.GenerateLinkFromUrl, this.GenerateLinkFromEmail, this.GenerateLinkFromWindowsPath);
                 this.addLinks(ir);
-                var eir = ir is ExtIdentifyResult ? ir as ExtIdentifyResult : ExtIdentifyResult.FromLayerInfo(ir);
+                var eir = ir is ExtIdentifyResult ? ir as ExtIdentifyResult : ExtIdentifyResult.FromIdentifyResult(ir);
                 if (this.AddGuids && !string.IsNullOrEmpty(this.MapName))
                 {
                     eir.AddExtendedData(this.MapName);
@@ -160,7 +160,7 @@ namespace quanelin.Core3.Web.MapResources.Formats
                 var fo = data as FeatureObject;
                 fo.ReplaceValues(this.HtmlEncodeValues, this.GenerateLinkFromUrl, this.GenerateLinkFromEmail, this.GenerateLinkFromWindowsPath);
                 this.addLinks(fo);
-                var efo = ExtFeatureObject.FromLayerInfo(fo);
+                var efo = ExtFeatureObject.FromFeatureObject(fo);
                 // Feature guids need a known LayerId, because a feature has no layer id of its
                 // own, unlike identify results.
                 if (this.AddGuids && this.LayerId > -1 && !string.IsNullOrEmpty(this.MapName))

@@ -95,10 +95,10 @@ namespace quanelin.Core3.Web.MapResources.Formats
         public ExtIdentifyResultData extendeddata;
 
         /// <summary>
-        /// Despite its name this converts an IdentifyResult; attributes is the same dictionary
+        /// Converts an IdentifyResult; attributes is the same dictionary
         /// reference, so RemoveAttributes later changes the source result too.
         /// </summary>
-        public static ExtIdentifyResult FromLayerInfo(IdentifyResult ires)
+        public static ExtIdentifyResult FromIdentifyResult(IdentifyResult ires)
         {
             return new ExtIdentifyResult()
             {
@@ -150,7 +150,7 @@ namespace quanelin.Core3.Web.MapResources.Formats
         /// <summary>
         /// Shares the attributes dictionary with the source object rather than copying it.
         /// </summary>
-        public static ExtFeatureObject FromLayerInfo(FeatureObject fob)
+        public static ExtFeatureObject FromFeatureObject(FeatureObject fob)
         {
             return new ExtFeatureObject()
             {
@@ -201,7 +201,7 @@ namespace quanelin.Core3.Web.MapResources.Formats
             xlist.results = new List<ExtIdentifyResult>();
             foreach (var res in ireslist.results)
             {
-                xlist.results.Add(ExtIdentifyResult.FromLayerInfo(res));
+                xlist.results.Add(ExtIdentifyResult.FromIdentifyResult(res));
             }
             return xlist;
         }
