@@ -96,9 +96,7 @@ namespace quanelin.Core3.Web.MapResources
 
         public IEnumerator<GpProcess> GetEnumerator()
         {
-            // The List enumerator is a struct; boxing it through "as" keeps the interface result
-            // non-null.
-            return processes.GetEnumerator() as IEnumerator<GpProcess>;
+            return processes.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()

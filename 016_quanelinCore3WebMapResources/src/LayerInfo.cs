@@ -67,8 +67,8 @@ namespace quanelin.Core3.Web.MapResources
         {
 
             // If parameter is null, return false.
-            if ((Object)other == this) return true;
-            if ((object)other == null) return false;
+            if (other == this) return true;
+            if (other == null) return false;
 
             // If run-time types are not exactly the same, return false.
             if (other.GetType() != typeof(LayerInfo))

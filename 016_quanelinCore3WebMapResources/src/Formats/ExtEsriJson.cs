@@ -132,7 +132,7 @@ namespace quanelin.Core3.Web.MapResources.Formats
                         {
                             layerGuid = guid
                         };
-                        msi.layers[i] = (LayerInfo)eli;
+                        msi.layers[i] = eli;
                     }
                 }
             }
