@@ -47,17 +47,17 @@ namespace quanelin.Core3.Web.MapResources
 
             // For "l" a layer matches only on '#' (Name) or '.' (Title). With no selector, value
             // stays null and is compared to the value, which is null too, so every layer matches.
-            if (Element == "l")
+            if (Element == LayerSelectorElement.Layer)
             {
                 foreach (LayerResource l in layers)
                 {
                     string value = null;
 
-                    if (Selector == '#')
+                    if (Selector == LayerSelectorSelector.ByNameId)
                     {
                         value = l.Name;
                     }
-                    else if (Selector == '.')
+                    else if (Selector == LayerSelectorSelector.ByTitle)
                     {
                         value = l.Title;
                     }
@@ -75,7 +75,7 @@ namespace quanelin.Core3.Web.MapResources
                     res = new List<LayerResource>(Child.Matches(res));
                 }
             }
-            else if (Element == "mr")
+            else if (Element == LayerSelectorElement.Mapresource)
             {
                 // "mr" does no filtering of its own; with no child it returns an empty list.
                 if (Child != null)
@@ -112,11 +112,11 @@ namespace quanelin.Core3.Web.MapResources
                 // any ancestor in parentmatches. Any other relation char keeps res as it is.
                 if (parentmatches != null)
                 {
-                    if (ParentRelation == '>')
+                    if (ParentRelation == LayerSelectorRelation.Children)
                     {
                         res = HasAnyParent(res, parentmatches);
                     }
-                    else if (ParentRelation == ' ')
+                    else if (ParentRelation == LayerSelectorRelation.Descendant)
                     {
                         res = HasAnyAntecessor(res, parentmatches, layers);
                     }
@@ -144,14 +144,14 @@ namespace quanelin.Core3.Web.MapResources
         /// </summary>
         private static bool IsMatch(ILayerInfo l, string val, char selector, string element)
         {
-            if (element == "l")
+            if (element == LayerSelectorElement.Layer)
             {
                 if (!(l is LayerInfo))
                 {
                     return false;
                 }
             }
-            else if (element == "mr")
+            else if (element == LayerSelectorElement.Mapresource)
             {
                 if (!(l is MapInfo))
                 {
@@ -159,17 +159,17 @@ namespace quanelin.Core3.Web.MapResources
                 }
             }
 
-            if (selector == (char)0)
+            if (selector == LayerSelectorSelector.None)
                 return true;
 
             
             string value = null;
 
-            if (selector == '#')
+            if (selector == LayerSelectorSelector.ByNameId)
             {
                 value = l.Name;
             }
-            else if (selector == '.')
+            else if (selector == LayerSelectorSelector.ByTitle)
             {
                 value = l.Title;
             }
@@ -284,7 +284,7 @@ namespace quanelin.Core3.Web.MapResources
         /// </summary>
         private static char findRelation(string exp, int startpos)
         {
-            char relation = ' ';
+            char relation = LayerSelectorRelation.Descendant;
 
             for (int i = startpos; i > -1; i--)
             {
@@ -448,12 +448,12 @@ namespace quanelin.Core3.Web.MapResources
                 }
                 else
                 {
-                    sel = (char)0;
+                    sel = LayerSelectorSelector.None;
                 }
 
                 if (!LayerSelectorSelector.IsSelector(sel))
                 {
-                    sel = (char)0;
+                    sel = LayerSelectorSelector.None;
                 }
             }
             else
@@ -464,14 +464,14 @@ namespace quanelin.Core3.Web.MapResources
 
                 sel = fv[0];
 
-                fv = "*";
+                fv = LayerSelectorElement.All;
             }
 
 
 
             int selectorValueEndPos = 0;
             string sv = null;
-            if (sel != (char)0)
+            if (sel != LayerSelectorSelector.None)
             {
                 sv = findSelectorValue(expression, out selectorValueEndPos, selPos + 1);
 
@@ -501,7 +501,7 @@ namespace quanelin.Core3.Web.MapResources
 
             // Example: "l#a > l#b". The value "a" ends at 2, so next is 3 and the remaining text "
             // > l#b" gives the child with relation '>'.
-            int next = sel == (char)0 ? endpos + 1 : selectorValueEndPos + 1;
+            int next = sel == LayerSelectorSelector.None ? endpos + 1 : selectorValueEndPos + 1;
 
             string remain = string.Empty;
 
@@ -587,12 +587,12 @@ namespace quanelin.Core3.Web.MapResources
         {
             string ret = string.Empty;
 
-            if (ParentRelation != ' ')
+            if (ParentRelation != LayerSelectorRelation.Descendant)
             {
                 ret += ParentRelation.ToString() + " ";
             }
 
-            ret += string.Format("{0}{1}{2}", this.Element, this.Selector == (char)0 ? string.Empty : this.Selector.ToString(), this.SelectorValue);
+            ret += string.Format("{0}{1}{2}", this.Element, this.Selector == LayerSelectorSelector.None ? string.Empty : this.Selector.ToString(), this.SelectorValue);
 
             if (Child != null)
             {
