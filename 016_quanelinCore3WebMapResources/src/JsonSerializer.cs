@@ -5,10 +5,10 @@ namespace quanelin.Core3.Web.MapResources
 {
     public static class JsonSerializer
     {
-        public static string Serialize(IEnumerable<MapFeature> feature)
+        public static string Serialize(IEnumerable<MapFeature> features)
         {
             // Json.NET default settings; a null list serializes as "null".
-            return JsonConvert.SerializeObject(feature);
+            return JsonConvert.SerializeObject(features);
         }
         public static string Serialize(MapFeature feature)
         {

@@ -121,19 +121,19 @@ namespace quanelin.Core3.Web.MapResources
                         res = HasAnyAntecessor(res, parentmatches, layers);
                     }
                 }
-                IEnumerable<ILayerInfo> ren;
+                IEnumerable<ILayerInfo> matches;
                 if (Child == null)
                 {
-                    ren = res;
+                    matches = res;
                 }
                 else
                 {
                     // The child gets the full list again, together with this node's result as its
                     // parent set. The final result is the match of the last node in the chain.
-                    ren = Child.Matches(layers, res);
+                    matches = Child.Matches(layers, res);
                 }
 
-                return ren;
+                return matches;
         }
 
 

@@ -67,14 +67,14 @@ namespace quanelin.Core3.Web.MapResources
         /// </summary>
         private Type guessAttributeType(List<MapFeature> features, string attname)
         {
-            bool isNullType = false;
+            bool hasInt32Value = false;
             foreach (var f in features)
             {
                 if (f.Attributes.ContainsKey(attname) && f.Attributes[attname] != null)
                 {
                     if (f.Attributes[attname] is Int32)
                     {
-                        isNullType = true;
+                        hasInt32Value = true;
                     }
                     else
                     {
@@ -83,7 +83,7 @@ namespace quanelin.Core3.Web.MapResources
                 }
             }
 
-            if (!isNullType)
+            if (!hasInt32Value)
             {
                 return null;
             }

@@ -278,11 +278,11 @@ namespace quanelin.Core3.Web.MapResources.Formats
                 {
                     Attributes = this.attributes
                 };
-                foreach (var linkt in l.GetUrls(value))
+                foreach (var linkUrl in l.GetUrls(value))
                 {
                     // The link HTML is built from every link in the collection and replaces any
                     // existing value of the attribute, even when it is empty.
-                    sAttributeVal += string.Format("<a href=\"{0}\">{1}</a>", System.Net.WebUtility.HtmlEncode(linkt.Url), System.Net.WebUtility.HtmlEncode(linkt.Text));
+                    sAttributeVal += string.Format("<a href=\"{0}\">{1}</a>", System.Net.WebUtility.HtmlEncode(linkUrl.Url), System.Net.WebUtility.HtmlEncode(linkUrl.Text));
                 }
             }
             if (!attributes.ContainsKey(attributeName))
@@ -345,9 +345,9 @@ namespace quanelin.Core3.Web.MapResources.Formats
                 {
                     Attributes = this.attributes
                 };
-                foreach (var linkt in l.GetUrls(value))
+                foreach (var linkUrl in l.GetUrls(value))
                 {
-                    sAttributeVal += string.Format("<a href=\"{0}\">{1}</a>", System.Net.WebUtility.HtmlEncode(linkt.Url), System.Net.WebUtility.HtmlEncode(linkt.Text));
+                    sAttributeVal += string.Format("<a href=\"{0}\">{1}</a>", System.Net.WebUtility.HtmlEncode(linkUrl.Url), System.Net.WebUtility.HtmlEncode(linkUrl.Text));
                 }
             }
             if (!attributes.ContainsKey(attributeName))
