@@ -86,12 +86,12 @@ namespace quanelin.Core3.Web.MapResources
 
                     foreach (var l in filteredLayers)
                     {
-                        var cfl = ret.Where(a => a.Name == l.Name);
+                        var sameName = ret.Where(a => a.Name == l.Name);
                         // Duplicate names would make replacement ambiguous, so they abort the
                         // whole call.
-                        if (cfl.Count() > 1)
+                        if (sameName.Count() > 1)
                             throw new Exception("there are more than one layer with the same name");
-                        var item = cfl.FirstOrDefault();
+                        var item = sameName.FirstOrDefault();
                         if (item != null)
                             ret[ret.IndexOf(item)] = l;
                     }
