@@ -31,7 +31,7 @@ namespace quanelin.Core3.Web.MapResources
         /// Still accepted, but replaced by AGS combined with a MapTypeAGS value.
         /// </summary>
         [Description("AGSRestDynamic")]
-        [Obsolete("use MapResourceType.AGS and MapTypeAGS.Dynmamic")]
+        [Obsolete("use MapResourceType.AGS and MapTypeAGS.Dynamic")]
         AGSRestDynamic,
         [Description("AGSRestTiled")]
         [Obsolete("use MapResourceType.AGS and MapTypeAGS.Tiled")]

@@ -40,7 +40,7 @@ namespace quanelin.Core3.Web.MapResources
         public string SqlText { get; set; }
         public string SqlType { get; set; }
 
-        private Geometry ToGeoApiGeometery(SqlGeometry geom)
+        private Geometry ToNtsGeometry(SqlGeometry geom)
         {
             var reader = new MsSql2008GeometryReader();
             return reader.Read(geom);
@@ -49,7 +49,7 @@ namespace quanelin.Core3.Web.MapResources
         /// The "as" cast gives null for any value that is not a SqlGeometry, so that null is what
         /// the reader receives.
         /// </summary>
-        private Geometry ToGeoApiGeometery(object geom)
+        private Geometry ToNtsGeometry(object geom)
         {
             var reader = new MsSql2008GeometryReader();
             return reader.Read(geom as SqlGeometry);
@@ -58,7 +58,7 @@ namespace quanelin.Core3.Web.MapResources
         /// A negative SRID is raised to 0 before writing, which also changes the SRID on the
         /// caller's geometry object.
         /// </summary>
-        private SqlGeometry ToSqlGeomtery(Geometry geom)
+        private SqlGeometry ToSqlGeometry(Geometry geom)
         {
             if (geom.SRID < 0)
             {
@@ -99,7 +99,7 @@ namespace quanelin.Core3.Web.MapResources
                     {
                         throw new InvalidOperationException("The type of value is not supported for SqlGeometry.");
                     }
-                    paramvalue = ToSqlGeomtery(paramvalue as Geometry);
+                    paramvalue = ToSqlGeometry(paramvalue as Geometry);
                     dbtype = SqlDbType.Udt;
                     break;
                 default:
@@ -230,7 +230,7 @@ namespace quanelin.Core3.Web.MapResources
         {
             if(value is SqlGeometry)
             { 
-                value = ToGeoApiGeometery((SqlGeometry)value);
+                value = ToNtsGeometry((SqlGeometry)value);
             }
             return value;
         }
