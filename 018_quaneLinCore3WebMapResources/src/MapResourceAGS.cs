@@ -87,7 +87,6 @@ namespace quanelin.Core3.Web.MapResources
                 using (StreamReader sr = new StreamReader(respstr))
                 {
                     string value = sr.ReadToEnd();
-                    var url = new Uri(uri);
                     EsriJson esrijson = new EsriJson();
                     allLegends = esrijson.Read(value, typeof(LayersLegendList)) as LayersLegendList;
                     if (allLegends == null)
@@ -182,7 +181,6 @@ namespace quanelin.Core3.Web.MapResources
             using (StreamReader sr = new StreamReader(respstr))
             {
                 string value = sr.ReadToEnd();
-                var url = new Uri(uri);
                 EsriJson esrijson = new EsriJson();
                 layersList = esrijson.Read(value, typeof(LayersDetailsList)) as LayersDetailsList;
             }
@@ -265,7 +263,7 @@ namespace quanelin.Core3.Web.MapResources
             if (objectids.Length < 1)
                 return new FeatureSet();
 
-            FeatureSet layersList = null;
+            FeatureSet featureSet = null;
             // outFields=* asks for every attribute of each requested object.
             string uri = Url + String.Format("/{0}/query?objectIds={1}&outFields=*&f=json", layerid, String.Join(",", objectids));
             var wr = HttpUtility.Post(uri, (string)null);
@@ -273,17 +271,16 @@ namespace quanelin.Core3.Web.MapResources
             using (StreamReader sr = new StreamReader(respstr))
             {
                 string value = sr.ReadToEnd();
-                var url = new Uri(uri);
                 EsriJson esrijson = new EsriJson();
-                layersList = esrijson.Read(value, typeof(FeatureSet)) as FeatureSet;
+                featureSet = esrijson.Read(value, typeof(FeatureSet)) as FeatureSet;
             }
             respstr.Close();
             wr.Close();
 
-            if (layersList == null)
+            if (featureSet == null)
                 throw new Exception("query result is null");
 
-            return layersList;
+            return featureSet;
         }
 
         int[] Query(int layerid, string query, MapBounds bounds, int featureLimit)
@@ -304,7 +301,6 @@ namespace quanelin.Core3.Web.MapResources
             using (StreamReader sr = new StreamReader(respstr))
             {
                 string value = sr.ReadToEnd();
-                var url = new Uri(uri);
                 ObjectIdsResult idsResult = new EsriJson().Read<ObjectIdsResult>(value);
                 // An unreadable response throws rather than being treated as having no matches.
                 // A service that finds nothing answers its id list as null.
