@@ -281,7 +281,6 @@ namespace quaneLin.Core3.NTS.Helper
             string result = "";
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            string shpfile = Shapefilename + ".shp";
             string dbffile = Shapefilename + ".dbf";
 
             if (!File.Exists(dbffile))
@@ -526,7 +525,6 @@ namespace quaneLin.Core3.NTS.Helper
             NetTopologySuite.IO.DbaseFileReader dwReader = new NetTopologySuite.IO.DbaseFileReader(dbf);
             fileheader = dwReader.GetHeader();
 
-            NetTopologySuite.IO.DbaseFieldDescriptor fd = new NetTopologySuite.IO.DbaseFieldDescriptor();
             for (int i = 0; i < fileheader.Fields.Length; i++)
             {
                 if (fileheader.Fields[i].Name == fieldname)
@@ -604,11 +602,9 @@ namespace quaneLin.Core3.NTS.Helper
 
         public List<Feature> ReadAllFeatures()
         {
-            string shpfile = Shapefilename + ".shp";
             string dbffile = Shapefilename + ".dbf";
 
             List<Feature> result = new List<Feature>();
-            Dictionary<string, object> attributes = new Dictionary<string, object>(0);
 
             if (!File.Exists(dbffile))
             {
@@ -663,7 +659,6 @@ namespace quaneLin.Core3.NTS.Helper
         {
             List<int> result = new List<int>();
             bool takeAttributesFromFile = false;
-            string shpfile = Shapefilename + ".shp";
             string dbffile = Shapefilename + ".dbf";
 
             if (!File.Exists(dbffile))
@@ -794,7 +789,6 @@ namespace quaneLin.Core3.NTS.Helper
         {
             bool updateGeometry = false;
             bool updateAttributes = false;
-            string shpfile = Shapefilename + ".shp";
             string dbffile = Shapefilename + ".dbf";
 
             if (!File.Exists(dbffile))
@@ -936,7 +930,6 @@ namespace quaneLin.Core3.NTS.Helper
         /// </summary>
         public void Delete(int objectid)
         {
-            string shpfile = Shapefilename + ".shp";
             string dbffile = Shapefilename + ".dbf";
 
             if (!File.Exists(dbffile))
@@ -1001,7 +994,6 @@ namespace quaneLin.Core3.NTS.Helper
         /// </summary>
         public void Delete(ArrayList objectids)
         {
-            string shpfile = Shapefilename + ".shp";
             string dbffile = Shapefilename + ".dbf";
 
             if (!File.Exists(dbffile))
@@ -1144,7 +1136,6 @@ namespace quaneLin.Core3.NTS.Helper
         public List<int> GetAllIds()
         {
             List<int> result = new List<int>();
-            string shpfile = Shapefilename + ".shp";
 
             ShapefileDataReader reader = new ShapefileDataReader(Shapefilename, geoFactory);
             int recordCount = reader.RecordCount;
