@@ -202,10 +202,10 @@ namespace quanelin.Core3.Web.Providers
             var username = (string)context["UserName"];
 
             // The application must pass in a value of true or false by using the IsAuthenticated key in the SettingsContext.
-            var userIsOnline = (bool)context["IsAuthenticated"];
+            var isAuthenticated = (bool)context["IsAuthenticated"];
 
             // Only save profile data for authenticated users
-            if (!userIsOnline)
+            if (!isAuthenticated)
             {
                 throw new Exception("not implemented");
             }
