@@ -141,7 +141,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OleDbUtility.CreateInputParam("@Email", OleDbType.VarChar, email));
             cmdParams.Add(OleDbUtility.CreateInputParam("@Active", OleDbType.VarChar, isApproved ? "true" : "false"));
 
-            bool result = (bool)OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_CREATE", cmdParams);
+            bool result = OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_CREATE", cmdParams);
             if (!result)
             {
                 status = MembershipCreateStatus.ProviderError;
@@ -159,9 +159,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, username));
             cmdParams.Add(OleDbUtility.CreateInputParam("@Password", OleDbType.VarChar, password));
 
-            bool value = (bool)OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_VALIDATE", cmdParams);
-
-            return value;
+            return OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_VALIDATE", cmdParams);
         }
 
         public override bool ChangePassword(string username, string oldPassword, string newPassword)
@@ -171,9 +169,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OleDbUtility.CreateInputParam("@OldPassword", OleDbType.VarChar, oldPassword));
             cmdParams.Add(OleDbUtility.CreateInputParam("@NewPassword", OleDbType.VarChar, newPassword));
 
-            bool value = (bool)OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_CHANGE_PASSWORD", cmdParams);
-
-            return value;
+            return OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_CHANGE_PASSWORD", cmdParams);
         }
 
         public override string ResetPassword(string username, string answer)
@@ -192,9 +188,7 @@ namespace quanelin.Core3.Web.Providers
             List<OleDbParameter> cmdParams = new List<OleDbParameter>();
             cmdParams.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, username));
 
-            bool value = (bool)OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_DELETE", cmdParams);
-
-            return value;
+            return OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_DELETE", cmdParams);
         }
 
         public override void UpdateUser(MembershipUser user)
@@ -205,7 +199,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OleDbUtility.CreateInputParam("@Comment", OleDbType.VarChar, user.Comment));
             cmdParams.Add(OleDbUtility.CreateInputParam("@IsApproved", OleDbType.VarChar, user.IsApproved ? "true" : "false"));
 
-            bool value = (bool)OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_UPDATE", cmdParams);
+            bool value = OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_UPDATE", cmdParams);
 
             if (!value)
             {

@@ -229,9 +229,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OleDbUtility.CreateInputParam("@Mobile", OleDbType.VarChar, values["Mobile"]));
             cmdParams.Add(OleDbUtility.CreateInputParam("@WebClientSetting", OleDbType.LongVarChar, values["WebClientSetting"]));
 
-            bool value = (bool)OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_SETPROFILE", cmdParams);
-
-            return value;
+            return OleDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_SETPROFILE", cmdParams);
         }
 
 

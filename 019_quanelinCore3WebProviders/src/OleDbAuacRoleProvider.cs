@@ -51,7 +51,7 @@ namespace quanelin.Core3.Web.Providers
                 // The value is stored before the length check, so an over-long name stays assigned
                 // even though the setter throws.
                 _AppName = value;
-                if (_AppName.Length > 0x100)
+                if (_AppName.Length > 256)
                 {
                     throw new ProviderException(ErrorMessages.GetString("Provider_application_name_too_long"));
                 }
@@ -83,9 +83,9 @@ namespace quanelin.Core3.Web.Providers
             {
                 _AppName = ConfigUtility.GetDefaultAppName();
             }
-            // The same 256-character limit (0x100) is enforced here and in the ApplicationName
+            // The same 256-character limit is enforced here and in the ApplicationName
             // setter, so a name read from configuration cannot bypass it.
-            if (_AppName.Length > 0x100)
+            if (_AppName.Length > 256)
             {
                 throw new ProviderException(ErrorMessages.GetString("Provider_application_name_too_long"));
             }

@@ -144,8 +144,8 @@ namespace quanelin.Core3.Web.Providers {
 
 				// The parameter names are labels only. Binding follows the order in which
 				// parameters are added.
-				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, (object)username));
-				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@DomainUser", OleDbType.VarChar, (object)username));
+				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, username));
+				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@DomainUser", OleDbType.VarChar, username));
 
 				try {
                     _dbConnection.Open();
@@ -211,9 +211,9 @@ namespace quanelin.Core3.Web.Providers {
                 _dbCommand = new OleDbCommand(oledbCommandTexts["isUserInRole"], _dbConnection);
                 _dbCommand.CommandTimeout = CommandTimeout;
 
-				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, (object)username));
-				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@DomainUser", OleDbType.VarChar, (object)username));
-				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@RoleName", OleDbType.VarChar, (object)roleName));
+				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@UserName", OleDbType.VarChar, username));
+				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@DomainUser", OleDbType.VarChar, username));
+				_dbCommand.Parameters.Add(OleDbUtility.CreateInputParam("@RoleName", OleDbType.VarChar, roleName));
 
 				DataTable _dt = new DataTable();
                 var _adapter = new OleDbDataAdapter(_dbCommand);

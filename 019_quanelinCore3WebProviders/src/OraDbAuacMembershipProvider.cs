@@ -143,7 +143,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OraDbUtility.CreateInputParam("Email", OracleDbType.Varchar2, email));
             cmdParams.Add(OraDbUtility.CreateInputParam("Active", OracleDbType.Varchar2, isApproved ? "true" : "false"));
 
-            bool result = (bool)OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_CREATE", cmdParams);
+            bool result = OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_CREATE", cmdParams);
             if (!result)
             {
                 status = MembershipCreateStatus.ProviderError;
@@ -161,9 +161,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OraDbUtility.CreateInputParam("UserName", OracleDbType.Varchar2, username));
             cmdParams.Add(OraDbUtility.CreateInputParam("Password", OracleDbType.Varchar2, password));
 
-            bool value = (bool)OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_VALIDATE", cmdParams);
-
-            return value;
+            return OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_VALIDATE", cmdParams);
         }
 
         public override bool ChangePassword(string username, string oldPassword, string newPassword)
@@ -173,9 +171,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OraDbUtility.CreateInputParam("OldPassword", OracleDbType.Varchar2, oldPassword));
             cmdParams.Add(OraDbUtility.CreateInputParam("NewPassword", OracleDbType.Varchar2, newPassword));
 
-            bool value = (bool)OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_CHANGE_PASSWORD", cmdParams);
-
-            return value;
+            return OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_CHANGE_PASSWORD", cmdParams);
         }
 
         public override string ResetPassword(string username, string answer)
@@ -194,9 +190,7 @@ namespace quanelin.Core3.Web.Providers
             List<OracleParameter> cmdParams = new List<OracleParameter>();
             cmdParams.Add(OraDbUtility.CreateInputParam("UserName", OracleDbType.Varchar2, username));
 
-            bool value = (bool)OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_DELETE", cmdParams);
-
-            return value;
+            return OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_DELETE", cmdParams);
         }
 
         public override void UpdateUser(MembershipUser user)
@@ -207,7 +201,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OraDbUtility.CreateInputParam("Comment", OracleDbType.Varchar2, user.Comment));
             cmdParams.Add(OraDbUtility.CreateInputParam("IsApproved", OracleDbType.Varchar2, user.IsApproved ? "true" : "false"));
 
-            bool value = (bool)OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_UPDATE", cmdParams);
+            bool value = OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_UPDATE", cmdParams);
 
             if (!value)
             {

@@ -230,9 +230,7 @@ namespace quanelin.Core3.Web.Providers
             cmdParams.Add(OraDbUtility.CreateInputParam("Mobile", OracleDbType.Varchar2, values["Mobile"]));
             cmdParams.Add(OraDbUtility.CreateInputParam("WebClientSetting", OracleDbType.Clob, values["WebClientSetting"]));
 
-            bool value = (bool)OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_SETPROFILE", cmdParams);
-
-            return value;
+            return OraDbAuacUtility.ExecuteBoolFunction(connection, CommandTimeout, "FN_USER_SETPROFILE", cmdParams);
         }
 
         public override ProfileInfoCollection FindProfilesByUserName(ProfileAuthenticationOption authenticationOption, string usernameToMatch, int pageIndex, int pageSize, out int totalRecords)

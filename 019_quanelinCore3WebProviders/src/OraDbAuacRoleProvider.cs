@@ -46,7 +46,7 @@ namespace quanelin.Core3.Web.Providers
             set
             {
                 _AppName = value;
-                if (_AppName.Length > 0x100)
+                if (_AppName.Length > 256)
                 {
                     throw new ProviderException(ErrorMessages.GetString("Provider_application_name_too_long"));
                 }
@@ -76,7 +76,7 @@ namespace quanelin.Core3.Web.Providers
             {
                 _AppName = ConfigUtility.GetDefaultAppName();
             }
-            if (_AppName.Length > 0x100)
+            if (_AppName.Length > 256)
             {
                 throw new ProviderException(ErrorMessages.GetString("Provider_application_name_too_long"));
             }

@@ -153,7 +153,7 @@ namespace quanelin.Core3.Web.Providers {
                 var sc = new StringCollection();
 
                 // NVarChar keeps Unicode user names intact when they are sent to the server.
-                _dbCommand.Parameters.Add(SqlDbUtility.CreateInputParam("@UserName", System.Data.SqlDbType.NVarChar, (object)username));
+                _dbCommand.Parameters.Add(SqlDbUtility.CreateInputParam("@UserName", System.Data.SqlDbType.NVarChar, username));
 
                 try
                 {
@@ -229,8 +229,8 @@ namespace quanelin.Core3.Web.Providers {
                 _dbCommand = new SqlCommand(sqlCommandTexts["isUserInRole"], _dbConnection);
                 _dbCommand.CommandTimeout = CommandTimeout;
 
-                _dbCommand.Parameters.Add(SqlDbUtility.CreateInputParam("@UserName", System.Data.SqlDbType.NVarChar, (object)username));
-                _dbCommand.Parameters.Add(SqlDbUtility.CreateInputParam("@RoleName", System.Data.SqlDbType.NVarChar, (object)roleName));
+                _dbCommand.Parameters.Add(SqlDbUtility.CreateInputParam("@UserName", System.Data.SqlDbType.NVarChar, username));
+                _dbCommand.Parameters.Add(SqlDbUtility.CreateInputParam("@RoleName", System.Data.SqlDbType.NVarChar, roleName));
 
                 System.Data.DataTable _dt = new DataTable();
                 var _adapter = new System.Data.SqlClient.SqlDataAdapter(_dbCommand);
