@@ -192,7 +192,7 @@ namespace quaneLin.Core3.web
         {
             get
             {
-                return webConfig.GetSection("log4net") as ConfigurationSection;
+                return webConfig.GetSection("log4net");
             }
         }
 
