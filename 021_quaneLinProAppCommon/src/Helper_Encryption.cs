@@ -43,10 +43,10 @@ namespace quaneLin.ProApp_Common
 				decimal tempDec = dec;
 				StringBuilder sb = new StringBuilder();
 
-				while (tempDec >= (decimal)(1) || sb.Length == 0)
+				while (tempDec >= 1 || sb.Length == 0)
 				{
-					int remainder = (int)(tempDec % (decimal)(16));
-					tempDec = tempDec / (decimal)(16);
+					int remainder = (int)(tempDec % 16);
+					tempDec = tempDec / 16;
 					string hexChar;
 					if (dec < 16)
 						hexChar = string.Format("{0,2:X2}", remainder);
@@ -71,8 +71,7 @@ namespace quaneLin.ProApp_Common
 				StringBuilder result = new StringBuilder();
 				foreach (byte b in values)
 				{
-					decimal decVal = (decimal)b;
-					string hexVal = await DecimalToHexAsync(decVal);
+					string hexVal = await DecimalToHexAsync(b);
 					result.Append(hexVal);
 				}
 				return result.ToString();

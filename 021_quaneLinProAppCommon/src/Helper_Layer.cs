@@ -215,10 +215,10 @@ namespace quaneLin.ProApp_Common
                 IEnumerable<Layer> layers = activeMapView.Map.GetLayersAsFlattenedList().OfType<Layer>();
                 foreach (Layer layer in layers)
                 {
-                    Type tyelayer = layer.GetType();
+                    Type layerType = layer.GetType();
                     // The check compares exact types, so subclasses of FeatureLayer or
                     // AnnotationLayer are skipped as well.
-                    if ((tyelayer != typeof(FeatureLayer)) && (tyelayer != typeof(AnnotationLayer)))
+                    if ((layerType != typeof(FeatureLayer)) && (layerType != typeof(AnnotationLayer)))
                     {
                         continue;
                     }
@@ -359,9 +359,9 @@ namespace quaneLin.ProApp_Common
                 IEnumerable<StandaloneTable> saTables = activeMapView.Map.GetStandaloneTablesAsFlattenedList().OfType<StandaloneTable>();
                 foreach (StandaloneTable saTable in saTables)
                 {
-                    Type tyeSaTable = saTable.GetType();
+                    Type saTableType = saTable.GetType();
                     // Only exact StandaloneTable instances count. Subclasses are skipped.
-                    if (tyeSaTable != typeof(StandaloneTable))
+                    if (saTableType != typeof(StandaloneTable))
                     {
                         continue;
                     }

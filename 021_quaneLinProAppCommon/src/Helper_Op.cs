@@ -204,10 +204,9 @@ namespace quaneLin.ProApp_Common
                 {
                     return false;
                 }
-                IEnumerable<long> oids = listObjectIDs as IEnumerable<long>;
                 // All IDs are deleted in one operation, so a single undo restores every removed
                 // row together.
-                op.Delete(mapMember, oids);
+                op.Delete(mapMember, listObjectIDs);
                 if (await ExecOpAsync(op) == false)
                 {
                     return false;

@@ -16,7 +16,7 @@ namespace quaneLin.ProApp_Common
     /// "in progress" state on while it is open. The state is turned off in the Closed handler, so
     /// every way of closing the window clears it.
     /// </summary>
-    public class Helper_Working<ProWindow> where ProWindow : ProWindow_Working
+    public class Helper_Working<TProWindow> where TProWindow : ProWindow_Working
     {
         private Global m_Global { get; set; }
         private Messages m_Messages { get; set; }
@@ -154,7 +154,7 @@ namespace quaneLin.ProApp_Common
                 }
                 #endregion
 
-                m_ProWindow_Working = (ProWindow_Working)Activator.CreateInstance<ProWindow>();
+                m_ProWindow_Working = Activator.CreateInstance<TProWindow>();
                 m_ProWindow_Working.Messages = m_Messages;
                 m_ProWindow_Working.Closed += M_ProWindow_Working_Closed;
 

@@ -73,8 +73,7 @@ namespace quaneLin.ProApp_Common
                 // The cast throws for layers that are not BasicFeatureLayer, which leads to the
                 // error message and false.
                 BasicFeatureLayer basicFeatureLayer = (BasicFeatureLayer)layer;
-                IEnumerable<long> ienumLayers = listObjectIDs;
-                bool bRes = await mapView.ZoomToAsync(basicFeatureLayer, ienumLayers, null);
+                bool bRes = await mapView.ZoomToAsync(basicFeatureLayer, listObjectIDs, null);
                 if (bRes != true) { string strError = "ZoomToAsync was interrupted!" + Environment.NewLine
                                                       + "layer=" + layer.Name + Environment.NewLine
                                                       + "OID=" + fieldNameObjectId + Environment.NewLine
