@@ -71,7 +71,7 @@ namespace quaneLin.ProApp_Common
                         m_MapView.ClosePopups(m_Popups);
                         return;
                     }
-                    await this.DispatcherUI.InvokeAsync((Action)delegate
+                    await this.DispatcherUI.InvokeAsync(delegate
                     {
                         m_MapView.ClosePopups(m_Popups);
                     });
@@ -132,7 +132,7 @@ namespace quaneLin.ProApp_Common
                     m_MapView.ShowCustomPopup(m_Popups, commands, false, popupDef);
                     return;
                 }
-                await this.DispatcherUI.InvokeAsync((Action)delegate
+                await this.DispatcherUI.InvokeAsync(delegate
                 {
                     m_MapView.ShowCustomPopup(m_Popups, commands, false, popupDef);
                 });
